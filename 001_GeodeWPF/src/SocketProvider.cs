@@ -1,0 +1,43 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using LorroMex.Core.IO;
+using GARRINIX.Ntrip;
+
+namespace Geode.WPF
+{
+    public class SocketProvider : ISocketProvider
+    {
+        private readonly Dictionary<string, byte[]> _hostNameCache = new Dictionary<string, byte[]>();
+
+        #region ISocketProvider Members
+
+        public IStreamSocket CreateStream()
+        {
+            return new GARRINIX.Ntrip.SocketProvider.StreamSocketWrapper();
+        }
+
+        /// <summary>
+        /// Caches the first address DNS returns for each caster name for the life of this instance.
+        /// Later DNS changes are not seen. When DNS returns no address, null is returned and
+        /// nothing is cached.
+        /// </summary>
+        public byte[] GetHostAddress(string casterAddress)
+        {
+            if (_hostNameCache.ContainsKey(casterAddress))
+                return _hostNameCache[casterAddress];
+
+            var firstOrDefault = Dns.GetHostAddresses(casterAddress).FirstOrDefault();
+            if (firstOrDefault == null)
+                return null;
+
+            var addressBytes = firstOrDefault.GetAddressBytes();
+            if (!_hostNameCache.ContainsKey(casterAddress))
+                _hostNameCache.Add(casterAddress, addressBytes);
+
+            return addressBytes;
+        }
+
+        #endregion
+    }
+}
