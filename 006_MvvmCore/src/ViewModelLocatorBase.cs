@@ -3,12 +3,14 @@ using System.Collections.Generic;
 using System.Linq;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Messaging;
+using log4net;
+using Mvvm.Core.ViewModel;
 using Mvvm.Core.Notification;
 using Ninject;
 
 namespace Mvvm.Core
 {
-	public abstract class ViewModelLocatorBase : IDisposable, IViewModelLocator
+	public abstract class ViewModelLocatorBase : IDisposable, IViewModelLocator, IViewNavigation
 	{
 		public static StandardKernel Kernel { get; protected set; }
 
@@ -25,6 +27,9 @@ namespace Mvvm.Core
 
 		private IViewHost _viewFactory;
 
+		// The screens shown, the top one last, with their view models.
+		private readonly List<KeyValuePair<ScreenChangeMessage, ViewModelBase>> _shownScreens = new List<KeyValuePair<ScreenChangeMessage, ViewModelBase>>();
+
 		protected ViewModelLocatorBase(ILog logger)
 		{
 			Logger = logger;
@@ -33,6 +38,7 @@ namespace Mvvm.Core
 			ViewContextHub.ViewContextCleaning += WhenViewContextIsCleaning;
 			ScreenChangerHub.ShowScreenRequested += WhenShowScreenRequested;
 			ScreenChangerHub.HideScreenRequested += WhenHideScreenRequested;
+			NotificationHub.NotificationSent += WhenNotificationSent;
 			WorkingMessage.Logger = Logger;
 		}
 
@@ -41,11 +47,9 @@ namespace Mvvm.Core
 			ViewContextHub.ViewContextCleaning -= WhenViewContextIsCleaning;
 			ScreenChangerHub.ShowScreenRequested -= WhenShowScreenRequested;
 			ScreenChangerHub.HideScreenRequested -= WhenHideScreenRequested;
+			NotificationHub.NotificationSent -= WhenNotificationSent;
 			_viewFactory = null;
 			Cleanup();
-			// Cleanup has already disposed the kernel when it was not null; this call throws
-			// NullReferenceException when it is null.
-			Kernel.Dispose();
 		}
 
 		/// <summary>
@@ -110,9 +114,7 @@ namespace Mvvm.Core
 				// The instance is stored under the context the callback returns, never under Any.
 				vmKey = new ViewModelKey(onCreateAction(vm), token, typeForInstance);
 			}
-
-			// When the context is Any, the callback runs a second time here.
-			if (onCreateAction != null)
+			else if (onCreateAction != null)
 				onCreateAction(vm);
 
 			_viewModels.Add(vmKey, vm);
@@ -150,6 +152,14 @@ namespace Mvvm.Core
 			var vm = (ViewModelBase)GetFromKernel(screenRequest.Message.GetViewModelType(), screenRequest.Message.ViewContext ?? ViewContext.Application, screenRequest.Message.NewInstance);
 
 			ViewHost.ShowView(screenRequest, vm);
+
+			if (screenRequest.Type == ScreenRequestType.Screen)
+			{
+				_shownScreens.RemoveAll(s => s.Key == screenRequest.Message);
+				_shownScreens.Add(new KeyValuePair<ScreenChangeMessage, ViewModelBase>(screenRequest.Message, vm));
+			}
+
+			screenRequest.Message.OnShow(this, vm, screenRequest.IsReshow);
 		}
 
 		private void WhenHideScreenRequested(object sender, ScreenRequest e)
@@ -160,6 +170,39 @@ namespace Mvvm.Core
 		protected virtual void OnHideScreenRequested(object sender, ScreenRequest screenRequest)
 		{
 			ViewHost.HideView(screenRequest);
+
+			var message = screenRequest.Message;
+			if (_shownScreens.RemoveAll(s => s.Key == message) > 0 && message.ViewContext == ViewContext.CleanOnMain
+				&& !_shownScreens.Any(s => s.Key.ViewContext == ViewContext.CleanOnMain))
+			{
+				ViewContextHub.Clean(ViewContext.CleanOnMain);
+			}
+		}
+
+		/// <summary>
+		/// Asks the top screen's view model; unless it handles the request itself, its message is
+		/// hidden.
+		/// </summary>
+		public bool NavigateBack()
+		{
+			if (_shownScreens.Count == 0)
+				return false;
+
+			var top = _shownScreens[_shownScreens.Count - 1];
+			var screen = top.Value as ScreenViewModel;
+			if (top.Key.IsBackPrevented || (screen != null && !screen.CanNavigateBack()))
+				return false;
+
+			var args = new BackNavigationArgs();
+			screen?.OnNavigateBack(args);
+			if (!args.Handled)
+				top.Key.Hide();
+			return true;
+		}
+
+		private void WhenNotificationSent(object sender, NotificationRequest notification)
+		{
+			ViewHost.ShowNotification(notification);
 		}
 
 		public virtual void Cleanup()
