@@ -12,6 +12,7 @@ namespace Mvvm.Overlay.Views
         /// </summary>
         public ProgressOverlay()
         {
+            InitializeComponent();
         }
     }
 }

@@ -1,6 +1,9 @@
+using System.Collections;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using System.Windows.Media;
+using Mvvm.Core.Notification;
 
 namespace Mvvm.Overlay.Views
 {
@@ -59,6 +62,21 @@ namespace Mvvm.Overlay.Views
             scrollViewer.ScrollToVerticalOffset(scrollViewer.VerticalOffset - e.Delta);
 
             e.Handled = true;
+        }
+
+        /// <summary>
+        /// Takes the notification out of the list the panel shows, then runs the chosen action.
+        /// </summary>
+        private void WhenActionIsClicked(object sender, RoutedEventArgs e)
+        {
+            var button = (Button)sender;
+            DependencyObject item = button;
+            while (item != null && !((item as FrameworkElement)?.DataContext is NotificationRequest))
+                item = VisualTreeHelper.GetParent(item);
+
+            if (item != null)
+                ((IList)DataContext).Remove(((FrameworkElement)item).DataContext);
+            ((UserNotificationAction)button.DataContext).Action?.Invoke();
         }
     }
 }
