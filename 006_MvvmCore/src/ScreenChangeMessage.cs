@@ -9,6 +9,8 @@ namespace Mvvm.Core
     /// </summary>
     public abstract class ScreenChangeMessage
     {
+        private ScreenRequest _request;
+
         protected ScreenChangeMessage(ViewContext viewContext)
         {
             ViewContext = viewContext;
@@ -45,17 +47,20 @@ namespace Mvvm.Core
 
         public void Show()
         {
-            var request = new ScreenRequest(this, RequestType, IsShown);
+            _request = new ScreenRequest(this, RequestType, IsShown);
             IsShown = true;
-            ScreenChangerHub.RequestShow(request);
+            ScreenChangerHub.RequestShow(_request);
         }
 
+        /// <summary>
+        /// Hides with the request of the last show, so view hosts can tell which show it ends.
+        /// </summary>
         public void Hide()
         {
             if (!IsShown)
                 return;
             IsShown = false;
-            ScreenChangerHub.RequestHide(new ScreenRequest(this, RequestType, false));
+            ScreenChangerHub.RequestHide(_request);
             Hidden?.Invoke(this, EventArgs.Empty);
         }
 
