@@ -29,7 +29,7 @@ namespace Mvvm.Core.Notification
         Toast,
         /// <summary>Stays until one of its actions is chosen.</summary>
         User,
-        /// <summary>Stays until one of its actions is chosen, and blocks the screen meanwhile.</summary>
+        /// <summary>Goes before all others and stays until one of its actions is chosen.</summary>
         Blocking
     }
 
