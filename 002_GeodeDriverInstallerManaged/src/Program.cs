@@ -84,9 +84,9 @@ namespace GeodeDriverInstallerManaged
                 {
                     Verb verb = GetVerb(args);
 
-                    // The verb slot is dropped here even when it held an option such as "/noport",
-                    // so "tool.exe /noport" reaches Install with no options.
-                    string[] remainingArgs = args.Skip(1).ToArray();
+                    // The verb slot is dropped unless it held an option such as "/noport", so
+                    // "tool.exe /noport" reaches Install with that option.
+                    string[] remainingArgs = args.Skip(args.Any() && args[0].StartsWith("/") ? 0 : 1).ToArray();
 
                     switch (verb)
                     {
