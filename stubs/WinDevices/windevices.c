@@ -465,7 +465,7 @@ BOOL DiUninstallDevice(void *hwnd, devset_t *set, SP_DEVINFO_DATA *info, DWORD f
     load();
     device_t *stored = find_dev(v->inst);
     if (!stored) return fail(ERROR_NO_SUCH_DEVINST);
-    *stored = devs[--ndev];
+    memmove(stored, stored + 1, (size_t)(devs + --ndev - stored) * sizeof *stored);
     save();
     if (reboot) *reboot = 0;
     return 1;
