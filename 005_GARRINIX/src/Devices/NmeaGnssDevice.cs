@@ -835,7 +835,7 @@ namespace GARRINIX.Devices
                     }
                     else
                     {
-                        RaiseNmeaParseFailed(new NmeaEventArgs(rawString, null, null));
+                        RaiseNmeaParseFailed(new NmeaEventArgs(rawString));
                     }
                     break;
 
@@ -848,7 +848,7 @@ namespace GARRINIX.Devices
                     }
                     else
                     {
-                        RaiseNmeaParseFailed(new NmeaEventArgs(rawString, null, null));
+                        RaiseNmeaParseFailed(new NmeaEventArgs(rawString));
                     }
                     break;
 
@@ -861,7 +861,7 @@ namespace GARRINIX.Devices
                     }
                     else
                     {
-                        RaiseNmeaParseFailed(new NmeaEventArgs(rawString, null, null));
+                        RaiseNmeaParseFailed(new NmeaEventArgs(rawString));
                     }
                     break;
 
@@ -874,7 +874,7 @@ namespace GARRINIX.Devices
                     }
                     else
                     {
-                        RaiseNmeaParseFailed(new NmeaEventArgs(rawString, null, null));
+                        RaiseNmeaParseFailed(new NmeaEventArgs(rawString));
                     }
                     break;
 
@@ -887,7 +887,7 @@ namespace GARRINIX.Devices
                     }
                     else
                     {
-                        RaiseNmeaParseFailed(new NmeaEventArgs(rawString, null, null));
+                        RaiseNmeaParseFailed(new NmeaEventArgs(rawString));
                     }
                     break;
 
@@ -900,7 +900,7 @@ namespace GARRINIX.Devices
                     }
                     else
                     {
-                        RaiseNmeaParseFailed(new NmeaEventArgs(rawString, null, null));
+                        RaiseNmeaParseFailed(new NmeaEventArgs(rawString));
                     }
                     break;
 
@@ -913,7 +913,7 @@ namespace GARRINIX.Devices
                     }
                     else
                     {
-                        RaiseNmeaParseFailed(new NmeaEventArgs(rawString, null, null));
+                        RaiseNmeaParseFailed(new NmeaEventArgs(rawString));
                     }
                     break;
 
@@ -926,7 +926,7 @@ namespace GARRINIX.Devices
                     }
                     else
                     {
-                        RaiseNmeaParseFailed(new NmeaEventArgs(rawString, null, null));
+                        RaiseNmeaParseFailed(new NmeaEventArgs(rawString));
                     }
                     break;
 
@@ -939,7 +939,7 @@ namespace GARRINIX.Devices
                     }
                     else
                     {
-                        RaiseNmeaParseFailed(new NmeaEventArgs(rawString, null, null));
+                        RaiseNmeaParseFailed(new NmeaEventArgs(rawString));
                     }
                     break;
 
@@ -952,7 +952,7 @@ namespace GARRINIX.Devices
                     }
                     else
                     {
-                        RaiseNmeaParseFailed(new NmeaEventArgs(rawString, null, null));
+                        RaiseNmeaParseFailed(new NmeaEventArgs(rawString));
                     }
                     break;
 
@@ -965,7 +965,7 @@ namespace GARRINIX.Devices
                     }
                     else
                     {
-                        RaiseNmeaParseFailed(new NmeaEventArgs(rawString, null, null));
+                        RaiseNmeaParseFailed(new NmeaEventArgs(rawString));
                     }
                     break;
 
@@ -977,7 +977,7 @@ namespace GARRINIX.Devices
                     }
                     else
                     {
-                        RaiseNmeaParseFailed(new NmeaEventArgs(rawString, null, null));
+                        RaiseNmeaParseFailed(new NmeaEventArgs(rawString));
                     }
                     break;
                 // Any other message type that still parses as a generic sentence is kept in the
@@ -990,7 +990,7 @@ namespace GARRINIX.Devices
                     }
                     else
                     {
-                        RaiseNmeaParseFailed(new NmeaEventArgs(rawString, null, null));
+                        RaiseNmeaParseFailed(new NmeaEventArgs(rawString));
 
                     }
                     break;

@@ -1,7 +1,7 @@
 namespace GARRINIX.Ntrip
 {
     using LorroMex.Core.IO;
-    using LorroMex.Core.Logging;
+    using LorroMex.Logging;
     using GARRINIX.Devices;
     using GARRINIX.Devices.Configurations;
     using GARRINIX.Properties;

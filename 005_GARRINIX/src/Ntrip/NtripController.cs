@@ -471,7 +471,7 @@ namespace GARRINIX.Ntrip
 
         private void OnGnssStatusChanged(object sender, GnssPositionStatusChangedEventArgs e)
         {
-            if (e.Status == GnssSessionStatus.Disconnected)
+            if (e.Status == GnssPositionStatus.Disabled)
             {
                 if (Connected)
                 {

@@ -8,6 +8,7 @@ using LorroMex.Core.IO;
 using LorroMex.Logging;
 using GARRINIX.Devices;
 using GARRINIX.Nmea;
+using GARRINIX.Positioning;
 using GARRINIX.Properties;
 
 namespace GARRINIX.Ntrip
@@ -344,7 +345,7 @@ namespace GARRINIX.Ntrip
             var ggaString = e.GgaString;
             // Fixes marked Invalid are ignored, so the position sent is the last valid one, not
             // the newest.
-            if (ggaString.FixQuality != GgaFixQuality.Invalid)
+            if (ggaString.FixQuality != FixQuality.Invalid)
                 _lastGga = ggaString;
         }
 

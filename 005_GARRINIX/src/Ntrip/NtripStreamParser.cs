@@ -9,7 +9,7 @@ using BitConverter = System.BitConverter;
 namespace GARRINIX.Ntrip
 {
   using Encoding = System.Text.Encoding;
-  using ILogger = Common.Logging.ILogger;
+  using LorroMex.Logging;
 
   /// <summary>
   /// Splits an NTRIP correction stream into RTCM payloads. In chunked mode a background reader

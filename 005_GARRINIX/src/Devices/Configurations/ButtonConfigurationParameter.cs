@@ -1,5 +1,4 @@
 using LorroMex.Units;
-using GARRINIX.Devices.Support;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
@@ -21,13 +20,13 @@ namespace GARRINIX.Devices.Configurations
 		/// <summary>
 		/// The first action is required, and any extra actions follow it in order in Actions.
 		/// </summary>
-		public ButtonConfigurationParameter(ReceiverConfiguration parent, string label, ButtonAction action, params ButtonAction[] actions)
+		public ButtonConfigurationParameter(ReceiverConfiguration parent, string displayName, ButtonAction defaultAction, params ButtonAction[] otherActions)
 			: base(parent, ConfigurationParameterType.Button)
 		{
 			// LabelChanged fires here, before any handler can have subscribed.
-			this.Label = label;
-			this._actions.Add(action);
-			this._actions.AddRange(actions);
+			this.Label = displayName;
+			this._actions.Add(defaultAction);
+			this._actions.AddRange(otherActions);
 		}
 
 		/// <summary>

@@ -8,13 +8,13 @@ namespace GARRINIX.Devices.Configurations
 	/// </summary>
 	public class CheckboxConfigurationParameter : ConfigurationParameter
 	{
-		public CheckboxConfigurationParameter(ReceiverConfiguration parent, string displayName = null, bool isChecked = false, string checkedName = "ON", string uncheckedName = "OFF", bool? hasChangesOverride = null)
+		public CheckboxConfigurationParameter(ReceiverConfiguration parent, string displayName = null, bool defaultChecked = false, string checkedText = "ON", string uncheckedText = "OFF", bool? hasChangesOverride = null)
 			: base(parent, ConfigurationParameterType.CheckBox)
 		{
 			this.DisplayName = displayName;
-			this.IsChecked = isChecked;
-			this.CheckedText = checkedName;
-			this.UncheckedText = uncheckedName;
+			this.IsChecked = defaultChecked;
+			this.CheckedText = checkedText;
+			this.UncheckedText = uncheckedText;
 			this.HasChangesOverride = hasChangesOverride;
 		}
 

@@ -181,6 +181,12 @@ namespace GARRINIX.Devices.Configurations
 		/// Only configurations implementing IPersistableConfiguration are written, in dictionary
 		/// enumeration order.
 		/// </summary>
+		public bool RemoveConfiguration(ReceiverConfiguration configuration)
+		{
+			ConfigurationGroup group;
+			return RemoveConfiguration(configuration, _configurations.TryGetValue(configuration, out group) ? group.GroupKey : RootGroup);
+		}
+
 		public void Save(ISettingStore settingStore)
 		{
 			foreach (var config in _configurations.Keys)

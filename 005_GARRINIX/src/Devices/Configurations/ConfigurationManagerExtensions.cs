@@ -14,7 +14,7 @@ namespace GARRINIX.Devices.Configurations
 		/// <summary>
 		/// Throws InvalidOperationException when the group is not registered.
 		/// </summary>
-		public static void Register(this IConfigurationManager manager, ReceiverConfiguration configuration, int groupKey)
+		public static void Register(this IConfigurationManager manager, ReceiverConfiguration configuration, int groupKey = ConfigurationContainer.RootGroup)
 		{
 			manager.Container.Register(configuration, groupKey);
 		}
@@ -27,6 +27,20 @@ namespace GARRINIX.Devices.Configurations
 		public static bool RemoveConfiguration(this IConfigurationManager manager, ReceiverConfiguration configuration, int groupKey)
 		{
 			return manager.Container.RemoveConfiguration(configuration, groupKey);
+		}
+
+		/// <summary>
+		/// Removes the configuration from whichever group holds it.
+		/// </summary>
+		public static bool RemoveConfiguration(this IConfigurationManager manager, ReceiverConfiguration configuration)
+		{
+			return manager.Container.RemoveConfiguration(configuration);
+		}
+
+		public static void RegisterGroup(this IConfigurationManager manager, int groupKey, string displayName, int parentKey, ExpandableBehavior expandableBehavior)
+		{
+			manager.Container.RegisterConfigurationGroup(groupKey, displayName, parentKey);
+			manager.Container.GetConfigurationGroup(groupKey).ExpandableBehavior = expandableBehavior;
 		}
 	}
 }

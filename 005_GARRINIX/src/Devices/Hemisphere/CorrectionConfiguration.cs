@@ -1,4 +1,3 @@
-using LorroMex.Memory;
 using GARRINIX.Devices.Commands;
 using GARRINIX.Devices.Configurations;
 

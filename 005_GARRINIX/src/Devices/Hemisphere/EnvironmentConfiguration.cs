@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using GARRINIX.Devices.Configurations;
-using GARRINIX.Devices.Exceptions;
-using GARRINIX.Devices.Hemisphere.Parameters;
 using GARRINIX.Properties;
 
 namespace GARRINIX.Devices.Hemisphere
@@ -252,7 +250,7 @@ namespace GARRINIX.Devices.Hemisphere
             }
             var environment = environmentParameter.SelectedItem.Item;
             var hemReceiver = (HemisphereReceiver)receiver;
-            ConfigureEnvironment(hemReceiver, environment);
+            ConfigureEnvironment(hemReceiver, (ReceiverEnvironment)environment);
         }
 
         /// <summary>

@@ -144,7 +144,7 @@ namespace GARRINIX.Devices.Hemisphere
 			// manager.
 			if (firmwareManager.LatestFirmware == null)
 			{
-				await firmwareManager.CheckForUpdatesAsync();
+				await firmwareManager.CheckForUpdatesAsync(false);
 			}
 
 			// An update is offered only for a strictly newer version. For example, an installed

@@ -1,6 +1,5 @@
 using LorroMex.Logging;
 using GARRINIX.Devices.Commands;
-using GARRINIX.Devices.Logging;
 
 namespace GARRINIX.Devices.Hemisphere
 {

@@ -3,12 +3,11 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Diagnostics.CodeAnalysis;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using GARRINIX.Devices.Commands;
 using GARRINIX.Devices.Configurations;
-using GARRINIX.Devices.Hemisphere.JDiffX;
 using GARRINIX.Devices.Hemisphere.JNmeaGgaGlonass;
-using GARRINIX.Devices.Hemisphere.JSignal;
 using GARRINIX.Devices.Hemisphere.JSI;
 using GARRINIX.Properties;
 
@@ -233,7 +232,7 @@ namespace GARRINIX.Devices.Hemisphere
 
             IList<JMode> currentModes = jshowCommand.GetEnabledModes(receiver);
             int? mask = jshowCommand.Response.GetMask();
-            EnvironmentConfiguration.UpdateEnvironment(currentModes, newEnabledModes, mask, excludeSignalValue: 5, receiver: receiver);
+            EnvironmentConfiguration.UpdateEnvironment(currentModes, newEnabledModes, mask, requiredMask: 5, receiver: receiver);
         }
 
         private static void SetDefaultJNmeaPrecision(HemisphereReceiver receiver)

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using GARRINIX.Devices.Commands;
 using GARRINIX.Devices.Configurations;
-using GARRINIX.Devices.Logging;
+using LorroMex.Logging;
 using GARRINIX.Properties;
 using static GARRINIX.Devices.Hemisphere.JshowCommand;
 

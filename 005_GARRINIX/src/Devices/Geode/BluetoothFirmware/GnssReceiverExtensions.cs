@@ -59,12 +59,31 @@ namespace GARRINIX.Devices.Geode.BluetoothFirmware
 
         /// <summary>
         /// Subscribes to raw data, optionally sends the command, and then reads newline-terminated
-        /// lines until every expected response has matched one or the timeout expires. A timeout
+        /// lines until every expected response (or, with anyMatch, one of them) has matched one or the timeout expires. A timeout
         /// throws TimeoutException. With no expected responses it only sends the command and
         /// returns an empty dictionary. Keys of the result are the expected strings as passed, and
         /// values are the whole matching line.
         /// </summary>
-        public static async Task<Dictionary<string, string>> SendCommandToBluetoothModuleAsync(this IGnssDataProvider dataProvider, ILogger logger, string command = null, TimeSpan? timeoutOverride = null, params string[] expectedResponses)
+        public static Task<Dictionary<string, string>> SendCommandToBluetoothModuleAsync(this IGnssDataProvider dataProvider, ILogger logger, string command = null, TimeSpan? timeoutOverride = null, params string[] expectedResponses)
+        {
+            return SendCommandToBluetoothModuleAsync(dataProvider, logger, command, timeoutOverride, false, expectedResponses);
+        }
+
+        /// <summary>
+        /// Like the overload with expected responses, but returns once any one of them matched.
+        /// </summary>
+        public static Task<Dictionary<string, string>> SendCommandToBluetoothModuleAsync(this GnssReceiver receiver, string command, TimeSpan? timeout, string[] stopOnFirstMatch)
+        {
+            return SendCommandToBluetoothModuleAsync(receiver.DataProvider, receiver.Logger, command, timeout, true, stopOnFirstMatch);
+        }
+
+        public static Task<Dictionary<string, string>> SendCommandToBluetoothModuleAsync(this GnssReceiver receiver, string command, TimeSpan? timeout = null, string stopOnFirstMatch = null)
+        {
+            return SendCommandToBluetoothModuleAsync(receiver.DataProvider, receiver.Logger, command, timeout, true,
+                stopOnFirstMatch == null ? new string[0] : new[] { stopOnFirstMatch });
+        }
+
+        private static async Task<Dictionary<string, string>> SendCommandToBluetoothModuleAsync(IGnssDataProvider dataProvider, ILogger logger, string command, TimeSpan? timeoutOverride, bool anyMatch, params string[] expectedResponses)
         {
             Pipe rawDataPipe = new Pipe(new PipeOptions(readerScheduler: PipeScheduler.ThreadPool, writerScheduler: PipeScheduler.ThreadPool, useSynchronizationContext: false));
             var receivedData = new Dictionary<string, string>();
@@ -174,7 +193,7 @@ namespace GARRINIX.Devices.Geode.BluetoothFirmware
                                 ? $"Timeout waiting for bluetooth command '{command}' to complete"
                                 : "Timeout waiting for bluetooth response");
                         }
-                    } while (!tokenSource.Token.IsCancellationRequested && !expectedResponses.All(x => receivedData.ContainsKey(x)));
+                    } while (!tokenSource.Token.IsCancellationRequested && !(anyMatch ? receivedData.Count > 0 : expectedResponses.All(x => receivedData.ContainsKey(x))));
 
                     // The pipe reader is completed only on the path that waited for responses.
                     await rawDataPipe.Reader.CompleteAsync();

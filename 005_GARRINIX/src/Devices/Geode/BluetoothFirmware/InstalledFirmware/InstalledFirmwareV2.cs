@@ -137,7 +137,7 @@ namespace GARRINIX.Devices.Geode.BluetoothFirmware.InstalledFirmware
                 }
             }
 
-            if (this.Hardware == GnssReceivers.ReceiverHardware.ReceiverType.UNKNOWN)
+            if (this.Hardware == BluetoothHardwareVersion.Unknown)
             {
                 var hardwareCommand = new BluetoothHardwareCommand()
                 {

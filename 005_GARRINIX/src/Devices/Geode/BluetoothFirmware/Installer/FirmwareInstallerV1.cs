@@ -32,11 +32,11 @@ namespace GARRINIX.Devices.Geode.BluetoothFirmware.Installer
             // All three checks must pass, and && stops at the first failure, so later properties
             // are not read once one fails. A whitespace-only model or serial number still counts
             // as present, since only null and empty are rejected. A receiver reporting
-            // HardwareType.Unknown is never ready here, even with both numbers set.
+            // BluetoothHardwareVersion.Unknown is never ready here, even with both numbers set.
             return
                     !string.IsNullOrEmpty(InstalledFirmware.ModelNumber) &&
                     !string.IsNullOrEmpty(InstalledFirmware.SerialNumber) &&
-                    InstalledFirmware.Hardware != HardwareType.Unknown;
+                    InstalledFirmware.Hardware != BluetoothHardwareVersion.Unknown;
         }
     }
 }

@@ -29,7 +29,7 @@ namespace GARRINIX.Devices.Geode.BluetoothFirmware.Installer
         protected override bool IsReadyForInstall()
         {
             // Unlike V1, the hardware type is not checked, so a receiver reporting
-            // HardwareType.Unknown is ready as long as both numbers are non-empty. Only null and
+            // BluetoothHardwareVersion.Unknown is ready as long as both numbers are non-empty. Only null and
             // empty strings fail, and whitespace passes. The serial number is read only when the
             // model number is present.
             return

@@ -1,0 +1,70 @@
+using System;
+using System.Text;
+using GARRINIX.Nmea;
+
+namespace GARRINIX.Devices
+{
+    public class GnssDataReceivedEventArgs : EventArgs
+    {
+        public GnssDataReceivedEventArgs(byte[] data, TimeSpan? receiveTimeElapsed)
+        {
+            Data = data;
+            ReceiveTime = DateTime.Now;
+            ReceiveTimeElapsed = receiveTimeElapsed ?? TimeSpan.Zero;
+        }
+
+        public GnssDataReceivedEventArgs(string decodedString, TimeSpan? receiveTimeElapsed)
+            : this((byte[])null, receiveTimeElapsed)
+        {
+            DecodedString = decodedString;
+        }
+
+        public byte[] Data { get; }
+
+        public string DecodedString { get; }
+
+        public string AsciiData => Data != null ? Encoding.ASCII.GetString(Data) : DecodedString;
+
+        /// <summary>
+        /// The local moment the data arrived.
+        /// </summary>
+        public DateTime ReceiveTime { get; }
+
+        public TimeSpan ReceiveTimeElapsed { get; }
+    }
+
+    public class GnssDeviceErrorEventArgs : EventArgs
+    {
+        public GnssDeviceErrorEventArgs(Exception exception, bool isFatal)
+        {
+            Exception = exception;
+            IsFatal = isFatal;
+        }
+
+        public Exception Exception { get; }
+
+        public bool IsFatal { get; }
+    }
+
+    public class GnssProcessedDataEventArgs : EventArgs
+    {
+        public GnssProcessedDataEventArgs(NmeaEventArgs e)
+        {
+            NmeaEventArgs = e;
+        }
+
+        public GnssProcessedDataEventArgs(string message, byte[] data)
+        {
+            Message = message;
+            Data = data;
+        }
+
+        public string Message { get; }
+
+        public byte[] Data { get; }
+
+        public NmeaEventArgs NmeaEventArgs { get; }
+
+        public bool IsNmea => NmeaEventArgs != null;
+    }
+}
