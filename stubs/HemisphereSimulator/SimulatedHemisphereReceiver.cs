@@ -1,0 +1,323 @@
+// Stand-in: a simulated Hemisphere (Geode) GNSS receiver behind an IGnssDataProvider. There is no
+// receiver on this machine. It streams NMEA made from its own state (position, fix, satellites) at
+// its own rate, answers the $J commands the code sends, holds what they set, and takes RTCM bytes.
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using GARRINIX.Devices;
+using GARRINIX.Nmea;
+
+namespace HemisphereSimulator
+{
+    public class SimulatedSatellite
+    {
+        public SimulatedSatellite(string talker, int prn, int elevation, int azimuth, int snr, bool used)
+        {
+            Talker = talker;
+            Prn = prn;
+            Elevation = elevation;
+            Azimuth = azimuth;
+            Snr = snr;
+            Used = used;
+        }
+
+        public string Talker { get; }
+        public int Prn { get; }
+        public int Elevation { get; }
+        public int Azimuth { get; }
+        public int Snr { get; }
+        public bool Used { get; }
+    }
+
+    public class SimulatedHemisphereReceiver : IGnssDataProvider, IDisposable
+    {
+        private readonly BlockingCollection<byte[]> _output = new BlockingCollection<byte[]>();
+        private readonly object _gate = new object();
+        private Thread _worker;
+        private volatile bool _enabled;
+        private DateTime _clock = DateTime.UtcNow;
+
+        public event EventHandler<GnssDataReceivedEventArgs> DataReceived;
+        public event EventHandler<GnssDeviceErrorEventArgs> Error;
+        public event EventHandler<bool> IsEnabledChanged;
+        public event EventHandler PulseReceived;
+
+        // The receiver's state; change it while running and the NMEA follows.
+        public double Latitude { get; set; } = 51.4779;
+        public double Longitude { get; set; } = -0.0015;
+        public double Altitude { get; set; } = 45.2;
+        public int FixQuality { get; set; } = 1;
+        public List<SimulatedSatellite> Satellites { get; set; } = new List<SimulatedSatellite>();
+        public TimeSpan EpochPeriod { get; set; } = TimeSpan.FromMilliseconds(200);
+        public string GpsEngine { get; set; } = "DF5r";
+        public string Model { get; set; } = "GNS3M";
+        public string SerialNumber { get; set; } = "1234-5678";
+        /// <summary>When true the receiver sends nothing at all (a dead port).</summary>
+        public bool Silent { get; set; }
+
+        // What the commands set, by setting name (e.g. "JASC,GPGGA" -> "1", "JMASK" -> "5").
+        public ConcurrentDictionary<string, string> Settings { get; } = new ConcurrentDictionary<string, string>();
+        public List<string> CommandsReceived { get; } = new List<string>();
+        public List<byte> CorrectionBytes { get; } = new List<byte>();
+
+        public bool IsEnabled => _enabled;
+
+        public void Enable()
+        {
+            _enabled = true;
+            _worker = new Thread(Run) { IsBackground = true, Name = "Simulated receiver" };
+            _worker.Start();
+            IsEnabledChanged?.Invoke(this, true);
+        }
+
+        public void Disable()
+        {
+            _enabled = false;
+            _worker?.Join();
+            IsEnabledChanged?.Invoke(this, false);
+        }
+
+        public void Dispose()
+        {
+            if (_enabled)
+            {
+                Disable();
+            }
+        }
+
+        public void SendCommand(string text)
+        {
+            SendCommand(Encoding.ASCII.GetBytes(text));
+        }
+
+        public void SendCommand(byte[] data)
+        {
+            var text = Encoding.ASCII.GetString(data);
+            if (!text.StartsWith("$J"))
+            {
+                lock (CorrectionBytes)
+                {
+                    CorrectionBytes.AddRange(data);
+                }
+                return;
+            }
+            foreach (var line in text.Split(new[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries))
+            {
+                lock (CommandsReceived)
+                {
+                    CommandsReceived.Add(line);
+                }
+                var reply = Answer(line.Substring(1));
+                if (reply != null && !Silent)
+                {
+                    _output.Add(Encoding.ASCII.GetBytes(reply));
+                }
+            }
+        }
+
+        public override string ToString()
+        {
+            return "SIM@115200";
+        }
+
+        private static string Sentence(string body)
+        {
+            return "$" + body + "*" + NmeaString.ComputeChecksum(body) + "\r\n";
+        }
+
+        private static string Nmea(double degrees, int degreeDigits)
+        {
+            var abs = Math.Abs(degrees);
+            var whole = Math.Floor(abs);
+            return whole.ToString(new string('0', degreeDigits), CultureInfo.InvariantCulture)
+                   + ((abs - whole) * 60).ToString("00.0000000", CultureInfo.InvariantCulture);
+        }
+
+        /// <summary>
+        /// The reply to one command, or null for a command this receiver does not know.
+        /// </summary>
+        private string Answer(string command)
+        {
+            var parts = command.Split(',');
+            var name = parts[0];
+            switch (name)
+            {
+                case "JT":
+                    return "$>JT," + GpsEngine + ",AUTO\r\n";
+                case "JI":
+                    return $"$>JI,{SerialNumber},1,7,05032019,01/01/2020,12/31/2099,6.4Aa02,1.0\r\n";
+                case "JSHOW":
+                    return Jshow();
+                case "JK":
+                    return parts.Length > 1 && parts[1] == "SHOW" ? "$>JK,SHOW,12/31/2099,1F,0,20\r\n" : "$> Subscription Accepted\r\n";
+                case "JRELAY":
+                    return Relay(parts.Skip(3).ToArray());
+                case "JASC":
+                case "JBIN":
+                case "JMODE":
+                    return Set(name + "," + parts[1], parts.Length > 2 ? parts[2] : string.Empty);
+                case "JDIFF":
+                case "JMASK":
+                case "JWAASPRN":
+                case "JFREQ":
+                case "JDIFFX":
+                case "JATLAS":
+                    if (parts.Length == 1 || (name == "JATLAS" && parts.Length == 2) || (name == "JDIFFX" && parts.Length == 2))
+                    {
+                        var key = string.Join(",", parts);
+                        return $"$>{key},{Settings.GetOrAdd(key, Default(key))}\r\n";
+                    }
+                    if (name == "JDIFF")
+                    {
+                        return Set(name, parts[1] + "," + parts[1]);
+                    }
+                    return Set(name == "JATLAS" || name == "JDIFFX" ? name + "," + parts[1] : name, string.Join(",", parts.Skip(name == "JATLAS" || name == "JDIFFX" ? 2 : 1)));
+                case "JNMEA":
+                    if (parts.Length == 2)
+                    {
+                        return $"$>JNMEA,{parts[1]},{Settings.GetOrAdd("JNMEA," + parts[1], "8")}\r\n";
+                    }
+                    return Set("JNMEA," + parts[1], parts[2]);
+                case "JSAVE":
+                case "JOFF":
+                case "JSIGNAL":
+                case "JPHOENIX":
+                case "JAGE":
+                    return Set(command, string.Empty);
+                case "JBAUD":
+                    Settings["JBAUD"] = parts[1];
+                    return "$>" + command + "\r\n";
+                case "JRESET":
+                    Settings.Clear();
+                    return "$> Resetting Memory\r\n";
+                default:
+                    return null;
+            }
+        }
+
+        private static string Default(string key)
+        {
+            switch (key)
+            {
+                case "JDIFF": return "SBAS,SBAS";
+                case "JMASK": return "5";
+                case "JWAASPRN": return "AUTO";
+                case "JFREQ": return "AUTO";
+                case "JATLAS,LIMIT": return "HORI,0.500";
+                default: return "ATLAS,SBAS,RTCM3,CMR,ROX";
+            }
+        }
+
+        private string Jshow()
+        {
+            var text = new StringBuilder();
+            text.Append("$>JSHOW,BAUD,115200\r\n$>JSHOW,THISPORT,PORTA\r\n");
+            foreach (var asc in Settings.Where(s => s.Key.StartsWith("JASC,") || s.Key.StartsWith("JBIN,")))
+            {
+                text.Append($"$>JSHOW,{asc.Key.Substring(1, 3)},{asc.Key.Substring(5)},{asc.Value}\r\n");
+            }
+            text.Append($"$>JSHOW,MASK,{Settings.GetOrAdd("JMASK", "5")}\r\n$>JSHOW,AGE,{Settings.GetOrAdd("JAGE", "1800")}\r\n");
+            foreach (var mode in Settings.Where(s => s.Key.StartsWith("JMODE,") && s.Value == "YES"))
+            {
+                text.Append($"$>JSHOW,MODE,{mode.Key.Substring(6)}\r\n");
+            }
+            return text.ToString();
+        }
+
+        /// <summary>
+        /// $JRELAY,A,$PJSI,...: queries of the Bluetooth module answered as $PJSI sentences.
+        /// </summary>
+        private string Relay(string[] pjsi)
+        {
+            if (pjsi.Length == 0)
+            {
+                return null;
+            }
+            switch (pjsi[0])
+            {
+                case "BUILD":
+                    return Sentence("PJSI,BUILD,2.1.0");
+                case "HWVER":
+                    return Sentence("PJSI,HWVER,BT53H");
+                case "CFG" when pjsi.Length == 2:
+                    var value = pjsi[1] == "MODEL" ? Model : pjsi[1] == "SERIAL" ? SerialNumber : Settings.GetOrAdd("CFG," + pjsi[1], "10");
+                    return Sentence("PJSI,CFG," + pjsi[1] + "," + value);
+                case "CFG":
+                    Settings["CFG," + pjsi[1]] = pjsi[2];
+                    return null;
+                default:
+                    return null;
+            }
+        }
+
+        private string Set(string key, string value)
+        {
+            Settings[key] = value;
+            return "$>\r\n";
+        }
+
+        private void Run()
+        {
+            var next = DateTime.UtcNow;
+            while (_enabled)
+            {
+                if (DateTime.UtcNow >= next)
+                {
+                    next += EpochPeriod;
+                    _clock += EpochPeriod;
+                    if (!Silent)
+                    {
+                        _output.Add(Encoding.ASCII.GetBytes(Epoch()));
+                    }
+                }
+                byte[] data;
+                while (_output.TryTake(out data, 5))
+                {
+                    DataReceived?.Invoke(this, new GnssDataReceivedEventArgs(data, TimeSpan.Zero));
+                }
+            }
+        }
+
+        /// <summary>
+        /// One epoch: GGA, RMC, VTG, then GSA and GSV for each constellation, all from the state.
+        /// </summary>
+        private string Epoch()
+        {
+            lock (_gate)
+            {
+                var inv = CultureInfo.InvariantCulture;
+                var time = _clock.ToString("HHmmss.ff", inv);
+                var lat = Nmea(Latitude, 2) + "," + (Latitude < 0 ? "S" : "N");
+                var lon = Nmea(Longitude, 3) + "," + (Longitude < 0 ? "W" : "E");
+                var sats = Satellites.ToList();
+                var text = new StringBuilder();
+                text.Append(Sentence(string.Format(inv, "GNGGA,{0},{1},{2},{3},{4:00},0.9,{5:0.000},M,47.0,M,{6},{7}", time, lat, lon, FixQuality,
+                    sats.Count(s => s.Used), Altitude, FixQuality >= 2 ? "1.0" : "", FixQuality >= 2 ? "0100" : "")));
+                text.Append(Sentence(string.Format(inv, "GNRMC,{0},{1},{2},{3},0.02,12.5,{4},,,{5}", time, FixQuality > 0 ? "A" : "V", lat, lon,
+                    _clock.ToString("ddMMyy", inv), FixQuality >= 4 ? "R" : FixQuality >= 2 ? "D" : "A")));
+                text.Append(Sentence("GNVTG,12.5,T,10.1,M,0.02,N,0.04,K,A"));
+                foreach (var group in sats.GroupBy(s => s.Talker))
+                {
+                    var used = group.Where(s => s.Used).Select(s => s.Prn.ToString(inv)).Concat(Enumerable.Repeat("", 12)).Take(12);
+                    text.Append(Sentence("GNGSA,A," + (FixQuality > 0 ? "3" : "1") + "," + string.Join(",", used) + ",1.6,0.9,1.3"));
+                    var list = group.ToList();
+                    var count = (list.Count + 3) / 4;
+                    for (var i = 0; i < count; i++)
+                    {
+                        var body = string.Format(inv, "{0}GSV,{1},{2},{3:00}", group.Key, count, i + 1, list.Count);
+                        foreach (var s in list.Skip(i * 4).Take(4))
+                        {
+                            body += string.Format(inv, ",{0:00},{1:00},{2:000},{3:00}", s.Prn, s.Elevation, s.Azimuth, s.Snr);
+                        }
+                        text.Append(Sentence(body));
+                    }
+                }
+                return text.ToString();
+            }
+        }
+    }
+}

@@ -1,0 +1,132 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using GARRINIX.Devices;
+using GARRINIX.Devices.Commands;
+using GARRINIX.Devices.Hemisphere;
+using GARRINIX.Positioning;
+using HemisphereSimulator;
+using LorroMex;
+using LorroMex.Core.IO;
+using LorroMex.Logging;
+using Xunit;
+
+namespace Tests.Garrinix
+{
+    public class ReceiverTests
+    {
+        private static readonly ILogger Logger = new DebugLogger();
+
+        /// <summary>
+        /// Creates receivers as the application's container does.
+        /// </summary>
+        private class Services : IAppServiceProvider
+        {
+            public object Get(Type type) => Activator.CreateInstance(type, Logger, (ISocketProvider)null);
+        }
+
+        private static SimulatedHemisphereReceiver Simulator() => new SimulatedHemisphereReceiver
+        {
+            Latitude = 45.5,
+            Longitude = -73.25,
+            FixQuality = 1,
+            Satellites = new List<SimulatedSatellite>
+            {
+                new SimulatedSatellite("GP", 3, 40, 120, 44, true),
+                new SimulatedSatellite("GP", 7, 20, 60, 38, true),
+                new SimulatedSatellite("GP", 9, 10, 300, 30, false),
+                new SimulatedSatellite("GL", 70, 55, 200, 41, true),
+                new SimulatedSatellite("GL", 71, 15, 20, 33, true),
+            }
+        };
+
+        private static void WaitUntil(Func<bool> condition, int seconds = 10)
+        {
+            var end = DateTime.UtcNow.AddSeconds(seconds);
+            while (!condition())
+            {
+                Assert.True(DateTime.UtcNow < end, "condition not met in time");
+                Thread.Sleep(50);
+            }
+        }
+
+        [Fact]
+        public void HostDetectsTheSimulatedReceiverAndFollowsItsPositionFixAndSatellites()
+        {
+            var sim = Simulator();
+            var host = new GnssReceiverHost(new Services(), Logger);
+            host.UpdateDataProvider(sim);
+            try
+            {
+                Assert.True(host.DetectReceiverType("Geode"));
+                var receiver = Assert.IsType<HemisphereReceiver>(host.Current);
+                Assert.Equal(GpsEngine.DF5r, receiver.InfoCommand.GpsEngine);
+                Assert.Contains(sim.CommandsReceived.ToList(), c => c.StartsWith("$JT"));
+
+                WaitUntil(() => receiver.Position != null && receiver.SatelliteInfo != null);
+                Assert.Equal(45.5, receiver.Position.Latitude, 6);
+                Assert.Equal(-73.25, receiver.Position.Longitude, 6);
+                Assert.Equal(FixQuality.GPS, receiver.FixQuality);
+                Assert.Equal(4, receiver.Position.SatellitesInFix);
+                Assert.Equal(new[] { 3, 7, 70, 71 }, receiver.SatelliteInfo.SatellitesInFix.OrderBy(p => p));
+                Assert.Equal(5, receiver.SatelliteInfo.SatellitesInView.Count);
+
+                sim.Latitude = -33.75;
+                sim.Longitude = 151.125;
+                sim.FixQuality = 4;
+                WaitUntil(() => receiver.FixQuality == FixQuality.RTK && receiver.Position?.Latitude < 0);
+                Assert.Equal(-33.75, receiver.Position.Latitude, 6);
+                Assert.Equal(151.125, receiver.Position.Longitude, 6);
+                Assert.Equal(FixType.ThreeDimensional, receiver.FixType);
+            }
+            finally
+            {
+                host.Dispose();
+                sim.Dispose();
+            }
+        }
+
+        [Fact]
+        public void NothingIsDetectedOnASilentProvider()
+        {
+            var sim = new SimulatedHemisphereReceiver { Silent = true };
+            var host = new GnssReceiverHost(new Services(), Logger);
+
+            Assert.Null(host.DetectReceiverType(sim));
+            Assert.Equal(new[] { DetectionResult.NoData }, host.GetDetectionResults(sim));
+            Assert.False(sim.IsEnabled);
+            Assert.Null(host.Current);
+        }
+
+        [Fact]
+        public void ACommandWithoutReplyTimesOut()
+        {
+            var sim = Simulator();
+            var host = new GnssReceiverHost(new Services(), Logger);
+            host.UpdateDataProvider(sim);
+            try
+            {
+                Assert.True(host.DetectReceiverType());
+                var receiver = (GnssReceiver)host.Current;
+                ReceiverCommand timedOut = null;
+                receiver.CommandTimeout += (s, c) => timedOut = c;
+                var command = new ReceiverCommand("JUNKNOWN", "$JUNKNOWN\r\n") { Timeout = TimeSpan.FromMilliseconds(300) };
+
+                var result = receiver.SendCommand(command, true);
+
+                Assert.False(result.CompletedSuccessfully);
+                Assert.IsType<TimeoutException>(result.Exception);
+                WaitUntil(() => timedOut == command, 2);
+
+                var answered = receiver.SendCommand(HemisphereCommands.JtCommand, true);
+                Assert.True(answered.CompletedSuccessfully, answered.Exception?.ToString() + string.Join("|", sim.CommandsReceived));
+            }
+            finally
+            {
+                host.Dispose();
+                sim.Dispose();
+            }
+        }
+    }
+}
