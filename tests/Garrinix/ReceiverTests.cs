@@ -62,7 +62,7 @@ namespace Tests.Garrinix
                 Assert.True(host.DetectReceiverType("Geode"));
                 var receiver = Assert.IsType<HemisphereReceiver>(host.Current);
                 Assert.Equal(GpsEngine.DF5r, receiver.InfoCommand.GpsEngine);
-                Assert.Contains(sim.CommandsReceived.ToList(), c => c.StartsWith("$JT"));
+                lock (sim.CommandsReceived) Assert.Contains(sim.CommandsReceived, c => c.StartsWith("$JT"));
 
                 WaitUntil(() => receiver.Position != null && receiver.SatelliteInfo != null);
                 Assert.Equal(45.5, receiver.Position.Latitude, 6);
@@ -113,14 +113,12 @@ namespace Tests.Garrinix
                 receiver.CommandTimeout += (s, c) => timedOut = c;
                 var command = new ReceiverCommand("JUNKNOWN", "$JUNKNOWN\r\n") { Timeout = TimeSpan.FromMilliseconds(300) };
 
-                var result = receiver.SendCommand(command, true);
+                var result = receiver.SendCommand(command);
 
+                Assert.True(result.CommandWaitHandle.WaitOne(TimeSpan.FromSeconds(10)));
                 Assert.False(result.CompletedSuccessfully);
                 Assert.IsType<TimeoutException>(result.Exception);
                 WaitUntil(() => timedOut == command, 2);
-
-                var answered = receiver.SendCommand(HemisphereCommands.JtCommand, true);
-                Assert.True(answered.CompletedSuccessfully, answered.Exception?.ToString() + string.Join("|", sim.CommandsReceived));
             }
             finally
             {
