@@ -88,6 +88,23 @@ namespace Tests.Garrinix
         }
 
         [Fact]
+        public void ReplyIsTakenFromAmidOtherDataAndTheRestIsLeftIntact()
+        {
+            var nmea = "$GPGGA,1*00\r\n";
+            var data = nmea + "$>JT,DF5r,AUTO\r\n" + nmea;
+            var other = HemisphereCommands.JkShowCommand("");
+            var otherArgs = new ReceiverReplyArgs(data, TimeSpan.Zero, Logger);
+            Assert.Equal(ParseResult.PartiallyHandled, other.TryParse(otherArgs));
+            Assert.Equal(data, System.Text.Encoding.ASCII.GetString(otherArgs.UnhandledData.ToArray()));
+
+            var jt = HemisphereCommands.JtCommand;
+            var args = new ReceiverReplyArgs(data, TimeSpan.Zero, Logger);
+            Assert.Equal(ParseResult.CompleteWithRemainder, jt.TryParse(args));
+            Assert.Equal(GpsEngine.DF5r, jt.GpsEngine);
+            Assert.Equal(nmea + nmea, System.Text.Encoding.ASCII.GetString(args.UnhandledData.ToArray()));
+        }
+
+        [Fact]
         public void NothingIsDetectedOnASilentProvider()
         {
             var sim = new SimulatedHemisphereReceiver { Silent = true };

@@ -101,8 +101,8 @@ namespace GARRINIX.Devices.Commands
                 var result = ProcessChar((char)data[i], args);
                 if (result == ParseResult.FailedCommandId)
                 {
-                    // The tentative start was someone else's line: give it back and offer this
-                    // character again as a possible new start.
+                    // The tentative start was someone else's line: give back the characters taken
+                    // before this one and offer this one again as a possible new start.
                     foreach (var ch in ResponseData)
                     {
                         args.UnhandledData.Add((byte)ch);
@@ -162,7 +162,13 @@ namespace GARRINIX.Devices.Commands
                     return ParseResult.Handled;
                 case ParseState.Header:
                     ResponseData.Add(ch);
-                    return MatchHeader(args);
+                    var header = MatchHeader(args);
+                    if (header == ParseResult.FailedCommandId)
+                    {
+                        // Only the characters before this one are given back; this one is offered again.
+                        ResponseData.RemoveAt(ResponseData.Count - 1);
+                    }
+                    return header;
                 case ParseState.Fields:
                     ResponseData.Add(ch);
                     if (ch == ',' || ch == '*' || ch == '\r' || ch == '\n')
