@@ -182,8 +182,17 @@ namespace GARRINIX.Devices
         /// </summary>
         protected uint TotalDetectionDataReceived { get; private set; }
 
-        public event EventHandler<AtlasDiagnosticInfoRecievedEventArgs> AtlasDiagnosticInfoReceived;
-        public event EventHandler<BatteryInfoReceivedEventArgs> BatteryInfoReceived;
+        public event EventHandler<AtlasDiagnosticInfoRecievedEventArgs> AtlasDiagnosticInfoReceived
+        {
+            add => NmeaProcessor.AtlasDiagnosticInfoReceived += value;
+            remove => NmeaProcessor.AtlasDiagnosticInfoReceived -= value;
+        }
+
+        public event EventHandler<BatteryInfoReceivedEventArgs> BatteryInfoReceived
+        {
+            add => NmeaProcessor.BatteryInfoReceived += value;
+            remove => NmeaProcessor.BatteryInfoReceived -= value;
+        }
         public event EventHandler<int> BaudRateChanged;
         public event EventHandler<ReceiverCommand> CommandTimeout;
         public event EventHandler<GnssProcessedDataEventArgs> DataProcessed;

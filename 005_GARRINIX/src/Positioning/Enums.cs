@@ -30,7 +30,6 @@ namespace GARRINIX.Positioning
     {
         Disabled,
         Initializing,
-        NoData,
-        Active
+        NoData
     }
 }
