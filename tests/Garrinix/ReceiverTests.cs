@@ -75,10 +75,13 @@ namespace Tests.Garrinix
                 sim.Latitude = -33.75;
                 sim.Longitude = 151.125;
                 sim.FixQuality = 4;
-                WaitUntil(() => receiver.FixQuality == FixQuality.RTK && receiver.Position?.Latitude < 0);
+                sim.Satellites = sim.Satellites.Take(3).ToList();
+                WaitUntil(() => receiver.FixQuality == FixQuality.RTK && receiver.Position?.Latitude < 0
+                                && receiver.SatelliteInfo.SatellitesInView.Count == 3);
                 Assert.Equal(-33.75, receiver.Position.Latitude, 6);
                 Assert.Equal(151.125, receiver.Position.Longitude, 6);
                 Assert.Equal(FixType.ThreeDimensional, receiver.FixType);
+                Assert.Equal(new[] { 3, 7 }, receiver.SatelliteInfo.SatellitesInFix.OrderBy(p => p));
             }
             finally
             {
@@ -93,12 +96,12 @@ namespace Tests.Garrinix
             var nmea = "$GPGGA,1*00\r\n";
             var data = nmea + "$>JT,DF5r,AUTO\r\n" + nmea;
             var other = HemisphereCommands.JkShowCommand("");
-            var otherArgs = new ReceiverReplyArgs(data, TimeSpan.Zero, Logger);
+            var otherArgs = new ReceiverReplyArgs(System.Text.Encoding.ASCII.GetBytes(data), TimeSpan.Zero, Logger);
             Assert.Equal(ParseResult.PartiallyHandled, other.TryParse(otherArgs));
             Assert.Equal(data, System.Text.Encoding.ASCII.GetString(otherArgs.UnhandledData.ToArray()));
 
             var jt = HemisphereCommands.JtCommand;
-            var args = new ReceiverReplyArgs(data, TimeSpan.Zero, Logger);
+            var args = new ReceiverReplyArgs(System.Text.Encoding.ASCII.GetBytes(data), TimeSpan.Zero, Logger);
             Assert.Equal(ParseResult.CompleteWithRemainder, jt.TryParse(args));
             Assert.Equal(GpsEngine.DF5r, jt.GpsEngine);
             Assert.Equal(nmea + nmea, System.Text.Encoding.ASCII.GetString(args.UnhandledData.ToArray()));

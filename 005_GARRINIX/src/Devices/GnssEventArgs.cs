@@ -13,14 +13,11 @@ namespace GARRINIX.Devices
             ReceiveTimeElapsed = receiveTimeElapsed ?? TimeSpan.Zero;
         }
 
-        public GnssDataReceivedEventArgs(string decodedString, TimeSpan? receiveTimeElapsed)
-            : this((byte[])null, receiveTimeElapsed)
-        {
-            DecodedString = decodedString;
-        }
-
         public byte[] Data { get; }
 
+        /// <summary>
+        /// Text data from a provider that delivers characters rather than bytes; null otherwise.
+        /// </summary>
         public string DecodedString { get; }
 
         public string AsciiData => Data != null ? Encoding.ASCII.GetString(Data) : DecodedString;

@@ -10,18 +10,16 @@ namespace GARRINIX.Devices.Commands
     {
         private readonly ManualResetEvent _waitHandle = new ManualResetEvent(false);
 
+        private readonly string _commandId;
+
         public DeviceCommandResult(string commandId)
         {
-            CommandId = commandId;
+            _commandId = commandId;
         }
-
-        public string CommandId { get; }
 
         public WaitHandle CommandWaitHandle => _waitHandle;
 
         public bool CompletedSuccessfully => IsComplete && Exception == null;
-
-        public bool CompletedSynchronously { get; private set; }
 
         public bool Disposed { get; private set; }
 
@@ -43,7 +41,6 @@ namespace GARRINIX.Devices.Commands
                 return;
             }
             Exception = exception;
-            CompletedSynchronously = completedSynchronously;
             IsComplete = true;
             if (!Disposed)
             {
@@ -54,6 +51,11 @@ namespace GARRINIX.Devices.Commands
         public void Dispose()
         {
             Disposed = true;
+        }
+
+        public override string ToString()
+        {
+            return $"{_commandId}: {(IsComplete ? Exception?.Message ?? "completed" : "pending")}";
         }
     }
 }

@@ -53,9 +53,6 @@ namespace GARRINIX.Devices.Commands
         public ReceiverCommandFailedException(string message, ReceiverCommand command)
             : base(message)
         {
-            Command = command;
         }
-
-        public ReceiverCommand Command { get; }
     }
 }

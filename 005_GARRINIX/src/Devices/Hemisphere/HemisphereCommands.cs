@@ -92,10 +92,7 @@ namespace GARRINIX.Devices.Hemisphere
         public JModeCommand(JMode mode)
             : base("JMODE," + mode.ToString().ToUpperInvariant(), "$JMODE," + mode.ToString().ToUpperInvariant() + ",YES\r\n")
         {
-            Mode = mode;
         }
-
-        public JMode Mode { get; }
 
         public bool IsDisabled
         {
@@ -230,7 +227,7 @@ namespace GARRINIX.Devices.Hemisphere
         public bool IsAtlasSubscriptionActive =>
             (GetFeatureSubscriptions() & SubscriptionFeatures.ExpirableSubscriptions) != 0;
 
-        public double MaxUpdateRateHz { get; private set; } = 1;
+        private double _maxUpdateRateHz = 1;
 
         public DateTime SubscriptionsExpirationDate { get; private set; }
 
@@ -245,7 +242,7 @@ namespace GARRINIX.Devices.Hemisphere
 
         public ReceiverUpdateRates GetMaxUpdateRate(HemisphereReceiver receiver)
         {
-            return MaxUpdateRateHz.ToUpdateRate();
+            return _maxUpdateRateHz.ToUpdateRate();
         }
 
         /// <summary>
@@ -291,7 +288,7 @@ namespace GARRINIX.Devices.Hemisphere
                     double rate;
                     if (double.TryParse(fieldData, NumberStyles.Float, CultureInfo.InvariantCulture, out rate))
                     {
-                        MaxUpdateRateHz = rate;
+                        _maxUpdateRateHz = rate;
                     }
                     return true;
                 default:

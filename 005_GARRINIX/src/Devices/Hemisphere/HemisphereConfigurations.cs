@@ -48,7 +48,7 @@ namespace GARRINIX.Devices.Hemisphere
         private readonly BatteryReportRateParameter _parameter;
 
         public BatteryReportConfiguration()
-            : base(12 + 100)
+            : base(112)
         {
             DisplayName = Resources.BatteryReport;
             Description = Resources.BatteryReportDescription;
@@ -94,7 +94,7 @@ namespace GARRINIX.Devices.Hemisphere
     internal class HemisphereFeatureUpgradeConfiguration : ReceiverConfiguration
     {
         public HemisphereFeatureUpgradeConfiguration(HemisphereReceiver receiver)
-            : base(12 + 101)
+            : base(113)
         {
             DisplayName = Resources.FeatureUpgrade;
             Description = Resources.FeatureUpgradeDescription;
