@@ -159,23 +159,26 @@ namespace HemisphereSimulator
                 case "JASC":
                 case "JBIN":
                 case "JMODE":
-                    return Set(name + "," + parts[1], parts.Length > 2 ? parts[2] : string.Empty);
+                    // Output set for another port than this one (PORTA) is held as "OTHER", as JSHOW reports it.
+                    var other = parts.Length > 3 && parts[3] != "PORTA" ? ",OTHER" : string.Empty;
+                    return Set(name + "," + parts[1] + other, parts.Length > 2 ? parts[2] : string.Empty);
                 case "JDIFF":
                 case "JMASK":
                 case "JWAASPRN":
                 case "JFREQ":
                 case "JDIFFX":
                 case "JATLAS":
-                    if (parts.Length == 1 || (name == "JATLAS" && parts.Length == 2) || (name == "JDIFFX" && parts.Length == 2))
+                case "JSIGNAL":
+                    // These hold one value, or one per sub-command ("JATLAS,LIMIT", "JSIGNAL,INCLUDE").
+                    var keyed = name == "JATLAS" || name == "JDIFFX" || name == "JSIGNAL";
+                    var fields = keyed ? 2 : 1;
+                    var key = string.Join(",", parts.Take(fields));
+                    if (parts.Length <= fields)
                     {
-                        var key = string.Join(",", parts);
-                        return $"$>{key},{Settings.GetOrAdd(key, Default(key))}\r\n";
+                        var held = Settings.GetOrAdd(key, Default(key));
+                        return "$>" + key + (held.Length > 0 ? "," + held : string.Empty) + "\r\n";
                     }
-                    if (name == "JDIFF")
-                    {
-                        return Set(name, parts[1] + "," + parts[1]);
-                    }
-                    return Set(name == "JATLAS" || name == "JDIFFX" ? name + "," + parts[1] : name, string.Join(",", parts.Skip(name == "JATLAS" || name == "JDIFFX" ? 2 : 1)));
+                    return Set(key, name == "JDIFF" ? parts[1] + "," + parts[1] : string.Join(",", parts.Skip(fields)));
                 case "JNMEA":
                     if (parts.Length == 2)
                     {
@@ -184,7 +187,6 @@ namespace HemisphereSimulator
                     return Set("JNMEA," + parts[1], parts[2]);
                 case "JSAVE":
                 case "JOFF":
-                case "JSIGNAL":
                 case "JPHOENIX":
                 case "JAGE":
                     return Set(command, string.Empty);
@@ -208,6 +210,8 @@ namespace HemisphereSimulator
                 case "JWAASPRN": return "AUTO";
                 case "JFREQ": return "AUTO";
                 case "JATLAS,LIMIT": return "HORI,0.500";
+                case "JSIGNAL,INCLUDE": return "L1CA,L2P,G1,G2,E1BC,B1";
+                case "JSIGNAL,EXCLUDE": return string.Empty;
                 default: return "ATLAS,SBAS,RTCM3,CMR,ROX";
             }
         }
@@ -218,7 +222,8 @@ namespace HemisphereSimulator
             text.Append("$>JSHOW,BAUD,115200\r\n$>JSHOW,THISPORT,PORTA\r\n");
             foreach (var asc in Settings.Where(s => s.Key.StartsWith("JASC,") || s.Key.StartsWith("JBIN,")))
             {
-                text.Append($"$>JSHOW,{asc.Key.Substring(1, 3)},{asc.Key.Substring(5)},{asc.Value}\r\n");
+                var key = asc.Key.Split(',');
+                text.Append($"$>JSHOW,{key[0].Substring(1)},{key[1]},{asc.Value}{(key.Length > 2 ? "," + key[2] : string.Empty)}\r\n");
             }
             text.Append($"$>JSHOW,MASK,{Settings.GetOrAdd("JMASK", "5")}\r\n$>JSHOW,AGE,{Settings.GetOrAdd("JAGE", "1800")}\r\n");
             foreach (var mode in Settings.Where(s => s.Key.StartsWith("JMODE,") && s.Value == "YES"))
