@@ -12,12 +12,19 @@ namespace GARRINIX.Nmea
     public class NmeaString
     {
         private static readonly string[] WhiteList = { "$RD1," };
-        private static DateTime? _dateBasis;
+        private static long _dateBasisTicks;
 
         /// <summary>
         /// The date used for sentences that carry only a time: the last RMC/ZDA date, else today (UTC).
         /// </summary>
-        public static DateTime DateBasis => _dateBasis ?? DateTime.UtcNow.Date;
+        public static DateTime DateBasis
+        {
+            get
+            {
+                var ticks = System.Threading.Interlocked.Read(ref _dateBasisTicks);
+                return ticks == 0 ? DateTime.UtcNow.Date : new DateTime(ticks);
+            }
+        }
 
         public string Checksum { get; private set; }
 
@@ -207,7 +214,7 @@ namespace GARRINIX.Nmea
 
         protected static void SetDateBasis(DateTime date)
         {
-            _dateBasis = date.Date;
+            System.Threading.Interlocked.Exchange(ref _dateBasisTicks, date.Date.Ticks);
         }
 
         private static string GetHeader(string sentence)
