@@ -9,7 +9,7 @@ namespace GARRINIX.Devices
         public GnssDataReceivedEventArgs(byte[] data, TimeSpan? receiveTimeElapsed)
         {
             Data = data;
-            ReceiveTime = DateTime.Now;
+            ReceiveTime = DateTime.UtcNow;
             ReceiveTimeElapsed = receiveTimeElapsed ?? TimeSpan.Zero;
         }
 
@@ -23,7 +23,7 @@ namespace GARRINIX.Devices
         public string AsciiData => Data != null ? Encoding.ASCII.GetString(Data) : DecodedString;
 
         /// <summary>
-        /// The local moment the data arrived.
+        /// When the data arrived on this host (UTC).
         /// </summary>
         public DateTime ReceiveTime { get; }
 
