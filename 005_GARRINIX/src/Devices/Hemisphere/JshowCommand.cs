@@ -11,13 +11,14 @@ namespace GARRINIX.Devices.Hemisphere
     /// <summary>
     /// $JSHOW: the receiver's configuration as lines "$&gt;JSHOW,TYPE,data...", e.g.
     /// "$&gt;JSHOW,ASC,GPGGA,1.0,OTHER", "$&gt;JSHOW,BAUD,19200", "$&gt;JSHOW,MASK,5",
-    /// "$&gt;JSHOW,MODE,SURETRACK", "$&gt;JSHOW,THISPORT,PORTA". The reply is complete when a
-    /// read ends after whole JSHOW lines.
+    /// "$&gt;JSHOW,MODE,SURETRACK", "$&gt;JSHOW,THISPORT,PORTA". The reply is complete when other
+    /// data follows whole JSHOW lines, or when the wait runs out after some lines arrived.
     /// </summary>
     public class JshowCommand : HemisphereAsciiCommand
     {
         private readonly List<string> _line = new List<string>();
         private int _lineCount;
+        private bool _ended;
 
         public enum JshowType
         {
@@ -65,7 +66,7 @@ namespace GARRINIX.Devices.Hemisphere
         public override ParseResult TryParse(ReceiverReplyArgs args)
         {
             var result = base.TryParse(args);
-            if (_lineCount > 0 && State == ParseState.None && result != ParseResult.Failed)
+            if (_lineCount > 0 && State == ParseState.None && result != ParseResult.Failed && (_ended || args.BinaryData.Length == 0))
             {
                 return args.UnhandledData.Count > 0 ? ParseResult.CompleteWithRemainder : ParseResult.Complete;
             }
@@ -75,6 +76,10 @@ namespace GARRINIX.Devices.Hemisphere
         protected override ParseResult ProcessChar(char ch, ReceiverReplyArgs args)
         {
             var result = base.ProcessChar(ch, args);
+            if (result == ParseResult.Unhandled && _lineCount > 0 && State == ParseState.None)
+            {
+                _ended = true;
+            }
             if (result != ParseResult.Complete)
             {
                 return result;
