@@ -98,9 +98,9 @@ namespace Geode.WPF
             Logger.Info($"Got location driver error {e.Error} ({e.InnerError}).");
             switch (e.Error)
             {
-                case LocationDriverError.ErrorOpeningDevice:
-                case LocationDriverError.ReadTimeoutExceeded:
-                case LocationDriverError.ErrorReadingDevice:
+                case LocationDriverError.SourceOpenFailed:
+                case LocationDriverError.PortSetupFailed:
+                case LocationDriverError.ReadFailed:
                     // Send notification.
                     Mvvm.Core.Notification.ToastNotification.SendWarning("The OS location reporting driver encountered an error reading from the configured source port. Ensure that the configured source device is present.", "Location Driver Error");
                     break;

@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using JetBrains.Annotations;
-using LorroMex.Extensions;
-using GARRINIX.Coordinates;
 
 namespace Geode.WPF
 {

@@ -1,5 +1,3 @@
-using Geode.WPF.DataProvider;
-using Geode.WPF.Extension;
 using Geode.WPF.Utilities;
 using Geode.WPF.ViewModel.GeodeTroubleshooter;
 using InTheHand.Net;
@@ -15,7 +13,6 @@ using GARRINIX.Devices.Commands;
 using GARRINIX.Devices.Hemisphere;
 using GARRINIX.Devices.Hemisphere.JSI;
 using GARRINIX.Devices.Ublox;
-using log4net.Core;
 using Microsoft.AppCenter.Analytics;
 using Mvvm.Core.Notification;
 using System;
@@ -29,8 +26,6 @@ using System.Management;
 using System.Security.Principal;
 using System.Threading;
 using System.Threading.Tasks;
-using InTheHand.Net.Bluetooth.Widcomm;
-using GARRINIX.Devices.Hemisphere.Exceptions;
 #pragma warning disable CS0618 // Type or member is obsolete
 
 namespace Geode.WPF
@@ -39,7 +34,6 @@ namespace Geode.WPF
     using Core;
     using Core.Model;
     using Core.ViewModel;
-    using Core.ViewModel.GeodeDevice;
 
     /// <summary>
     /// Adds logic for discovering devices, including configuring virtual com ports through the virtual port driver.

@@ -109,6 +109,13 @@ namespace Geode.WPF
                             Logger.Info($"Configuring location driver for port \"{config.PortName}\" at {config.BaudRate} baud.");
 
                             SetConfig(config);
+
+                            // The monitor reports the driver's errors from here on; it is started
+                            // with the first configuration.
+                            if ((MonitorThread.ThreadState & ThreadState.Unstarted) != 0)
+                            {
+                                BeginMonitoring();
+                            }
                         }
                         else
                         {

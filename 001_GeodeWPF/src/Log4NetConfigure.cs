@@ -87,7 +87,7 @@ namespace Geode.WPF
         /// <summary>
         /// Writes the log file path regardless of the state passed in.
         /// </summary>
-        protected override void Convert(TextWriter writer, object state)
+        public override void Convert(TextWriter writer, object state)
         {
             writer.Write(Locations.ErrorLogFilepath);
         }

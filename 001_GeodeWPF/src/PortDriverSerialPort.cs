@@ -7,6 +7,8 @@ using System.Text;
 using System.Threading;
 using LorroMex;
 using LorroMex.IO.Ports;
+using SerialError = LorroMex.IO.Ports.SerialError;
+using SerialPinChange = LorroMex.IO.Ports.SerialPinChange;
 using LorroMex.Logging;
 using Microsoft.Win32.SafeHandles;
 

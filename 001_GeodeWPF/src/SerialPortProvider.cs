@@ -4,6 +4,8 @@ using System.IO;
 using System.IO.Ports;
 using System.Linq;
 using LorroMex.IO.Ports;
+using SerialError = LorroMex.IO.Ports.SerialError;
+using SerialPinChange = LorroMex.IO.Ports.SerialPinChange;
 
 namespace Geode.WPF
 {

@@ -2,27 +2,29 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using LorroMex.Core.IO;
-using GARRINIX.Ntrip;
+using LorroMex.Logging;
 
 namespace Geode.WPF
 {
-    public class SocketProvider : ISocketProvider
+    /// <summary>
+    /// The NTRIP socket provider, plain or TLS, with caster names resolved through DNS.
+    /// </summary>
+    public class SocketProvider : GARRINIX.Ntrip.SocketProvider
     {
         private readonly Dictionary<string, byte[]> _hostNameCache = new Dictionary<string, byte[]>();
 
-        #region ISocketProvider Members
-
-        public IStreamSocket CreateStream()
+        public SocketProvider(ILogger logger) : base(logger)
         {
-            return new GARRINIX.Ntrip.SocketProvider.StreamSocketWrapper();
         }
+
+        #region ISocketProvider Members
 
         /// <summary>
         /// Caches the first address DNS returns for each caster name for the life of this instance.
         /// Later DNS changes are not seen. When DNS returns no address, null is returned and
         /// nothing is cached.
         /// </summary>
-        public byte[] GetHostAddress(string casterAddress)
+        public override byte[] GetHostAddress(string casterAddress)
         {
             if (_hostNameCache.ContainsKey(casterAddress))
                 return _hostNameCache[casterAddress];

@@ -1,8 +1,6 @@
 using Geode.Core;
-using Geode.Core.Communications;
 using Geode.Core.IoC;
 using Geode.Core.Model;
-using Geode.Core.Resources;
 using Geode.Core.Services;
 using LorroMex.Core.IO;
 using LorroMex.Logging;
@@ -46,7 +44,7 @@ namespace Geode.WPF
         #endregion
 
         /// <summary>
-        /// Registers the platform's view presenter, command manager, user id provider and analytics services
+        /// Registers the platform's view presenter and view host, command manager, user id provider and analytics services
         /// </summary>
         public void Load(IAppServiceRegistrar iocContainer)
         {
@@ -58,6 +56,7 @@ namespace Geode.WPF
             iocContainer.Register<ICommandManager, WpfCommandManager>(asSingleton: true);
             iocContainer.Register<IUserIdProvider, Services.WpfUserIdProvider>(asSingleton: true);
             iocContainer.Register<IAnalytics, Services.WpfAppCenterAnalytics>(asSingleton: true);
+            iocContainer.Register<IViewHost, Mvvm.Overlay.PresenterViewFactory>(asSingleton: true);
         }
 
         /// <summary>
@@ -217,7 +216,7 @@ namespace Geode.WPF
         /// Each read builds a new provider chain and resolves VirtualPortDriverConfigurator twice.
         /// </summary>
         public ISmartSerialPortProvider SerialPortProvider => new SmartSerialPortProvider(new SerialPortProvider(), new UBloxSerialPortProvider(), new PortDriverSerialPortProvider(Ioc.Get<VirtualPortDriverConfigurator>(), Ioc.Get<ILogger>()), Ioc.Get<VirtualPortDriverConfigurator>(), Ioc.Get<AppSettings>());
-        public ISocketProvider SocketProvider { get { return new SocketProvider(); } }
+        public ISocketProvider SocketProvider { get { return new SocketProvider(Ioc.Get<ILogger>()); } }
         public ILocations Locations { get { return new Locations(); } }
 
         public IDeviceManager DeviceManager { get { return Ioc.Get<DeviceManager>(); } }

@@ -8,6 +8,7 @@
  *   device <inst> <class-guid> <hwid[;hwid...]> <prop-fmtid>/<pid>|- <prop-guid>|- <inf path>|-
  *   group <guid> <source mode> <baud rate> <com index> <name>
  *   port <guid> <group guid> <writable 0|1>
+ *   location <virtual port guid> <use virtual port 0|1> <baud rate> <parity> <data bits> <stop bits> <source path>|-
  * A device whose inf is "-" has no driver yet. Strings in the Windows calls are UTF-16.
  * Errors are reported through errno, which Mono and .NET hand back as the last Win32 error.
  */
@@ -52,11 +53,14 @@ typedef struct {
 } device_t;
 typedef struct { GUID guid; uint32_t mode; int32_t baud, com; char name[200]; } group_t;
 typedef struct { GUID guid, group; int writable; } port_t;
+/* The location driver's configuration; an empty source means it is off. */
+typedef struct { GUID vguid; int use_virtual; int32_t baud; unsigned parity, databits, stopbits; char source[512]; } location_t;
 
 static device_t devs[MAX_DEV];
 static group_t groups[MAX_GROUP];
 static port_t ports[MAX_PORT];
 static int ndev, ngroup, nport;
+static location_t location;
 
 /* A device information set: a snapshot of the class's devices, plus the ones created in it. */
 typedef struct { int iface; GUID filter; int n; device_t d[MAX_DEV]; int registered[MAX_DEV]; } devset_t;
@@ -64,9 +68,10 @@ typedef struct { int iface; GUID filter; int n; device_t d[MAX_DEV]; int registe
 /* The drivers this stand-in plays: which hardware id starts them and the interface they expose. */
 typedef BOOL (*ioctl_fn)(unsigned fn, const uint8_t *in, DWORD inSize, uint8_t *out, DWORD outSize, DWORD *ret);
 static BOOL port_host_ioctl(unsigned fn, const uint8_t *in, DWORD inSize, uint8_t *out, DWORD outSize, DWORD *ret);
+static BOOL location_ioctl(unsigned fn, const uint8_t *in, DWORD inSize, uint8_t *out, DWORD outSize, DWORD *ret);
 static const struct { const char *hwid; GUID iface; ioctl_fn ioctl; } drivers[] = {
     { "Root\\VirtualPortHost", { 0x5f6c66c5, 0xba8c, 0x4162, { 0x8d, 0x04, 0x58, 0xe6, 0xf9, 0x1f, 0xa4, 0x92 } }, port_host_ioctl },
-    { "Root\\GeodeGnss", { 0xE9D83404, 0x6367, 0x4F24, { 0x93, 0x9C, 0x34, 0xA5, 0xBC, 0x79, 0x17, 0xE2 } }, NULL },
+    { "Root\\GeodeGnss", { 0xE9D83404, 0x6367, 0x4F24, { 0x93, 0x9C, 0x34, 0xA5, 0xBC, 0x79, 0x17, 0xE2 } }, location_ioctl },
 };
 #define NDRIVERS (int)(sizeof drivers / sizeof drivers[0])
 static const char *VirtualPortHwid = "Root\\VirtualPort";
@@ -97,6 +102,7 @@ static void load(void)
 {
     char line[1024], a[64], b[64], c[256], d[64], e[64];
     ndev = ngroup = nport = 0;
+    memset(&location, 0, sizeof location);
     FILE *f = fopen(state_path(), "r");
     if (!f) return;
     while (fgets(line, sizeof line, f)) {
@@ -123,6 +129,11 @@ static void load(void)
             guid_parse(a, &g->guid);
             snprintf(g->name, sizeof g->name, "%s", line + n);
             ngroup++;
+        } else if (!strncmp(line, "location ", 9)) {
+            location_t *l = &location;
+            if (sscanf(line, "location %63s %d %d %u %u %u %n", a, &l->use_virtual, &l->baud, &l->parity, &l->databits, &l->stopbits, &n) < 6) continue;
+            guid_parse(a, &l->vguid);
+            snprintf(l->source, sizeof l->source, "%s", strcmp(line + n, "-") ? line + n : "");
         } else if (!strncmp(line, "port ", 5) && nport < MAX_PORT) {
             port_t *p = &ports[nport];
             if (sscanf(line, "port %63s %63s %d", a, b, &p->writable) == 3 && guid_parse(a, &p->guid) && guid_parse(b, &p->group))
@@ -153,6 +164,9 @@ static void save(void)
         guid_str(&ports[i].guid, a); guid_str(&ports[i].group, b);
         fprintf(f, "port %s %s %d\n", a, b, ports[i].writable);
     }
+    guid_str(&location.vguid, a);
+    if (*location.source || location.baud) fprintf(f, "location %s %d %d %u %u %u %s\n", a, location.use_virtual, location.baud, location.parity, location.databits,
+            location.stopbits, *location.source ? location.source : "-");
     fclose(f);
 }
 
@@ -558,6 +572,90 @@ static BOOL port_host_ioctl(unsigned fn, const uint8_t *in, DWORD inSize, uint8_
         g->baud = s->config.baud_rate;
         g->com = s->config.com_index;
         narrow(name, g->name, sizeof g->name);
+        save();
+        return 1;
+    }
+    default:
+        return fail(ERROR_INVALID_FUNCTION);
+    }
+}
+
+/* Events for overlapped calls: every call here completes at once, so an event is only a handle. */
+void *CreateEventW(void *security, BOOL manual, BOOL initial, const WCHAR *name)
+{
+    static unsigned next;
+    return (void *)(uintptr_t)(0x5E000000u | (++next & 0xFFFFFF));
+}
+
+/* ---- the GNSS location driver, with its structs as LocationDriverConfigurator lays them out ---- */
+
+typedef struct { WCHAR port_name[260]; int32_t baud_rate; uint8_t parity, data_bits, stop_bits; BOOL use_virtual_port; GUID virtual_port_guid; } gnss_config_t;
+typedef struct { BOOL active; uint32_t error, inner_error, reader_state; } gnss_status_t;
+enum { GNSS_NONE = 0, GNSS_SOURCE_OPEN_FAILED = 3 };
+enum { READER_ACTIVE = 1, READER_FAILED = 2, READER_IDLE = 3 };
+
+/* The driver reads its source when it has one: the port host's interface when it reads a virtual
+ * port, else the path it was given ("\\.\" dropped), which must exist on this machine. */
+static gnss_status_t location_status(void)
+{
+    gnss_status_t st = { 0, GNSS_NONE, 0, READER_IDLE };
+    if (!*location.source) return st;
+    int found = 0;
+    if (location.use_virtual) {
+        char path[128];
+        for (int i = 0; i < ndev && !found; i++) {
+            if (driver_of(&devs[i]) < 0 || drivers[driver_of(&devs[i])].ioctl != port_host_ioctl) continue;
+            interface_path(&devs[i], path);
+            found = !strcasecmp(path, location.source);
+        }
+    } else {
+        const char *path = strncmp(location.source, "\\\\.\\", 4) ? location.source : location.source + 4;
+        FILE *f = fopen(path, "rb");
+        if (f) { found = 1; fclose(f); }
+    }
+    if (found) { st.active = 1; st.reader_state = READER_ACTIVE; }
+    else { st.error = GNSS_SOURCE_OPEN_FAILED; st.inner_error = ERROR_FILE_NOT_FOUND; st.reader_state = READER_FAILED; }
+    return st;
+}
+
+static BOOL location_ioctl(unsigned fn, const uint8_t *in, DWORD inSize, uint8_t *out, DWORD outSize, DWORD *ret)
+{
+    switch (fn) {
+    case 0x801: { /* get config */
+        if (outSize < sizeof(gnss_config_t)) return fail(ERROR_INSUFFICIENT_BUFFER);
+        gnss_config_t c;
+        memset(&c, 0, sizeof c);
+        widen(location.source, c.port_name, 260);
+        c.baud_rate = location.baud;
+        c.parity = (uint8_t)location.parity;
+        c.data_bits = (uint8_t)location.databits;
+        c.stop_bits = (uint8_t)location.stopbits;
+        c.use_virtual_port = location.use_virtual;
+        c.virtual_port_guid = location.vguid;
+        memcpy(out, &c, sizeof c);
+        *ret = sizeof c;
+        return 1;
+    }
+    case 0x802: { /* get status */
+        if (outSize < sizeof(gnss_status_t)) return fail(ERROR_INSUFFICIENT_BUFFER);
+        gnss_status_t st = location_status();
+        memcpy(out, &st, sizeof st);
+        *ret = sizeof st;
+        return 1;
+    }
+    case 0x803: { /* set config */
+        if (inSize < sizeof(gnss_config_t)) return fail(ERROR_INVALID_PARAMETER);
+        gnss_config_t c;
+        memcpy(&c, in, sizeof c);
+        c.port_name[259] = 0;
+        narrow(c.port_name, location.source, sizeof location.source);
+        if (strchr(location.source, '\n')) return fail(ERROR_INVALID_PARAMETER);
+        location.baud = c.baud_rate;
+        location.parity = c.parity;
+        location.databits = c.data_bits;
+        location.stopbits = c.stop_bits;
+        location.use_virtual = c.use_virtual_port != 0;
+        location.vguid = c.virtual_port_guid;
         save();
         return 1;
     }
