@@ -1,0 +1,152 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using Geode.Core;
+using Geode.Core.IoC;
+using Geode.Core.Model;
+using Geode.Core.Services;
+using Geode.WPF;
+using Geode.WPF.ViewModel;
+using Geode.WPF.ViewModel.GeodeTroubleshooter;
+using GARRINIX.Devices;
+using LorroMex;
+using LorroMex.Core.IO;
+using LorroMex.IO.Ports;
+using LorroMex.Logging;
+using Mvvm.Core;
+using Xunit;
+
+namespace Tests.App
+{
+    public class AppTests
+    {
+        private sealed class Folders : ILocations
+        {
+            public Folders(string root) => LocalAppDataFolder = root;
+            public string LocalAppDataFolder { get; }
+            public string ExportFilesFolder => Path.Combine(LocalAppDataFolder, "export");
+            public string CaptureInputDataFolder => Path.Combine(LocalAppDataFolder, "capture");
+            public string SharedAppDataFolder => LocalAppDataFolder;
+        }
+
+        private sealed class Analytics : IAnalytics, IUserIdProvider
+        {
+            public static int Initialized;
+            public void Initialize() => Initialized++;
+            public void TrackEvent(string name, System.Collections.Generic.IDictionary<string, string> properties = null) { }
+            public string GetUserId() => "user";
+        }
+
+        private sealed class NoLocator : IViewModelLocator
+        {
+            public GalaSoft.MvvmLight.ICleanup GetFromKernel(Type viewModelType, ViewContext context, bool newInstance = true, Func<GalaSoft.MvvmLight.ICleanup, ViewContext> onCreateAction = null) => throw new NotSupportedException();
+        }
+
+        private sealed class Ports : ISmartSerialPortProvider
+        {
+            public ISerialPort GetPort(string portName, bool allowVirtualization = true) => throw new NotSupportedException();
+        }
+
+        /// <summary>
+        /// The platform services the WPF provider hands the main module, without WPF: the same
+        /// registrations in Load, and the device manager resolved through the container.
+        /// </summary>
+        private sealed class Platform : IGeodePlatformServices, ILoggerProvider
+        {
+            private readonly string _root;
+            private IAppServiceContainer _ioc;
+
+            public Platform(string root) => _root = root;
+
+            public void Load(IAppServiceRegistrar iocContainer)
+            {
+                _ioc = iocContainer;
+                iocContainer.Register<IUserIdProvider, Analytics>(true);
+                iocContainer.Register<IAnalytics, Analytics>(true);
+            }
+
+            public ILoggerProvider LogProvider => this;
+            public IApplication App => this;
+            public IViewModelLocator Locator => new NoLocator();
+            public ISmartSerialPortProvider SerialPortProvider => new Ports();
+            public ISocketProvider SocketProvider => new Geode.WPF.SocketProvider(new DebugLogger());
+            public ILocations Locations => new Folders(_root);
+            public IDeviceManager DeviceManager => _ioc.Get<DeviceManager>();
+
+            public ILogger GetLogger(Type type) => new DebugLogger();
+            public ILogger GetLogger(string name) => new DebugLogger();
+            public Type GetLoggerType<T>() => typeof(DebugLogger);
+            public Type GetLoggerType(Type requestingType) => typeof(DebugLogger);
+
+            public void InvokeOnUI(Action action) => action();
+            public void BeginInvokeOnUI(Action action) => action();
+            public bool IsAdmin => false;
+            public bool RestartElevated(params string[] args) => false;
+            public string Version => "1.0";
+            public string Description => string.Empty;
+            public string Company => string.Empty;
+            public string Title => string.Empty;
+            public string Product => string.Empty;
+            public string Copyright => string.Empty;
+        }
+
+        [Fact]
+        public void MainModule_ResolvesTheDeviceManagerAndScreensThroughAppsLazyRegistrations()
+        {
+            var root = Directory.CreateTempSubdirectory("geode-app-").FullName;
+            using (var module = MainModule.Initialize(new Platform(root)))
+            {
+                // As App.Start registers them: after Initialize, the location driver's first.
+                module.Register(() => new LocationDriverConfigurator(module.Get<IGnssReceiverHost>(), module.Get<VirtualPortDriverConfigurator>(), module.Get<AppSettings>(), module.Get<ILogger>()), true);
+                module.Register(() => new VirtualPortDriverConfigurator(module.Get<ILogger>()), true);
+
+                var deviceManager = module.Get<IDeviceManager>();
+                Assert.IsType<DeviceManager>(deviceManager);
+                Assert.Same(deviceManager, module.Get<IDeviceManager>());
+                Assert.Same(module.Get<IGnssReceiverHost>(), deviceManager.ReceiverHost);
+                Assert.Same(module.Get<LocationDriverConfigurator>(), module.Get<LocationDriverConfigurator>());
+                Assert.True(Analytics.Initialized > 0);
+
+                Assert.IsType<VirtualPortSettingsViewModel>(module.Get(typeof(VirtualPortSettingsViewModel)));
+                Assert.IsType<OSLocationSettingsViewModel>(module.Get(typeof(OSLocationSettingsViewModel)));
+                Assert.IsType<GeodeTroubleshooterViewModel>(module.Get(typeof(GeodeTroubleshooterViewModel)));
+            }
+        }
+
+        [Fact]
+        public void AppSettings_AreSavedToTheSettingsFileAndLoadedBack()
+        {
+            var locations = new Folders(Directory.CreateTempSubdirectory("geode-settings-").FullName);
+            var storage = new FileStorageManager(locations);
+            var settings = AppSettings.Load(storage);
+            settings.EnablePortVirtualization = true;
+            settings.EnableLocationDriver = false;
+            settings.IsDeveloperMode = true;
+            settings.HardwareInfoServiceUrl = "http://127.0.0.1:5099/hardware";
+            settings.Save(storage);
+
+            var loaded = AppSettings.Load(new FileStorageManager(locations));
+            Assert.True(loaded.EnablePortVirtualization);
+            Assert.False(loaded.EnableLocationDriver);
+            Assert.True(loaded.IsDeveloperMode);
+            Assert.Equal("http://127.0.0.1:5099/hardware", loaded.HardwareInfoServiceUrl);
+            // GARRINIX's pages read flags as the text "true".
+            Assert.Equal("true", new FileStorageManager(locations).Get("enable_port_virtualization"));
+        }
+
+        [Fact]
+        public void CommandLineArgs_GroupValuesUnderTheLastFlag_CaseInsensitively()
+        {
+            var args = new CommandLineArgs(new[] { "first", "-LANG", "fr-CA", "-i", "-s", "extra", "-i" });
+
+            Assert.Equal(new[] { "first" }, args.FlagsToArgs[string.Empty]);
+            Assert.Equal(new[] { "fr-CA" }, args.FlagsToArgs["-lang"]);
+            Assert.Equal(new[] { "extra" }, args.FlagsToArgs["-s"]);
+            Assert.True(args.HasFlag("-I"));
+            Assert.True(args.HasFlag("lang"));
+            Assert.False(args.HasFlag("-launch"));
+            Assert.Equal(new[] { string.Empty, "-lang", "-i", "-s" }, args.Flags);
+        }
+    }
+}
