@@ -1,6 +1,7 @@
 using System;
 using GalaSoft.MvvmLight;
 using Mvvm.Core;
+using Mvvm.Core.ViewModel;
 
 namespace Geode.Core.ViewModel
 {
@@ -34,6 +35,12 @@ namespace Geode.Core.ViewModel
             return message;
         }
 
+        protected override void OnShow(IViewNavigation viewHost, ViewModelBase viewModel, bool isReshow)
+        {
+            base.OnShow(viewHost, viewModel, isReshow);
+            ViewModel.OnLoad(this);
+        }
+
         public void Pick(string path)
         {
             Hide();
@@ -47,7 +54,13 @@ namespace Geode.Core.ViewModel
         }
     }
 
-    public class FilePickerViewModel : ViewModelBase
+    public class FilePickerViewModel : ScreenViewModel<FilePickerMessage>
     {
+        public FilePickerMessage Message { get; private set; }
+
+        public override void OnLoad(FilePickerMessage message)
+        {
+            Message = message;
+        }
     }
 }
