@@ -21,7 +21,7 @@ namespace Tests.App
 {
     public class AppTests
     {
-        private sealed class Folders : ILocations
+        internal sealed class Folders : ILocations
         {
             public Folders(string root) => LocalAppDataFolder = root;
             public string LocalAppDataFolder { get; }
@@ -52,7 +52,7 @@ namespace Tests.App
         /// The platform services the WPF provider hands the main module, without WPF: the same
         /// registrations in Load, and the device manager resolved through the container.
         /// </summary>
-        private sealed class Platform : IGeodePlatformServices, ILoggerProvider
+        internal sealed class Platform : IGeodePlatformServices, ILoggerProvider
         {
             private readonly string _root;
             private IAppServiceContainer _ioc;

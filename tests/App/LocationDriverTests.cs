@@ -1,9 +1,14 @@
+using System;
+using System.Collections.Concurrent;
 using System.IO;
 using System.IO.Ports;
+using Geode.Core.IoC;
 using Geode.Core.Model;
 using Geode.WPF;
 using GARRINIX.Devices;
+using HemisphereSimulator;
 using LorroMex;
+using LorroMex.Logging;
 using Xunit;
 
 namespace Tests.App
@@ -15,15 +20,47 @@ namespace Tests.App
     /// </summary>
     public class LocationDriverTests
     {
+        /// <summary>
+        /// The simulated receiver as if on a serial port, as the device manager connects one.
+        /// </summary>
+        private sealed class SerialSimulator : ISerialGnssDataProvider
+        {
+            private readonly SimulatedHemisphereReceiver _sim;
+
+            public SerialSimulator(SimulatedHemisphereReceiver sim, string portName)
+            {
+                _sim = sim;
+                PortName = portName;
+            }
+
+            public event EventHandler<GnssDataReceivedEventArgs> DataReceived { add => _sim.DataReceived += value; remove => _sim.DataReceived -= value; }
+            public event EventHandler<GnssDeviceErrorEventArgs> Error { add => _sim.Error += value; remove => _sim.Error -= value; }
+            public event EventHandler<bool> IsEnabledChanged { add => _sim.IsEnabledChanged += value; remove => _sim.IsEnabledChanged -= value; }
+            public event EventHandler PulseReceived { add => _sim.PulseReceived += value; remove => _sim.PulseReceived -= value; }
+            public string PortName { get; }
+            public int BaudRate => 115200;
+            public bool IsEnabled => _sim.IsEnabled;
+            public void Enable() => _sim.Enable();
+            public void Disable() => _sim.Disable();
+            public void SendCommand(byte[] data) => _sim.SendCommand(data);
+            public void SendCommand(string text) => _sim.SendCommand(text);
+        }
+
+        private static string StateIn(string dir)
+        {
+            File.WriteAllText(Path.Combine(dir, "windevices.state"), "device 1 {5175d334-c371-4806-b3ba-71fd53c9258d} Root\\GeodeGnss - - geodegnss.inf\n");
+            var previous = Directory.GetCurrentDirectory();
+            Directory.SetCurrentDirectory(dir);
+            return previous;
+        }
+
         [Fact]
         public void ConfigIsSetAndReadBack_AndStatusTellsWhetherTheSourceOpens()
         {
             var dir = Directory.CreateTempSubdirectory("geode-gnss-").FullName;
-            File.WriteAllText(Path.Combine(dir, "windevices.state"), "device 1 {5175d334-c371-4806-b3ba-71fd53c9258d} Root\\GeodeGnss - - geodegnss.inf\n");
             var source = Path.Combine(dir, "ttyGNSS0");
             File.WriteAllText(source, string.Empty);
-            var previous = Directory.GetCurrentDirectory();
-            Directory.SetCurrentDirectory(dir);
+            var previous = StateIn(dir);
             try
             {
                 var logger = new DebugLogger();
@@ -54,6 +91,38 @@ namespace Tests.App
             }
             finally
             {
+                Directory.SetCurrentDirectory(previous);
+            }
+        }
+
+        [Fact]
+        public void ConnectedReceiverConfiguresTheDriver_WhoseErrorsTheMonitorThenReports()
+        {
+            var dir = Directory.CreateTempSubdirectory("geode-gnss-").FullName;
+            var previous = StateIn(dir);
+            var sim = new SimulatedHemisphereReceiver();
+            try
+            {
+                using (var module = MainModule.Initialize(new AppTests.Platform(dir)))
+                {
+                    module.Register(() => new LocationDriverConfigurator(module.Get<IGnssReceiverHost>(), module.Get<VirtualPortDriverConfigurator>(), module.Get<AppSettings>(), module.Get<ILogger>()), true);
+                    module.Register(() => new VirtualPortDriverConfigurator(module.Get<ILogger>()), true);
+                    var configurator = module.Get<LocationDriverConfigurator>();
+                    var errors = new BlockingCollection<LocationDriverError>();
+                    configurator.ErrorOccurred += (_, e) => errors.Add(e.Error);
+
+                    // A port this machine does not have, so the driver cannot open its source.
+                    Assert.NotNull(module.Get<IGnssReceiverHost>().DetectReceiverType(new SerialSimulator(sim, "COM77"), true));
+                    configurator.ConfigureForCurrentDevice(true);
+
+                    Assert.Equal(@"\\.\COM77", configurator.GetConfig().PortName);
+                    Assert.True(errors.TryTake(out var error, TimeSpan.FromSeconds(5)));
+                    Assert.Equal(LocationDriverError.SourceOpenFailed, error);
+                }
+            }
+            finally
+            {
+                sim.Dispose();
                 Directory.SetCurrentDirectory(previous);
             }
         }
