@@ -523,6 +523,8 @@ typedef struct { uint32_t source_mode; int32_t baud_rate, com_index; WCHAR name[
 typedef struct { GUID port_group; BOOL writable; } port_config_t;
 typedef struct { GUID guid; port_group_config_t config; } set_group_config_params_t;
 typedef struct { GUID guid; port_config_t config; } set_port_config_params_t;
+typedef struct { BOOL active; uint32_t com_index; GUID port_guid; BOOL present; } port_status_t;
+typedef struct { port_status_t status; port_config_t config; } port_info_t;
 #pragma pack(pop)
 
 static group_t *find_group(const GUID *g) { for (int i = 0; i < ngroup; i++) if (guid_eq(&groups[i].guid, g)) return &groups[i]; return NULL; }
@@ -573,6 +575,27 @@ static BOOL port_host_ioctl(unsigned fn, const uint8_t *in, DWORD inSize, uint8_
         g->com = s->config.com_index;
         narrow(name, g->name, sizeof g->name);
         save();
+        return 1;
+    }
+    case 0x808: /* port count */
+    case 0x809: { /* all ports: a count, then one port_info_t a port */
+        uint32_t count = 0;
+        for (int i = 0; i < ndev; i++) {
+            const device_t *v = &devs[i];
+            if (!has_hwid(v, VirtualPortHwid) || !*v->inf || !v->has_prop) continue;
+            if (fn == 0x809) {
+                if (outSize < 4 + (count + 1) * sizeof(port_info_t)) return fail(ERROR_INSUFFICIENT_BUFFER);
+                port_t *p = find_port(&v->val);
+                /* A port is COMn with n its device instance. */
+                port_info_t info = { { 0, v->inst, v->val, 1 }, { { 0 }, 0 } };
+                if (p) { info.config.port_group = p->group; info.config.writable = p->writable; }
+                memcpy(out + 4 + count * sizeof info, &info, sizeof info);
+            }
+            count++;
+        }
+        if (outSize < 4) return fail(ERROR_INSUFFICIENT_BUFFER);
+        memcpy(out, &count, 4);
+        *ret = fn == 0x808 ? 4 : 4 + count * (DWORD)sizeof(port_info_t);
         return 1;
     }
     default:

@@ -5,6 +5,7 @@ using System.IO.Ports;
 using Geode.Core.IoC;
 using Geode.Core.Model;
 using Geode.WPF;
+using Geode.WPF.ViewModel;
 using GARRINIX.Devices;
 using HemisphereSimulator;
 using LorroMex;
@@ -14,11 +15,11 @@ using Xunit;
 namespace Tests.App
 {
     /// <summary>
-    /// The location driver's configuration and status through LocationDriverConfigurator and its
-    /// IOCTLs, answered by the native stand-in (stubs/WinDevices), which .NET loads as
-    /// setupapi.dll.so and kernel32.dll.so and which keeps its state in the current directory.
+    /// The drivers' configuration through the app's configurators and their IOCTLs, answered by
+    /// the native stand-in (stubs/WinDevices), which .NET loads as setupapi.dll.so and
+    /// kernel32.dll.so and which keeps its state in the current directory.
     /// </summary>
-    public class LocationDriverTests
+    public class DriverTests
     {
         /// <summary>
         /// The simulated receiver as if on a serial port, as the device manager connects one.
@@ -46,9 +47,11 @@ namespace Tests.App
             public void SendCommand(string text) => _sim.SendCommand(text);
         }
 
-        private static string StateIn(string dir)
+        private const string LocationDriver = "device 1 {5175d334-c371-4806-b3ba-71fd53c9258d} Root\\GeodeGnss - - geodegnss.inf\n";
+
+        private static string StateIn(string dir, string state = LocationDriver)
         {
-            File.WriteAllText(Path.Combine(dir, "windevices.state"), "device 1 {5175d334-c371-4806-b3ba-71fd53c9258d} Root\\GeodeGnss - - geodegnss.inf\n");
+            File.WriteAllText(Path.Combine(dir, "windevices.state"), state);
             var previous = Directory.GetCurrentDirectory();
             Directory.SetCurrentDirectory(dir);
             return previous;
@@ -123,6 +126,38 @@ namespace Tests.App
             finally
             {
                 sim.Dispose();
+                Directory.SetCurrentDirectory(previous);
+            }
+        }
+
+        [Fact]
+        public void VirtualPortsOfTheGeodeGroupAreListedAndTheirEditsSaved()
+        {
+            var dir = Directory.CreateTempSubdirectory("geode-ports-").FullName;
+            var group = VirtualPortDriverConfigurator.GeodeConnectPortGroupGuid;
+            var port = Guid.NewGuid();
+            var previous = StateIn(dir,
+                "device 3 {4d36e978-e325-11ce-bfc1-08002be10318} Root\\VirtualPort {168a8fe0-2a1e-426d-8d9f-bb1894cf8c31}/2 {" + port + "} VirtualPort.inf\n" +
+                "device 4 {4d36e97d-e325-11ce-bfc1-08002be10318} Root\\VirtualPortHost - - VirtualPortHost.inf\n" +
+                "device 5 {4d36e978-e325-11ce-bfc1-08002be10318} Root\\VirtualPort {168a8fe0-2a1e-426d-8d9f-bb1894cf8c31}/2 {" + Guid.NewGuid() + "} VirtualPort.inf\n" +
+                "port {" + port + "} {" + group + "} 1\n");
+            try
+            {
+                var configurator = new VirtualPortDriverConfigurator(new DebugLogger());
+
+                var listed = Assert.Single(configurator.GetPortsInGroup(group));
+                Assert.Equal((port, 3, true), (listed.Guid, listed.ComIndex, listed.Config.Writable));
+                Assert.Equal(2, configurator.GetAllPorts().Length);
+
+                var row = VirtualPortConfigViewModel.FromPortInfo(listed, _ => { });
+                row.Writable = false;
+                Assert.True(row.HasChanges);
+                row.Save(configurator);
+                Assert.False(row.HasChanges);
+                Assert.False(configurator.GetPortConfig(port).Writable);
+            }
+            finally
+            {
                 Directory.SetCurrentDirectory(previous);
             }
         }
