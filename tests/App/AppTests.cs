@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Text;
 using System.Threading.Tasks;
 using Geode.Core;
 using Geode.Core.IoC;
@@ -10,6 +11,8 @@ using Geode.WPF;
 using Geode.WPF.ViewModel;
 using Geode.WPF.ViewModel.GeodeTroubleshooter;
 using GARRINIX.Devices;
+using GARRINIX.Devices.Hemisphere;
+using HemisphereSimulator;
 using LorroMex;
 using LorroMex.Core.IO;
 using LorroMex.IO.Ports;
@@ -19,6 +22,8 @@ using Xunit;
 
 namespace Tests.App
 {
+    // With DriverTests: both reach the native stand-in, which reads the current directory.
+    [Collection("App")]
     public class AppTests
     {
         internal sealed class Folders : ILocations
@@ -45,7 +50,58 @@ namespace Tests.App
 
         private sealed class Ports : ISmartSerialPortProvider
         {
-            public ISerialPort GetPort(string portName, bool allowVirtualization = true) => throw new NotSupportedException();
+            private readonly ISerialPort _port;
+
+            public Ports(ISerialPort port) => _port = port;
+
+            public ISerialPort GetPort(string portName, bool allowVirtualization = true)
+            {
+                _port.PortName = portName;
+                return _port;
+            }
+        }
+
+        /// <summary>
+        /// The simulated receiver behind a serial port.
+        /// </summary>
+        private sealed class SimulatorPort : ISerialPort
+        {
+            private readonly SimulatedHemisphereReceiver _sim;
+            private Action<byte[]> _callback;
+
+            public SimulatorPort(SimulatedHemisphereReceiver sim)
+            {
+                _sim = sim;
+                _sim.DataReceived += (_, e) => _callback?.Invoke(e.Data ?? Encoding.ASCII.GetBytes(e.DecodedString));
+            }
+
+            public event EventHandler<SerialPortErrorReceivedEventArgs> ErrorReceived;
+            public event EventHandler<SerialPortPinChangedEventArgs> PinChanged;
+            public event EventHandler<SerialPortChangedEventArgs> PortChanged;
+            public bool Watched => PortChanged != null;
+            public int BaudRate { get; set; }
+            public bool BreakState => false;
+            public bool CDHolding => false;
+            public bool IsOpen => _sim.IsEnabled;
+            public string PortName { get; set; }
+
+            public void Enable(Action<byte[]> callback)
+            {
+                _callback = callback;
+                _sim.Enable();
+                PortChanged?.Invoke(this, new SerialPortChangedEventArgs(this, SerialPortChangedEventType.PortOpenChanged, false));
+            }
+
+            public void Disable()
+            {
+                _sim.Disable();
+                PortChanged?.Invoke(this, new SerialPortChangedEventArgs(this, SerialPortChangedEventType.PortOpenChanged, false));
+            }
+
+            public void Write(byte[] data) => _sim.SendCommand(data);
+            public void Write(string text) => _sim.SendCommand(text);
+            public void WriteLine(string data) => _sim.SendCommand(data + "\r\n");
+            public void Dispose() => Disable();
         }
 
         /// <summary>
@@ -55,9 +111,14 @@ namespace Tests.App
         internal sealed class Platform : IGeodePlatformServices, ILoggerProvider
         {
             private readonly string _root;
+            private readonly ISerialPort _port;
             private IAppServiceContainer _ioc;
 
-            public Platform(string root) => _root = root;
+            public Platform(string root, ISerialPort port = null)
+            {
+                _root = root;
+                _port = port;
+            }
 
             public void Load(IAppServiceRegistrar iocContainer)
             {
@@ -69,7 +130,7 @@ namespace Tests.App
             public ILoggerProvider LogProvider => this;
             public IApplication App => this;
             public IViewModelLocator Locator => new NoLocator();
-            public ISmartSerialPortProvider SerialPortProvider => new Ports();
+            public ISmartSerialPortProvider SerialPortProvider => new Ports(_port);
             public ISocketProvider SocketProvider => new Geode.WPF.SocketProvider(new DebugLogger());
             public ILocations Locations => new Folders(_root);
             public IDeviceManager DeviceManager => _ioc.Get<DeviceManager>();
@@ -111,6 +172,37 @@ namespace Tests.App
                 Assert.IsType<VirtualPortSettingsViewModel>(module.Get(typeof(VirtualPortSettingsViewModel)));
                 Assert.IsType<OSLocationSettingsViewModel>(module.Get(typeof(OSLocationSettingsViewModel)));
                 Assert.IsType<GeodeTroubleshooterViewModel>(module.Get(typeof(GeodeTroubleshooterViewModel)));
+            }
+        }
+
+        [Fact]
+        public void DeviceManager_OpensTheDevicesPortAndConnectsTheReceiverDetectedOnIt()
+        {
+            var sim = new SimulatedHemisphereReceiver();
+            var port = new SimulatorPort(sim);
+            try
+            {
+                using (var module = MainModule.Initialize(new Platform(Directory.CreateTempSubdirectory("geode-app-").FullName, port)))
+                {
+                    module.Register(() => new LocationDriverConfigurator(module.Get<IGnssReceiverHost>(), module.Get<VirtualPortDriverConfigurator>(), module.Get<AppSettings>(), module.Get<ILogger>()), true);
+                    module.Register(() => new VirtualPortDriverConfigurator(module.Get<ILogger>()), true);
+                    var manager = module.Get<IDeviceManager>();
+
+                    var provider = manager.OpenConnection(new SerialConnectedDevice("COM5", null, null, new DebugLogger()));
+
+                    Assert.Equal("COM5", provider.PortName);
+                    Assert.True(provider.IsEnabled);
+                    Assert.IsType<HemisphereReceiver>(manager.ReceiverHost.Current);
+                    Assert.Same(provider, manager.ReceiverHost.Current.DataProvider);
+
+                    // Closing the port ends the device manager's watch on it.
+                    provider.Disable();
+                    Assert.False(port.Watched);
+                }
+            }
+            finally
+            {
+                sim.Dispose();
             }
         }
 
