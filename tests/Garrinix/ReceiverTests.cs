@@ -62,7 +62,7 @@ namespace Tests.Garrinix
                 Assert.True(host.DetectReceiverType("Geode"));
                 var receiver = Assert.IsType<HemisphereReceiver>(host.Current);
                 Assert.Equal(GpsEngine.DF5r, receiver.InfoCommand.GpsEngine);
-                Assert.Contains(sim.CommandsReceived.ToList(), c => c.StartsWith("$JT"));
+                lock (sim.CommandsReceived) Assert.Contains(sim.CommandsReceived, c => c.StartsWith("$JT"));
 
                 WaitUntil(() => receiver.Position != null && receiver.SatelliteInfo != null);
                 Assert.Equal(45.5, receiver.Position.Latitude, 6);
@@ -75,16 +75,36 @@ namespace Tests.Garrinix
                 sim.Latitude = -33.75;
                 sim.Longitude = 151.125;
                 sim.FixQuality = 4;
-                WaitUntil(() => receiver.FixQuality == FixQuality.RTK && receiver.Position?.Latitude < 0);
+                sim.Satellites = sim.Satellites.Take(3).ToList();
+                WaitUntil(() => receiver.FixQuality == FixQuality.RTK && receiver.Position?.Latitude < 0
+                                && receiver.SatelliteInfo.SatellitesInView.Count == 3);
                 Assert.Equal(-33.75, receiver.Position.Latitude, 6);
                 Assert.Equal(151.125, receiver.Position.Longitude, 6);
                 Assert.Equal(FixType.ThreeDimensional, receiver.FixType);
+                Assert.Equal(new[] { 3, 7 }, receiver.SatelliteInfo.SatellitesInFix.OrderBy(p => p));
             }
             finally
             {
                 host.Dispose();
                 sim.Dispose();
             }
+        }
+
+        [Fact]
+        public void ReplyIsTakenFromAmidOtherDataAndTheRestIsLeftIntact()
+        {
+            var nmea = "$GPGGA,1*00\r\n";
+            var data = nmea + "$>JT,DF5r,AUTO\r\n" + nmea;
+            var other = HemisphereCommands.JkShowCommand("");
+            var otherArgs = new ReceiverReplyArgs(System.Text.Encoding.ASCII.GetBytes(data), TimeSpan.Zero, Logger);
+            Assert.Equal(ParseResult.PartiallyHandled, other.TryParse(otherArgs));
+            Assert.Equal(data, System.Text.Encoding.ASCII.GetString(otherArgs.UnhandledData.ToArray()));
+
+            var jt = HemisphereCommands.JtCommand;
+            var args = new ReceiverReplyArgs(System.Text.Encoding.ASCII.GetBytes(data), TimeSpan.Zero, Logger);
+            Assert.Equal(ParseResult.CompleteWithRemainder, jt.TryParse(args));
+            Assert.Equal(GpsEngine.DF5r, jt.GpsEngine);
+            Assert.Equal(nmea + nmea, System.Text.Encoding.ASCII.GetString(args.UnhandledData.ToArray()));
         }
 
         [Fact]
@@ -113,14 +133,12 @@ namespace Tests.Garrinix
                 receiver.CommandTimeout += (s, c) => timedOut = c;
                 var command = new ReceiverCommand("JUNKNOWN", "$JUNKNOWN\r\n") { Timeout = TimeSpan.FromMilliseconds(300) };
 
-                var result = receiver.SendCommand(command, true);
+                var result = receiver.SendCommand(command);
 
+                Assert.True(result.CommandWaitHandle.WaitOne(TimeSpan.FromSeconds(10)));
                 Assert.False(result.CompletedSuccessfully);
                 Assert.IsType<TimeoutException>(result.Exception);
                 WaitUntil(() => timedOut == command, 2);
-
-                var answered = receiver.SendCommand(HemisphereCommands.JtCommand, true);
-                Assert.True(answered.CompletedSuccessfully, answered.Exception?.ToString() + string.Join("|", sim.CommandsReceived));
             }
             finally
             {

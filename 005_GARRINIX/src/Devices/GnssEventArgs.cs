@@ -9,24 +9,21 @@ namespace GARRINIX.Devices
         public GnssDataReceivedEventArgs(byte[] data, TimeSpan? receiveTimeElapsed)
         {
             Data = data;
-            ReceiveTime = DateTime.Now;
+            ReceiveTime = DateTime.UtcNow;
             ReceiveTimeElapsed = receiveTimeElapsed ?? TimeSpan.Zero;
-        }
-
-        public GnssDataReceivedEventArgs(string decodedString, TimeSpan? receiveTimeElapsed)
-            : this((byte[])null, receiveTimeElapsed)
-        {
-            DecodedString = decodedString;
         }
 
         public byte[] Data { get; }
 
+        /// <summary>
+        /// Text data from a provider that delivers characters rather than bytes; null otherwise.
+        /// </summary>
         public string DecodedString { get; }
 
         public string AsciiData => Data != null ? Encoding.ASCII.GetString(Data) : DecodedString;
 
         /// <summary>
-        /// The local moment the data arrived.
+        /// When the data arrived on this host (UTC).
         /// </summary>
         public DateTime ReceiveTime { get; }
 
