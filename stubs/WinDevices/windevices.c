@@ -13,6 +13,7 @@
  * Errors are reported through errno, which Mono and .NET hand back as the last Win32 error.
  */
 #include <errno.h>
+#include <pthread.h>
 #include <stdint.h>
 #include <stdio.h>
 #include <stdlib.h>
@@ -244,7 +245,7 @@ static device_t *set_dev(devset_t *set, const SP_DEVINFO_DATA *info)
 
 /* ---- setupapi ---- */
 
-void *SetupDiGetClassDevsW(const GUID *cls, const WCHAR *enumerator, void *hwnd, DWORD flags)
+static void *get_class_devs(const GUID *cls, DWORD flags)
 {
     devset_t *set = new_set();
     if (!set) return INVALID_HANDLE;
@@ -487,7 +488,7 @@ BOOL DiUninstallDevice(void *hwnd, devset_t *set, SP_DEVINFO_DATA *info, DWORD f
 
 /* ---- kernel32: device handles and IOCTLs ---- */
 
-void *CreateFileW(const WCHAR *name, DWORD access, DWORD share, void *security, DWORD disposition, DWORD flags, void *tmpl)
+static void *create_file(const WCHAR *name)
 {
     char want[256], path[128];
     narrow(name, want, sizeof want);
@@ -501,7 +502,7 @@ void *CreateFileW(const WCHAR *name, DWORD access, DWORD share, void *security, 
     return INVALID_HANDLE;
 }
 
-BOOL DeviceIoControl(void *h, DWORD code, const uint8_t *in, DWORD inSize, uint8_t *out, DWORD outSize, DWORD *ret, void *overlapped)
+static BOOL device_io_control(void *h, DWORD code, const uint8_t *in, DWORD inSize, uint8_t *out, DWORD outSize, DWORD *ret)
 {
     uintptr_t v = (uintptr_t)h;
     if ((v & 0xFF000000u) != HANDLE_TAG) return fail(ERROR_INVALID_HANDLE);
@@ -685,4 +686,38 @@ static BOOL location_ioctl(unsigned fn, const uint8_t *in, DWORD inSize, uint8_t
     default:
         return fail(ERROR_INVALID_FUNCTION);
     }
+}
+
+/* The calls a program makes from several threads at once (the app's monitor and its screens) take
+ * turns: each loads the state, works on it and saves it. */
+static pthread_mutex_t state_lock = PTHREAD_MUTEX_INITIALIZER;
+
+void *SetupDiGetClassDevsW(const GUID *cls, const WCHAR *enumerator, void *hwnd, DWORD flags)
+{
+    pthread_mutex_lock(&state_lock);
+    void *set = get_class_devs(cls, flags);
+    int error = errno;
+    pthread_mutex_unlock(&state_lock);
+    errno = error;
+    return set;
+}
+
+void *CreateFileW(const WCHAR *name, DWORD access, DWORD share, void *security, DWORD disposition, DWORD flags, void *tmpl)
+{
+    pthread_mutex_lock(&state_lock);
+    void *h = create_file(name);
+    int error = errno;
+    pthread_mutex_unlock(&state_lock);
+    errno = error;
+    return h;
+}
+
+BOOL DeviceIoControl(void *h, DWORD code, const uint8_t *in, DWORD inSize, uint8_t *out, DWORD outSize, DWORD *ret, void *overlapped)
+{
+    pthread_mutex_lock(&state_lock);
+    BOOL ok = device_io_control(h, code, in, inSize, out, outSize, ret);
+    int error = errno;
+    pthread_mutex_unlock(&state_lock);
+    errno = error;
+    return ok;
 }
