@@ -18,14 +18,10 @@ namespace Geode.WPF
         public enum ControlCodeMethod
         {
             Buffered = 0,
-            InDirect = 1,
-            OutDirect = 2,
-            Neither = 3,
         }
 
         public enum ControlCodeAccess
         {
-            Any = 0,
             Read = 1,
             Write = 2,
         }
