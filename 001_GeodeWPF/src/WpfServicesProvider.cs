@@ -44,7 +44,7 @@ namespace Geode.WPF
         #endregion
 
         /// <summary>
-        /// Registers the platform's view presenter and view host, command manager, user id provider and analytics services
+        /// Registers the platform's view presenter and view host, command manager, user id provider, analytics services and its location readout
         /// </summary>
         public void Load(IAppServiceRegistrar iocContainer)
         {
@@ -57,6 +57,7 @@ namespace Geode.WPF
             iocContainer.Register<IUserIdProvider, Services.WpfUserIdProvider>(asSingleton: true);
             iocContainer.Register<IAnalytics, Services.WpfAppCenterAnalytics>(asSingleton: true);
             iocContainer.Register<IViewHost, Mvvm.Overlay.PresenterViewFactory>(asSingleton: true);
+            iocContainer.Register<Geode.Core.ViewModel.LocationInfoViewModel, ViewModel.WpfLocationInfoViewModel>(asSingleton: false);
         }
 
         /// <summary>

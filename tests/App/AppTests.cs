@@ -2,11 +2,13 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using Geode.Core;
 using Geode.Core.IoC;
 using Geode.Core.Model;
 using Geode.Core.Services;
+using Geode.Core.ViewModel;
 using Geode.WPF;
 using Geode.WPF.ViewModel;
 using Geode.WPF.ViewModel.GeodeTroubleshooter;
@@ -125,6 +127,7 @@ namespace Tests.App
                 _ioc = iocContainer;
                 iocContainer.Register<IUserIdProvider, Analytics>(true);
                 iocContainer.Register<IAnalytics, Analytics>(true);
+                iocContainer.Register<LocationInfoViewModel, WpfLocationInfoViewModel>(false);
             }
 
             public ILoggerProvider LogProvider => this;
@@ -198,6 +201,40 @@ namespace Tests.App
                     // Closing the port ends the device manager's watch on it.
                     provider.Disable();
                     Assert.False(port.Watched);
+                }
+            }
+            finally
+            {
+                sim.Dispose();
+            }
+        }
+
+        [Fact]
+        public void LocationReadout_FollowsTheConnectedReceiver_AndKeepsTheOrderItsLinesWereGiven()
+        {
+            var root = Directory.CreateTempSubdirectory("geode-app-").FullName;
+            var sim = new SimulatedHemisphereReceiver { Latitude = 45.5, Longitude = -73.25, FixQuality = 4 };
+            try
+            {
+                using (var module = MainModule.Initialize(new Platform(root)))
+                {
+                    var readout = Assert.IsType<WpfLocationInfoViewModel>(module.Get(typeof(LocationInfoViewModel)));
+                    Assert.NotNull(module.Get<IGnssReceiverHost>().DetectReceiverType(sim, true));
+                    var latitude = readout.LocationItems.First(i => i.Id == "latitude");
+                    for (var i = 0; i < 50 && latitude.Value == "—"; i++)
+                        Thread.Sleep(100);
+                    Assert.StartsWith("45.5000000", latitude.Value);
+                    Assert.Equal("RTK", readout.LocationItems.First(i => i.Id == "fix").Value);
+
+                    // As a drop does: the line moves, and the order is saved.
+                    readout.LocationItems.Move(2, 0);
+                    readout.SaveCurrentLocationItemSortOrderIds();
+                }
+
+                using (var module = MainModule.Initialize(new Platform(root)))
+                {
+                    var readout = (LocationInfoViewModel)module.Get(typeof(LocationInfoViewModel));
+                    Assert.Equal(new[] { "altitude", "latitude", "longitude", "fix", "satellites", "accuracy" }, readout.LocationItems.Select(i => i.Id));
                 }
             }
             finally

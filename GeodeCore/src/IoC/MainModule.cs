@@ -54,10 +54,18 @@ namespace Geode.Core.IoC
             }, true);
             module.Register<IMenuService, MenuService>(true);
 
+            module.Get<IMenuService>().RegisterMenuItem(_ => Show(new LocationInfoMessage()), "Location", "Location", GeodeIcon.Location);
+
             module.Locator = platform.Locator ?? new ViewModelLocator(module._kernel);
             module.Register(() => (IViewNavigation)module.Locator, true);
             module.Get<IAnalytics>().Initialize();
             return module;
+        }
+
+        private static ScreenChangeMessage Show(ScreenChangeMessage message)
+        {
+            message.Show();
+            return message;
         }
 
         public void Register<TService, TImplementation>(bool asSingleton) where TImplementation : TService

@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 
 namespace Geode.Core.Model
 {
@@ -11,6 +13,7 @@ namespace Geode.Core.Model
         private const string EnableLocationDriverKey = "enable_location_driver";
         private const string IsDeveloperModeKey = "developer_mode";
         private const string HardwareInfoServiceUrlKey = "hardware_info_service_url";
+        private const string LocationItemOrderKey = "location_item_order";
 
         private bool _isDeveloperMode;
 
@@ -36,12 +39,18 @@ namespace Geode.Core.Model
         /// </summary>
         public string HardwareInfoServiceUrl { get; set; } = "https://northwindsurveying.example/api/hardware/";
 
+        /// <summary>
+        /// The ids of the location readout's lines, in the order the user put them.
+        /// </summary>
+        public IList<string> LocationItemOrder { get; set; } = new List<string>();
+
         public void Save(IStorageManager storageManager)
         {
             storageManager.Save(EnablePortVirtualizationKey, EnablePortVirtualization);
             storageManager.Save(EnableLocationDriverKey, EnableLocationDriver);
             storageManager.Save(IsDeveloperModeKey, IsDeveloperMode);
             storageManager.Save(HardwareInfoServiceUrlKey, HardwareInfoServiceUrl);
+            storageManager.Save(LocationItemOrderKey, string.Join(",", LocationItemOrder));
         }
 
         /// <summary>
@@ -57,6 +66,8 @@ namespace Geode.Core.Model
             if (storageManager.Get(IsDeveloperModeKey) != null)
                 settings._isDeveloperMode = storageManager.Get<bool>(IsDeveloperModeKey);
             settings.HardwareInfoServiceUrl = storageManager.Get(HardwareInfoServiceUrlKey) ?? settings.HardwareInfoServiceUrl;
+            settings.LocationItemOrder = (storageManager.Get(LocationItemOrderKey) ?? string.Empty)
+                .Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).ToList();
             return settings;
         }
     }

@@ -7,6 +7,7 @@ namespace Geode.Core.ViewModel
 {
     public enum GeodeIcon
     {
+        Location,
         Device,
         Plug,
         Trash,
