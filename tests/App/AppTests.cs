@@ -24,8 +24,6 @@ using Xunit;
 
 namespace Tests.App
 {
-    // With DriverTests: both reach the native stand-in, which reads the current directory.
-    [Collection("App")]
     public class AppTests
     {
         internal sealed class Folders : ILocations

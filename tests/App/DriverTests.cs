@@ -19,7 +19,6 @@ namespace Tests.App
     /// the native stand-in (stubs/WinDevices), which .NET loads as setupapi.dll.so and
     /// kernel32.dll.so and which keeps its state in the current directory.
     /// </summary>
-    [Collection("App")]
     public class DriverTests
     {
         /// <summary>
