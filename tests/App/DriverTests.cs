@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.IO;
+using System.Threading;
 using System.IO.Ports;
 using Geode.Core.IoC;
 using Geode.Core.Model;
@@ -99,7 +100,7 @@ namespace Tests.App
         }
 
         [Fact]
-        public void ConnectedReceiverConfiguresTheDriver_WhoseErrorsTheMonitorThenReports()
+        public void ConnectedReceiverConfiguresTheDriver_WhoseErrorsTheMonitorReports_AndTheScreenTurnsItOff()
         {
             var dir = Directory.CreateTempSubdirectory("geode-gnss-").FullName;
             var previous = StateIn(dir);
@@ -121,6 +122,17 @@ namespace Tests.App
                     Assert.Equal(@"\\.\COM77", configurator.GetConfig().PortName);
                     Assert.True(errors.TryTake(out var error, TimeSpan.FromSeconds(5)));
                     Assert.Equal(LocationDriverError.SourceOpenFailed, error);
+
+                    // The OS location screen shows the driver's source and error, and turns it off.
+                    var screen = (OSLocationSettingsViewModel)module.Get(typeof(OSLocationSettingsViewModel));
+                    screen.Refresh();
+                    Assert.Equal(@"\\.\COM77 @ 115200", screen.Source);
+                    Assert.StartsWith("Error: SourceOpenFailed", screen.Status);
+                    screen.DisableCommand.Execute(null);
+                    for (var i = 0; i < 50 && screen.Source != string.Empty; i++)
+                        Thread.Sleep(100);
+                    Assert.Equal(string.Empty, configurator.GetConfig().PortName);
+                    Assert.False(AppSettings.Load(module.Get<IStorageManager>()).EnableLocationDriver);
                 }
             }
             finally
