@@ -14,6 +14,7 @@
  */
 #include <errno.h>
 #include <pthread.h>
+#include <unistd.h>
 #include <stdint.h>
 #include <stdio.h>
 #include <stdlib.h>
@@ -144,10 +145,13 @@ static void load(void)
     fclose(f);
 }
 
+/* Written to a file of its own and renamed over the state, so that a reader (the other copy of this
+ * library, loaded under another name) sees the old state or the new one, never half of it. */
 static void save(void)
 {
-    char a[40], b[40];
-    FILE *f = fopen(state_path(), "w");
+    char a[40], b[40], tmp[600];
+    snprintf(tmp, sizeof tmp, "%s.%d.%lu", state_path(), (int)getpid(), (unsigned long)pthread_self());
+    FILE *f = fopen(tmp, "w");
     if (!f) return;
     for (int i = 0; i < ndev; i++) {
         device_t *v = &devs[i];
@@ -169,6 +173,7 @@ static void save(void)
     if (*location.source || location.baud) fprintf(f, "location %s %d %d %u %u %u %s\n", a, location.use_virtual, location.baud, location.parity, location.databits,
             location.stopbits, *location.source ? location.source : "-");
     fclose(f);
+    rename(tmp, state_path());
 }
 
 static device_t *find_dev(unsigned inst)
