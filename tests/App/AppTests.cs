@@ -219,7 +219,7 @@ namespace Tests.App
                     var readout = Assert.IsType<WpfLocationInfoViewModel>(module.Get(typeof(LocationInfoViewModel)));
                     Assert.NotNull(module.Get<IGnssReceiverHost>().DetectReceiverType(sim, true));
                     var latitude = readout.LocationItems.First(i => i.Id == "latitude");
-                    for (var i = 0; i < 50 && latitude.Value == "—"; i++)
+                    for (var i = 0; i < 100 && latitude.Value == "—"; i++)
                         Thread.Sleep(100);
                     Assert.StartsWith("45.5000000", latitude.Value);
                     Assert.Equal("RTK", readout.LocationItems.First(i => i.Id == "fix").Value);

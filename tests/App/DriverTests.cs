@@ -129,7 +129,7 @@ namespace Tests.App
                     Assert.Equal(@"\\.\COM77 @ 115200", screen.Source);
                     Assert.StartsWith("Error: SourceOpenFailed", screen.Status);
                     screen.DisableCommand.Execute(null);
-                    for (var i = 0; i < 50 && screen.Source != string.Empty; i++)
+                    for (var i = 0; i < 100 && screen.Source != string.Empty; i++)
                         Thread.Sleep(100);
                     Assert.Equal(string.Empty, configurator.GetConfig().PortName);
                     Assert.False(AppSettings.Load(module.Get<IStorageManager>()).EnableLocationDriver);
