@@ -8,10 +8,13 @@
  *   device <inst> <class-guid> <hwid[;hwid...]> <prop-fmtid>/<pid>|- <prop-guid>|- <inf path>|-
  *   group <guid> <source mode> <baud rate> <com index> <name>
  *   port <guid> <group guid> <writable 0|1>
+ *   location <virtual port guid> <use virtual port 0|1> <baud rate> <parity> <data bits> <stop bits> <source path>|-
  * A device whose inf is "-" has no driver yet. Strings in the Windows calls are UTF-16.
  * Errors are reported through errno, which Mono and .NET hand back as the last Win32 error.
  */
 #include <errno.h>
+#include <pthread.h>
+#include <unistd.h>
 #include <stdint.h>
 #include <stdio.h>
 #include <stdlib.h>
@@ -52,11 +55,14 @@ typedef struct {
 } device_t;
 typedef struct { GUID guid; uint32_t mode; int32_t baud, com; char name[200]; } group_t;
 typedef struct { GUID guid, group; int writable; } port_t;
+/* The location driver's configuration; an empty source means it is off. */
+typedef struct { GUID vguid; int use_virtual; int32_t baud; unsigned parity, databits, stopbits; char source[512]; } location_t;
 
 static device_t devs[MAX_DEV];
 static group_t groups[MAX_GROUP];
 static port_t ports[MAX_PORT];
 static int ndev, ngroup, nport;
+static location_t location;
 
 /* A device information set: a snapshot of the class's devices, plus the ones created in it. */
 typedef struct { int iface; GUID filter; int n; device_t d[MAX_DEV]; int registered[MAX_DEV]; } devset_t;
@@ -64,9 +70,10 @@ typedef struct { int iface; GUID filter; int n; device_t d[MAX_DEV]; int registe
 /* The drivers this stand-in plays: which hardware id starts them and the interface they expose. */
 typedef BOOL (*ioctl_fn)(unsigned fn, const uint8_t *in, DWORD inSize, uint8_t *out, DWORD outSize, DWORD *ret);
 static BOOL port_host_ioctl(unsigned fn, const uint8_t *in, DWORD inSize, uint8_t *out, DWORD outSize, DWORD *ret);
+static BOOL location_ioctl(unsigned fn, const uint8_t *in, DWORD inSize, uint8_t *out, DWORD outSize, DWORD *ret);
 static const struct { const char *hwid; GUID iface; ioctl_fn ioctl; } drivers[] = {
     { "Root\\VirtualPortHost", { 0x5f6c66c5, 0xba8c, 0x4162, { 0x8d, 0x04, 0x58, 0xe6, 0xf9, 0x1f, 0xa4, 0x92 } }, port_host_ioctl },
-    { "Root\\GeodeGnss", { 0xE9D83404, 0x6367, 0x4F24, { 0x93, 0x9C, 0x34, 0xA5, 0xBC, 0x79, 0x17, 0xE2 } }, NULL },
+    { "Root\\GeodeGnss", { 0xE9D83404, 0x6367, 0x4F24, { 0x93, 0x9C, 0x34, 0xA5, 0xBC, 0x79, 0x17, 0xE2 } }, location_ioctl },
 };
 #define NDRIVERS (int)(sizeof drivers / sizeof drivers[0])
 static const char *VirtualPortHwid = "Root\\VirtualPort";
@@ -97,6 +104,7 @@ static void load(void)
 {
     char line[1024], a[64], b[64], c[256], d[64], e[64];
     ndev = ngroup = nport = 0;
+    memset(&location, 0, sizeof location);
     FILE *f = fopen(state_path(), "r");
     if (!f) return;
     while (fgets(line, sizeof line, f)) {
@@ -123,6 +131,11 @@ static void load(void)
             guid_parse(a, &g->guid);
             snprintf(g->name, sizeof g->name, "%s", line + n);
             ngroup++;
+        } else if (!strncmp(line, "location ", 9)) {
+            location_t *l = &location;
+            if (sscanf(line, "location %63s %d %d %u %u %u %n", a, &l->use_virtual, &l->baud, &l->parity, &l->databits, &l->stopbits, &n) < 6) continue;
+            guid_parse(a, &l->vguid);
+            snprintf(l->source, sizeof l->source, "%s", strcmp(line + n, "-") ? line + n : "");
         } else if (!strncmp(line, "port ", 5) && nport < MAX_PORT) {
             port_t *p = &ports[nport];
             if (sscanf(line, "port %63s %63s %d", a, b, &p->writable) == 3 && guid_parse(a, &p->guid) && guid_parse(b, &p->group))
@@ -132,10 +145,13 @@ static void load(void)
     fclose(f);
 }
 
+/* Written to a file of its own and renamed over the state, so that a reader (the other copy of this
+ * library, loaded under another name) sees the old state or the new one, never half of it. */
 static void save(void)
 {
-    char a[40], b[40];
-    FILE *f = fopen(state_path(), "w");
+    char a[40], b[40], tmp[600];
+    snprintf(tmp, sizeof tmp, "%s.%d.%lu", state_path(), (int)getpid(), (unsigned long)pthread_self());
+    FILE *f = fopen(tmp, "w");
     if (!f) return;
     for (int i = 0; i < ndev; i++) {
         device_t *v = &devs[i];
@@ -153,7 +169,11 @@ static void save(void)
         guid_str(&ports[i].guid, a); guid_str(&ports[i].group, b);
         fprintf(f, "port %s %s %d\n", a, b, ports[i].writable);
     }
+    guid_str(&location.vguid, a);
+    if (*location.source || location.baud) fprintf(f, "location %s %d %d %u %u %u %s\n", a, location.use_virtual, location.baud, location.parity, location.databits,
+            location.stopbits, *location.source ? location.source : "-");
     fclose(f);
+    rename(tmp, state_path());
 }
 
 static device_t *find_dev(unsigned inst)
@@ -230,7 +250,7 @@ static device_t *set_dev(devset_t *set, const SP_DEVINFO_DATA *info)
 
 /* ---- setupapi ---- */
 
-void *SetupDiGetClassDevsW(const GUID *cls, const WCHAR *enumerator, void *hwnd, DWORD flags)
+static void *get_class_devs(const GUID *cls, DWORD flags)
 {
     devset_t *set = new_set();
     if (!set) return INVALID_HANDLE;
@@ -473,7 +493,7 @@ BOOL DiUninstallDevice(void *hwnd, devset_t *set, SP_DEVINFO_DATA *info, DWORD f
 
 /* ---- kernel32: device handles and IOCTLs ---- */
 
-void *CreateFileW(const WCHAR *name, DWORD access, DWORD share, void *security, DWORD disposition, DWORD flags, void *tmpl)
+static void *create_file(const WCHAR *name)
 {
     char want[256], path[128];
     narrow(name, want, sizeof want);
@@ -487,7 +507,7 @@ void *CreateFileW(const WCHAR *name, DWORD access, DWORD share, void *security, 
     return INVALID_HANDLE;
 }
 
-BOOL DeviceIoControl(void *h, DWORD code, const uint8_t *in, DWORD inSize, uint8_t *out, DWORD outSize, DWORD *ret, void *overlapped)
+static BOOL device_io_control(void *h, DWORD code, const uint8_t *in, DWORD inSize, uint8_t *out, DWORD outSize, DWORD *ret)
 {
     uintptr_t v = (uintptr_t)h;
     if ((v & 0xFF000000u) != HANDLE_TAG) return fail(ERROR_INVALID_HANDLE);
@@ -509,6 +529,8 @@ typedef struct { uint32_t source_mode; int32_t baud_rate, com_index; WCHAR name[
 typedef struct { GUID port_group; BOOL writable; } port_config_t;
 typedef struct { GUID guid; port_group_config_t config; } set_group_config_params_t;
 typedef struct { GUID guid; port_config_t config; } set_port_config_params_t;
+typedef struct { BOOL active; uint32_t com_index; GUID port_guid; BOOL present; } port_status_t;
+typedef struct { port_status_t status; port_config_t config; } port_info_t;
 #pragma pack(pop)
 
 static group_t *find_group(const GUID *g) { for (int i = 0; i < ngroup; i++) if (guid_eq(&groups[i].guid, g)) return &groups[i]; return NULL; }
@@ -561,7 +583,146 @@ static BOOL port_host_ioctl(unsigned fn, const uint8_t *in, DWORD inSize, uint8_
         save();
         return 1;
     }
+    case 0x808: /* port count */
+    case 0x809: { /* all ports: a count, then one port_info_t a port */
+        uint32_t count = 0;
+        for (int i = 0; i < ndev; i++) {
+            const device_t *v = &devs[i];
+            if (!has_hwid(v, VirtualPortHwid) || !*v->inf || !v->has_prop) continue;
+            if (fn == 0x809) {
+                if (outSize < 4 + (count + 1) * sizeof(port_info_t)) return fail(ERROR_INSUFFICIENT_BUFFER);
+                port_t *p = find_port(&v->val);
+                /* A port is COMn with n its device instance. */
+                port_info_t info = { { 0, v->inst, v->val, 1 }, { { 0 }, 0 } };
+                if (p) { info.config.port_group = p->group; info.config.writable = p->writable; }
+                memcpy(out + 4 + count * sizeof info, &info, sizeof info);
+            }
+            count++;
+        }
+        if (outSize < 4) return fail(ERROR_INSUFFICIENT_BUFFER);
+        memcpy(out, &count, 4);
+        *ret = fn == 0x808 ? 4 : 4 + count * (DWORD)sizeof(port_info_t);
+        return 1;
+    }
     default:
         return fail(ERROR_INVALID_FUNCTION);
     }
+}
+
+/* Events for overlapped calls: every call here completes at once, so an event is only a handle. */
+void *CreateEventW(void *security, BOOL manual, BOOL initial, const WCHAR *name)
+{
+    static unsigned next;
+    return (void *)(uintptr_t)(0x5E000000u | (++next & 0xFFFFFF));
+}
+
+/* ---- the GNSS location driver, with its structs as LocationDriverConfigurator lays them out ---- */
+
+typedef struct { WCHAR port_name[260]; int32_t baud_rate; uint8_t parity, data_bits, stop_bits; BOOL use_virtual_port; GUID virtual_port_guid; } gnss_config_t;
+typedef struct { BOOL active; uint32_t error, inner_error, reader_state; } gnss_status_t;
+enum { GNSS_NONE = 0, GNSS_SOURCE_OPEN_FAILED = 3 };
+enum { READER_ACTIVE = 1, READER_FAILED = 2, READER_IDLE = 3 };
+
+/* The driver reads its source when it has one: the port host's interface when it reads a virtual
+ * port, else the path it was given ("\\.\" dropped), which must exist on this machine. */
+static gnss_status_t location_status(void)
+{
+    gnss_status_t st = { 0, GNSS_NONE, 0, READER_IDLE };
+    if (!*location.source) return st;
+    int found = 0;
+    if (location.use_virtual) {
+        char path[128];
+        for (int i = 0; i < ndev && !found; i++) {
+            if (driver_of(&devs[i]) < 0 || drivers[driver_of(&devs[i])].ioctl != port_host_ioctl) continue;
+            interface_path(&devs[i], path);
+            found = !strcasecmp(path, location.source);
+        }
+    } else {
+        const char *path = strncmp(location.source, "\\\\.\\", 4) ? location.source : location.source + 4;
+        FILE *f = fopen(path, "rb");
+        if (f) { found = 1; fclose(f); }
+    }
+    if (found) { st.active = 1; st.reader_state = READER_ACTIVE; }
+    else { st.error = GNSS_SOURCE_OPEN_FAILED; st.inner_error = ERROR_FILE_NOT_FOUND; st.reader_state = READER_FAILED; }
+    return st;
+}
+
+static BOOL location_ioctl(unsigned fn, const uint8_t *in, DWORD inSize, uint8_t *out, DWORD outSize, DWORD *ret)
+{
+    switch (fn) {
+    case 0x801: { /* get config */
+        if (outSize < sizeof(gnss_config_t)) return fail(ERROR_INSUFFICIENT_BUFFER);
+        gnss_config_t c;
+        memset(&c, 0, sizeof c);
+        widen(location.source, c.port_name, 260);
+        c.baud_rate = location.baud;
+        c.parity = (uint8_t)location.parity;
+        c.data_bits = (uint8_t)location.databits;
+        c.stop_bits = (uint8_t)location.stopbits;
+        c.use_virtual_port = location.use_virtual;
+        c.virtual_port_guid = location.vguid;
+        memcpy(out, &c, sizeof c);
+        *ret = sizeof c;
+        return 1;
+    }
+    case 0x802: { /* get status */
+        if (outSize < sizeof(gnss_status_t)) return fail(ERROR_INSUFFICIENT_BUFFER);
+        gnss_status_t st = location_status();
+        memcpy(out, &st, sizeof st);
+        *ret = sizeof st;
+        return 1;
+    }
+    case 0x803: { /* set config */
+        if (inSize < sizeof(gnss_config_t)) return fail(ERROR_INVALID_PARAMETER);
+        gnss_config_t c;
+        memcpy(&c, in, sizeof c);
+        c.port_name[259] = 0;
+        narrow(c.port_name, location.source, sizeof location.source);
+        if (strchr(location.source, '\n')) return fail(ERROR_INVALID_PARAMETER);
+        location.baud = c.baud_rate;
+        location.parity = c.parity;
+        location.databits = c.data_bits;
+        location.stopbits = c.stop_bits;
+        location.use_virtual = c.use_virtual_port != 0;
+        location.vguid = c.virtual_port_guid;
+        save();
+        return 1;
+    }
+    default:
+        return fail(ERROR_INVALID_FUNCTION);
+    }
+}
+
+/* The calls a program makes from several threads at once (the app's monitor and its screens) take
+ * turns: each loads the state, works on it and saves it. */
+static pthread_mutex_t state_lock = PTHREAD_MUTEX_INITIALIZER;
+
+void *SetupDiGetClassDevsW(const GUID *cls, const WCHAR *enumerator, void *hwnd, DWORD flags)
+{
+    pthread_mutex_lock(&state_lock);
+    void *set = get_class_devs(cls, flags);
+    int error = errno;
+    pthread_mutex_unlock(&state_lock);
+    errno = error;
+    return set;
+}
+
+void *CreateFileW(const WCHAR *name, DWORD access, DWORD share, void *security, DWORD disposition, DWORD flags, void *tmpl)
+{
+    pthread_mutex_lock(&state_lock);
+    void *h = create_file(name);
+    int error = errno;
+    pthread_mutex_unlock(&state_lock);
+    errno = error;
+    return h;
+}
+
+BOOL DeviceIoControl(void *h, DWORD code, const uint8_t *in, DWORD inSize, uint8_t *out, DWORD outSize, DWORD *ret, void *overlapped)
+{
+    pthread_mutex_lock(&state_lock);
+    BOOL ok = device_io_control(h, code, in, inSize, out, outSize, ret);
+    int error = errno;
+    pthread_mutex_unlock(&state_lock);
+    errno = error;
+    return ok;
 }
