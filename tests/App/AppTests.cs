@@ -242,6 +242,56 @@ namespace Tests.App
         }
 
         [Fact]
+        public void Points_MarksWaypointsAtTheReceiversPosition_DeletesAndExportsTheSelectedOnes()
+        {
+            var root = Directory.CreateTempSubdirectory("geode-app-").FullName;
+            var sim = new SimulatedHemisphereReceiver { Latitude = 45.5, Longitude = -73.25 };
+            try
+            {
+                using (var module = MainModule.Initialize(new Platform(root)))
+                {
+                    var points = (PointsViewModel)module.Get(typeof(PointsViewModel));
+                    Assert.NotNull(module.Get<IGnssReceiverHost>().DetectReceiverType(sim, true));
+                    for (var i = 0; i < 100 && points.Receiver.Position == null; i++)
+                        Thread.Sleep(100);
+                    Assert.True(points.Receiver.IsConnected);
+
+                    // As PointsView does: mark twice, select the first and delete it.
+                    points.MarkCustomWaypointCommand.Execute(points.Receiver.Position);
+                    points.MarkCustomWaypointCommand.Execute(points.Receiver.Position);
+                    points.ScreenGeometry[0].IsSelected = true;
+                    foreach (var geometry in points.ScreenGeometry.Where(g => g.IsSelected).ToList())
+                        points.RemoveGeometry(geometry);
+                    var left = Assert.Single(points.ScreenGeometry);
+
+                    // Export the selection through the export dialog's view model.
+                    left.IsSelected = true;
+                    string written = null;
+                    var model = new ExportWaypointsModel(points.Analytics)
+                    {
+                        GeometryData = points.ScreenGeometry.Where(g => g.IsSelected).Select(g => g.ToSeriazableGeometry()).ToList(),
+                        GetPath = _ => module.Get<ILocations>().ExportFilesFolder,
+                        OnExportWaypointsComplete = (_, path) => written = path,
+                    };
+                    var dialog = new ExportWaypointsViewModel();
+                    dialog.OnLoad(new ExportWaypointsMessage("Export", model, null));
+                    dialog.FileName = "trip";
+                    dialog.ExportCommand.Execute(null);
+
+                    Assert.Equal(Path.Combine(root, "export", "trip.json"), written);
+                    var waypoint = Assert.Single(Newtonsoft.Json.JsonConvert.DeserializeObject<SerializableGeometry[]>(File.ReadAllText(written)));
+                    Assert.Equal("Waypoint 2", waypoint.Name);
+                    Assert.Equal(45.5, waypoint.Latitude, 6);
+                    Assert.Equal(-73.25, waypoint.Longitude, 6);
+                }
+            }
+            finally
+            {
+                sim.Dispose();
+            }
+        }
+
+        [Fact]
         public void AppSettings_AreSavedToTheSettingsFileAndLoadedBack()
         {
             var locations = new Folders(Directory.CreateTempSubdirectory("geode-settings-").FullName);

@@ -17,5 +17,27 @@ namespace Geode.Core.Properties
         public static string EncountedAnUnknownErrorFormat => ResourceManager.GetString("EncountedAnUnknownErrorFormat", Culture);
 
         public static string Unknown => ResourceManager.GetString("Unknown", Culture);
+
+        public static string AddWaypoint => ResourceManager.GetString("AddWaypoint", Culture);
+
+        public static string Cancel => ResourceManager.GetString("Cancel", Culture);
+
+        public static string Delete => ResourceManager.GetString("Delete", Culture);
+
+        public static string DeletePlaceholderWaypoints => ResourceManager.GetString("DeletePlaceholderWaypoints", Culture);
+
+        public static string DeleteSelectedWaypoints => ResourceManager.GetString("DeleteSelectedWaypoints", Culture);
+
+        public static string Export => ResourceManager.GetString("Export", Culture);
+
+        public static string ExportComplete => ResourceManager.GetString("ExportComplete", Culture);
+
+        public static string ExportedPlaceholderWaypoints => ResourceManager.GetString("ExportedPlaceholderWaypoints", Culture);
+
+        public static string ExportWaypointsTitle => ResourceManager.GetString("ExportWaypointsTitle", Culture);
+
+        public static string Name => ResourceManager.GetString("Name", Culture);
+
+        public static string SelectAll => ResourceManager.GetString("SelectAll", Culture);
     }
 }
