@@ -1,5 +1,5 @@
 // Stand-in for Ninject's StandardKernel (the Ninject package is not served here): bindings to a
-// type, to itself, to a constant or to a method, transient or singleton, and real constructor injection.
+// type or to a method, transient or singleton, and real constructor injection.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -62,7 +62,7 @@ namespace Ninject
             if (path.Contains(target))
                 throw new InvalidOperationException($"Cyclic dependency while activating {target}.");
             path.Push(target);
-            var instance = binding?.Factory != null ? binding.Factory(new Context(this)) : Create(target, path);
+            var instance = binding?.Factory != null ? binding.Factory() : Create(target, path);
             path.Pop();
 
             if (binding != null && binding.Singleton)
@@ -122,34 +122,21 @@ namespace Ninject
             public bool Singleton { get; set; }
             public bool HasInstance { get; set; }
             public object Instance { get; set; }
-            public Func<IContext, object> Factory { get; set; }
-        }
-
-        private class Context : IContext
-        {
-            public Context(StandardKernel kernel)
-            {
-                Kernel = kernel;
-            }
-
-            public StandardKernel Kernel { get; }
+            public Func<object> Factory { get; set; }
         }
     }
 
     public interface IBindingToSyntax<T>
     {
         IBindingInSyntax<T> To<TImplementation>() where TImplementation : T;
-        IBindingInSyntax<T> ToSelf();
-        IBindingInSyntax<T> ToConstant(T value);
         IBindingInSyntax<T> ToMethod(Func<IContext, T> method);
     }
 
     /// <summary>
-    /// What a method binding is called with.
+    /// What a method binding is called with; the project's methods do not read it, so none is made.
     /// </summary>
     public interface IContext
     {
-        StandardKernel Kernel { get; }
     }
 
     public interface IBindingInSyntax<T>
@@ -172,21 +159,9 @@ namespace Ninject
             return this;
         }
 
-        public IBindingInSyntax<T> ToSelf()
-        {
-            return this;
-        }
-
-        public IBindingInSyntax<T> ToConstant(T value)
-        {
-            _binding.Instance = value;
-            _binding.HasInstance = true;
-            return this;
-        }
-
         public IBindingInSyntax<T> ToMethod(Func<IContext, T> method)
         {
-            _binding.Factory = context => method(context);
+            _binding.Factory = () => method(null);
             return this;
         }
 

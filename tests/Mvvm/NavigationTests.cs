@@ -26,7 +26,7 @@ namespace Tests.Mvvm
             public Locator(IViewHost host) : base(null)
             {
                 Kernel = new StandardKernel();
-                Kernel.Bind<IViewHost>().ToConstant(host);
+                Kernel.Bind<IViewHost>().ToMethod(_ => host);
             }
         }
 
