@@ -273,10 +273,10 @@ namespace Tests.App
                         GetPath = _ => module.Get<ILocations>().ExportFilesFolder,
                         OnExportWaypointsComplete = (_, path) => written = path,
                     };
-                    var dialog = new ExportWaypointsViewModel();
+                    var dialog = new InputTextDialogViewModel();
                     dialog.OnLoad(new ExportWaypointsMessage("Export", model, null));
-                    dialog.FileName = "trip";
-                    dialog.ExportCommand.Execute(null);
+                    dialog.Text = "trip";
+                    dialog.AcceptCommand.Execute(null);
 
                     Assert.Equal(Path.Combine(root, "export", "trip.json"), written);
                     var waypoint = Assert.Single(Newtonsoft.Json.JsonConvert.DeserializeObject<SerializableGeometry[]>(File.ReadAllText(written)));

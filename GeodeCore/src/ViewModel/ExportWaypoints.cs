@@ -1,12 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Windows.Input;
-using GalaSoft.MvvmLight;
-using GalaSoft.MvvmLight.Command;
 using Geode.Core.Services;
 using Mvvm.Core;
-using Mvvm.Core.ViewModel;
 using Newtonsoft.Json;
 
 namespace Geode.Core.ViewModel
@@ -50,65 +46,15 @@ namespace Geode.Core.ViewModel
     /// <summary>
     /// Asks for the export file's name, then exports.
     /// </summary>
-    public class ExportWaypointsMessage : ScreenChangeMessage<ExportWaypointsViewModel>
+    public class ExportWaypointsMessage : InputTextDialogMessage
     {
-        public ExportWaypointsMessage(string title, ExportWaypointsModel model, ViewContext viewContext) : base(viewContext)
+        public ExportWaypointsMessage(string title, ExportWaypointsModel model, ViewContext viewContext)
+            : base(model.Export, name => !string.IsNullOrWhiteSpace(name) && name.IndexOfAny(Path.GetInvalidFileNameChars()) < 0, viewContext)
         {
-            Title = title;
-            Model = model;
-            NewInstance = true;
-            RequestType = ScreenRequestType.Dialog;
-        }
-
-        public string Title { get; }
-
-        public ExportWaypointsModel Model { get; }
-
-        protected override void OnShow(IViewNavigation viewHost, ViewModelBase viewModel, bool isReshow)
-        {
-            base.OnShow(viewHost, viewModel, isReshow);
-            ViewModel.OnLoad(this);
-        }
-    }
-
-    public class ExportWaypointsViewModel : ScreenViewModel<ExportWaypointsMessage>, ITitledScreenViewModel
-    {
-        private ExportWaypointsMessage _message;
-        private string _fileName;
-
-        public ExportWaypointsViewModel()
-        {
-            ExportCommand = new RelayCommand(Export, () => !string.IsNullOrWhiteSpace(FileName) && FileName.IndexOfAny(Path.GetInvalidFileNameChars()) < 0);
-            CancelCommand = new RelayCommand(() => _message.Hide());
-        }
-
-        public string Title => _message?.Title;
-
-        public string FileName
-        {
-            get => _fileName;
-            set
-            {
-                Set(ref _fileName, value);
-                ((RelayCommand)ExportCommand).RaiseCanExecuteChanged();
-            }
-        }
-
-        public ICommand ExportCommand { get; }
-
-        public ICommand CancelCommand { get; }
-
-        public override void OnLoad(ExportWaypointsMessage message)
-        {
-            _message = message;
-            RaisePropertyChanged(nameof(Title));
-            FileName = "Waypoints " + DateTime.Now.ToString("yyyy-MM-dd HHmmss");
-        }
-
-        private void Export()
-        {
-            _message.Hide();
-            _message.Model.Export(FileName);
+            Header = title;
+            TextCaption = "File name";
+            AcceptCaption = "Export";
+            Text = "Waypoints " + DateTime.Now.ToString("yyyy-MM-dd HHmmss");
         }
     }
 }

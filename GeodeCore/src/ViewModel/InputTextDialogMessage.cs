@@ -12,7 +12,11 @@ namespace Geode.Core.ViewModel
     /// </summary>
     public class InputTextDialogMessage : ScreenChangeMessage<InputTextDialogViewModel>
     {
-        public InputTextDialogMessage(Action<string> onAccepted, Func<string, bool> validator) : base(ViewContext.Application)
+        public InputTextDialogMessage(Action<string> onAccepted, Func<string, bool> validator) : this(onAccepted, validator, ViewContext.Application)
+        {
+        }
+
+        protected InputTextDialogMessage(Action<string> onAccepted, Func<string, bool> validator, ViewContext viewContext) : base(viewContext)
         {
             OnAccepted = onAccepted;
             Validator = validator;
@@ -23,6 +27,13 @@ namespace Geode.Core.ViewModel
         public string Header { get; set; }
 
         public string TextCaption { get; set; }
+
+        /// <summary>
+        /// The text the box starts with.
+        /// </summary>
+        public string Text { get; set; }
+
+        public string AcceptCaption { get; set; } = "OK";
 
         public Action<string> OnAccepted { get; }
 
@@ -65,7 +76,7 @@ namespace Geode.Core.ViewModel
         {
             Message = message;
             RaisePropertyChanged(nameof(Message));
-            ((RelayCommand)AcceptCommand).RaiseCanExecuteChanged();
+            Text = message.Text;
         }
 
         private void Accept()
