@@ -40,8 +40,6 @@ public class OSLocationSettingsViewModel : ScreenViewModel<OSLocationSettingsMes
         private set => Set(ref _driverPresent, value);
     }
 
-    public bool IsEnabled => _settings.EnableLocationDriver;
-
     /// <summary>
     /// The port the driver reads, with its baud rate; empty when the driver is off.
     /// </summary>
@@ -103,7 +101,6 @@ public class OSLocationSettingsViewModel : ScreenViewModel<OSLocationSettingsMes
     {
         _settings.EnableLocationDriver = enabled;
         _settings.Save(_storageManager);
-        RaisePropertyChanged(nameof(IsEnabled));
         Task.Run(() =>
         {
             if (enabled)
