@@ -32,7 +32,6 @@ namespace Tests.App
             public string LocalAppDataFolder { get; }
             public string ExportFilesFolder => Path.Combine(LocalAppDataFolder, "export");
             public string CaptureInputDataFolder => Path.Combine(LocalAppDataFolder, "capture");
-            public string SharedAppDataFolder => LocalAppDataFolder;
         }
 
         private sealed class Analytics : IAnalytics, IUserIdProvider

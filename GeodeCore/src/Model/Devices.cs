@@ -15,8 +15,6 @@ namespace Geode.Core.Model
         string ExportFilesFolder { get; }
 
         string CaptureInputDataFolder { get; }
-
-        string SharedAppDataFolder { get; }
     }
 
     /// <summary>
