@@ -1,6 +1,4 @@
 using System;
-using System.Collections.Generic;
-using System.Threading.Tasks;
 using GARRINIX.Devices;
 
 namespace Geode.Core.Model
@@ -67,36 +65,15 @@ namespace Geode.Core.Model
     }
 
     /// <summary>
-    /// Finds, pairs and connects receivers.
+    /// Connects receivers; DeviceManagerBase holds the rest of what a platform's device manager
+    /// does (discovery, pairing, ports).
     /// </summary>
     public interface IDeviceManager
     {
-        event EventHandler<IConnectedDevice> SerialDeviceDetected;
-
         IGnssReceiverHost ReceiverHost { get; }
-
-        IList<string> GetSerialPortNames();
-
-        bool? IsBluetoothSerial(string portName);
-
-        void SetupConnectedDevice(IConnectedDevice device);
-
-        bool Unpair(IConnectedDevice device, bool removePort = false);
-
-        IDeviceInfo Repair(IConnectedDevice device);
-
-        void AbortPendingDiscoveries();
-
-        IList<IConnectedDevice> DiscoverSerialDevices();
-
-        Task<IList<IConnectedDevice>> DiscoverBluetoothDevices();
 
         string ConfigureBluetoothSerialPort(IConnectedDevice device);
 
-        bool PairDevice(IConnectedDevice device, string pin);
-
         ISerialGnssDataProvider OpenConnection(IConnectedDevice device);
-
-        bool AreDevicesEqual(IConnectedDevice device1, IConnectedDevice device2);
     }
 }
