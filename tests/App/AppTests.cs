@@ -32,7 +32,6 @@ namespace Tests.App
             public string LocalAppDataFolder { get; }
             public string ExportFilesFolder => Path.Combine(LocalAppDataFolder, "export");
             public string CaptureInputDataFolder => Path.Combine(LocalAppDataFolder, "capture");
-            public string SharedAppDataFolder => LocalAppDataFolder;
         }
 
         private sealed class Analytics : IAnalytics, IUserIdProvider
@@ -273,10 +272,10 @@ namespace Tests.App
                         GetPath = _ => module.Get<ILocations>().ExportFilesFolder,
                         OnExportWaypointsComplete = (_, path) => written = path,
                     };
-                    var dialog = new ExportWaypointsViewModel();
+                    var dialog = new InputTextDialogViewModel();
                     dialog.OnLoad(new ExportWaypointsMessage("Export", model, null));
-                    dialog.FileName = "trip";
-                    dialog.ExportCommand.Execute(null);
+                    dialog.Text = "trip";
+                    dialog.AcceptCommand.Execute(null);
 
                     Assert.Equal(Path.Combine(root, "export", "trip.json"), written);
                     var waypoint = Assert.Single(Newtonsoft.Json.JsonConvert.DeserializeObject<SerializableGeometry[]>(File.ReadAllText(written)));
