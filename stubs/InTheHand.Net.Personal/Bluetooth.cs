@@ -1,11 +1,9 @@
 // Stand-in for 32feet.NET (InTheHand.Net.Personal), which no served registry has. There is no
-// Bluetooth radio here: the stack is an in-memory list of remote devices (BluetoothStack.Add puts
-// one in range), pairing and the serial-port service are recorded on them, and connecting fails
-// as it does without a radio. Only the members the project calls.
+// Bluetooth radio here: no device is in range, so discovery finds none, pairing and unpairing
+// fail, no service is installed and connecting fails, as they do without a radio. Only the
+// members the project calls.
 using System;
-using System.Collections.Generic;
 using System.Globalization;
-using System.Linq;
 using System.Net.Sockets;
 using InTheHand.Net.Bluetooth;
 using InTheHand.Net.Sockets;
@@ -95,59 +93,27 @@ namespace InTheHand.Net.Bluetooth
         MITMProtectionNotRequired = 0,
     }
 
-    /// <summary>
-    /// The devices in range of the stand-in radio, by address.
-    /// </summary>
-    public static class BluetoothStack
-    {
-        internal static readonly Dictionary<BluetoothAddress, BluetoothDeviceInfo> Devices = new Dictionary<BluetoothAddress, BluetoothDeviceInfo>();
-
-        public static void Add(BluetoothAddress address, string name, string pin)
-        {
-            lock (Devices) Devices[address] = new BluetoothDeviceInfo(address) { DeviceName = name, Pin = pin };
-        }
-
-        internal static BluetoothDeviceInfo Find(BluetoothAddress address)
-        {
-            lock (Devices) return address != null && Devices.TryGetValue(address, out var info) ? info : null;
-        }
-    }
-
     public static class BluetoothSecurity
     {
         /// <summary>
-        /// Pairs when the device is in range and the PIN is its own; a null PIN (secure simple
-        /// pairing) pairs when the open authentication handler confirms.
+        /// No device is in range to pair with.
         /// </summary>
         public static bool PairRequest(BluetoothAddress device, string pin)
         {
-            var info = BluetoothStack.Find(device);
-            if (info == null) return false;
-            bool accepted = pin != null
-                ? pin == info.Pin
-                : BluetoothWin32Authentication.Ask(info, BluetoothAuthenticationMethod.NumericComparison);
-            if (accepted) info.Authenticated = true;
-            return accepted;
+            return false;
         }
 
+        /// <summary>
+        /// No device is paired to remove.
+        /// </summary>
         public static bool RemoveDevice(BluetoothAddress device)
         {
-            var info = BluetoothStack.Find(device);
-            if (info == null || !info.Authenticated) return false;
-            info.Authenticated = false;
-            info.Services.Clear();
-            return true;
+            return false;
         }
     }
 
     public class BluetoothWin32AuthenticationEventArgs : EventArgs
     {
-        internal BluetoothWin32AuthenticationEventArgs(BluetoothDeviceInfo device, BluetoothAuthenticationMethod method)
-        {
-            Device = device;
-            AuthenticationMethod = method;
-        }
-
         public BluetoothDeviceInfo Device { get; }
 
         public BluetoothAuthenticationMethod AuthenticationMethod { get; }
@@ -161,33 +127,17 @@ namespace InTheHand.Net.Bluetooth
         public string NumberOrPasskeyAsString => null;
     }
 
+    /// <summary>
+    /// Without a radio no pairing asks for authentication, so the handler is never called.
+    /// </summary>
     public sealed class BluetoothWin32Authentication : IDisposable
     {
-        private static readonly List<EventHandler<BluetoothWin32AuthenticationEventArgs>> Handlers = new List<EventHandler<BluetoothWin32AuthenticationEventArgs>>();
-        private readonly EventHandler<BluetoothWin32AuthenticationEventArgs> _handler;
-
         public BluetoothWin32Authentication(EventHandler<BluetoothWin32AuthenticationEventArgs> handler)
         {
-            _handler = handler;
-            lock (Handlers) Handlers.Add(handler);
-        }
-
-        internal static bool Ask(BluetoothDeviceInfo device, BluetoothAuthenticationMethod method)
-        {
-            EventHandler<BluetoothWin32AuthenticationEventArgs>[] handlers;
-            lock (Handlers) handlers = Handlers.ToArray();
-            foreach (var handler in handlers)
-            {
-                var args = new BluetoothWin32AuthenticationEventArgs(device, method);
-                handler(null, args);
-                if (args.Confirm == true) return true;
-            }
-            return false;
         }
 
         public void Dispose()
         {
-            lock (Handlers) Handlers.Remove(_handler);
         }
     }
 }
@@ -196,71 +146,41 @@ namespace InTheHand.Net.Sockets
 {
     public class BluetoothDeviceInfo
     {
-        internal readonly List<Guid> Services = new List<Guid>();
-
         public BluetoothDeviceInfo(BluetoothAddress address)
         {
             DeviceAddress = address;
             DeviceName = address?.ToString();
-            Refresh();
         }
 
         public BluetoothAddress DeviceAddress { get; }
 
-        public string DeviceName { get; internal set; }
+        public string DeviceName { get; }
 
-        internal string Pin { get; set; }
-
-        public bool Authenticated { get; internal set; }
+        public bool Authenticated => false;
 
         public bool Connected => false;
 
-        public DateTime LastSeen { get; private set; }
+        public DateTime LastSeen => DateTime.MinValue;
 
-        public DateTime LastUsed { get; private set; }
+        public DateTime LastUsed => DateTime.MinValue;
 
         public ClassOfDevice ClassOfDevice => new ClassOfDevice(DeviceClass.Miscellaneous);
 
-        public Guid[] InstalledServices
-        {
-            get { lock (Services) return Services.ToArray(); }
-        }
+        public Guid[] InstalledServices => new Guid[0];
 
         /// <summary>
-        /// Reads the device's state again from the stack.
+        /// Nothing to read again: the device is out of range.
         /// </summary>
         public void Refresh()
         {
-            var known = BluetoothStack.Find(DeviceAddress);
-            if (known == null || known == this) return;
-            DeviceName = known.DeviceName;
-            Pin = known.Pin;
-            Authenticated = known.Authenticated;
-            LastSeen = DateTime.Now;
-            lock (Services)
-            {
-                Services.Clear();
-                Services.AddRange(known.InstalledServices);
-            }
         }
 
+        /// <summary>
+        /// A service can only be installed on a paired device, and none is.
+        /// </summary>
         public void SetServiceState(Guid service, bool state, bool throwOnError)
         {
-            var known = BluetoothStack.Find(DeviceAddress) ?? this;
-            if (state && !known.Authenticated)
-            {
-                if (throwOnError) throw new System.ComponentModel.Win32Exception(1168, "The device is not paired.");
-                return;
-            }
-            foreach (var info in new[] { known, this }.Distinct())
-            {
-                lock (info.Services)
-                {
-                    info.Services.Remove(service);
-                    if (state) info.Services.Add(service);
-                }
-            }
-            LastUsed = DateTime.Now;
+            if (state && throwOnError) throw new System.ComponentModel.Win32Exception(1168, "The device is not paired.");
         }
     }
 
@@ -270,7 +190,7 @@ namespace InTheHand.Net.Sockets
 
         public BluetoothDeviceInfo[] DiscoverDevices()
         {
-            lock (BluetoothStack.Devices) return BluetoothStack.Devices.Keys.Select(a => new BluetoothDeviceInfo(a)).ToArray();
+            return new BluetoothDeviceInfo[0];
         }
 
         /// <summary>
