@@ -65,7 +65,7 @@ static int ndev, ngroup, nport;
 static location_t location;
 
 /* A device information set: a snapshot of the class's devices, plus the ones created in it. */
-typedef struct { int iface; GUID filter; int n; device_t d[MAX_DEV]; int registered[MAX_DEV]; } devset_t;
+typedef struct { int iface; int n; device_t d[MAX_DEV]; } devset_t;
 
 /* The drivers this stand-in plays: which hardware id starts them and the interface they expose. */
 typedef BOOL (*ioctl_fn)(unsigned fn, const uint8_t *in, DWORD inSize, uint8_t *out, DWORD outSize, DWORD *ret);
@@ -256,11 +256,9 @@ static void *get_class_devs(const GUID *cls, DWORD flags)
     if (!set) return INVALID_HANDLE;
     load();
     set->iface = (flags & DIGCF_DEVICEINTERFACE) != 0;
-    if (cls) set->filter = *cls;
     for (int i = 0; i < ndev; i++) {
         int d = driver_of(&devs[i]);
         if (cls && (set->iface ? d < 0 || !guid_eq(&drivers[d].iface, cls) : !guid_eq(&devs[i].cls, cls))) continue;
-        set->registered[set->n] = 1;
         set->d[set->n++] = devs[i];
     }
     return set;
@@ -269,9 +267,7 @@ static void *get_class_devs(const GUID *cls, DWORD flags)
 void *SetupDiCreateDeviceInfoList(const GUID *cls, void *hwnd)
 {
     devset_t *set = new_set();
-    if (!set) return INVALID_HANDLE;
-    if (cls) set->filter = *cls;
-    return set;
+    return set ? set : INVALID_HANDLE;
 }
 
 BOOL SetupDiDestroyDeviceInfoList(void *set)
@@ -302,8 +298,7 @@ BOOL SetupDiCreateDeviceInfoW(devset_t *set, const WCHAR *name, const GUID *cls,
     device_t *v = &set->d[set->n];
     memset(v, 0, sizeof *v);
     v->cls = *cls;
-    v->inst = 0x80000000u | (unsigned)set->n; /* not registered yet */
-    set->registered[set->n++] = 0;
+    v->inst = 0x80000000u | (unsigned)set->n++; /* not registered yet */
     if (info) fill_info(v, info);
     return 1;
 }
@@ -378,7 +373,6 @@ BOOL SetupDiCallClassInstaller(DWORD dif, devset_t *set, SP_DEVINFO_DATA *info)
     if (ndev >= MAX_DEV) return fail(ERROR_INVALID_PARAMETER);
     unsigned inst = 0;
     for (int i = 0; i < ndev; i++) if (devs[i].inst >= inst) inst = devs[i].inst + 1;
-    set->registered[v - set->d] = 1;
     v->inst = inst;
     devs[ndev++] = *v;
     save();
