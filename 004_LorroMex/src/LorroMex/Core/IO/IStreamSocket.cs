@@ -11,15 +11,9 @@ namespace LorroMex.Core.IO
 
         int ReceiveTimeout { get; set; }
 
-        void Connect(string hostName, int port);
-
         Task ConnectAsync(string hostName, int port);
 
-        int Receive(byte[] buffer);
-
         Task<int> ReceiveAsync(byte[] buffer);
-
-        int Send(byte[] buffer);
 
         Task<int> SendAsync(byte[] buffer);
 
