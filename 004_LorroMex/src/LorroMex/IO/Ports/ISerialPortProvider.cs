@@ -1,14 +1,10 @@
-using System.Collections.Generic;
-
 namespace LorroMex.IO.Ports
 {
     /// <summary>
-    /// Creates serial ports and lists the port names of the machine.
+    /// Creates serial ports.
     /// </summary>
     public interface ISerialPortProvider
     {
         ISerialPort GetPort(bool useTraditionalEvents = false);
-
-        IEnumerable<string> GetPortNames();
     }
 }
