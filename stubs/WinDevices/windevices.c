@@ -509,7 +509,6 @@ static BOOL device_io_control(void *h, DWORD code, const uint8_t *in, DWORD inSi
     device_t *d = find_dev((unsigned)(v & 0xFFFFFF));
     int drv = d ? driver_of(d) : -1;
     if (drv < 0) return fail(ERROR_INVALID_HANDLE);
-    if (!drivers[drv].ioctl) return fail(ERROR_INVALID_FUNCTION);
     DWORD n = 0;
     BOOL ok = drivers[drv].ioctl((code >> 2) & 0xFFF, in, inSize, out, outSize, &n);
     if (ret) *ret = n;
