@@ -15,13 +15,13 @@ namespace LorroMex
         public double ProgressPercent { get; }
     }
 
-    /// <summary>
-    /// The exception is not kept: no handler reads it.
-    /// </summary>
     public class ExceptionEventArgs : EventArgs
     {
         public ExceptionEventArgs(Exception exception)
         {
+            Exception = exception;
         }
+
+        public Exception Exception { get; }
     }
 }

@@ -4,14 +4,20 @@ namespace LorroMex.IO.Ports
 {
     public class SerialPortChangedEventArgs : EventArgs
     {
-        /// <summary>
-        /// Only the port is kept: no handler reads the event type or the error flag.
-        /// </summary>
         public SerialPortChangedEventArgs(ISerialPort port, SerialPortChangedEventType eventType, bool isError)
         {
             Port = port;
+            EventType = eventType;
+            IsError = isError;
         }
 
         public ISerialPort Port { get; }
+
+        public SerialPortChangedEventType EventType { get; }
+
+        /// <summary>
+        /// Whether the change was caused by an error on the port.
+        /// </summary>
+        public bool IsError { get; }
     }
 }

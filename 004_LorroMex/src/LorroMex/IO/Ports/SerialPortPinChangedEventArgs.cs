@@ -2,13 +2,22 @@ using System;
 
 namespace LorroMex.IO.Ports
 {
-    /// <summary>
-    /// Tells that a pin changed; no handler reads which one or the pin states, so they are not kept.
-    /// </summary>
     public class SerialPortPinChangedEventArgs : EventArgs
     {
         public SerialPortPinChangedEventArgs(SerialPinChange eventType, bool cdHolding, bool ctsHolding, bool dsrHolding)
         {
+            EventType = eventType;
+            CDHolding = cdHolding;
+            CtsHolding = ctsHolding;
+            DsrHolding = dsrHolding;
         }
+
+        public SerialPinChange EventType { get; }
+
+        public bool CDHolding { get; }
+
+        public bool CtsHolding { get; }
+
+        public bool DsrHolding { get; }
     }
 }
