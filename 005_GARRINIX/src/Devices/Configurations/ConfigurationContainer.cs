@@ -177,16 +177,16 @@ namespace GARRINIX.Devices.Configurations
 			return true;
 		}
 
-		/// <summary>
-		/// Only configurations implementing IPersistableConfiguration are written, in dictionary
-		/// enumeration order.
-		/// </summary>
 		public bool RemoveConfiguration(ReceiverConfiguration configuration)
 		{
 			ConfigurationGroup group;
 			return RemoveConfiguration(configuration, _configurations.TryGetValue(configuration, out group) ? group.GroupKey : RootGroup);
 		}
 
+		/// <summary>
+		/// Only configurations implementing IPersistableConfiguration are written, in dictionary
+		/// enumeration order.
+		/// </summary>
 		public void Save(ISettingStore settingStore)
 		{
 			foreach (var config in _configurations.Keys)
