@@ -52,7 +52,7 @@ namespace GARRINIX.Devices.Hemisphere
 
         public virtual Dictionary<Port, string> PopulateAlternateAsciiCommands(string commandId, string command)
         {
-            throw new NotSupportedException($"{commandId} has no per-port variants");
+            throw new NotImplementedException($"{commandId} has no per-port variants");
         }
 
         /// <summary>
@@ -71,9 +71,6 @@ namespace GARRINIX.Devices.Hemisphere
                 try
                 {
                     PopulateAlternateAsciiCommands(CommandId, AsciiCommand).TryGetValue(hemisphere.PortToConfigure, out alternate);
-                }
-                catch (NotSupportedException)
-                {
                 }
                 catch (NotImplementedException)
                 {
