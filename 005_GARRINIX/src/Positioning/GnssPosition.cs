@@ -59,51 +59,40 @@ namespace GARRINIX.Positioning
     }
 
     /// <summary>
-    /// Dilutions of precision and error estimates in metres; the latest source wins.
+    /// Dilutions of precision and the horizontal error estimate in metres; the latest source wins.
     /// </summary>
     public class GnssPositionAccuracy
     {
         public double? Pdop { get; private set; }
         public double? Hdop { get; private set; }
-        public double? Vdop { get; private set; }
-        public double? LatitudeError { get; private set; }
-        public double? LongitudeError { get; private set; }
-        public double? AltitudeError { get; private set; }
         public double? HorizontalError { get; private set; }
-        public double? VerticalError { get; private set; }
 
         public void UpdateFromGsa(Nmea.NmeaStringGsa gsa)
         {
             Pdop = gsa.Pdop;
             Hdop = gsa.Hdop;
-            Vdop = gsa.Vdop;
         }
 
         public void UpdateFromGst(Nmea.NmeaStringGst gst)
         {
-            UpdateErrors(gst.LatitudeError, gst.LongitudeError, gst.AltitudeError);
+            UpdateErrors(gst.LatitudeError, gst.LongitudeError);
         }
 
         public void UpdateFromGbs(Nmea.NmeaStringGbs gbs)
         {
-            UpdateErrors(gbs.LatitudeError, gbs.LongitudeError, gbs.AltitudeError);
+            UpdateErrors(gbs.LatitudeError, gbs.LongitudeError);
         }
 
         public void UpdateFromRre(Nmea.NmeaStringRre rre)
         {
             HorizontalError = rre.HorizontalError;
-            VerticalError = rre.VerticalError;
         }
 
-        private void UpdateErrors(double? latitude, double? longitude, double? altitude)
+        private void UpdateErrors(double? latitude, double? longitude)
         {
-            LatitudeError = latitude;
-            LongitudeError = longitude;
-            AltitudeError = altitude;
             HorizontalError = latitude.HasValue && longitude.HasValue
                 ? Math.Sqrt(latitude.Value * latitude.Value + longitude.Value * longitude.Value)
                 : (double?)null;
-            VerticalError = altitude;
         }
     }
 }
