@@ -9,7 +9,6 @@ namespace GARRINIX.Devices
 {
     public interface IGnssReceiver : INmeaGnssDevice, IConfigurationManager
     {
-        event EventHandler<int> BaudRateChanged;
         event EventHandler<ReceiverCommand> CommandTimeout;
         event EventHandler<GnssProcessedDataEventArgs> DataProcessed;
 
@@ -31,16 +30,10 @@ namespace GARRINIX.Devices
     public interface IGnssReceiverHost
     {
         event EventHandler CurrentGnssDeviceChanged;
-        event EventHandler<GnssDeviceErrorEventArgs> ReceiverError;
 
         IGnssReceiver Current { get; }
 
-        bool Connect<T>(IGnssDataProvider provider) where T : IGnssReceiver;
-        bool DetectReceiverType(string receiverTypeHint = null);
         IGnssReceiver DetectReceiverType(IGnssDataProvider provider, bool leaveEnabled = false, string receiverTypeHint = null);
         IList<DetectionResult> GetDetectionResults(IGnssDataProvider dataProvider);
-        void RegisterReceiver<T>() where T : GnssReceiver;
-        void RegisterReceiver<T>(bool appendToEnd) where T : GnssReceiver;
-        void UpdateDataProvider(IGnssDataProvider dataProvider);
     }
 }
