@@ -36,8 +36,6 @@ namespace GARRINIX.Devices.Configurations
 
 		public string DisplayName { get; set; }
 
-		public ExpandableBehavior ExpandableBehavior { get; set; }
-
 		#region Identifier (Key)
 		public int GroupKey { get; }
 		#endregion
