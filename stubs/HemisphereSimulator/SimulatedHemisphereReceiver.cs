@@ -36,7 +36,6 @@ namespace HemisphereSimulator
     public class SimulatedHemisphereReceiver : IGnssDataProvider, IDisposable
     {
         private readonly BlockingCollection<byte[]> _output = new BlockingCollection<byte[]>();
-        private readonly object _gate = new object();
         private Thread _worker;
         private volatile bool _enabled;
         private DateTime _clock = DateTime.UtcNow;
@@ -62,7 +61,6 @@ namespace HemisphereSimulator
         // What the commands set, by setting name (e.g. "JASC,GPGGA" -> "1", "JMASK" -> "5").
         public ConcurrentDictionary<string, string> Settings { get; } = new ConcurrentDictionary<string, string>();
         public List<string> CommandsReceived { get; } = new List<string>();
-        public List<byte> CorrectionBytes { get; } = new List<byte>();
 
         public bool IsEnabled => _enabled;
 
@@ -99,10 +97,7 @@ namespace HemisphereSimulator
             var text = Encoding.ASCII.GetString(data);
             if (!text.StartsWith("$J"))
             {
-                lock (CorrectionBytes)
-                {
-                    CorrectionBytes.AddRange(data);
-                }
+                // RTCM corrections: taken and dropped.
                 return;
             }
             foreach (var line in text.Split(new[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries))
@@ -292,37 +287,34 @@ namespace HemisphereSimulator
         /// </summary>
         private string Epoch()
         {
-            lock (_gate)
+            var inv = CultureInfo.InvariantCulture;
+            var time = _clock.ToString("HHmmss.ff", inv);
+            var lat = Nmea(Latitude, 2) + "," + (Latitude < 0 ? "S" : "N");
+            var lon = Nmea(Longitude, 3) + "," + (Longitude < 0 ? "W" : "E");
+            var sats = Satellites.ToList();
+            var text = new StringBuilder();
+            text.Append(Sentence(string.Format(inv, "GNGGA,{0},{1},{2},{3},{4:00},0.9,{5:0.000},M,47.0,M,{6},{7}", time, lat, lon, FixQuality,
+                sats.Count(s => s.Used), Altitude, FixQuality >= 2 ? "1.0" : "", FixQuality >= 2 ? "0100" : "")));
+            text.Append(Sentence(string.Format(inv, "GNRMC,{0},{1},{2},{3},0.02,12.5,{4},,,{5}", time, FixQuality > 0 ? "A" : "V", lat, lon,
+                _clock.ToString("ddMMyy", inv), FixQuality >= 4 ? "R" : FixQuality >= 2 ? "D" : "A")));
+            text.Append(Sentence("GNVTG,12.5,T,10.1,M,0.02,N,0.04,K,A"));
+            foreach (var group in sats.GroupBy(s => s.Talker))
             {
-                var inv = CultureInfo.InvariantCulture;
-                var time = _clock.ToString("HHmmss.ff", inv);
-                var lat = Nmea(Latitude, 2) + "," + (Latitude < 0 ? "S" : "N");
-                var lon = Nmea(Longitude, 3) + "," + (Longitude < 0 ? "W" : "E");
-                var sats = Satellites.ToList();
-                var text = new StringBuilder();
-                text.Append(Sentence(string.Format(inv, "GNGGA,{0},{1},{2},{3},{4:00},0.9,{5:0.000},M,47.0,M,{6},{7}", time, lat, lon, FixQuality,
-                    sats.Count(s => s.Used), Altitude, FixQuality >= 2 ? "1.0" : "", FixQuality >= 2 ? "0100" : "")));
-                text.Append(Sentence(string.Format(inv, "GNRMC,{0},{1},{2},{3},0.02,12.5,{4},,,{5}", time, FixQuality > 0 ? "A" : "V", lat, lon,
-                    _clock.ToString("ddMMyy", inv), FixQuality >= 4 ? "R" : FixQuality >= 2 ? "D" : "A")));
-                text.Append(Sentence("GNVTG,12.5,T,10.1,M,0.02,N,0.04,K,A"));
-                foreach (var group in sats.GroupBy(s => s.Talker))
+                var used = group.Where(s => s.Used).Select(s => s.Prn.ToString(inv)).Concat(Enumerable.Repeat("", 12)).Take(12);
+                text.Append(Sentence("GNGSA,A," + (FixQuality > 0 ? "3" : "1") + "," + string.Join(",", used) + ",1.6,0.9,1.3"));
+                var list = group.ToList();
+                var count = (list.Count + 3) / 4;
+                for (var i = 0; i < count; i++)
                 {
-                    var used = group.Where(s => s.Used).Select(s => s.Prn.ToString(inv)).Concat(Enumerable.Repeat("", 12)).Take(12);
-                    text.Append(Sentence("GNGSA,A," + (FixQuality > 0 ? "3" : "1") + "," + string.Join(",", used) + ",1.6,0.9,1.3"));
-                    var list = group.ToList();
-                    var count = (list.Count + 3) / 4;
-                    for (var i = 0; i < count; i++)
+                    var body = string.Format(inv, "{0}GSV,{1},{2},{3:00}", group.Key, count, i + 1, list.Count);
+                    foreach (var s in list.Skip(i * 4).Take(4))
                     {
-                        var body = string.Format(inv, "{0}GSV,{1},{2},{3:00}", group.Key, count, i + 1, list.Count);
-                        foreach (var s in list.Skip(i * 4).Take(4))
-                        {
-                            body += string.Format(inv, ",{0:00},{1:00},{2:000},{3:00}", s.Prn, s.Elevation, s.Azimuth, s.Snr);
-                        }
-                        text.Append(Sentence(body));
+                        body += string.Format(inv, ",{0:00},{1:00},{2:000},{3:00}", s.Prn, s.Elevation, s.Azimuth, s.Snr);
                     }
+                    text.Append(Sentence(body));
                 }
-                return text.ToString();
             }
+            return text.ToString();
         }
     }
 }
