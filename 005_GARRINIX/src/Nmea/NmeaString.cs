@@ -134,11 +134,11 @@ namespace GARRINIX.Nmea
         {
             result = null;
             bool whiteListed;
-            if (!IsNmeaString(raw?.Trim(), out whiteListed))
+            raw = raw?.Trim();
+            if (!IsNmeaString(raw, out whiteListed))
             {
                 return false;
             }
-            raw = raw.Trim();
             var star = raw.LastIndexOf('*');
             if (!ignoreChecksum && !whiteListed && !HasValidChecksum(raw))
             {
