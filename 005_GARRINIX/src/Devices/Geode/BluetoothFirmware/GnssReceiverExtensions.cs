@@ -59,7 +59,7 @@ namespace GARRINIX.Devices.Geode.BluetoothFirmware
 
         /// <summary>
         /// Subscribes to raw data, optionally sends the command, and then reads newline-terminated
-        /// lines until every expected response (or, with anyMatch, one of them) has matched one or the timeout expires. A timeout
+        /// lines until every expected response has matched one or the timeout expires. A timeout
         /// throws TimeoutException. With no expected responses it only sends the command and
         /// returns an empty dictionary. Keys of the result are the expected strings as passed, and
         /// values are the whole matching line.
