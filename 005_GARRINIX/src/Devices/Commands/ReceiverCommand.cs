@@ -41,7 +41,7 @@ namespace GARRINIX.Devices.Commands
 
         public string AsciiCommand { get; private set; }
 
-        public string CommandId { get; protected set; }
+        public string CommandId { get; }
 
         public TimeSpan Elapsed => _stopwatch.Elapsed;
 
