@@ -46,13 +46,12 @@ namespace GARRINIX.Nmea
     }
 
     /// <summary>
-    /// RMC: date and time, status, position, speed over ground (knots) and course. Its date
+    /// RMC: date and time, position, speed over ground (knots) and course. Its date
     /// becomes the date basis of all sentences.
     /// </summary>
     public class NmeaStringRmc : NmeaString, ITimedSentence
     {
         public DateTime? UtcTime { get; private set; }
-        public string Status { get; private set; }
         public string Latitude { get; private set; }
         public string NorthSouthIndicator { get; private set; }
         public string Longitude { get; private set; }
@@ -72,7 +71,6 @@ namespace GARRINIX.Nmea
                 SetDateBasis(date);
             }
             UtcTime = Time(0);
-            Status = Field(1);
             Latitude = Field(2);
             NorthSouthIndicator = Field(3);
             Longitude = Field(4);
@@ -353,10 +351,7 @@ namespace GARRINIX.Nmea
         public int? WeekNumber { get; private set; }
         public double? FrequencyMHz { get; private set; }
         public bool DspLocked { get; private set; }
-        public string BitErrorRate { get; private set; }
         public double? Agc { get; private set; }
-        public string DiffStatus { get; private set; }
-        public string NavCondition { get; private set; }
 
         protected override bool OnParse()
         {
@@ -368,10 +363,7 @@ namespace GARRINIX.Nmea
             WeekNumber = Int(1);
             FrequencyMHz = Double(2);
             DspLocked = Field(3) == "1";
-            BitErrorRate = Field(4);
             Agc = Double(5);
-            DiffStatus = Field(10);
-            NavCondition = Field(11);
             return true;
         }
     }
