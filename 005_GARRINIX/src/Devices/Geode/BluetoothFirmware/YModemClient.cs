@@ -113,7 +113,7 @@ namespace GARRINIX.Devices.Geode.BluetoothFirmware
 
         private void OnDataReceived(object sender, GnssDataReceivedEventArgs e)
         {
-            foreach (var b in e.Data ?? Encoding.ASCII.GetBytes(e.DecodedString ?? string.Empty))
+            foreach (var b in e.Data ?? new byte[0])
             {
                 _received.Add(b);
             }
