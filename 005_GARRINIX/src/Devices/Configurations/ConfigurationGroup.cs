@@ -36,6 +36,8 @@ namespace GARRINIX.Devices.Configurations
 
 		public string DisplayName { get; set; }
 
+		public ExpandableBehavior ExpandableBehavior { get; set; }
+
 		#region Identifier (Key)
 		public int GroupKey { get; }
 		#endregion

@@ -37,12 +37,10 @@ namespace GARRINIX.Devices.Configurations
 			return manager.Container.RemoveConfiguration(configuration);
 		}
 
-		/// <summary>
-		/// The expandable behaviour is not kept: no view here reads it.
-		/// </summary>
 		public static void RegisterGroup(this IConfigurationManager manager, int groupKey, string displayName, int parentKey, ExpandableBehavior expandableBehavior)
 		{
 			manager.Container.RegisterConfigurationGroup(groupKey, displayName, parentKey);
+			manager.Container.GetConfigurationGroup(groupKey).ExpandableBehavior = expandableBehavior;
 		}
 	}
 }
