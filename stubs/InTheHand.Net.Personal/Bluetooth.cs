@@ -1,9 +1,13 @@
 // Stand-in for 32feet.NET (InTheHand.Net.Personal), which no served registry has. There is no
-// Bluetooth radio here: no device is in range, so discovery finds none, pairing and unpairing
-// fail, no service is installed and connecting fails, as they do without a radio. Only the
-// members the project calls.
+// Bluetooth radio here: the devices in range are the ones listed in a state file (see
+// BluetoothRange), which discovery finds, pairing with the right PIN, unpairing and the serial
+// port service change; opening an RFCOMM connection still fails. Only the members the project
+// calls.
 using System;
+using System.Collections.Generic;
 using System.Globalization;
+using System.IO;
+using System.Linq;
 using System.Net.Sockets;
 using InTheHand.Net.Bluetooth;
 using InTheHand.Net.Sockets;
@@ -96,19 +100,111 @@ namespace InTheHand.Net.Bluetooth
     public static class BluetoothSecurity
     {
         /// <summary>
-        /// No device is in range to pair with.
+        /// Pairs a device in range when the PIN is its own (null for a device without one); a
+        /// paired device stays paired.
         /// </summary>
         public static bool PairRequest(BluetoothAddress device, string pin)
         {
-            return false;
+            return BluetoothRange.Update(device, record =>
+            {
+                if (!record.Paired && pin != record.Pin) return false;
+                record.Paired = true;
+                return true;
+            });
         }
 
         /// <summary>
-        /// No device is paired to remove.
+        /// Drops a pairing and the services installed with it; false when the device is not paired.
         /// </summary>
         public static bool RemoveDevice(BluetoothAddress device)
         {
-            return false;
+            return BluetoothRange.Update(device, record =>
+            {
+                if (!record.Paired) return false;
+                record.Paired = record.SerialPort = false;
+                return true;
+            });
+        }
+    }
+
+    /// <summary>
+    /// One device in range as the state file lists it.
+    /// </summary>
+    internal sealed class DeviceRecord
+    {
+        public string Address { get; set; }
+
+        /// <summary>
+        /// Null for a device that pairs without a PIN.
+        /// </summary>
+        public string Pin { get; set; }
+
+        public bool Paired { get; set; }
+
+        public bool SerialPort { get; set; }
+
+        public string Name { get; set; }
+
+        public override string ToString() => string.Join(" ", Address, Pin ?? "-", Paired ? 1 : 0, SerialPort ? 1 : 0, Name);
+    }
+
+    /// <summary>
+    /// The devices in range, kept in the text file $BLUETOOTH_STATE (default "bluetooth.state" in
+    /// the current folder), one a line: address, PIN ("-" for none), paired 0|1, serial port service
+    /// installed 0|1, then the name; e.g. "00A0C9112233 1234 0 0 Geode 12345".
+    /// </summary>
+    internal static class BluetoothRange
+    {
+        private static readonly object Gate = new object();
+
+        private static string StatePath
+        {
+            get
+            {
+                var path = Environment.GetEnvironmentVariable("BLUETOOTH_STATE");
+                return string.IsNullOrEmpty(path) ? "bluetooth.state" : path;
+            }
+        }
+
+        public static List<DeviceRecord> Load()
+        {
+            lock (Gate)
+            {
+                if (!File.Exists(StatePath)) return new List<DeviceRecord>();
+                return File.ReadAllLines(StatePath)
+                    .Select(line => line.Split(new[] { ' ' }, 5))
+                    .Where(fields => fields.Length == 5)
+                    .Select(fields => new DeviceRecord
+                    {
+                        Address = fields[0],
+                        Pin = fields[1] == "-" ? null : fields[1],
+                        Paired = fields[2] == "1",
+                        SerialPort = fields[3] == "1",
+                        Name = fields[4],
+                    })
+                    .ToList();
+            }
+        }
+
+        public static DeviceRecord Find(BluetoothAddress address)
+        {
+            return Load().FirstOrDefault(record => address.Equals(BluetoothAddress.Parse(record.Address)));
+        }
+
+        /// <summary>
+        /// Changes the record of a device in range and saves the file when the change is made;
+        /// false when the device is not in range or the change is refused.
+        /// </summary>
+        public static bool Update(BluetoothAddress address, Func<DeviceRecord, bool> change)
+        {
+            lock (Gate)
+            {
+                var records = Load();
+                var record = records.FirstOrDefault(r => address.Equals(BluetoothAddress.Parse(r.Address)));
+                if (record == null || !change(record)) return false;
+                File.WriteAllLines(StatePath, records.Select(r => r.ToString()));
+                return true;
+            }
         }
     }
 
@@ -128,7 +224,7 @@ namespace InTheHand.Net.Bluetooth
     }
 
     /// <summary>
-    /// Without a radio no pairing asks for authentication, so the handler is never called.
+    /// Pairing takes the PIN given to the request, so the handler is never called.
     /// </summary>
     public sealed class BluetoothWin32Authentication : IDisposable
     {
@@ -144,19 +240,24 @@ namespace InTheHand.Net.Bluetooth
 
 namespace InTheHand.Net.Sockets
 {
+    /// <summary>
+    /// What the state file says of the device when it was made or last refreshed.
+    /// </summary>
     public class BluetoothDeviceInfo
     {
+        private DeviceRecord _record;
+
         public BluetoothDeviceInfo(BluetoothAddress address)
         {
             DeviceAddress = address;
-            DeviceName = address?.ToString();
+            Refresh();
         }
 
         public BluetoothAddress DeviceAddress { get; }
 
-        public string DeviceName { get; }
+        public string DeviceName => _record?.Name ?? DeviceAddress?.ToString();
 
-        public bool Authenticated => false;
+        public bool Authenticated => _record != null && _record.Paired;
 
         public bool Connected => false;
 
@@ -166,21 +267,26 @@ namespace InTheHand.Net.Sockets
 
         public ClassOfDevice ClassOfDevice => new ClassOfDevice(DeviceClass.Miscellaneous);
 
-        public Guid[] InstalledServices => new Guid[0];
+        public Guid[] InstalledServices => _record != null && _record.SerialPort ? new[] { BluetoothService.SerialPort } : new Guid[0];
 
-        /// <summary>
-        /// Nothing to read again: the device is out of range.
-        /// </summary>
         public void Refresh()
         {
+            _record = DeviceAddress == null ? null : BluetoothRange.Find(DeviceAddress);
         }
 
         /// <summary>
-        /// A service can only be installed on a paired device, and none is.
+        /// Only the serial port service is kept; it can only be installed on a paired device.
         /// </summary>
         public void SetServiceState(Guid service, bool state, bool throwOnError)
         {
-            if (state && throwOnError) throw new System.ComponentModel.Win32Exception(1168, "The device is not paired.");
+            var changed = BluetoothRange.Update(DeviceAddress, record =>
+            {
+                if (state && !record.Paired) return false;
+                record.SerialPort = state;
+                return true;
+            });
+            Refresh();
+            if (!changed && throwOnError) throw new System.ComponentModel.Win32Exception(1168, "The device is not paired.");
         }
     }
 
@@ -190,7 +296,7 @@ namespace InTheHand.Net.Sockets
 
         public BluetoothDeviceInfo[] DiscoverDevices()
         {
-            return new BluetoothDeviceInfo[0];
+            return BluetoothRange.Load().Select(record => new BluetoothDeviceInfo(BluetoothAddress.Parse(record.Address))).ToArray();
         }
 
         /// <summary>

@@ -54,7 +54,9 @@ namespace Geode.Core.IoC
             }, true);
             module.Register<IMenuService, MenuService>(true);
 
+            module.Get<IMenuService>().RegisterMenuItem(_ => Show(new DevicesMessage()), "Devices", "Devices", GeodeIcon.Device);
             module.Get<IMenuService>().RegisterMenuItem(_ => Show(new LocationInfoMessage()), "Location", "Location", GeodeIcon.Location);
+            module.Get<IMenuService>().RegisterMenuItem(_ => Show(new PointsMessage()), "Points", "Points", GeodeIcon.Location);
 
             module.Locator = platform.Locator ?? new ViewModelLocator(module._kernel);
             module.Register(() => (IViewNavigation)module.Locator, true);

@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Threading.Tasks;
 using GARRINIX.Devices;
 
 namespace Geode.Core.Model
@@ -65,15 +67,32 @@ namespace Geode.Core.Model
     }
 
     /// <summary>
-    /// Connects receivers; DeviceManagerBase holds the rest of what a platform's device manager
-    /// does (discovery, pairing, ports).
+    /// Finds, pairs and connects receivers; DeviceManagerBase holds the rest of what a platform's
+    /// device manager does (ports, port virtualization).
     /// </summary>
     public interface IDeviceManager
     {
+        /// <summary>
+        /// Raised during a serial discovery for each device a receiver is detected on.
+        /// </summary>
+        event EventHandler<IConnectedDevice> SerialDeviceDetected;
+
         IGnssReceiverHost ReceiverHost { get; }
+
+        IList<IConnectedDevice> DiscoverSerialDevices();
+
+        Task<IList<IConnectedDevice>> DiscoverBluetoothDevices();
+
+        void AbortPendingDiscoveries();
+
+        bool AreDevicesEqual(IConnectedDevice device1, IConnectedDevice device2);
 
         string ConfigureBluetoothSerialPort(IConnectedDevice device);
 
         ISerialGnssDataProvider OpenConnection(IConnectedDevice device);
+
+        bool Unpair(IConnectedDevice device, bool removePort = false);
+
+        IDeviceInfo Repair(IConnectedDevice device);
     }
 }

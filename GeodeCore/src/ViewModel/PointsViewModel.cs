@@ -6,10 +6,21 @@ using GalaSoft.MvvmLight.Command;
 using Geode.Core.Services;
 using GARRINIX.Devices;
 using GARRINIX.Positioning;
+using Mvvm.Core;
 using Mvvm.Core.ViewModel;
 
 namespace Geode.Core.ViewModel
 {
+    /// <summary>
+    /// Navigation message for the points screen.
+    /// </summary>
+    public class PointsMessage : ScreenChangeMessage<PointsViewModel>
+    {
+        public PointsMessage() : base(ViewContext.CleanOnMain)
+        {
+        }
+    }
+
     /// <summary>
     /// The waypoints marked on this screen; each can be selected, renamed, removed and exported.
     /// </summary>
