@@ -123,8 +123,8 @@ namespace GARRINIX.Devices.Hemisphere
                 FailSilently = true
             };
 
-            // The first try fails silently so a receiver rejecting the default form can be queried
-            // with the explicit "JDIFFX,INCLUDE" text.
+            // The first try fails silently; an unanswered query is sent once more as the explicit
+            // "JDIFFX,INCLUDE" text, and only that try reports its failure.
             var deviceCommandResult = receiver.SendCommand(signalIncludeCommand, true);
 
             if (!deviceCommandResult.CompletedSuccessfully)

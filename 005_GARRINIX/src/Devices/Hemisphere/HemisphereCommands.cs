@@ -183,7 +183,7 @@ namespace GARRINIX.Devices.Hemisphere
         public static List<CorrectionSourceType> AllSources => GalHasSourcesWithAuto;
 
         public JDiffXCommand(JDiffXCommandTypes type)
-            : base("JDIFFX", "$JDIFFX\r\n")
+            : base("JDIFFX," + type, "$JDIFFX," + type + "\r\n")
         {
         }
 

@@ -27,7 +27,7 @@ internal class NmeaPrecisionConfiguration : ReceiverConfiguration
         // The query command's Decimals holds the parsed reply after it is sent, so the same object
         // is read back afterwards.
         var cmd = HemisphereCommands.NmeaPrecisionQuery;
-        var results = receiver.SendCommand(cmd);
+        var results = receiver.SendCommand(cmd, true);
         if (results.CompletedSuccessfully)
         {
             var parm = Parameters.OfType<NumericConfigurationParameter>().First();

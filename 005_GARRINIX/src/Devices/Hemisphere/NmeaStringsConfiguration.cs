@@ -135,12 +135,12 @@ namespace GARRINIX.Devices.Hemisphere
 
                 switch (item.Message)
                 {
-                    case HemisphereNmeaSentences.Zda:
-                        // ZDA carries no talker prefix and uses its own command, so it skips the
+                    case HemisphereNmeaSentences.D1:
+                        // D1 carries no talker prefix and uses its own command, so it skips the
                         // GP command at the end of the loop.
-                        var zdaCommand = new JascD1Command(ReceiverUpdateRates.One);
+                        var d1Command = new JascD1Command(ReceiverUpdateRates.One);
 
-                        InvalidateString(zdaCommand, hemisphere, item, enabled);
+                        InvalidateString(d1Command, hemisphere, item, enabled);
 
                         continue;
                     case HemisphereNmeaSentences.Gsv:

@@ -91,7 +91,7 @@ namespace GARRINIX.Devices.Hemisphere
             // The talker is inferred from the receiver's included signal list, because no talker
             // setting is read back directly.
             var command = JSignalCommand.IncludeQuery();
-            var result = hemisphereReceiver.SendCommand(command);
+            var result = hemisphereReceiver.SendCommand(command, true);
 
             if (!result.CompletedSuccessfully)
             {

@@ -79,7 +79,7 @@ namespace GARRINIX.Devices.Hemisphere
                 {
                     foreach (var port in PortEnumExtensions.PortList)
                     {
-                        JascCommand gsv = new JascCommand(constellation, "GSV");
+                        JascCommand gsv = new JascCommand(constellation + "GSV", ReceiverUpdateRates.Zero);
                         gsv.ForPort(port);
                         receiver.SendCommand(gsv);
                     }
@@ -138,7 +138,7 @@ namespace GARRINIX.Devices.Hemisphere
 
                     // The legacy variant of each sentence is sent without a GN prefix, so the GN
                     // form above takes its place on each port.
-                    JascCommand disable = new JascCommand(sentence);
+                    JascCommand disable = new JascCommand("GP" + sentence.ToString().ToUpperInvariant(), ReceiverUpdateRates.Zero);
                     disable.ForPort(port);
                     receiver.SendCommand(disable);
                 }
@@ -208,7 +208,7 @@ namespace GARRINIX.Devices.Hemisphere
             int? currentAge = jshowCommand.Response.GetAge();
             if (currentAge != jAgeDefault)
             {
-                receiver.SendCommand(new ReceiverCommand("JAGE", string.Format("$JAGE,{0}", jAgeDefault), "$>\r\n"));
+                receiver.SendCommand(new ReceiverCommand("JAGE", string.Format("$JAGE,{0}\r\n", jAgeDefault), "$>\r\n"));
             }
             else
             {
@@ -332,7 +332,7 @@ namespace GARRINIX.Devices.Hemisphere
                     // FailSilently stops a receiver still booting from surfacing an error; only a
                     // completed response ends the wait.
                     jtCommand.FailSilently = true;
-                    var results = hemisphere.SendCommand(jtCommand);
+                    var results = hemisphere.SendCommand(jtCommand, true);
                     return results.CompletedSuccessfully;
                 }
                 catch

@@ -365,6 +365,8 @@ namespace GARRINIX.Devices.Hemisphere
                         return Resources.Rate10Hz;
                     case ReceiverUpdateRates.Twenty:
                         return Resources.Rate20Hz;
+                    case ReceiverUpdateRates.Unspecified:
+                        return type.ToString();
                     default:
                         throw new ArgumentOutOfRangeException(nameof(type), type, null);
                 }
