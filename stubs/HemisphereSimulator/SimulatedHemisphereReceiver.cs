@@ -7,6 +7,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using GARRINIX.Devices;
 using GARRINIX.Nmea;
@@ -35,6 +36,9 @@ namespace HemisphereSimulator
 
     public class SimulatedHemisphereReceiver : IGnssDataProvider, IDisposable
     {
+        // What this port streams at the epoch rate until a $JASC changes it; GSV is streamed for
+        // every constellation while any talker's GSV is on.
+        private static readonly string[] Streamed = { "GNGGA", "GNRMC", "GNVTG", "GNGSA", "GPGSV" };
         private readonly BlockingCollection<byte[]> _output = new BlockingCollection<byte[]>();
         private Thread _worker;
         private volatile bool _enabled;
@@ -55,6 +59,8 @@ namespace HemisphereSimulator
         public string GpsEngine { get; set; } = "DF5r";
         public string Model { get; set; } = "GNS3M";
         public string SerialNumber { get; set; } = "1234-5678";
+        /// <summary>What $JK,SHOW reports: expiry (MM/dd/yyyy), active and downgrade features (hex), max rate (Hz).</summary>
+        public string Subscription { get; set; } = "12/31/2099,1F,0,20";
         /// <summary>When true the receiver sends nothing at all (a dead port).</summary>
         public bool Silent { get; set; }
 
@@ -100,7 +106,9 @@ namespace HemisphereSimulator
                 // RTCM corrections: taken and dropped.
                 return;
             }
-            foreach (var line in text.Split(new[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries))
+            // A command runs once its line ends: text after the last line end is not run.
+            var end = text.LastIndexOf("\r\n", StringComparison.Ordinal);
+            foreach (var line in text.Substring(0, Math.Max(end, 0)).Split(new[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries))
             {
                 lock (CommandsReceived)
                 {
@@ -147,8 +155,14 @@ namespace HemisphereSimulator
                     return $"$>JI,{SerialNumber},1,7,05032019,01/01/2020,12/31/2099,6.4Aa02,1.0\r\n";
                 case "JSHOW":
                     return Jshow();
-                case "JK":
-                    return parts.Length > 1 && parts[1] == "SHOW" ? "$>JK,SHOW,12/31/2099,1F,0,20\r\n" : "$> Subscription Accepted\r\n";
+                case "JK" when parts.Length > 1 && parts[1] == "SHOW":
+                    return "$>JK,SHOW," + Subscription + "\r\n";
+                case "JK" when parts.Length > 1 && Regex.IsMatch(parts[1], "^[0-9]{8}[0-9A-F]{2}[0-9]{2}.{44}$"):
+                    // A code carries what it unlocks in its first 12 characters: expiry (MMddyyyy),
+                    // active features (hex) and max rate (Hz).
+                    var code = parts[1];
+                    Subscription = $"{code.Substring(0, 2)}/{code.Substring(2, 2)}/{code.Substring(4, 4)},{code.Substring(8, 2)},0,{int.Parse(code.Substring(10, 2))}";
+                    return "$> Subscription Accepted\r\n";
                 case "JRELAY":
                     return Relay(parts.Skip(3).ToArray());
                 case "JASC":
@@ -157,15 +171,23 @@ namespace HemisphereSimulator
                     // Output set for another port than this one (PORTA) is held as "OTHER", as JSHOW reports it.
                     var other = parts.Length > 3 && parts[3] != "PORTA" ? ",OTHER" : string.Empty;
                     return Set(name + "," + parts[1] + other, parts.Length > 2 ? parts[2] : string.Empty);
+                case "JDIFFX":
+                    // The correction sources it includes; INCLUDE or EXCLUDE with sources adds or takes them out.
+                    var sources = Settings.GetOrAdd("JDIFFX,INCLUDE", Default("JDIFFX,INCLUDE")).Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
+                    if (parts.Length <= 2)
+                    {
+                        return "$>JDIFFX,INCLUDE," + string.Join(",", sources) + "\r\n";
+                    }
+                    return Set("JDIFFX,INCLUDE", string.Join(",", parts[1] == "INCLUDE" ? sources.Union(parts.Skip(2)) : sources.Except(parts.Skip(2))));
                 case "JDIFF":
                 case "JMASK":
+                case "JAGE":
                 case "JWAASPRN":
                 case "JFREQ":
-                case "JDIFFX":
                 case "JATLAS":
                 case "JSIGNAL":
                     // These hold one value, or one per sub-command ("JATLAS,LIMIT", "JSIGNAL,INCLUDE").
-                    var keyed = name == "JATLAS" || name == "JDIFFX" || name == "JSIGNAL";
+                    var keyed = name == "JATLAS" || name == "JSIGNAL";
                     var fields = keyed ? 2 : 1;
                     var key = string.Join(",", parts.Take(fields));
                     if (parts.Length <= fields)
@@ -183,10 +205,10 @@ namespace HemisphereSimulator
                 case "JSAVE":
                 case "JOFF":
                 case "JPHOENIX":
-                case "JAGE":
                     return Set(command, string.Empty);
                 case "JBAUD":
-                    Settings["JBAUD"] = parts[1];
+                    // Held per port; without a port it is this one's (PORTA).
+                    Settings["JBAUD," + (parts.Length > 2 ? parts[2] : "PORTA")] = parts[1];
                     return "$>" + command + "\r\n";
                 case "JRESET":
                     Settings.Clear();
@@ -202,6 +224,7 @@ namespace HemisphereSimulator
             {
                 case "JDIFF": return "SBAS,SBAS";
                 case "JMASK": return "5";
+                case "JAGE": return "1800";
                 case "JWAASPRN": return "AUTO";
                 case "JFREQ": return "AUTO";
                 case "JATLAS,LIMIT": return "HORI,0.500";
@@ -214,8 +237,13 @@ namespace HemisphereSimulator
         private string Jshow()
         {
             var text = new StringBuilder();
-            text.Append("$>JSHOW,BAUD,115200\r\n$>JSHOW,THISPORT,PORTA\r\n");
-            foreach (var asc in Settings.Where(s => s.Key.StartsWith("JASC,") || s.Key.StartsWith("JBIN,")))
+            text.Append($"$>JSHOW,BAUD,{Settings.GetOrAdd("JBAUD,PORTA", "115200")}\r\n$>JSHOW,THISPORT,PORTA\r\n");
+            Settings.GetOrAdd("JBAUD,PORTB", "19200");
+            foreach (var baud in Settings.Where(s => s.Key.StartsWith("JBAUD,") && s.Key != "JBAUD,PORTA"))
+            {
+                text.Append($"$>JSHOW,BAUD,{baud.Value},{baud.Key.Substring(6)}\r\n");
+            }
+            foreach (var asc in Outputs().Where(o => o.Value != "0"))
             {
                 var key = asc.Key.Split(',');
                 text.Append($"$>JSHOW,{key[0].Substring(1)},{key[1]},{asc.Value}{(key.Length > 2 ? "," + key[2] : string.Empty)}\r\n");
@@ -226,6 +254,16 @@ namespace HemisphereSimulator
                 text.Append($"$>JSHOW,MODE,{mode.Key.Substring(6)}\r\n");
             }
             return text.ToString();
+        }
+
+        /// <summary>
+        /// The $JASC and $JBIN outputs with their rates: the streamed ones, then what the commands set.
+        /// </summary>
+        private IEnumerable<KeyValuePair<string, string>> Outputs()
+        {
+            var rate = (1000 / EpochPeriod.TotalMilliseconds).ToString(CultureInfo.InvariantCulture);
+            return Streamed.Select(s => "JASC," + s).Where(k => !Settings.ContainsKey(k)).Select(k => new KeyValuePair<string, string>(k, rate))
+                .Concat(Settings.Where(s => s.Key.StartsWith("JASC,") || s.Key.StartsWith("JBIN,")));
         }
 
         /// <summary>
@@ -283,27 +321,42 @@ namespace HemisphereSimulator
         }
 
         /// <summary>
-        /// One epoch: GGA, RMC, VTG, then GSA and GSV for each constellation, all from the state.
+        /// One epoch: GGA, RMC, VTG, then GSA and GSV for each constellation, all from the state;
+        /// each only while this port outputs it.
         /// </summary>
         private string Epoch()
         {
+            var outputs = Outputs().Where(o => o.Value != "0" && !o.Key.EndsWith(",OTHER")).Select(o => o.Key).ToList();
+            bool Streams(string sentence) => outputs.Any(k => k.EndsWith(sentence));
             var inv = CultureInfo.InvariantCulture;
             var time = _clock.ToString("HHmmss.ff", inv);
             var lat = Nmea(Latitude, 2) + "," + (Latitude < 0 ? "S" : "N");
             var lon = Nmea(Longitude, 3) + "," + (Longitude < 0 ? "W" : "E");
             var sats = Satellites.ToList();
             var text = new StringBuilder();
-            text.Append(Sentence(string.Format(inv, "GNGGA,{0},{1},{2},{3},{4:00},0.9,{5:0.000},M,47.0,M,{6},{7}", time, lat, lon, FixQuality,
-                sats.Count(s => s.Used), Altitude, FixQuality >= 2 ? "1.0" : "", FixQuality >= 2 ? "0100" : "")));
-            text.Append(Sentence(string.Format(inv, "GNRMC,{0},{1},{2},{3},0.02,12.5,{4},,,{5}", time, FixQuality > 0 ? "A" : "V", lat, lon,
-                _clock.ToString("ddMMyy", inv), FixQuality >= 4 ? "R" : FixQuality >= 2 ? "D" : "A")));
-            text.Append(Sentence("GNVTG,12.5,T,10.1,M,0.02,N,0.04,K,A"));
+            if (Streams("GGA"))
+            {
+                text.Append(Sentence(string.Format(inv, "GNGGA,{0},{1},{2},{3},{4:00},0.9,{5:0.000},M,47.0,M,{6},{7}", time, lat, lon, FixQuality,
+                    sats.Count(s => s.Used), Altitude, FixQuality >= 2 ? "1.0" : "", FixQuality >= 2 ? "0100" : "")));
+            }
+            if (Streams("RMC"))
+            {
+                text.Append(Sentence(string.Format(inv, "GNRMC,{0},{1},{2},{3},0.02,12.5,{4},,,{5}", time, FixQuality > 0 ? "A" : "V", lat, lon,
+                    _clock.ToString("ddMMyy", inv), FixQuality >= 4 ? "R" : FixQuality >= 2 ? "D" : "A")));
+            }
+            if (Streams("VTG"))
+            {
+                text.Append(Sentence("GNVTG,12.5,T,10.1,M,0.02,N,0.04,K,A"));
+            }
             foreach (var group in sats.GroupBy(s => s.Talker))
             {
                 var used = group.Where(s => s.Used).Select(s => s.Prn.ToString(inv)).Concat(Enumerable.Repeat("", 12)).Take(12);
-                text.Append(Sentence("GNGSA,A," + (FixQuality > 0 ? "3" : "1") + "," + string.Join(",", used) + ",1.6,0.9,1.3"));
+                if (Streams("GSA"))
+                {
+                    text.Append(Sentence("GNGSA,A," + (FixQuality > 0 ? "3" : "1") + "," + string.Join(",", used) + ",1.6,0.9,1.3"));
+                }
                 var list = group.ToList();
-                var count = (list.Count + 3) / 4;
+                var count = Streams("GSV") ? (list.Count + 3) / 4 : 0;
                 for (var i = 0; i < count; i++)
                 {
                     var body = string.Format(inv, "{0}GSV,{1},{2},{3:00}", group.Key, count, i + 1, list.Count);

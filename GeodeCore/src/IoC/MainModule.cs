@@ -55,6 +55,7 @@ namespace Geode.Core.IoC
             module.Register<IMenuService, MenuService>(true);
 
             module.Get<IMenuService>().RegisterMenuItem(_ => Show(new LocationInfoMessage()), "Location", "Location", GeodeIcon.Location);
+            module.Get<IMenuService>().RegisterMenuItem(_ => Show(new ConfigurationMessage()), "Configuration", "Configuration", GeodeIcon.Device);
 
             module.Locator = platform.Locator ?? new ViewModelLocator(module._kernel);
             module.Register(() => (IViewNavigation)module.Locator, true);
