@@ -171,12 +171,13 @@ namespace HemisphereSimulator
                     // Output set for another port than this one (PORTA) is held as "OTHER", as JSHOW reports it.
                     var other = parts.Length > 3 && parts[3] != "PORTA" ? ",OTHER" : string.Empty;
                     return Set(name + "," + parts[1] + other, parts.Length > 2 ? parts[2] : string.Empty);
-                case "JDIFFX":
-                    // The correction sources it includes; INCLUDE or EXCLUDE with sources adds or takes them out.
+                case "JDIFFX" when parts.Length > 1:
+                    // The correction sources it includes: the INCLUDE query lists them, INCLUDE or
+                    // EXCLUDE with sources adds or takes them out.
                     var sources = Settings.GetOrAdd("JDIFFX,INCLUDE", Default("JDIFFX,INCLUDE")).Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
-                    if (parts.Length <= 2)
+                    if (parts.Length == 2)
                     {
-                        return "$>JDIFFX,INCLUDE," + string.Join(",", sources) + "\r\n";
+                        return parts[1] == "INCLUDE" ? "$>JDIFFX,INCLUDE," + string.Join(",", sources) + "\r\n" : null;
                     }
                     return Set("JDIFFX,INCLUDE", string.Join(",", parts[1] == "INCLUDE" ? sources.Union(parts.Skip(2)) : sources.Except(parts.Skip(2))));
                 case "JDIFF":

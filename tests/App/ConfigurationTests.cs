@@ -1,0 +1,224 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Geode.Core;
+using Geode.Core.IoC;
+using Geode.Core.Model;
+using Geode.Core.ViewModel;
+using Geode.WPF;
+using GARRINIX.Devices;
+using GARRINIX.Devices.Configurations;
+using GARRINIX.Devices.Hemisphere;
+using GARRINIX.Nmea;
+using HemisphereSimulator;
+using LorroMex;
+using LorroMex.Logging;
+using Mvvm.Core.Notification;
+using Xunit;
+
+namespace Tests.App
+{
+    /// <summary>
+    /// The Configuration screen with the simulated receiver connected as the app connects it.
+    /// </summary>
+    public class ConfigurationTests
+    {
+        // Page keys as HemisphereReceiver registers them.
+        private const int Sentences = 1, UpdateRate = 2, MaskAngle = 4, Mode = 5, Reset = 7, Sbas = 8, Talker = 9, Precision = 10,
+            Subscriptions = 12, ApplyCode = 13, Corrections = 14;
+
+        private static void WaitUntil(Func<bool> condition)
+        {
+            var end = DateTime.UtcNow.AddSeconds(10);
+            while (!condition())
+            {
+                Assert.True(DateTime.UtcNow < end, "condition not met in time");
+                Thread.Sleep(50);
+            }
+        }
+
+        /// <summary>
+        /// Runs the body with the receiver connected and the screen made, and the notifications sent
+        /// meanwhile collected.
+        /// </summary>
+        private static void WithScreen(SimulatedHemisphereReceiver sim, Action<ConfigurationViewModel, List<NotificationRequest>> body)
+        {
+            var notifications = new List<NotificationRequest>();
+            EventHandler<NotificationRequest> onNotification = (_, n) => notifications.Add(n);
+            NotificationHub.NotificationSent += onNotification;
+            try
+            {
+                using (var module = MainModule.Initialize(new AppTests.Platform(Directory.CreateTempSubdirectory("geode-config-").FullName, new AppTests.SimulatorPort(sim))))
+                {
+                    module.Register(() => new LocationDriverConfigurator(module.Get<IGnssReceiverHost>(), module.Get<VirtualPortDriverConfigurator>(), module.Get<AppSettings>(), module.Get<ILogger>()), true);
+                    module.Register(() => new VirtualPortDriverConfigurator(module.Get<ILogger>()), true);
+                    module.Get<IDeviceManager>().OpenConnection(new SerialConnectedDevice("COM5", null, null, new DebugLogger()));
+                    body((ConfigurationViewModel)module.Get(typeof(ConfigurationViewModel)), notifications);
+                }
+            }
+            finally
+            {
+                NotificationHub.NotificationSent -= onNotification;
+                sim.Dispose();
+            }
+        }
+
+        private static ConfigurationPageViewModel Open(ConfigurationViewModel screen, int key)
+        {
+            var page = screen.Pages.First(p => p.Configuration.Key == key);
+            screen.SelectedPage = page;
+            WaitUntil(() => !screen.IsBusy);
+            return page;
+        }
+
+        private static void Save(ConfigurationViewModel screen)
+        {
+            screen.SaveCommand.Execute(null);
+            WaitUntil(() => !screen.IsBusy);
+        }
+
+        private static T Parameter<T>(ConfigurationPageViewModel page) => page.Configuration.Parameters.OfType<T>().First();
+
+        private static object Selected(ConfigurationPageViewModel page) => Parameter<PickListConfigurationParameter>(page).SelectedItem?.Item;
+
+        private static void Select(ConfigurationPageViewModel page, object item)
+        {
+            var pickList = Parameter<PickListConfigurationParameter>(page);
+            pickList.SelectedItem = pickList.AvailableItems.First(i => i.Item.Equals(item));
+        }
+
+        private static string Signals(IEnumerable<JSignalCommand.JSignals> signals) => string.Join(",", signals).ToUpperInvariant();
+
+        private static int Saves(SimulatedHemisphereReceiver sim)
+        {
+            lock (sim.CommandsReceived) return sim.CommandsReceived.Count(c => c == "$JSAVE");
+        }
+
+        [Fact]
+        public void Screen_ReadsThePagesFromTheReceiver_AndSavesTheChangedOnesToIt()
+        {
+            var sim = new SimulatedHemisphereReceiver();
+            sim.Settings["JSIGNAL,INCLUDE"] = Signals(JSignalConfigurations.Gns3mGpsSignals);
+            sim.Settings["JASC,GNVTG"] = "0";
+            sim.Settings["JNMEA,PRECISION"] = "6";
+            sim.Settings["JMASK"] = "12";
+            sim.Settings["JDIFFX,INCLUDE"] = "SBAS";
+            sim.Settings["JWAASPRN"] = "136,123,126";
+            sim.Settings["JMODE,SURETRACK"] = "YES";
+            WithScreen(sim, (screen, _) =>
+            {
+                var talker = Open(screen, Talker);
+                Assert.Equal(NmeaTalker.Gp, Selected(talker));
+                var sentences = Open(screen, Sentences);
+                Assert.Equal(new[] { HemisphereNmeaSentences.Gga, HemisphereNmeaSentences.Gsa, HemisphereNmeaSentences.Gsv, HemisphereNmeaSentences.Rmc },
+                    sentences.Configuration.Parameters.OfType<HemisphereNmeaSentenceParameter>().Where(p => p.IsChecked).Select(p => p.Message));
+                var updateRate = Open(screen, UpdateRate);
+                Assert.Equal(ReceiverUpdateRates.Five, Selected(updateRate));
+                var precision = Open(screen, Precision);
+                Assert.Equal(6, Parameter<NumericConfigurationParameter>(precision).Value);
+                var mask = Open(screen, MaskAngle);
+                Assert.Equal(12, Parameter<NumericConfigurationParameter>(mask).Value);
+                var corrections = Open(screen, Corrections);
+                Assert.Equal(CorrectionOption.SBAS, Selected(corrections));
+                lock (sim.CommandsReceived) Assert.DoesNotContain("$JDIFFX", sim.CommandsReceived);
+                var sbas = Open(screen, Sbas);
+                Assert.Equal(SBAS.EGNOS, Selected(sbas));
+                var mode = Open(screen, Mode);
+                Assert.Equal(new[] { JMode.SureTrack }, mode.Configuration.Parameters.OfType<JModeParameter>().Where(p => p.IsChecked).Select(p => p.Value));
+                var applyCode = Open(screen, ApplyCode);
+
+                Select(talker, NmeaTalker.Gn);
+                sentences.Configuration.Parameters.OfType<HemisphereNmeaSentenceParameter>().First(p => p.Message == HemisphereNmeaSentences.Zda).IsChecked = true;
+                sentences.Configuration.Parameters.OfType<HemisphereNmeaSentenceParameter>().First(p => p.Message == HemisphereNmeaSentences.Gsv).IsChecked = false;
+                Select(updateRate, ReceiverUpdateRates.Two);
+                Parameter<NumericConfigurationParameter>(precision).Value = 7;
+                Parameter<NumericConfigurationParameter>(mask).Value = 20;
+                Select(corrections, CorrectionOption.NTRIP);
+                Select(sbas, SBAS.WAAS);
+                mode.Configuration.Parameters.OfType<JModeParameter>().First(p => p.Value == JMode.SureTrack).IsChecked = false;
+                mode.Configuration.Parameters.OfType<JModeParameter>().First(p => p.Value == JMode.Tunnel).IsChecked = true;
+                // A code unlocks what its first 12 characters say in the simulator: expiry, features, rate.
+                Parameter<StringConfigurationParameter>(applyCode).Value = "06302031" + "0B" + "10" + new string('7', 44);
+                Save(screen);
+
+                Assert.Equal(Signals(JSignalConfigurations.Gns3mCombinedSignals), sim.Settings["JSIGNAL,INCLUDE"]);
+                Assert.Equal("2", sim.Settings["JASC,GNZDA"]);
+                Assert.Equal("0", sim.Settings["JASC,GPGSV"]);
+                Assert.Equal("2", sim.Settings["JASC,GNGGA"]);
+                Assert.Equal("7", sim.Settings["JNMEA,PRECISION"]);
+                Assert.Equal("20", sim.Settings["JMASK"]);
+                Assert.Equal("RTCM3,CMR,ROX", sim.Settings["JDIFFX,INCLUDE"]);
+                Assert.Equal("131,135,133", sim.Settings["JWAASPRN"]);
+                Assert.Equal("NO", sim.Settings["JMODE,SURETRACK"]);
+                Assert.Equal("YES", sim.Settings["JMODE,TUNNEL"]);
+                Assert.Equal("06/30/2031,0B,0,10", sim.Subscription);
+                Assert.Equal(1, Saves(sim));
+
+                // The saved pages, and the subscriptions the code changed, are read again.
+                Assert.False(sentences.Configuration.Parameters.OfType<HemisphereNmeaSentenceParameter>().First(p => p.Message == HemisphereNmeaSentences.Gsv).IsChecked);
+                Assert.Equal(CorrectionOption.NTRIP, Selected(corrections));
+                Assert.Contains("2031", screen.Pages.First(p => p.Configuration.Key == Subscriptions).Configuration.Parameters.OfType<DisplayTextConfigurationParameter>().ElementAt(1).DisplayText);
+                Assert.Empty(Parameter<StringConfigurationParameter>(applyCode).Value);
+
+                // Nothing changed since: nothing is sent, not even $JSAVE.
+                Save(screen);
+                Assert.Equal(1, Saves(sim));
+            });
+        }
+
+        [Fact]
+        public void Reset_LeavesTheGsvSentencesOff()
+        {
+            var sim = new SimulatedHemisphereReceiver();
+            WithScreen(sim, (screen, notifications) =>
+            {
+                var reset = Open(screen, Reset);
+                notifications.Clear();
+
+                // The button asks first; its first choice is the soft reset.
+                screen.ButtonCommand.Execute(Parameter<ButtonConfigurationParameter>(reset));
+                Assert.Equal(3, Assert.Single(notifications).Actions.Count);
+                notifications[0].Actions[0].Action();
+                WaitUntil(() => !screen.IsBusy);
+
+                Assert.True(Saves(sim) > 0);
+                Assert.Equal("2700", sim.Settings["JAGE"]);
+                var sentences = Open(screen, Sentences);
+                Assert.False(sentences.Configuration.Parameters.OfType<HemisphereNmeaSentenceParameter>().First(p => p.Message == HemisphereNmeaSentences.Gsv).IsChecked);
+                Assert.True(sentences.Configuration.Parameters.OfType<HemisphereNmeaSentenceParameter>().First(p => p.Message == HemisphereNmeaSentences.Gga).IsChecked);
+            });
+        }
+
+        [Fact]
+        public void ValuesAPageRefuses_LeaveTheReceiverUnchanged()
+        {
+            // No ATLAS subscription.
+            var sim = new SimulatedHemisphereReceiver { Subscription = "12/31/2099,18,0,20" };
+            WithScreen(sim, (screen, notifications) =>
+            {
+                Open(screen, Subscriptions);
+
+                // A code of the wrong length is not valid: nothing is sent.
+                var applyCode = Open(screen, ApplyCode);
+                notifications.Clear();
+                Parameter<StringConfigurationParameter>(applyCode).Value = "1234";
+                Save(screen);
+                Assert.Equal(NotificationSeverity.Warning, Assert.Single(notifications).Severity);
+                lock (sim.CommandsReceived) Assert.DoesNotContain(sim.CommandsReceived, c => c.StartsWith("$JK,1234"));
+                Parameter<StringConfigurationParameter>(applyCode).Value = string.Empty;
+
+                // ATLAS is refused without its subscription, before anything is sent.
+                var corrections = Open(screen, Corrections);
+                var sources = sim.Settings["JDIFFX,INCLUDE"];
+                Select(corrections, CorrectionOption.ATLAS);
+                Save(screen);
+                Assert.Equal(2, notifications.Count);
+                Assert.Contains("ATLAS", notifications[1].Title);
+                Assert.Equal(sources, sim.Settings["JDIFFX,INCLUDE"]);
+                Assert.Equal(0, Saves(sim));
+            });
+        }
+    }
+}
