@@ -56,6 +56,7 @@ namespace Geode.Core.IoC
 
             module.Get<IMenuService>().RegisterMenuItem(_ => Show(new DevicesMessage()), "Devices", "Devices", GeodeIcon.Device);
             module.Get<IMenuService>().RegisterMenuItem(_ => Show(new LocationInfoMessage()), "Location", "Location", GeodeIcon.Location);
+            module.Get<IMenuService>().RegisterMenuItem(_ => Show(new ConfigurationMessage()), "Configuration", "Configuration", GeodeIcon.Device);
             module.Get<IMenuService>().RegisterMenuItem(_ => Show(new PointsMessage()), "Points", "Points", GeodeIcon.Location);
 
             module.Locator = platform.Locator ?? new ViewModelLocator(module._kernel);
