@@ -65,7 +65,7 @@ namespace GARRINIX.Devices.Geode.BluetoothFirmware.InstalledFirmware
             if (GpsEngine == GpsEngine.None)
             {
                 var gpsEngineCommand = HemisphereCommands.JtCommand;
-                var result = Receiver.SendCommand(gpsEngineCommand);
+                var result = Receiver.SendCommand(gpsEngineCommand, true);
                 if (result.CompletedSuccessfully)
                 {
                     GpsEngine = gpsEngineCommand.GpsEngine;
@@ -75,7 +75,7 @@ namespace GARRINIX.Devices.Geode.BluetoothFirmware.InstalledFirmware
             if (!IsModelNumberValid())
             {
                 var modelNumberCommand = new ConfigCommand("MODEL", null) { FailSilently = true };
-                var result = Receiver.SendCommand(modelNumberCommand);
+                var result = Receiver.SendCommand(modelNumberCommand, true);
                 if (result.CompletedSuccessfully)
                 {
                     ModelNumber = modelNumberCommand.Value;
@@ -108,7 +108,7 @@ namespace GARRINIX.Devices.Geode.BluetoothFirmware.InstalledFirmware
             }
 
             var command = HemisphereCommands.ReceiverInfo;
-            var result = Receiver.SendCommand(command);
+            var result = Receiver.SendCommand(command, true);
             if (!result.CompletedSuccessfully)
             {
                 return;

@@ -41,7 +41,7 @@ namespace GARRINIX.Devices.Geode.BluetoothFirmware.InstalledFirmware
             for (int i = 1; i <= maxAttempts; i++)
             {
                 var command = new BuildCommand { FailSilently = true };
-                var result = receiver.SendCommand(command);
+                var result = receiver.SendCommand(command, true);
                 if (result.CompletedSuccessfully)
                 {
                     return Task.FromResult(command.Version);

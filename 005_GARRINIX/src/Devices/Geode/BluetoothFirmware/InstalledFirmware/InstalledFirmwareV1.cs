@@ -98,7 +98,7 @@ namespace GARRINIX.Devices.Geode.BluetoothFirmware.InstalledFirmware
             if (!_connectedPort.HasValue)
             {
                 var command = HemisphereCommands.Jshow;
-                var result = Receiver.SendCommand(command);
+                var result = Receiver.SendCommand(command, true);
                 if (result.CompletedSuccessfully)
                 {
                     _connectedPort = command.ConnectedPort;

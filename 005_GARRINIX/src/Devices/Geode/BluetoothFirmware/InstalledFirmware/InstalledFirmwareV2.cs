@@ -45,10 +45,10 @@ namespace GARRINIX.Devices.Geode.BluetoothFirmware.InstalledFirmware
 			
 			while (!result && attemptCount <= maxAttemptCount)
 			{
-				receiver.SendCommand(new ConfigCommand("MODEL", modelNumber));
+				receiver.SendCommand(new ConfigCommand("MODEL", modelNumber), true);
 
 				var configCommand = new ConfigCommand("MODEL", null);
-				receiver.SendCommand(configCommand);
+				receiver.SendCommand(configCommand, true);
 				result = configCommand.Value == modelNumber;
 				attemptCount++;
 			}
@@ -65,10 +65,10 @@ namespace GARRINIX.Devices.Geode.BluetoothFirmware.InstalledFirmware
 			int attemptCount = 1;
 			while (!result && attemptCount <= maxAttemptCount)
 			{
-				receiver.SendCommand(new ConfigCommand("SERIAL", serialNumber));
+				receiver.SendCommand(new ConfigCommand("SERIAL", serialNumber), true);
 
 				var configCommand = new ConfigCommand("SERIAL", null);
-				receiver.SendCommand(configCommand);
+				receiver.SendCommand(configCommand, true);
 				result = configCommand.Value == serialNumber;
 				attemptCount++;
 			}
@@ -96,7 +96,7 @@ namespace GARRINIX.Devices.Geode.BluetoothFirmware.InstalledFirmware
 				FailSilently = true
 			};
 
-			if(!Receiver.SendCommand(configCommand).CompletedSuccessfully)
+			if(!Receiver.SendCommand(configCommand, true).CompletedSuccessfully)
 			{
 				return Task.FromResult(false);
 			}
@@ -106,7 +106,7 @@ namespace GARRINIX.Devices.Geode.BluetoothFirmware.InstalledFirmware
 				FailSilently = true
 			};
 
-			if (!Receiver.SendCommand(modelCommand).CompletedSuccessfully)
+			if (!Receiver.SendCommand(modelCommand, true).CompletedSuccessfully)
 			{
 				return Task.FromResult(false);
 			}
@@ -130,7 +130,7 @@ namespace GARRINIX.Devices.Geode.BluetoothFirmware.InstalledFirmware
                     FailSilently = true
                 };
 
-                var deviceResult = Receiver.SendCommand(serialCommand);
+                var deviceResult = Receiver.SendCommand(serialCommand, true);
                 if (deviceResult.CompletedSuccessfully)
                 {
                     this.SerialNumber = serialCommand.Value;
@@ -144,7 +144,7 @@ namespace GARRINIX.Devices.Geode.BluetoothFirmware.InstalledFirmware
                     FailSilently = true
                 };
 
-                var deviceResult = Receiver.SendCommand(hardwareCommand);
+                var deviceResult = Receiver.SendCommand(hardwareCommand, true);
                 if (deviceResult.CompletedSuccessfully)
                 {
                     this.Hardware = hardwareCommand.Value;

@@ -67,7 +67,7 @@ namespace GARRINIX.Devices.Geode.BluetoothFirmware.Installer
             if (!_connectedPort.HasValue)
             {
                 var command = HemisphereCommands.Jshow;
-                var result = Receiver.SendCommand(command);
+                var result = Receiver.SendCommand(command, true);
                 if (result.CompletedSuccessfully)
                 {
                     _connectedPort = command.ConnectedPort;
@@ -180,7 +180,7 @@ namespace GARRINIX.Devices.Geode.BluetoothFirmware.Installer
 
         private void SendCommandAndEnsureSuccess(ReceiverCommand command)
         {
-            var result = Receiver.SendCommand(command);
+            var result = Receiver.SendCommand(command, true);
             if (!result.CompletedSuccessfully)
             {
                 throw new Exception($"Command '{command}' failed: {result.Exception}");
