@@ -39,6 +39,12 @@ namespace HemisphereSimulator
         private Thread _worker;
         private volatile bool _enabled;
         private DateTime _clock = DateTime.UtcNow;
+        private volatile bool _bridged;
+
+        public SimulatedHemisphereReceiver()
+        {
+            BluetoothModule = new SimulatedBluetoothModule(this);
+        }
 
         public event EventHandler<GnssDataReceivedEventArgs> DataReceived;
         public event EventHandler<GnssDeviceErrorEventArgs> Error;
@@ -57,6 +63,9 @@ namespace HemisphereSimulator
         public string SerialNumber { get; set; } = "1234-5678";
         /// <summary>When true the receiver sends nothing at all (a dead port).</summary>
         public bool Silent { get; set; }
+        /// <summary>The receiver's port the app is connected on, as $JSHOW reports it (PORTU: USB).</summary>
+        public string ThisPort { get; set; } = "PORTA";
+        public SimulatedBluetoothModule BluetoothModule { get; }
 
         // What the commands set, by setting name (e.g. "JASC,GPGGA" -> "1", "JMASK" -> "5").
         public ConcurrentDictionary<string, string> Settings { get; } = new ConcurrentDictionary<string, string>();
@@ -97,6 +106,12 @@ namespace HemisphereSimulator
             var text = Encoding.ASCII.GetString(data);
             if (!text.StartsWith("$J"))
             {
+                if (_bridged)
+                {
+                    // $JCONN joined this port to the Bluetooth module's: the bytes are the module's.
+                    Output(BluetoothModule.Receive(data));
+                    return;
+                }
                 // RTCM corrections: taken and dropped.
                 return;
             }
@@ -106,11 +121,15 @@ namespace HemisphereSimulator
                 {
                     CommandsReceived.Add(line);
                 }
-                var reply = Answer(line.Substring(1));
-                if (reply != null && !Silent)
-                {
-                    _output.Add(Encoding.ASCII.GetBytes(reply));
-                }
+                Output(Answer(line.Substring(1)));
+            }
+        }
+
+        private void Output(string reply)
+        {
+            if (reply != null && !Silent)
+            {
+                _output.Add(Encoding.ASCII.GetBytes(reply));
             }
         }
 
@@ -119,7 +138,7 @@ namespace HemisphereSimulator
             return "SIM@115200";
         }
 
-        private static string Sentence(string body)
+        internal static string Sentence(string body)
         {
             return "$" + body + "*" + NmeaString.ComputeChecksum(body) + "\r\n";
         }
@@ -150,12 +169,16 @@ namespace HemisphereSimulator
                 case "JK":
                     return parts.Length > 1 && parts[1] == "SHOW" ? "$>JK,SHOW,12/31/2099,1F,0,20\r\n" : "$> Subscription Accepted\r\n";
                 case "JRELAY":
-                    return Relay(parts.Skip(3).ToArray());
+                    return BluetoothModule.Receive(Encoding.ASCII.GetBytes(string.Join(",", parts.Skip(2)) + "\r\n"));
+                case "JCONN":
+                    // $JCONN,<port>,<port> joins this port to the Bluetooth module's (A) until $JCONN,X.
+                    _bridged = parts.Length == 3 && parts.Skip(1).Any(p => p.EndsWith("A")) && parts.Skip(1).Any(p => ThisPort.EndsWith(p));
+                    return "$>\r\n";
                 case "JASC":
                 case "JBIN":
                 case "JMODE":
-                    // Output set for another port than this one (PORTA) is held as "OTHER", as JSHOW reports it.
-                    var other = parts.Length > 3 && parts[3] != "PORTA" ? ",OTHER" : string.Empty;
+                    // Output set for another port than this one is held as "OTHER", as JSHOW reports it.
+                    var other = parts.Length > 3 && parts[3] != ThisPort ? ",OTHER" : string.Empty;
                     return Set(name + "," + parts[1] + other, parts.Length > 2 ? parts[2] : string.Empty);
                 case "JDIFF":
                 case "JMASK":
@@ -214,7 +237,7 @@ namespace HemisphereSimulator
         private string Jshow()
         {
             var text = new StringBuilder();
-            text.Append("$>JSHOW,BAUD,115200\r\n$>JSHOW,THISPORT,PORTA\r\n");
+            text.Append("$>JSHOW,BAUD,115200\r\n$>JSHOW,THISPORT," + ThisPort + "\r\n");
             foreach (var asc in Settings.Where(s => s.Key.StartsWith("JASC,") || s.Key.StartsWith("JBIN,")))
             {
                 var key = asc.Key.Split(',');
@@ -226,32 +249,6 @@ namespace HemisphereSimulator
                 text.Append($"$>JSHOW,MODE,{mode.Key.Substring(6)}\r\n");
             }
             return text.ToString();
-        }
-
-        /// <summary>
-        /// $JRELAY,A,$PJSI,...: queries of the Bluetooth module answered as $PJSI sentences.
-        /// </summary>
-        private string Relay(string[] pjsi)
-        {
-            if (pjsi.Length == 0)
-            {
-                return null;
-            }
-            switch (pjsi[0])
-            {
-                case "BUILD":
-                    return Sentence("PJSI,BUILD,2.1.0");
-                case "HWVER":
-                    return Sentence("PJSI,HWVER,BT53H");
-                case "CFG" when pjsi.Length == 2:
-                    var value = pjsi[1] == "MODEL" ? Model : pjsi[1] == "SERIAL" ? SerialNumber : Settings.GetOrAdd("CFG," + pjsi[1], "10");
-                    return Sentence("PJSI,CFG," + pjsi[1] + "," + value);
-                case "CFG":
-                    Settings["CFG," + pjsi[1]] = pjsi[2];
-                    return null;
-                default:
-                    return null;
-            }
         }
 
         private string Set(string key, string value)
@@ -269,7 +266,7 @@ namespace HemisphereSimulator
                 {
                     next += EpochPeriod;
                     _clock += EpochPeriod;
-                    if (!Silent)
+                    if (!Silent && !_bridged)
                     {
                         _output.Add(Encoding.ASCII.GetBytes(Epoch()));
                     }
