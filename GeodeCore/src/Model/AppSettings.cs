@@ -35,9 +35,10 @@ namespace Geode.Core.Model
         }
 
         /// <summary>
-        /// The web service that tells a Geode's hardware from its serial number.
+        /// The web service that tells a Geode's hardware from its serial number; by default the
+        /// stand-in (stubs/HardwareInfoService) on this machine.
         /// </summary>
-        public string HardwareInfoServiceUrl { get; set; } = "https://northwindsurveying.example/api/hardware/";
+        public string HardwareInfoServiceUrl { get; set; } = "http://127.0.0.1:5080/hardware/";
 
         /// <summary>
         /// The ids of the location readout's lines, in the order the user put them.

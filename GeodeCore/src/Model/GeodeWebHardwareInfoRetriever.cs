@@ -1,4 +1,5 @@
 using System;
+using System.Net;
 using System.Net.Http;
 using System.Threading.Tasks;
 using GARRINIX.Devices.Geode;
@@ -30,6 +31,11 @@ namespace Geode.Core.Model
             _logger.InfoFormatted("Requesting hardware info for {0}", serial);
             using (var response = await Client.GetAsync(url).ConfigureAwait(false))
             {
+                // The service answers 404 for a serial it knows no part for.
+                if (response.StatusCode == HttpStatusCode.NotFound)
+                {
+                    return null;
+                }
                 response.EnsureSuccessStatusCode();
                 var json = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
                 return JsonConvert.DeserializeObject<GeodeHardwareInfoModel>(json);
