@@ -63,7 +63,7 @@ namespace Tests.App
         /// <summary>
         /// The simulated receiver behind a serial port.
         /// </summary>
-        private sealed class SimulatorPort : ISerialPort
+        internal sealed class SimulatorPort : ISerialPort
         {
             private readonly SimulatedHemisphereReceiver _sim;
             private Action<byte[]> _callback;
