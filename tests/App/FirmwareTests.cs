@@ -103,7 +103,7 @@ namespace Tests.App
             /// Presses "Update firmware from file" and picks the file, as the file picker's view
             /// does once shown; the returned task ends with the update.
             /// </summary>
-            public Task PickAndUpdate(string path)
+            public Task PickAndUpdateAsync(string path)
             {
                 var update = UpdateFromFile.Actions[0].Action(Receiver);
                 Assert.NotNull(Host.Picker);
@@ -126,7 +126,7 @@ namespace Tests.App
             return path;
         }
 
-        private static async Task Finish(Task update)
+        private static async Task FinishAsync(Task update)
         {
             Assert.Same(update, await Task.WhenAny(update, Task.Delay(TimeSpan.FromSeconds(90))));
             await update;
@@ -186,7 +186,7 @@ namespace Tests.App
                 usb.Progress.ProgressChanged += (_, e) => progress.Add(e.ProgressPercent);
                 usb.Progress.ProgressError += (_, e) => error = e.Exception;
 
-                await Finish(usb.PickAndUpdate(path));
+                await FinishAsync(usb.PickAndUpdateAsync(path));
 
                 Assert.Null(error);
                 Assert.StartsWith("Firmware update complete.", usb.Progress.Status);
@@ -218,7 +218,7 @@ namespace Tests.App
                 Exception error = null;
                 usb.Progress.ProgressError += (_, e) => error = e.Exception;
 
-                await Finish(usb.PickAndUpdate(path));
+                await FinishAsync(usb.PickAndUpdateAsync(path));
 
                 Assert.Null(error);
                 Assert.Equal(new Version(1, 2, 0), module.Version);
@@ -242,12 +242,12 @@ namespace Tests.App
                 usb.Progress.ProgressError += (_, e) => error = e.Exception;
 
                 // A name that tells no hardware or version: the picker warns, nothing starts.
-                await Finish(usb.PickAndUpdate(MakeFirmwareFile("firmware.bin", new byte[100])));
+                await FinishAsync(usb.PickAndUpdateAsync(MakeFirmwareFile("firmware.bin", new byte[100])));
                 Assert.Contains(usb.Host.Notifications, n => n.Title == "Invalid firmware file");
                 Assert.Equal(0, started);
 
                 // Version 1 firmware for the BT53I, while the module is a BT53H.
-                await Finish(usb.PickAndUpdate(MakeFirmwareFile("Geode-BT53I-1.9.0.bin", new byte[100])));
+                await FinishAsync(usb.PickAndUpdateAsync(MakeFirmwareFile("Geode-BT53I-1.9.0.bin", new byte[100])));
                 Assert.Equal(1, started);
                 Assert.IsType<IncompatibleFirmwareException>(error.InnerException);
                 Assert.Equal("This firmware is incompatible with your Geode.", error.Message);
