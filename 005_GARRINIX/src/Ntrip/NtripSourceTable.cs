@@ -45,13 +45,14 @@ namespace GARRINIX.Ntrip
             if (!skipCache && SourceTableCache.ContainsKey(key))
                 return SourceTableCache[key];
 
+            IStreamSocket socket = null;
             if (proxyCredentials != null)
             {
-                // Proxy authentication runs before the caster socket is opened, and a failed
-                // handshake aborts the fetch with an exception.
-                var status = await ProxyAuthenticator.AuthenticateAsync(hostName, port, proxyCredentials.HostName,
-                    proxyCredentials.Port, socketProvider, logger);
-                if (!status)
+                // The table is fetched through the proxy's tunnel, and a failed handshake aborts the
+                // fetch with an exception.
+                socket = await ProxyAuthenticator.AuthenticateAsync(hostName, port, proxyCredentials.HostName,
+                    proxyCredentials.Port, socketProvider, useTlsSsl, logger);
+                if (socket == null)
                     throw new InvalidOperationException("Failed to authenticate with proxy server");
             }
 
@@ -65,15 +66,16 @@ namespace GARRINIX.Ntrip
 
             var requestData = ntripRequestFactory.CreateNtripRequest();
 
-            IStreamSocket socket = null;
-
             int bytesrec;
             string responseStr;
             byte[] responseBuffer;
             try
             {
-                socket = useTlsSsl ? socketProvider.CreateSecureStream() : socketProvider.CreateStream();
-                await socket.ConnectAsync(hostName, port);
+                if (socket == null)
+                {
+                    socket = useTlsSsl ? socketProvider.CreateSecureStream() : socketProvider.CreateStream();
+                    await socket.ConnectAsync(hostName, port);
+                }
                 await socket.SendAsync(requestData);
                 // we need to parse the response to determine if the source table is present: "200 OK"
 

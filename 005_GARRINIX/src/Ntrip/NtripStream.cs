@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Text;
 using System.Threading.Tasks;
@@ -180,6 +181,7 @@ namespace GARRINIX.Ntrip
                 catch (Exception ex)
                 {
                     _logger.Warn("V2 connection failed. falling back to V1", ex);
+                    _socket?.Shutdown();
                     await InitializeConnection(NtripVersion.Version1);
                     _useVersion2 = false;
                 }
@@ -193,6 +195,7 @@ namespace GARRINIX.Ntrip
             // Direct IP skips the request and response check; every received byte goes straight to
             // the read loop.
             await InitializeSocket(_socketProvider, UseTlsSsl);
+            CreateStreamParser(false);
             InitializeReadTask();
         }
         /// <summary>
@@ -260,9 +263,7 @@ namespace GARRINIX.Ntrip
         private async Task InitializeConnection(NtripVersion ntripVersion)
         {
             _shutdownFlag = false;
-            // TLS is never used for V1, even when UseTlsSsl is set.
-            var useTlsSsl = UseTlsSsl && ntripVersion != NtripVersion.Version1;
-            await InitializeSocket(_socketProvider, useTlsSsl);
+            await InitializeSocket(_socketProvider, UseTlsSsl);
 
             // The GGA wait comes after the socket connects, so a timeout here leaves the socket
             // connected.
@@ -306,15 +307,16 @@ namespace GARRINIX.Ntrip
 
         private async Task InitializeSocket(ISocketProvider socketProvider, bool useTlsSsl)
         {
+            _recieveBuffer = new byte[BufferSize];
+
             if (ProxyCredentials != null)
             {
-                var status = await ProxyAuthenticator.AuthenticateAsync(HostName, Port, ProxyCredentials.HostName,
-                    ProxyCredentials.Port, socketProvider, _logger);
-                if (!status)
-                    throw new InvalidOperationException("Failed to authenticate with proxy server");
+                // The caster is reached through the proxy's tunnel.
+                var tunnel = await ProxyAuthenticator.AuthenticateAsync(HostName, Port, ProxyCredentials.HostName,
+                    ProxyCredentials.Port, socketProvider, useTlsSsl, _logger);
+                _socket = tunnel ?? throw new InvalidOperationException("Failed to authenticate with proxy server");
+                return;
             }
-
-            _recieveBuffer = new byte[BufferSize];
 
             if (useTlsSsl)
                 _socket = socketProvider.CreateSecureStream();
@@ -393,6 +395,9 @@ namespace GARRINIX.Ntrip
                 while (_socket.Connected)
                 {
                     var recieveSize = await _socket.ReceiveAsync(_recieveBuffer);
+                    // No bytes: the caster has closed the connection.
+                    if (recieveSize <= 0)
+                        break;
                     byteCounter += recieveSize;
                     var data = new byte[recieveSize];
                     Array.Copy(_recieveBuffer, data, recieveSize);
@@ -479,12 +484,19 @@ namespace GARRINIX.Ntrip
         {
             try
             {
-                // Expects the whole status reply in one read within 2 seconds; a reply split
-                // across reads may be judged from its first part only.
+                // Reads until the reply's header has come, each read within 2 seconds; bytes
+                // that come after it are stream data.
                 _socket.ReceiveTimeout = Icy200WaitTime;
-                var received = await _socket.ReceiveAsync(_recieveBuffer);
+                var reply = new MemoryStream();
+                int received, headerLength;
+                do
+                {
+                    received = await _socket.ReceiveAsync(_recieveBuffer);
+                    reply.Write(_recieveBuffer, 0, Math.Max(received, 0));
+                    headerLength = GetHeaderLength(Encoding.ASCII.GetString(reply.ToArray()));
+                } while (headerLength < 0 && received > 0);
 
-                var serverResponse = Encoding.UTF8.GetString(_recieveBuffer, 0, received);
+                var serverResponse = Encoding.UTF8.GetString(reply.ToArray());
                 _logger.DebugFormatted("NTRIP response: {0}", serverResponse);
 
                 // check the response
@@ -504,30 +516,50 @@ namespace GARRINIX.Ntrip
                 // V1 casters reply "ICY 200 OK" and send raw data, so no chunk decoding is done.
                 if (ntripVersion == NtripVersion.Version1 && serverResponse.StartsWith("ICY 200 OK"))
                 {
-                    _streamParser = new NtripStreamParser(false, _logger);
-                    _streamParser.RtcmDataAvailable +=
-                        (sender, args) => { RtcmDataAvailable?.Invoke(sender, args); };
+                    CreateStreamParser(false);
                 }
                 else if (ntripVersion == NtripVersion.Version2 && serverResponse.StartsWith("HTTP/1.1 200 OK"))
                 {
                     // V2 replies may use HTTP chunked encoding, which the parser must remove
                     // before the data is passed on.
-                    var chunked = serverResponse.Contains("Transfer-Encoding: chunked");
-                    _streamParser = new NtripStreamParser(chunked, _logger);
-                    _streamParser.RtcmDataAvailable +=
-                        (sender, args) => { RtcmDataAvailable?.Invoke(sender, args); };
+                    CreateStreamParser(serverResponse.Contains("Transfer-Encoding: chunked"));
                 }
                 else
                 {
                     throw new IOException(Resources.FailedToInitiateNtripConnection,
                         new InvalidDataException("Invalid server reply:\\n" + serverResponse));
                 }
+
+                if (headerLength > 0 && headerLength < reply.Length)
+                    await ProcessNtripData(reply.ToArray().Skip(headerLength).ToArray());
             }
             catch (Exception ex)
             {
                 Console.WriteLine(ex);
                 throw;
             }
+        }
+
+        /// <summary>
+        /// The length of a reply's header, through its blank line or, for a V1 "ICY 200 OK", its
+        /// status line; -1 while it has not all come.
+        /// </summary>
+        private static int GetHeaderLength(string reply)
+        {
+            var end = reply.StartsWith("ICY") ? "\r\n" : "\r\n\r\n";
+            var index = reply.IndexOf(end, StringComparison.Ordinal);
+            return index < 0 ? -1 : index + end.Length;
+        }
+
+        /// <summary>
+        /// Sets up the parser that hands the stream's RTCM on, removing the chunk framing when the
+        /// stream is chunked.
+        /// </summary>
+        private void CreateStreamParser(bool chunked)
+        {
+            _streamParser = new NtripStreamParser(chunked, _logger);
+            _streamParser.RtcmDataAvailable +=
+                (sender, args) => { RtcmDataAvailable?.Invoke(sender, args); };
         }
 
         /// <summary>

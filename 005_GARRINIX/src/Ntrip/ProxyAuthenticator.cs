@@ -11,10 +11,11 @@ namespace GARRINIX.Ntrip
     private const int ReceiveBufferSize = 4096;
 
     /// <summary>
-    /// Opens an HTTP CONNECT tunnel through the proxy and returns true only when the reply holds an
-    /// HTTP status of 200. Failures are logged and return false instead of throwing.
+    /// Opens an HTTP CONNECT tunnel through the proxy to hostName:port and returns it, with TLS set up
+    /// inside it when useTlsSsl is set, only when the reply holds an HTTP status of 200. Failures are
+    /// logged and return null instead of throwing.
     /// </summary>
-    public static async Task<bool> AuthenticateAsync(string hostName, int port, string proxyHostName, int proxyPort, ISocketProvider socketProvider, ILogger logger)
+    public static async Task<IStreamSocket> AuthenticateAsync(string hostName, int port, string proxyHostName, int proxyPort, ISocketProvider socketProvider, bool useTlsSsl, ILogger logger)
     {
       IStreamSocket socket = null;
       try
@@ -38,19 +39,24 @@ namespace GARRINIX.Ntrip
         var responseBufferLength = await socket.ReceiveAsync(responseBuffer);
         var response = Encoding.UTF8.GetString(responseBuffer, 0, responseBufferLength);
 
-        return response.Contains("HTTP/") && response.Contains(" 200 ");
+        if (!response.Contains("HTTP/") || !response.Contains(" 200 "))
+        {
+          socket.Shutdown();
+          return null;
+        }
+        if (!useTlsSsl)
+          return socket;
+
+        var secureSocket = new SecureStreamSocket(logger);
+        await secureSocket.ConnectAsync(((SocketProvider.StreamSocketWrapper)socket).Client, hostName, port);
+        return secureSocket;
       }
       catch (Exception ex)
       {
         logger.Warn("Failed to authenticate with proxy server", ex);
 
-        return false;
-      }
-      finally
-      {
-        // The socket is always shut down here, including on success, so it cannot be reused for
-        // the tunnelled traffic.
         socket?.Shutdown();
+        return null;
       }
     }
   }

@@ -75,12 +75,22 @@ namespace GARRINIX.Ntrip
       }
     }
 
-    public async Task ConnectAsync(string hostName, int port)
+    public Task ConnectAsync(string hostName, int port)
+    {
+      return ConnectAsync(new TcpClient(), hostName, port);
+    }
+
+    /// <summary>
+    /// Sets up TLS with hostName over the client, which is first connected to hostName and port
+    /// unless it is connected already (a proxy tunnel).
+    /// </summary>
+    internal async Task ConnectAsync(TcpClient tcpClient, string hostName, int port)
     {
       try
       {
-        _tcpClient = new TcpClient();
-        await _tcpClient.ConnectAsync(hostName, port);
+        _tcpClient = tcpClient;
+        if (!_tcpClient.Connected)
+          await _tcpClient.ConnectAsync(hostName, port);
 
         _sslStream = CreateSslStream(_tcpClient.GetStream());
 
@@ -129,7 +139,7 @@ namespace GARRINIX.Ntrip
       if (_sslStream == null)
         return Task.FromResult(-1);
 
-      return _sslStream.ReadAsync(buffer, 0, buffer.Length);
+      return SocketProvider.ReceiveWithin(_sslStream.ReadAsync(buffer, 0, buffer.Length), ReceiveTimeout, Shutdown);
     }
 
     public int Send(byte[] buffer)

@@ -1,3 +1,4 @@
+using System;
 using System.Net.Sockets;
 using System.Threading.Tasks;
 using LorroMex.Core.IO;
@@ -30,6 +31,21 @@ namespace GARRINIX.Ntrip
     }
 
     /// <summary>
+    /// Gives an asynchronous read the receive timeout that only blocking reads honour: when no data
+    /// comes within timeout ms (0 or less: no limit) the socket is shut down, as a timed-out blocking
+    /// read leaves it unusable, and a TimeoutException is thrown.
+    /// </summary>
+    internal static async Task<int> ReceiveWithin(Task<int> receive, int timeout, Action shutdown)
+    {
+      if (timeout > 0 && await Task.WhenAny(receive, Task.Delay(timeout)).ConfigureAwait(false) != receive)
+      {
+        shutdown();
+        throw new TimeoutException($"No data received within {timeout} ms");
+      }
+      return await receive.ConfigureAwait(false);
+    }
+
+    /// <summary>
     /// Plain TCP socket; Client is null after Close, so I/O returns -1 rather than throwing.
     /// </summary>
     public class StreamSocketWrapper : IStreamSocket
@@ -42,6 +58,11 @@ namespace GARRINIX.Ntrip
       }
 
       public bool Connected => _internalSocket.Client?.Connected ?? false;
+
+      /// <summary>
+      /// The TCP client, for TLS to be set up inside a proxy tunnel.
+      /// </summary>
+      internal TcpClient Client => _internalSocket;
 
       public int ReceiveTimeout
       {
@@ -68,7 +89,8 @@ namespace GARRINIX.Ntrip
       {
         if (_internalSocket.Client == null)
           return -1;
-        return await _internalSocket.Client.ReceiveAsync(new System.ArraySegment<byte>(buffer), SocketFlags.None);
+        return await ReceiveWithin(_internalSocket.Client.ReceiveAsync(new System.ArraySegment<byte>(buffer), SocketFlags.None),
+          ReceiveTimeout, Shutdown);
       }
 
       public int Send(byte[] buffer)
