@@ -39,6 +39,7 @@ namespace HemisphereSimulator
         private Thread _worker;
         private volatile bool _enabled;
         private DateTime _clock = DateTime.UtcNow;
+        private DateTime _lastCorrection;
 
         public event EventHandler<GnssDataReceivedEventArgs> DataReceived;
         public event EventHandler<GnssDeviceErrorEventArgs> Error;
@@ -61,6 +62,8 @@ namespace HemisphereSimulator
         // What the commands set, by setting name (e.g. "JASC,GPGGA" -> "1", "JMASK" -> "5").
         public ConcurrentDictionary<string, string> Settings { get; } = new ConcurrentDictionary<string, string>();
         public List<string> CommandsReceived { get; } = new List<string>();
+        /// <summary>The correction (RTCM) bytes sent to the receiver, in order.</summary>
+        public List<byte> Corrections { get; } = new List<byte>();
 
         public bool IsEnabled => _enabled;
 
@@ -97,7 +100,12 @@ namespace HemisphereSimulator
             var text = Encoding.ASCII.GetString(data);
             if (!text.StartsWith("$J"))
             {
-                // RTCM corrections: taken and dropped.
+                // RTCM corrections: the receiver's correction input.
+                lock (Corrections)
+                {
+                    Corrections.AddRange(data);
+                }
+                _lastCorrection = DateTime.UtcNow;
                 return;
             }
             foreach (var line in text.Split(new[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries))
@@ -283,6 +291,11 @@ namespace HemisphereSimulator
         }
 
         /// <summary>
+        /// The fix reported: RTK (4) while corrections arrive (the last within 2 s), else FixQuality.
+        /// </summary>
+        private int Fix => DateTime.UtcNow - _lastCorrection < TimeSpan.FromSeconds(2) ? 4 : FixQuality;
+
+        /// <summary>
         /// One epoch: GGA, RMC, VTG, then GSA and GSV for each constellation, all from the state.
         /// </summary>
         private string Epoch()
@@ -293,15 +306,15 @@ namespace HemisphereSimulator
             var lon = Nmea(Longitude, 3) + "," + (Longitude < 0 ? "W" : "E");
             var sats = Satellites.ToList();
             var text = new StringBuilder();
-            text.Append(Sentence(string.Format(inv, "GNGGA,{0},{1},{2},{3},{4:00},0.9,{5:0.000},M,47.0,M,{6},{7}", time, lat, lon, FixQuality,
-                sats.Count(s => s.Used), Altitude, FixQuality >= 2 ? "1.0" : "", FixQuality >= 2 ? "0100" : "")));
-            text.Append(Sentence(string.Format(inv, "GNRMC,{0},{1},{2},{3},0.02,12.5,{4},,,{5}", time, FixQuality > 0 ? "A" : "V", lat, lon,
-                _clock.ToString("ddMMyy", inv), FixQuality >= 4 ? "R" : FixQuality >= 2 ? "D" : "A")));
+            text.Append(Sentence(string.Format(inv, "GNGGA,{0},{1},{2},{3},{4:00},0.9,{5:0.000},M,47.0,M,{6},{7}", time, lat, lon, Fix,
+                sats.Count(s => s.Used), Altitude, Fix >= 2 ? "1.0" : "", Fix >= 2 ? "0100" : "")));
+            text.Append(Sentence(string.Format(inv, "GNRMC,{0},{1},{2},{3},0.02,12.5,{4},,,{5}", time, Fix > 0 ? "A" : "V", lat, lon,
+                _clock.ToString("ddMMyy", inv), Fix >= 4 ? "R" : Fix >= 2 ? "D" : "A")));
             text.Append(Sentence("GNVTG,12.5,T,10.1,M,0.02,N,0.04,K,A"));
             foreach (var group in sats.GroupBy(s => s.Talker))
             {
                 var used = group.Where(s => s.Used).Select(s => s.Prn.ToString(inv)).Concat(Enumerable.Repeat("", 12)).Take(12);
-                text.Append(Sentence("GNGSA,A," + (FixQuality > 0 ? "3" : "1") + "," + string.Join(",", used) + ",1.6,0.9,1.3"));
+                text.Append(Sentence("GNGSA,A," + (Fix > 0 ? "3" : "1") + "," + string.Join(",", used) + ",1.6,0.9,1.3"));
                 var list = group.ToList();
                 var count = (list.Count + 3) / 4;
                 for (var i = 0; i < count; i++)

@@ -41,7 +41,7 @@ namespace Tests.Garrinix
             }
         };
 
-        private static void WaitUntil(Func<bool> condition, int seconds = 10)
+        internal static void WaitUntil(Func<bool> condition, int seconds = 10)
         {
             var end = DateTime.UtcNow.AddSeconds(seconds);
             while (!condition())
