@@ -43,7 +43,7 @@ namespace GARRINIX.Devices.Hemisphere
             var dict = new Dictionary<Port, string>();
             // Port A always gets 115200 with the save flag, whatever rate is chosen; port U gets
             // an empty string.
-            dict.Add(Port.PORTA, $"{commandId},{(int)BaudRate.B115200},{Port.PORTA},{SAVE}{"\r\n"}");
+            dict.Add(Port.PORTA, $"${commandId},{(int)BaudRate.B115200},{Port.PORTA},{SAVE}{"\r\n"}");
             dict.Add(Port.PORTB, AppendPortToCommand(command, Port.PORTB, true));
             dict.Add(Port.PORTU, string.Empty);
 
