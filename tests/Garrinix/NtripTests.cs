@@ -12,6 +12,7 @@ using GARRINIX.Devices.Hemisphere;
 using GARRINIX.Ntrip;
 using GARRINIX.Properties;
 using HemisphereSimulator;
+using Mvvm.Core.Notification;
 using NtripCaster;
 using Tests.App;
 using Xunit;
@@ -173,13 +174,22 @@ namespace Tests.Garrinix
             WaitUntil(() => pages.Corrections > dropped + 100);
             Assert.Contains("NTRIP connection lost, attempting to reconnect.", pages.Log);
             Assert.Equal(2, caster.Requests.Count(r => r.StartsWith("GET /GEODE1")));
+            // The reconnected stream sends the receiver's new position.
+            pages.Sim.Latitude = 46.5;
+            WaitUntil(() => { lock (caster.Gga) return caster.Gga.Any(g => g.Contains(",4630.")); }, 15);
 
             NtripStreamDisconnectedEventArgs lost = null;
+            NotificationRequest told = null;
+            EventHandler<NotificationRequest> onSent = (_, n) => told = n;
+            NotificationHub.NotificationSent += onSent;
             pages.Controller.Disconnected += (_, e) => lost = e;
             caster.Dispose();
             WaitUntil(() => lost != null);
+            NotificationHub.NotificationSent -= onSent;
             Assert.True(lost.Unexpected);
             Assert.False(pages.Controller.Connected);
+            // The receiver tells the user, through the app's notifications.
+            Assert.Equal(Resources.LostNtripConnectionError, told?.Message);
         }
 
         [Fact]

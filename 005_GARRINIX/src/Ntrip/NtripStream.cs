@@ -205,8 +205,7 @@ namespace GARRINIX.Ntrip
         {
             _shutdownFlag = true;
 
-            // Also unhooks GGA, so a reconnect with TryReconnect no longer receives new positions
-            // and keeps sending the last one.
+            // Also unhooks GGA; TryReconnect hooks it again.
             if (GgaProvider != null)
                 GgaProvider.GgaReceived -= OnGgaStringReceived;
 
@@ -251,6 +250,7 @@ namespace GARRINIX.Ntrip
         /// </summary>
         private void HookGga()
         {
+            GgaProvider.GgaReceived -= OnGgaStringReceived;
             GgaProvider.GgaReceived += OnGgaStringReceived;
         }
 
@@ -459,6 +459,8 @@ namespace GARRINIX.Ntrip
             {
                 if (_socket.Connected)
                     Disconnect();
+                if (SendGga)
+                    HookGga();
 
                 if (_useDirectIp)
                 {

@@ -3,11 +3,13 @@ using Geode.Core.Model;
 using Geode.Core.Services;
 using Geode.Core.ViewModel;
 using GARRINIX.Devices;
+using GARRINIX.Devices.Hemisphere;
 using GARRINIX.Devices.Ublox;
 using LorroMex;
 using LorroMex.Core.IO;
 using LorroMex.Logging;
 using Mvvm.Core;
+using Mvvm.Core.Notification;
 using Ninject;
 
 namespace Geode.Core.IoC
@@ -59,6 +61,8 @@ namespace Geode.Core.IoC
             module.Get<IMenuService>().RegisterMenuItem(_ => Show(new ConfigurationMessage()), "Configuration", "Configuration", GeodeIcon.Device);
             module.Get<IMenuService>().RegisterMenuItem(_ => Show(new PointsMessage()), "Points", "Points", GeodeIcon.Location);
 
+            NotificationHelper.SendUser = (_, args) => SendUser(args);
+
             module.Locator = platform.Locator ?? new ViewModelLocator(module._kernel);
             module.Register(() => (IViewNavigation)module.Locator, true);
             module.Get<IAnalytics>().Initialize();
@@ -69,6 +73,25 @@ namespace Geode.Core.IoC
         {
             message.Show();
             return message;
+        }
+
+        /// <summary>
+        /// What GARRINIX has to tell the user, as a user notification of its severity.
+        /// </summary>
+        private static void SendUser(NotificationArgs args)
+        {
+            switch (args.Severity)
+            {
+                case Severity.Error:
+                    UserNotification.SendError(args.Message, args.Caption);
+                    break;
+                case Severity.Warning:
+                    UserNotification.SendWarning(args.Message, args.Caption);
+                    break;
+                default:
+                    UserNotification.SendNormal(args.Message, args.Caption);
+                    break;
+            }
         }
 
         public void Register<TService, TImplementation>(bool asSingleton) where TImplementation : TService
