@@ -152,16 +152,24 @@ namespace Tests.App
             public string Copyright => string.Empty;
         }
 
+        /// <summary>
+        /// The main module as App.Start builds it: after Initialize, the driver configurators it
+        /// registers, the location driver's first.
+        /// </summary>
+        internal static MainModule Start(Platform platform)
+        {
+            var module = MainModule.Initialize(platform);
+            module.Register(() => new LocationDriverConfigurator(module.Get<IGnssReceiverHost>(), module.Get<VirtualPortDriverConfigurator>(), module.Get<AppSettings>(), module.Get<ILogger>()), true);
+            module.Register(() => new VirtualPortDriverConfigurator(module.Get<ILogger>()), true);
+            return module;
+        }
+
         [Fact]
         public void MainModule_ResolvesTheDeviceManagerAndScreensThroughAppsLazyRegistrations()
         {
             var root = Directory.CreateTempSubdirectory("geode-app-").FullName;
-            using (var module = MainModule.Initialize(new Platform(root)))
+            using (var module = Start(new Platform(root)))
             {
-                // As App.Start registers them: after Initialize, the location driver's first.
-                module.Register(() => new LocationDriverConfigurator(module.Get<IGnssReceiverHost>(), module.Get<VirtualPortDriverConfigurator>(), module.Get<AppSettings>(), module.Get<ILogger>()), true);
-                module.Register(() => new VirtualPortDriverConfigurator(module.Get<ILogger>()), true);
-
                 var deviceManager = module.Get<IDeviceManager>();
                 Assert.IsType<DeviceManager>(deviceManager);
                 Assert.Same(deviceManager, module.Get<IDeviceManager>());
@@ -182,10 +190,8 @@ namespace Tests.App
             var port = new SimulatorPort(sim);
             try
             {
-                using (var module = MainModule.Initialize(new Platform(Directory.CreateTempSubdirectory("geode-app-").FullName, port)))
+                using (var module = Start(new Platform(Directory.CreateTempSubdirectory("geode-app-").FullName, port)))
                 {
-                    module.Register(() => new LocationDriverConfigurator(module.Get<IGnssReceiverHost>(), module.Get<VirtualPortDriverConfigurator>(), module.Get<AppSettings>(), module.Get<ILogger>()), true);
-                    module.Register(() => new VirtualPortDriverConfigurator(module.Get<ILogger>()), true);
                     var manager = module.Get<IDeviceManager>();
 
                     var provider = manager.OpenConnection(new SerialConnectedDevice("COM5", null, null, new DebugLogger()));

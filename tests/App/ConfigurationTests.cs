@@ -14,7 +14,6 @@ using GARRINIX.Devices.Hemisphere;
 using GARRINIX.Nmea;
 using HemisphereSimulator;
 using LorroMex;
-using LorroMex.Logging;
 using Mvvm.Core.Notification;
 using Xunit;
 
@@ -50,10 +49,8 @@ namespace Tests.App
             NotificationHub.NotificationSent += onNotification;
             try
             {
-                using (var module = MainModule.Initialize(new AppTests.Platform(Directory.CreateTempSubdirectory("geode-config-").FullName, new AppTests.SimulatorPort(sim))))
+                using (var module = AppTests.Start(new AppTests.Platform(Directory.CreateTempSubdirectory("geode-config-").FullName, new AppTests.SimulatorPort(sim))))
                 {
-                    module.Register(() => new LocationDriverConfigurator(module.Get<IGnssReceiverHost>(), module.Get<VirtualPortDriverConfigurator>(), module.Get<AppSettings>(), module.Get<ILogger>()), true);
-                    module.Register(() => new VirtualPortDriverConfigurator(module.Get<ILogger>()), true);
                     module.Get<IDeviceManager>().OpenConnection(new SerialConnectedDevice("COM5", null, null, new DebugLogger()));
                     body((ConfigurationViewModel)module.Get(typeof(ConfigurationViewModel)), notifications);
                 }

@@ -4,14 +4,12 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using Geode.Core.IoC;
-using Geode.Core.Model;
 using Geode.Core.ViewModel;
 using Geode.WPF;
 using GARRINIX.Devices;
 using GARRINIX.Devices.Hemisphere;
 using HemisphereSimulator;
 using LorroMex;
-using LorroMex.Logging;
 using Mvvm.Core.Notification;
 using Xunit;
 
@@ -43,15 +41,9 @@ namespace Tests.App
                 _notifications.Add(notification);
         }
 
-        /// <summary>
-        /// The main module as App.Start builds it, with the driver configurators it registers.
-        /// </summary>
         private MainModule Start(SimulatedHemisphereReceiver sim = null)
         {
-            var module = MainModule.Initialize(new AppTests.Platform(_root, sim == null ? null : new AppTests.SimulatorPort(sim)));
-            module.Register(() => new LocationDriverConfigurator(module.Get<IGnssReceiverHost>(), module.Get<VirtualPortDriverConfigurator>(), module.Get<AppSettings>(), module.Get<ILogger>()), true);
-            module.Register(() => new VirtualPortDriverConfigurator(module.Get<ILogger>()), true);
-            return module;
+            return AppTests.Start(new AppTests.Platform(_root, sim == null ? null : new AppTests.SimulatorPort(sim)));
         }
 
         [Fact]

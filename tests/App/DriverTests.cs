@@ -107,10 +107,8 @@ namespace Tests.App
             var sim = new SimulatedHemisphereReceiver();
             try
             {
-                using (var module = MainModule.Initialize(new AppTests.Platform(dir)))
+                using (var module = AppTests.Start(new AppTests.Platform(dir)))
                 {
-                    module.Register(() => new LocationDriverConfigurator(module.Get<IGnssReceiverHost>(), module.Get<VirtualPortDriverConfigurator>(), module.Get<AppSettings>(), module.Get<ILogger>()), true);
-                    module.Register(() => new VirtualPortDriverConfigurator(module.Get<ILogger>()), true);
                     var configurator = module.Get<LocationDriverConfigurator>();
                     var errors = new BlockingCollection<LocationDriverError>();
                     configurator.ErrorOccurred += (_, e) => errors.Add(e.Error);

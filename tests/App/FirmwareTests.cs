@@ -18,7 +18,6 @@ using GARRINIX.Devices.Hemisphere;
 using HardwareInfoService;
 using HemisphereSimulator;
 using LorroMex;
-using LorroMex.Logging;
 using Mvvm.Core;
 using Mvvm.Core.Notification;
 using Ninject;
@@ -64,9 +63,7 @@ namespace Tests.App
                 var kernel = new StandardKernel();
                 kernel.Bind<IViewHost>().ToMethod(_ => Host);
                 _locator = new ViewModelLocator(kernel);
-                _module = MainModule.Initialize(new AppTests.Platform(Directory.CreateTempSubdirectory("geode-firmware-").FullName, new AppTests.SimulatorPort(sim)));
-                _module.Register(() => new LocationDriverConfigurator(_module.Get<IGnssReceiverHost>(), _module.Get<VirtualPortDriverConfigurator>(), _module.Get<AppSettings>(), _module.Get<ILogger>()), true);
-                _module.Register(() => new VirtualPortDriverConfigurator(_module.Get<ILogger>()), true);
+                _module = AppTests.Start(new AppTests.Platform(Directory.CreateTempSubdirectory("geode-firmware-").FullName, new AppTests.SimulatorPort(sim)));
                 var settings = _module.Get<AppSettings>();
                 settings.EnableLocationDriver = false;
                 settings.IsDeveloperMode = true;
