@@ -339,6 +339,8 @@ namespace HemisphereSimulator
         {
             var outputs = Outputs().Where(o => o.Value != "0" && !o.Key.EndsWith(",OTHER")).Select(o => o.Key).ToList();
             bool Streams(string sentence) => outputs.Any(k => k.EndsWith(sentence));
+            // One fix for the whole epoch, so its sentences agree.
+            var fix = Fix;
             var inv = CultureInfo.InvariantCulture;
             var time = _clock.ToString("HHmmss.ff", inv);
             var lat = Nmea(Latitude, 2) + "," + (Latitude < 0 ? "S" : "N");
@@ -347,13 +349,13 @@ namespace HemisphereSimulator
             var text = new StringBuilder();
             if (Streams("GGA"))
             {
-                text.Append(Sentence(string.Format(inv, "GNGGA,{0},{1},{2},{3},{4:00},0.9,{5:0.000},M,47.0,M,{6},{7}", time, lat, lon, Fix,
-                    sats.Count(s => s.Used), Altitude, Fix >= 2 ? "1.0" : "", Fix >= 2 ? "0100" : "")));
+                text.Append(Sentence(string.Format(inv, "GNGGA,{0},{1},{2},{3},{4:00},0.9,{5:0.000},M,47.0,M,{6},{7}", time, lat, lon, fix,
+                    sats.Count(s => s.Used), Altitude, fix >= 2 ? "1.0" : "", fix >= 2 ? "0100" : "")));
             }
             if (Streams("RMC"))
             {
-                text.Append(Sentence(string.Format(inv, "GNRMC,{0},{1},{2},{3},0.02,12.5,{4},,,{5}", time, Fix > 0 ? "A" : "V", lat, lon,
-                    _clock.ToString("ddMMyy", inv), Fix >= 4 ? "R" : Fix >= 2 ? "D" : "A")));
+                text.Append(Sentence(string.Format(inv, "GNRMC,{0},{1},{2},{3},0.02,12.5,{4},,,{5}", time, fix > 0 ? "A" : "V", lat, lon,
+                    _clock.ToString("ddMMyy", inv), fix >= 4 ? "R" : fix >= 2 ? "D" : "A")));
             }
             if (Streams("VTG"))
             {
@@ -364,7 +366,7 @@ namespace HemisphereSimulator
                 var used = group.Where(s => s.Used).Select(s => s.Prn.ToString(inv)).Concat(Enumerable.Repeat("", 12)).Take(12);
                 if (Streams("GSA"))
                 {
-                    text.Append(Sentence("GNGSA,A," + (Fix > 0 ? "3" : "1") + "," + string.Join(",", used) + ",1.6,0.9,1.3"));
+                    text.Append(Sentence("GNGSA,A," + (fix > 0 ? "3" : "1") + "," + string.Join(",", used) + ",1.6,0.9,1.3"));
                 }
                 var list = group.ToList();
                 var count = Streams("GSV") ? (list.Count + 3) / 4 : 0;
