@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Text;
-using System.Threading;
 using System.Threading.Tasks;
 using Geode.Core;
 using Geode.Core.IoC;
@@ -21,6 +20,7 @@ using LorroMex.IO.Ports;
 using LorroMex.Logging;
 using Mvvm.Core;
 using Xunit;
+using static Tests.Garrinix.ReceiverTests;
 
 namespace Tests.App
 {
@@ -224,10 +224,9 @@ namespace Tests.App
                     var readout = Assert.IsType<WpfLocationInfoViewModel>(module.Get(typeof(LocationInfoViewModel)));
                     Assert.NotNull(module.Get<IGnssReceiverHost>().DetectReceiverType(sim, true));
                     var latitude = readout.LocationItems.First(i => i.Id == "latitude");
-                    for (var i = 0; i < 100 && latitude.Value == "—"; i++)
-                        Thread.Sleep(100);
-                    Assert.StartsWith("45.5000000", latitude.Value);
-                    Assert.Equal("RTK", readout.LocationItems.First(i => i.Id == "fix").Value);
+                    var fix = readout.LocationItems.First(i => i.Id == "fix");
+                    WaitUntil(() => latitude.Value.StartsWith("45.5000000"));
+                    WaitUntil(() => fix.Value == "RTK");
 
                     // As a drop does: the line moves, and the order is saved.
                     readout.LocationItems.Move(2, 0);
@@ -257,8 +256,7 @@ namespace Tests.App
                 {
                     var points = (PointsViewModel)module.Get(typeof(PointsViewModel));
                     Assert.NotNull(module.Get<IGnssReceiverHost>().DetectReceiverType(sim, true));
-                    for (var i = 0; i < 100 && points.Receiver.Position == null; i++)
-                        Thread.Sleep(100);
+                    WaitUntil(() => points.Receiver.Position != null);
                     Assert.True(points.Receiver.IsConnected);
 
                     // As PointsView does: mark twice, select the first and delete it.

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using Geode.Core;
 using Geode.Core.IoC;
 using Geode.Core.Model;
@@ -16,6 +15,7 @@ using HemisphereSimulator;
 using LorroMex;
 using Mvvm.Core.Notification;
 using Xunit;
+using static Tests.Garrinix.ReceiverTests;
 
 namespace Tests.App
 {
@@ -27,16 +27,6 @@ namespace Tests.App
         // Page keys as HemisphereReceiver registers them.
         private const int Sentences = 1, UpdateRate = 2, MaskAngle = 4, Mode = 5, Reset = 7, Sbas = 8, Talker = 9, Precision = 10,
             Subscriptions = 12, ApplyCode = 13, Corrections = 14;
-
-        private static void WaitUntil(Func<bool> condition)
-        {
-            var end = DateTime.UtcNow.AddSeconds(10);
-            while (!condition())
-            {
-                Assert.True(DateTime.UtcNow < end, "condition not met in time");
-                Thread.Sleep(50);
-            }
-        }
 
         /// <summary>
         /// Runs the body with the receiver connected and the screen made, and the notifications sent

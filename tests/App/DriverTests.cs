@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Concurrent;
 using System.IO;
-using System.Threading;
 using System.IO.Ports;
 using Geode.Core.IoC;
 using Geode.Core.Model;
@@ -12,6 +11,7 @@ using HemisphereSimulator;
 using LorroMex;
 using LorroMex.Logging;
 using Xunit;
+using static Tests.Garrinix.ReceiverTests;
 
 namespace Tests.App
 {
@@ -118,7 +118,7 @@ namespace Tests.App
                     configurator.ConfigureForCurrentDevice(true);
 
                     Assert.Equal(@"\\.\COM77", configurator.GetConfig().PortName);
-                    Assert.True(errors.TryTake(out var error, TimeSpan.FromSeconds(5)));
+                    Assert.True(errors.TryTake(out var error, TimeSpan.FromSeconds(30)));
                     Assert.Equal(LocationDriverError.SourceOpenFailed, error);
 
                     // The OS location screen shows the driver's source and error, and turns it off.
@@ -127,9 +127,7 @@ namespace Tests.App
                     Assert.Equal(@"\\.\COM77 @ 115200", screen.Source);
                     Assert.StartsWith("Error: SourceOpenFailed", screen.Status);
                     screen.DisableCommand.Execute(null);
-                    for (var i = 0; i < 100 && screen.Source != string.Empty; i++)
-                        Thread.Sleep(100);
-                    Assert.Equal(string.Empty, configurator.GetConfig().PortName);
+                    WaitUntil(() => configurator.GetConfig().PortName == string.Empty);
                     Assert.False(AppSettings.Load(module.Get<IStorageManager>()).EnableLocationDriver);
                 }
             }

@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using System.Threading.Tasks;
 using Geode.Core.IoC;
 using Geode.Core.Model;
@@ -22,6 +20,7 @@ using Mvvm.Core;
 using Mvvm.Core.Notification;
 using Ninject;
 using Xunit;
+using static Tests.Garrinix.ReceiverTests;
 
 namespace Tests.App
 {
@@ -90,10 +89,7 @@ namespace Tests.App
             public void Refresh()
             {
                 Page.Refresh(Receiver);
-                var watch = Stopwatch.StartNew();
-                while (!Page.IsEnabled && watch.Elapsed < TimeSpan.FromSeconds(20))
-                    Thread.Sleep(50);
-                Assert.True(Page.IsEnabled, "The page did not finish its refresh");
+                WaitUntil(() => Page.IsEnabled);
             }
 
             /// <summary>

@@ -1,12 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
-using System.Threading;
 using GARRINIX.Devices;
 using GARRINIX.Nmea;
 using GARRINIX.Positioning;
 using LorroMex;
 using Xunit;
+using static Tests.Garrinix.ReceiverTests;
 
 namespace Tests.Garrinix
 {
@@ -26,16 +26,6 @@ namespace Tests.Garrinix
             device.ProcessRawNmeaData(new GnssDataReceivedEventArgs(Encoding.ASCII.GetBytes(text), null));
         }
 
-        private static void WaitFor(Func<bool> condition)
-        {
-            var end = DateTime.UtcNow.AddSeconds(5);
-            while (!condition() && DateTime.UtcNow < end)
-            {
-                Thread.Sleep(20);
-            }
-            Assert.True(condition());
-        }
-
         [Fact]
         public void SentenceWithBadChecksumIsDroppedAndRd1NeedsNone()
         {
@@ -48,10 +38,10 @@ namespace Tests.Garrinix
             var good = Sentence("GPGGA,120000.00,4530.0000000,N,07315.0000000,W,1,08,0.9,45.000,M,47.0,M,,");
             Feed(device, good.Replace("*", "0*") + good + "$RD1,469164,1515,1537.4400,1,10,83,76.9,0,1F,1F,0,99999\r\n" + good);
 
-            WaitFor(() => received.Count == 3);
+            WaitUntil(() => received.Count == 3);
             Assert.Single(failed);
             Assert.All(received, r => Assert.DoesNotContain("0*", r.NmeaStrings[0]));
-            WaitFor(() => atlas.Count == 1);
+            WaitUntil(() => atlas.Count == 1);
             Assert.True(atlas[0].NmeaStringJascD1.DspLocked);
             Assert.False(NmeaString.TryParseString(good.Replace("4530", "4531"), out NmeaStringGga _));
             device.Dispose();
@@ -72,7 +62,7 @@ namespace Tests.Garrinix
                 Sentence("GNGSA,A,2,03,07,,,,,,,,,,,1.6,0.9,1.3") +
                 Sentence("GNGGA,120001.00,4530.0060000,N,07315.0000000,W,5,08,0.9,45.000,M,47.0,M,1.0,0100"));
 
-            WaitFor(() => positions.Count >= 1);
+            WaitUntil(() => positions.Count >= 1);
             var first = positions[0].Position;
             Assert.Equal(today.AddHours(12), first.TimeStamp);
             Assert.Equal(45.5, first.Latitude, 6);
@@ -84,7 +74,7 @@ namespace Tests.Garrinix
 
             // The next epoch is dated on the same basis as the RMC, so it follows the first.
             Feed(device, Sentence("GNGGA,120002.00,4530.0000000,N,07315.0000000,W,1,08,0.9,45.000,M,47.0,M,,"));
-            WaitFor(() => positions.Count >= 2);
+            WaitUntil(() => positions.Count >= 2);
             Assert.Equal(today.AddHours(12).AddSeconds(1), positions[1].Position.TimeStamp);
             Assert.Equal(FixQuality.RTKFloat, positions[1].Position.FixQuality);
             device.Dispose();

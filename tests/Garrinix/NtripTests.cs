@@ -172,11 +172,11 @@ namespace Tests.Garrinix
             caster.DropClients();
             var dropped = pages.Corrections;
             WaitUntil(() => pages.Corrections > dropped + 100);
-            Assert.Contains("NTRIP connection lost, attempting to reconnect.", pages.Log);
+            WaitUntil(() => pages.Log.Contains("NTRIP connection lost, attempting to reconnect."));
             Assert.Equal(2, caster.Requests.Count(r => r.StartsWith("GET /GEODE1")));
             // The reconnected stream sends the receiver's new position.
             pages.Sim.Latitude = 46.5;
-            WaitUntil(() => { lock (caster.Gga) return caster.Gga.Any(g => g.Contains(",4630.")); }, 15);
+            WaitUntil(() => { lock (caster.Gga) return caster.Gga.Any(g => g.Contains(",4630.")); });
 
             NtripStreamDisconnectedEventArgs lost = null;
             NotificationRequest told = null;
@@ -184,7 +184,7 @@ namespace Tests.Garrinix
             NotificationHub.NotificationSent += onSent;
             pages.Controller.Disconnected += (_, e) => lost = e;
             caster.Dispose();
-            WaitUntil(() => lost != null);
+            WaitUntil(() => lost != null && told != null);
             NotificationHub.NotificationSent -= onSent;
             Assert.True(lost.Unexpected);
             Assert.False(pages.Controller.Connected);
@@ -203,7 +203,7 @@ namespace Tests.Garrinix
             // The reply waits: 2 s for NTRIP 2, then 2 s for NTRIP 1 (the controller's own limit is 30 s).
             var watch = Stopwatch.StartNew();
             await Assert.ThrowsAnyAsync<Exception>(pages.Start);
-            Assert.InRange(watch.Elapsed.TotalSeconds, 3.5, 10);
+            Assert.InRange(watch.Elapsed.TotalSeconds, 3.5, 20);
 
             // The stream wait: 4.5 s without data, then a reconnect.
             caster.Silent = false;

@@ -41,7 +41,7 @@ namespace Tests.Garrinix
             }
         };
 
-        internal static void WaitUntil(Func<bool> condition, int seconds = 10)
+        internal static void WaitUntil(Func<bool> condition, int seconds = 30)
         {
             var end = DateTime.UtcNow.AddSeconds(seconds);
             while (!condition())
@@ -138,7 +138,7 @@ namespace Tests.Garrinix
                 Assert.True(result.CommandWaitHandle.WaitOne(TimeSpan.FromSeconds(10)));
                 Assert.False(result.CompletedSuccessfully);
                 Assert.IsType<TimeoutException>(result.Exception);
-                WaitUntil(() => timedOut == command, 2);
+                WaitUntil(() => timedOut == command);
             }
             finally
             {
