@@ -1,8 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
+using GalaSoft.MvvmLight;
 using Geode.Core;
 using Geode.Core.IoC;
 using Geode.Core.Model;
@@ -19,6 +21,7 @@ using LorroMex.Core.IO;
 using LorroMex.IO.Ports;
 using LorroMex.Logging;
 using Mvvm.Core;
+using Mvvm.Core.Notification;
 using Xunit;
 using static Tests.Garrinix.ReceiverTests;
 
@@ -104,19 +107,42 @@ namespace Tests.App
         }
 
         /// <summary>
+        /// Stands for the app's view host: keeps the view models of the screens shown, the file
+        /// picker it is asked to show and the notifications.
+        /// </summary>
+        internal sealed class ViewHost : IViewHost
+        {
+            public readonly List<ViewModelBase> Shown = new List<ViewModelBase>();
+            public readonly List<NotificationRequest> Notifications = new List<NotificationRequest>();
+            public FilePickerMessage Picker;
+
+            public void ShowView(ScreenRequest request, ViewModelBase viewModel)
+            {
+                Shown.Add(viewModel);
+                Picker = request.Message as FilePickerMessage ?? Picker;
+            }
+
+            public void HideView(ScreenRequest request) { }
+            public void ShowNotification(NotificationRequest notification) => Notifications.Add(notification);
+        }
+
+        /// <summary>
         /// The platform services the WPF provider hands the main module, without WPF: the same
-        /// registrations in Load, and the device manager resolved through the container.
+        /// registrations in Load, and the device manager resolved through the container. With
+        /// views, the module's own locator shows screens through a ViewHost, as in the app.
         /// </summary>
         internal sealed class Platform : IGeodePlatformServices, ILoggerProvider
         {
             private readonly string _root;
             private readonly ISerialPort _port;
+            private readonly bool _views;
             private IAppServiceContainer _ioc;
 
-            public Platform(string root, ISerialPort port = null)
+            public Platform(string root, ISerialPort port = null, bool views = false)
             {
                 _root = root;
                 _port = port;
+                _views = views;
             }
 
             public void Load(IAppServiceRegistrar iocContainer)
@@ -125,11 +151,13 @@ namespace Tests.App
                 iocContainer.Register<IUserIdProvider, Analytics>(true);
                 iocContainer.Register<IAnalytics, Analytics>(true);
                 iocContainer.Register<LocationInfoViewModel, WpfLocationInfoViewModel>(false);
+                if (_views)
+                    iocContainer.Register<IViewHost, ViewHost>(true);
             }
 
             public ILoggerProvider LogProvider => this;
             public IApplication App => this;
-            public IViewModelLocator Locator => new NoLocator();
+            public IViewModelLocator Locator => _views ? null : new NoLocator();
             public ISmartSerialPortProvider SerialPortProvider => new Ports(_port);
             public ISocketProvider SocketProvider => new Geode.WPF.SocketProvider(new DebugLogger());
             public ILocations Locations => new Folders(_root);
@@ -180,6 +208,24 @@ namespace Tests.App
                 Assert.IsType<VirtualPortSettingsViewModel>(module.Get(typeof(VirtualPortSettingsViewModel)));
                 Assert.IsType<OSLocationSettingsViewModel>(module.Get(typeof(OSLocationSettingsViewModel)));
                 Assert.IsType<GeodeTroubleshooterViewModel>(module.Get(typeof(GeodeTroubleshooterViewModel)));
+            }
+        }
+
+        [Fact]
+        public void MenuItems_ShowTheirScreens_EvenAfterAGarbageCollection()
+        {
+            using (var module = Start(new Platform(Directory.CreateTempSubdirectory("geode-app-").FullName, views: true)))
+            {
+                var items = module.Get<IMenuService>().MenuItems;
+                GC.Collect();
+                GC.WaitForPendingFinalizers();
+
+                foreach (var item in items)
+                    item.Command.Execute(null);
+
+                Assert.Equal(new[] { typeof(DevicesViewModel), typeof(WpfLocationInfoViewModel), typeof(ConfigurationViewModel), typeof(PointsViewModel) },
+                    ((ViewHost)module.Get<IViewHost>()).Shown.Select(v => v.GetType()));
+                Assert.All(items, i => Assert.True(i.IsSelected));
             }
         }
 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.IO;
 using System.IO.Ports;
 using Geode.Core.IoC;
@@ -157,7 +158,12 @@ namespace Tests.App
                 Assert.Equal((port, 3, true), (listed.Guid, listed.ComIndex, listed.Config.Writable));
                 Assert.Equal(2, configurator.GetAllPorts().Length);
 
-                var row = VirtualPortConfigViewModel.FromPortInfo(listed, _ => { });
+                var deleted = new List<VirtualPortConfigViewModel>();
+                var row = VirtualPortConfigViewModel.FromPortInfo(listed, deleted.Add);
+                GC.Collect();
+                GC.WaitForPendingFinalizers();
+                row.DeleteCommand.Execute(null);
+                Assert.Same(row, Assert.Single(deleted));
                 row.Writable = false;
                 Assert.True(row.HasChanges);
                 row.Save(configurator);

@@ -7,7 +7,6 @@ using Geode.Core.IoC;
 using Geode.Core.Model;
 using Geode.Core.ViewModel;
 using Geode.WPF;
-using GalaSoft.MvvmLight;
 using GARRINIX.Devices;
 using GARRINIX.Devices.Configurations;
 using GARRINIX.Devices.Geode.BluetoothFirmware.InstalledFirmware;
@@ -18,7 +17,6 @@ using HemisphereSimulator;
 using LorroMex;
 using Mvvm.Core;
 using Mvvm.Core.Notification;
-using Ninject;
 using Xunit;
 using static Tests.Garrinix.ReceiverTests;
 
@@ -34,35 +32,17 @@ namespace Tests.App
         private static readonly HardwarePart Unit = new HardwarePart { Esn = "6510-1234-5678", PartDescription = "Geode GNS3 Single-Frequency Receiver", PartNumber = "GNS3S-001", SerialNumber = "1234-5678" };
 
         /// <summary>
-        /// Stands for the app's view host: keeps the file picker it is asked to show and the
-        /// notifications.
-        /// </summary>
-        private sealed class Host : IViewHost
-        {
-            public FilePickerMessage Picker;
-            public readonly List<NotificationRequest> Notifications = new List<NotificationRequest>();
-
-            public void ShowView(ScreenRequest request, ViewModelBase viewModel) => Picker = request.Message as FilePickerMessage ?? Picker;
-            public void HideView(ScreenRequest request) { }
-            public void ShowNotification(NotificationRequest notification) => Notifications.Add(notification);
-        }
-
-        /// <summary>
         /// The receiver connected through the app's device manager, its firmware page and the
         /// parts of the page the view shows.
         /// </summary>
         private sealed class Connection : IDisposable
         {
             private readonly MainModule _module;
-            private readonly ViewModelLocator _locator;
 
             public Connection(SimulatedHemisphereReceiver sim, HardwareInfoServer service)
             {
                 Sim = sim;
-                var kernel = new StandardKernel();
-                kernel.Bind<IViewHost>().ToMethod(_ => Host);
-                _locator = new ViewModelLocator(kernel);
-                _module = AppTests.Start(new AppTests.Platform(Directory.CreateTempSubdirectory("geode-firmware-").FullName, new AppTests.SimulatorPort(sim)));
+                _module = AppTests.Start(new AppTests.Platform(Directory.CreateTempSubdirectory("geode-firmware-").FullName, new AppTests.SimulatorPort(sim), true));
                 var settings = _module.Get<AppSettings>();
                 settings.EnableLocationDriver = false;
                 settings.IsDeveloperMode = true;
@@ -74,7 +54,7 @@ namespace Tests.App
                 Page = Assert.IsType<FirmwareUpdateConfiguration>(Receiver.GetConfiguration(11));
             }
 
-            public Host Host { get; } = new Host();
+            public AppTests.ViewHost Host => (AppTests.ViewHost)_module.Get<IViewHost>();
             public SimulatedHemisphereReceiver Sim { get; }
             public HemisphereReceiver Receiver { get; }
             public FirmwareUpdateConfiguration Page { get; }
@@ -108,7 +88,6 @@ namespace Tests.App
             {
                 Sim.Dispose();
                 _module.Dispose();
-                _locator.Dispose();
             }
         }
 

@@ -20,7 +20,7 @@ public class VirtualPortConfigViewModel : ObservableObject
         Guid = guid;
         _comIndex = comIndex;
         _savedWritable = _writable = writable;
-        DeleteCommand = new RelayCommand(() => delete(this), () => !Pending);
+        DeleteCommand = new RelayCommand(() => delete(this), () => !Pending, keepTargetAlive: true);
     }
 
     public Guid Guid { get; }

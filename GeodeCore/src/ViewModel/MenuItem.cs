@@ -42,7 +42,7 @@ namespace Geode.Core.ViewModel
             Title = title;
             Icon = icon;
             _isSelected = isSelected;
-            Command = new RelayCommand(() => action(this));
+            Command = new RelayCommand(() => action(this), keepTargetAlive: true);
         }
 
         public string Key { get; }
