@@ -94,10 +94,29 @@ namespace Geode.Core
                 return null;
             }
 
+            if (_currentReceiver is GnssReceiver receiver)
+                receiver.BaudRateChanged += (_, rate) => Reopen(receiver, port, provider, rate);
+
             if (_currentReceiver is HemisphereReceiver hemisphereReceiver)
                 Task.Run(() => BeginCheckForGeodeUpgrades(hemisphereReceiver, device));
 
             return provider;
+        }
+
+        /// <summary>
+        /// The receiver left its port for a new baud rate: the port is opened again at that rate,
+        /// and the receiver detected on it. The watch on the port pauses meanwhile, so the
+        /// connection is not taken for lost.
+        /// </summary>
+        private void Reopen(GnssReceiver receiver, ISerialPort port, SerialPortGnssDataProvider provider, int rate)
+        {
+            Logger.InfoFormatted("Reopening {0} at {1} baud", port.PortName, rate);
+            port.PortChanged -= OnPortChanged;
+            provider.Disable();
+            port.BaudRate = rate;
+            port.PortChanged += OnPortChanged;
+            if (receiver.Detect(provider) != DetectionResult.Success)
+                Logger.WarnFormatted("No receiver detected on {0} at {1} baud", port.PortName, rate);
         }
 
         protected void RaiseSerialDeviceDetected(IConnectedDevice device)

@@ -28,10 +28,19 @@ namespace HemisphereSimulator
         public SimulatedBluetoothModule(SimulatedHemisphereReceiver unit)
         {
             _unit = unit;
-            // The AT+AB identity the module's maker ships, until the app configures it.
-            Config["DeviceName"] = "Amp'ed Up!";
-            Config["AccModelNumber"] = "Demo";
-            Config["AccSerialNumber"] = "Amp'ed Up!";
+            // Every AT+AB setting the module lists, as it ships until the app configures it: the
+            // maker's identity, and plain values chosen for this stand-in.
+            foreach (var setting in new[]
+                     {
+                         "DeviceName=Amp'ed Up!", "PIN=1234", "HostEvents=true", "COD=000000", "DefaultAuth=0", "ProfileRole=p",
+                         "BLEModemMode=0", "EnableIAP=false", "iAPAppID=0", "IAPAppIDStr=", "iAPProtocolStrMain=", "iAPProtocolStrAlt=",
+                         "iAP2LocationInfoName=", "AccName=", "AccManufacturer=", "AccModelNumber=Demo", "AccSerialNumber=Amp'ed Up!",
+                         "StreamingSerial=true", "iAPAutoLaunchEnable=true", "iAP2HardwareVersion=", "iAP2ProductPlanUID=", "iAP2FirmwareVersion=",
+                     })
+            {
+                var pair = setting.Split('=');
+                Config[pair[0]] = pair[1];
+            }
         }
 
         private enum State

@@ -11,9 +11,11 @@ using GARRINIX.Devices;
 using GARRINIX.Devices.Configurations;
 using GARRINIX.Devices.Hemisphere;
 using GARRINIX.Nmea;
+using GARRINIX.Ntrip;
 using HemisphereSimulator;
 using LorroMex;
 using Mvvm.Core.Notification;
+using NtripCaster;
 using Xunit;
 using static Tests.Garrinix.ReceiverTests;
 
@@ -25,24 +27,27 @@ namespace Tests.App
     public class ConfigurationTests
     {
         // Page keys as HemisphereReceiver registers them.
-        private const int Sentences = 1, UpdateRate = 2, MaskAngle = 4, Mode = 5, Reset = 7, Sbas = 8, Talker = 9, Precision = 10,
+        private const int Sentences = 1, UpdateRate = 2, Baud = 3, MaskAngle = 4, Mode = 5, Reset = 7, Sbas = 8, Talker = 9, Precision = 10,
             Subscriptions = 12, ApplyCode = 13, Corrections = 14;
 
         /// <summary>
         /// Runs the body with the receiver connected and the screen made, and the notifications sent
-        /// meanwhile collected.
+        /// meanwhile collected; the app's files are kept in root, a new folder unless given.
         /// </summary>
-        private static void WithScreen(SimulatedHemisphereReceiver sim, Action<ConfigurationViewModel, List<NotificationRequest>> body)
+        private static void WithScreen(SimulatedHemisphereReceiver sim, Action<ConfigurationViewModel, List<NotificationRequest>, MainModule> body, string root = null)
         {
             var notifications = new List<NotificationRequest>();
             EventHandler<NotificationRequest> onNotification = (_, n) => notifications.Add(n);
             NotificationHub.NotificationSent += onNotification;
             try
             {
-                using (var module = AppTests.Start(new AppTests.Platform(Directory.CreateTempSubdirectory("geode-config-").FullName, new AppTests.SimulatorPort(sim))))
+                using (var module = AppTests.Start(new AppTests.Platform(root ?? Directory.CreateTempSubdirectory("geode-config-").FullName, new AppTests.SimulatorPort(sim))))
                 {
                     module.Get<IDeviceManager>().OpenConnection(new SerialConnectedDevice("COM5", null, null, new DebugLogger()));
-                    body((ConfigurationViewModel)module.Get(typeof(ConfigurationViewModel)), notifications);
+                    var screen = (ConfigurationViewModel)module.Get(typeof(ConfigurationViewModel));
+                    // Listing the pages reads them all.
+                    WaitUntil(() => !screen.IsBusy);
+                    body(screen, notifications, module);
                 }
             }
             finally
@@ -94,7 +99,7 @@ namespace Tests.App
             sim.Settings["JDIFFX,INCLUDE"] = "SBAS";
             sim.Settings["JWAASPRN"] = "136,123,126";
             sim.Settings["JMODE,SURETRACK"] = "YES";
-            WithScreen(sim, (screen, _) =>
+            WithScreen(sim, (screen, _, _) =>
             {
                 var talker = Open(screen, Talker);
                 Assert.Equal(NmeaTalker.Gp, Selected(talker));
@@ -159,7 +164,7 @@ namespace Tests.App
         public void Reset_LeavesTheGsvSentencesOff()
         {
             var sim = new SimulatedHemisphereReceiver();
-            WithScreen(sim, (screen, notifications) =>
+            WithScreen(sim, (screen, notifications, _) =>
             {
                 var reset = Open(screen, Reset);
                 notifications.Clear();
@@ -183,7 +188,7 @@ namespace Tests.App
         {
             // No ATLAS subscription.
             var sim = new SimulatedHemisphereReceiver { Subscription = "12/31/2099,18,0,20" };
-            WithScreen(sim, (screen, notifications) =>
+            WithScreen(sim, (screen, notifications, _) =>
             {
                 Open(screen, Subscriptions);
 
@@ -206,6 +211,93 @@ namespace Tests.App
                 Assert.Equal(sources, sim.Settings["JDIFFX,INCLUDE"]);
                 Assert.Equal(0, Saves(sim));
             });
+        }
+    
+        [Fact]
+        public void PickingTenHertz_BringsTheWarning_AndGoingBackLeavesTheReceiversRate()
+        {
+            var sim = new SimulatedHemisphereReceiver();
+            WithScreen(sim, (screen, notifications, _) =>
+            {
+                var updateRate = Open(screen, UpdateRate);
+                var rate = sim.Settings.GetOrAdd("JASC,GPGGA", "5");
+                notifications.Clear();
+
+                // As the view's pick list does.
+                var pickList = updateRate.Parameters.OfType<PickListParameterViewModel>().Single();
+                pickList.SelectedItem = pickList.Parameter.AvailableItems.First(i => i.Item.Equals(ReceiverUpdateRates.Ten));
+                var warning = Assert.Single(notifications);
+                Assert.Equal(GARRINIX.Properties.Resources.ReduceNmeaWarningCaption, warning.Title);
+                warning.Actions.Single(a => a.Label == "Go Back").Action();
+
+                Assert.Equal(ReceiverUpdateRates.Five, pickList.SelectedItem.Item);
+                Save(screen);
+                Assert.Equal(rate, sim.Settings["JASC,GPGGA"]);
+                Assert.Equal(0, Saves(sim));
+            });
+        }
+
+        [Fact]
+        public void ANewBaudRate_ReopensThePortAtIt_AndTheReceiverKeepsStreamingAndSaving()
+        {
+            var sim = new SimulatedHemisphereReceiver();
+            WithScreen(sim, (screen, _, module) =>
+            {
+                var receiver = module.Get<IGnssReceiverHost>().Current;
+                var baud = Open(screen, Baud);
+                var mask = Open(screen, MaskAngle);
+                Assert.Equal(BaudRate.B115200, Selected(baud));
+
+                Select(baud, BaudRate.B38400);
+                Parameter<NumericConfigurationParameter>(mask).Value = 20;
+                Save(screen);
+
+                Assert.Equal("38400", sim.Settings["JBAUD,PORTA"]);
+                Assert.Equal(38400, ((SerialPortGnssDataProvider)receiver.DataProvider).BaudRate);
+                Assert.Equal("20", sim.Settings["JMASK"]);
+                Assert.Equal(1, Saves(sim));
+                sim.Latitude = 12.5;
+                WaitUntil(() => receiver.Position?.Latitude == 12.5);
+
+                Parameter<NumericConfigurationParameter>(mask).Value = 25;
+                Save(screen);
+                Assert.Equal("25", sim.Settings["JMASK"]);
+                Assert.Equal(2, Saves(sim));
+            });
+        }
+
+        [Fact]
+        public void AfterARestart_StartOnTheNtripConnectionPageAlone_ConnectsWithTheSavedSettings()
+        {
+            var root = Directory.CreateTempSubdirectory("geode-config-").FullName;
+            using var caster = new Caster(0, false, "GEODE1") { Credentials = "rover:secret" };
+            WithScreen(new SimulatedHemisphereReceiver(), (screen, _, _) =>
+            {
+                var ntrip = screen.Pages.First(p => p.Configuration is NtripConfiguration);
+                screen.SelectedPage = ntrip;
+                WaitUntil(() => !screen.IsBusy);
+                var config = (NtripConfiguration)ntrip.Configuration;
+                config.CasterParameter.Value = "127.0.0.1";
+                config.PortParameter.Value = caster.Port.ToString();
+                config.UsernameParameter.Value = "rover";
+                config.PasswordParameter.Value = "secret";
+                // The mount point, the page's last text field.
+                config.Parameters.OfType<StringConfigurationParameter>().Last().Value = "GEODE1";
+                Save(screen);
+            }, root);
+
+            var sim = new SimulatedHemisphereReceiver();
+            WithScreen(sim, (screen, notifications, _) =>
+            {
+                var start = screen.Pages.First(p => p.Configuration is NtripStartConfig);
+                screen.SelectedPage = start;
+                WaitUntil(() => !screen.IsBusy);
+
+                screen.ButtonCommand.Execute(Parameter<ButtonConfigurationParameter>(start));
+                WaitUntil(() => { lock (sim.Corrections) return sim.Corrections.Count > 0; });
+                Assert.Contains("GET /GEODE1 HTTP/1.1", caster.Requests);
+                Assert.DoesNotContain(notifications, n => n.Severity == NotificationSeverity.Error);
+            }, root);
         }
     }
 }

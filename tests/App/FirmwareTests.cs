@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Threading.Tasks;
 using Geode.Core.IoC;
 using Geode.Core.Model;
 using Geode.Core.ViewModel;
@@ -73,15 +72,26 @@ namespace Tests.App
             }
 
             /// <summary>
-            /// Presses "Update firmware from file" and picks the file, as the file picker's view
-            /// does once shown; the returned task ends with the update.
+            /// The configuration screen as the menu shows it, once it has read the pages.
             /// </summary>
-            public Task PickAndUpdateAsync(string path)
+            public ConfigurationViewModel OpenScreen()
             {
-                var update = UpdateFromFile.Actions[0].Action(Receiver);
-                Assert.NotNull(Host.Picker);
+                var screen = (ConfigurationViewModel)_module.Get(typeof(ConfigurationViewModel));
+                WaitUntil(() => !screen.IsBusy && Page.IsEnabled);
+                return screen;
+            }
+
+            /// <summary>
+            /// Presses "Update firmware from file" on the screen and picks the file, as the file
+            /// picker's view does once shown; waits until the page has been read again after it.
+            /// </summary>
+            public void PickAndUpdate(ConfigurationViewModel screen, string path)
+            {
+                Host.Picker = null;
+                screen.ButtonCommand.Execute(UpdateFromFile);
+                WaitUntil(() => Host.Picker != null);
                 Host.Picker.Pick(path);
-                return update;
+                WaitUntil(() => !screen.IsBusy && Page.IsEnabled, 90);
             }
 
             public void Dispose()
@@ -96,12 +106,6 @@ namespace Tests.App
             var path = Path.Combine(Directory.CreateTempSubdirectory("geode-firmware-file-").FullName, name);
             File.WriteAllBytes(path, contents);
             return path;
-        }
-
-        private static async Task FinishAsync(Task update)
-        {
-            Assert.Same(update, await Task.WhenAny(update, Task.Delay(TimeSpan.FromSeconds(90))));
-            await update;
         }
 
         [Fact]
@@ -140,7 +144,7 @@ namespace Tests.App
         }
 
         [Fact]
-        public async Task UpdateFromFile_SendsItOverYModem_ThenTheModuleRunsIt_AndIsConfiguredFromTheHardwareInfo()
+        public void UpdateFromFile_SendsItOverYModem_ThenTheModuleRunsIt_AndIsConfiguredFromTheHardwareInfo_TwiceInARow()
         {
             var image = Enumerable.Range(0, 5000).Select(i => (byte)(i * 7)).ToArray();
             var path = MakeFirmwareFile("Geode-BT53H-2.2.0.bin", image);
@@ -152,13 +156,13 @@ namespace Tests.App
                 var module = usb.Sim.BluetoothModule;
                 module.Config["MODEL"] = InstalledFirmwareBase.DefaultModelNumber;
                 module.Config["SERIAL"] = InstalledFirmwareBase.DefaultSerialNumber;
-                usb.Refresh();
+                var screen = usb.OpenScreen();
                 var progress = new List<double>();
                 Exception error = null;
                 usb.Progress.ProgressChanged += (_, e) => progress.Add(e.ProgressPercent);
                 usb.Progress.ProgressError += (_, e) => error = e.Exception;
 
-                await FinishAsync(usb.PickAndUpdateAsync(path));
+                usb.PickAndUpdate(screen, path);
 
                 Assert.Null(error);
                 Assert.StartsWith("Firmware update complete.", usb.Progress.Status);
@@ -169,14 +173,18 @@ namespace Tests.App
                 Assert.Equal("GNS3S", module.Config["MODEL"]);
                 Assert.Equal("1234-5678", module.Config["SERIAL"]);
 
-                // The bridge is gone: the page reads the new version through the receiver.
-                usb.Refresh();
+                // The bridge is gone: the page, read again, shows the new version from the receiver.
                 Assert.Equal("2.2.0", usb.Version);
+
+                // A second update without opening the page again.
+                usb.PickAndUpdate(screen, MakeFirmwareFile("Geode-BT53H-2.3.0.bin", image));
+                Assert.Null(error);
+                Assert.Equal("2.3.0", usb.Version);
             }
         }
 
         [Fact]
-        public async Task UpdateFromFile_OnVersion1Firmware_GoesThroughTheAtAbBootloaderAndConfiguration()
+        public void UpdateFromFile_OnVersion1Firmware_GoesThroughTheAtAbBootloaderAndConfiguration()
         {
             var path = MakeFirmwareFile("Geode-BT53H-1.2.0.bin", new byte[3000]);
             using (var service = new HardwareInfoServer(0, new[] { Unit }))
@@ -186,11 +194,11 @@ namespace Tests.App
                 var module = usb.Sim.BluetoothModule;
                 module.Version = new Version(1, 1, 8);
                 module.Config["MODEL"] = InstalledFirmwareBase.DefaultModelNumber;
-                usb.Refresh();
+                var screen = usb.OpenScreen();
                 Exception error = null;
                 usb.Progress.ProgressError += (_, e) => error = e.Exception;
 
-                await FinishAsync(usb.PickAndUpdateAsync(path));
+                usb.PickAndUpdate(screen, path);
 
                 Assert.Null(error);
                 Assert.Equal(new Version(1, 2, 0), module.Version);
@@ -202,27 +210,27 @@ namespace Tests.App
         }
 
         [Fact]
-        public async Task UpdateFromFile_RefusesAFileItCannotName_AndOneForOtherHardware()
+        public void UpdateFromFile_RefusesAFileItCannotName_AndOneForOtherHardware_TellingTheUserWhy()
         {
             using (var service = new HardwareInfoServer(0, new[] { Unit }))
             using (var usb = new Connection(new SimulatedHemisphereReceiver { ThisPort = "PORTU" }, service))
             {
-                usb.Refresh();
+                var screen = usb.OpenScreen();
                 var started = 0;
                 Exception error = null;
                 usb.Progress.ProgressStarted += (_, e) => started++;
                 usb.Progress.ProgressError += (_, e) => error = e.Exception;
 
                 // A name that tells no hardware or version: the picker warns, nothing starts.
-                await FinishAsync(usb.PickAndUpdateAsync(MakeFirmwareFile("firmware.bin", new byte[100])));
+                usb.PickAndUpdate(screen, MakeFirmwareFile("firmware.bin", new byte[100]));
                 Assert.Contains(usb.Host.Notifications, n => n.Title == "Invalid firmware file");
                 Assert.Equal(0, started);
 
                 // Version 1 firmware for the BT53I, while the module is a BT53H.
-                await FinishAsync(usb.PickAndUpdateAsync(MakeFirmwareFile("Geode-BT53I-1.9.0.bin", new byte[100])));
+                usb.PickAndUpdate(screen, MakeFirmwareFile("Geode-BT53I-1.9.0.bin", new byte[100]));
                 Assert.Equal(1, started);
                 Assert.IsType<IncompatibleFirmwareException>(error.InnerException);
-                Assert.Equal("This firmware is incompatible with your Geode.", error.Message);
+                Assert.Contains(usb.Host.Notifications, n => n.Severity == NotificationSeverity.Error && n.Message == "This firmware is incompatible with your Geode.");
                 Assert.Null(usb.Sim.BluetoothModule.Image);
                 Assert.Equal(new Version(2, 1, 0), usb.Sim.BluetoothModule.Version);
                 Assert.True(usb.Receiver.IsEnabled);

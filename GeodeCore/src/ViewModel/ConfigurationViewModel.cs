@@ -40,7 +40,8 @@ namespace Geode.Core.ViewModel
             Configuration = configuration;
             GroupName = groupName;
             _editors = configuration.Parameters.Select(p => p is StringConfigurationParameter text ? new StringParameterViewModel(text)
-                : p is ProgressConfigurationParameter progress ? new ProgressParameterViewModel(progress, application) : (object)p).ToList();
+                : p is PickListConfigurationParameter pickList ? new PickListParameterViewModel(pickList)
+                : p is ProgressConfigurationParameter progress ? new ProgressParameterViewModel(progress, configuration.DisplayName, application) : (object)p).ToList();
         }
 
         public ReceiverConfiguration Configuration { get; }
@@ -92,17 +93,62 @@ namespace Geode.Core.ViewModel
     }
 
     /// <summary>
+    /// A page's pick list, for its editor. The user's pick is offered to the list's pre-commit
+    /// handlers; a warning they give goes to the user, who keeps the new item or goes back to the
+    /// one before, which the handlers are then told of as an undo.
+    /// </summary>
+    public class PickListParameterViewModel : ObservableObject
+    {
+        public PickListParameterViewModel(PickListConfigurationParameter parameter)
+        {
+            Parameter = parameter;
+        }
+
+        public PickListConfigurationParameter Parameter { get; }
+
+        public PickListItem SelectedItem
+        {
+            get => Parameter.SelectedItem;
+            set
+            {
+                var original = Parameter.SelectedItem;
+                if (Equals(value, original))
+                {
+                    return;
+                }
+                Parameter.SelectedItem = value;
+                RaisePropertyChanged();
+                Parameter.RaisePreCommitSelectionChanged(value?.Item, original?.Item, false, out var warning);
+                if (warning != null)
+                {
+                    UserNotification.SendWarning(warning.Message, warning.Caption, UserNotificationAction.NoOp("Keep"),
+                        UserNotificationAction.ForAction(() => GoBack(value, original), "Go Back"));
+                }
+            }
+        }
+
+        private void GoBack(PickListItem selection, PickListItem original)
+        {
+            Parameter.SelectedItem = original;
+            RaisePropertyChanged(nameof(SelectedItem));
+            Parameter.RaisePreCommitSelectionChanged(original?.Item, selection?.Item, true, out _);
+        }
+    }
+
+    /// <summary>
     /// A page's progress parameter, for its progress bar: the percent and status it last reported.
+    /// The error it reports goes to the user.
     /// </summary>
     public class ProgressParameterViewModel : ObservableObject
     {
         private double _percent;
 
-        public ProgressParameterViewModel(ProgressConfigurationParameter parameter, IApplication application)
+        public ProgressParameterViewModel(ProgressConfigurationParameter parameter, string title, IApplication application)
         {
             Parameter = parameter;
             parameter.ProgressChanged += (_, e) => application.BeginInvokeOnUI(() => Percent = e.ProgressPercent);
             parameter.StatusChanged += (_, _) => application.BeginInvokeOnUI(() => RaisePropertyChanged(nameof(Status)));
+            parameter.ProgressError += (_, e) => UserNotification.SendError(e.Exception.Message, title);
         }
 
         public ProgressConfigurationParameter Parameter { get; }
@@ -118,9 +164,10 @@ namespace Geode.Core.ViewModel
 
     /// <summary>
     /// The current receiver's configuration pages, by group as its configuration container holds
-    /// them. Opening a page reads it from the receiver (and from the app's settings when the page
-    /// keeps its values there); Save writes the pages whose values were changed, then has the
-    /// receiver save them. The receiver is talked to off the UI thread while IsBusy.
+    /// them. The pages are read as one configuration when they are listed (from the app's settings
+    /// first, for the pages that keep their values there, then from the receiver); opening a page
+    /// reads it from the receiver again. Save writes the pages whose values were changed, then has
+    /// the receiver save them. The receiver is talked to off the UI thread while IsBusy.
     /// </summary>
     public class ConfigurationViewModel : ScreenViewModel<ConfigurationMessage>, ITitledScreenViewModel
     {
@@ -162,7 +209,7 @@ namespace Geode.Core.ViewModel
             {
                 if (Set(ref _selectedPage, value) && value != null)
                 {
-                    Run(() => Open(value));
+                    Run(() => Read(value, false));
                 }
             }
         }
@@ -205,6 +252,8 @@ namespace Geode.Core.ViewModel
             if (receiver != null)
             {
                 AddPages(receiver.Container.Configurations, null);
+                var pages = Pages.ToList();
+                Run(() => pages.ForEach(page => Try(() => Read(page, true))));
             }
             RaisePropertyChanged(nameof(HasReceiver));
             RaisePropertyChanged(nameof(Status));
@@ -231,13 +280,17 @@ namespace Geode.Core.ViewModel
             var page = Pages.FirstOrDefault(p => p.Configuration == sender);
             if (page != null)
             {
-                Open(page);
+                Read(page, false);
             }
         }
 
-        private void Open(ConfigurationPageViewModel page)
+        /// <summary>
+        /// Reads a page from the receiver; with settings, a page that keeps its values in the app's
+        /// settings reads them first.
+        /// </summary>
+        private void Read(ConfigurationPageViewModel page, bool withSettings)
         {
-            if (page.Configuration is IPersistableConfiguration persisted)
+            if (withSettings && page.Configuration is IPersistableConfiguration persisted)
             {
                 persisted.OnRefresh(_storageManager);
             }
@@ -268,7 +321,7 @@ namespace Geode.Core.ViewModel
             _receiver.Save(_storageManager);
             foreach (var page in changed)
             {
-                Open(page);
+                Read(page, true);
             }
         }
 
@@ -276,17 +329,24 @@ namespace Geode.Core.ViewModel
         {
             if (button.Actions.Count == 1 && string.IsNullOrEmpty(button.ConfirmMessageText))
             {
-                Run(() => Do(button.Actions[0]));
+                Run(() => Do(button, button.Actions[0]));
                 return;
             }
             BlockingUserNotification.SendNormal(button.ConfirmMessageText ?? button.Label, button.ConfirmMessageCaption ?? button.Label,
-                button.Actions.Select(a => UserNotificationAction.ForAction(() => Run(() => Do(a)), a.Label)).ToArray());
+                button.Actions.Select(a => UserNotificationAction.ForAction(() => Run(() => Do(button, a)), a.Label)).ToArray());
         }
 
-        private void Do(ButtonConfigurationParameter.ButtonAction action)
+        /// <summary>
+        /// Runs the action, then reads the button's page again, which the action may have changed.
+        /// </summary>
+        private void Do(ButtonConfigurationParameter button, ButtonConfigurationParameter.ButtonAction action)
         {
             action.Action(_receiver).GetAwaiter().GetResult();
-            _application.BeginInvokeOnUI(() => SelectedPage?.Show());
+            var page = Pages.FirstOrDefault(p => p.Configuration.Parameters.Contains(button));
+            if (page != null)
+            {
+                Read(page, false);
+            }
         }
 
         private void Run(Action work)
