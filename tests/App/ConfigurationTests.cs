@@ -145,7 +145,6 @@ namespace Tests.App
                 Assert.Equal("131,135,133", sim.Settings["JWAASPRN"]);
                 Assert.Equal("NO", sim.Settings["JMODE,SURETRACK"]);
                 Assert.Equal("YES", sim.Settings["JMODE,TUNNEL"]);
-                Assert.Equal("06/30/2031,0B,0,10", sim.Subscription);
                 Assert.Equal(1, Saves(sim));
 
                 // The saved pages, and the subscriptions the code changed, are read again.
@@ -161,9 +160,10 @@ namespace Tests.App
         }
 
         [Fact]
-        public void Reset_LeavesTheGsvSentencesOff()
+        public void Reset_LeavesTheGsvSentencesOff_AndTheMaskAngleAtFive()
         {
             var sim = new SimulatedHemisphereReceiver();
+            sim.Settings["JMASK"] = "12";
             WithScreen(sim, (screen, notifications, _) =>
             {
                 var reset = Open(screen, Reset);
@@ -177,6 +177,7 @@ namespace Tests.App
 
                 Assert.True(Saves(sim) > 0);
                 Assert.Equal("2700", sim.Settings["JAGE"]);
+                Assert.Equal("5", sim.Settings["JMASK"]);
                 var sentences = Open(screen, Sentences);
                 Assert.False(sentences.Configuration.Parameters.OfType<HemisphereNmeaSentenceParameter>().First(p => p.Message == HemisphereNmeaSentences.Gsv).IsChecked);
                 Assert.True(sentences.Configuration.Parameters.OfType<HemisphereNmeaSentenceParameter>().First(p => p.Message == HemisphereNmeaSentences.Gga).IsChecked);

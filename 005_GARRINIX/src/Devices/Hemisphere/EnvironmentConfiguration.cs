@@ -290,7 +290,7 @@ namespace GARRINIX.Devices.Hemisphere
             if (!(existingMask == requiredMask))
             {
                 receiver.Logger.DebugFormatted("Updating mask angle from {0} to {1} for environment", existingMask, requiredMask);
-                var maskCommand = new JMaskCommand().WithValue(requiredMask);
+                var maskCommand = new JMaskCommand { Value = requiredMask };
                 receiver.SendCommand(maskCommand);
             }
         }

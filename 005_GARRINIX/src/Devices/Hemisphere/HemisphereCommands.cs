@@ -112,22 +112,32 @@ namespace GARRINIX.Devices.Hemisphere
     }
 
     /// <summary>
-    /// $JMASK queries the elevation mask; <see cref="WithValue"/> sets it.
+    /// $JMASK queries the elevation mask; setting <see cref="Value"/>, or <see cref="WithValue"/>,
+    /// makes it the command that sets the mask. A reply's value is read into Value.
     /// </summary>
     public class JMaskCommand : HemisphereAsciiCommand
     {
+        private int _value;
+
         public JMaskCommand()
             : base("JMASK", "$JMASK\r\n")
         {
         }
 
-        public int Value { get; set; }
+        public int Value
+        {
+            get => _value;
+            set
+            {
+                _value = value;
+                UpdateCommand("$JMASK," + value + "\r\n");
+                FixedResponse = "$>\r\n";
+            }
+        }
 
         public JMaskCommand WithValue(int value)
         {
             Value = value;
-            UpdateCommand("$JMASK," + value + "\r\n");
-            FixedResponse = "$>\r\n";
             return this;
         }
 
@@ -136,7 +146,7 @@ namespace GARRINIX.Devices.Hemisphere
             int value;
             if (fieldIndex == 0 && int.TryParse(fieldData, out value))
             {
-                Value = value;
+                _value = value;
                 return true;
             }
             return false;

@@ -161,7 +161,7 @@ namespace GARRINIX.Devices.Hemisphere
                         break;
                 }
 
-                // Every sentence except ZDA also gets a GP command, so both the GP and GN forms
+                // Every sentence except D1 also gets a GP command, so both the GP and GN forms
                 // are set to match the checkbox.
                 command = new JascCommand("GP", item.Message.ToString().ToUpperInvariant());
                 InvalidateString(command, hemisphere, item, enabled);
