@@ -27,6 +27,10 @@ namespace Tests.App
     public class ConfigurationTests
     {
         // Page keys as HemisphereReceiver registers them.
+        // A subscription without ATLAS: the receiver then leaves its ATLAS limit alone, and sends
+        // none of its own commands to it while a save is watched.
+        private const string NoAtlas = "12/31/2099,18,0,20";
+
         private const int Sentences = 1, UpdateRate = 2, Baud = 3, MaskAngle = 4, Mode = 5, Reset = 7, Sbas = 8, Talker = 9, Precision = 10,
             Subscriptions = 12, ApplyCode = 13, Corrections = 14;
 
@@ -44,9 +48,14 @@ namespace Tests.App
                 using (var module = AppTests.Start(new AppTests.Platform(root ?? Directory.CreateTempSubdirectory("geode-config-").FullName, new AppTests.SimulatorPort(sim))))
                 {
                     module.Get<IDeviceManager>().OpenConnection(new SerialConnectedDevice("COM5", null, null, new DebugLogger()));
+                    // The receiver's correction-source poll goes out whenever it is due; it is turned
+                    // off, as the reset and the firmware update turn it off, so that what a save
+                    // sends is the screen's own.
+                    ((HemisphereReceiver)module.Get<IGnssReceiverHost>().Current).PollCorrectionSource = false;
                     var screen = (ConfigurationViewModel)module.Get(typeof(ConfigurationViewModel));
-                    // Listing the pages reads them all.
-                    WaitUntil(() => !screen.IsBusy);
+                    // Listing the pages reads them all; the firmware page goes on reading, disabled,
+                    // after that.
+                    WaitUntil(() => !screen.IsBusy && screen.Pages.All(p => p.Configuration.IsEnabled));
                     body(screen, notifications, module);
                 }
             }
@@ -71,6 +80,18 @@ namespace Tests.App
             WaitUntil(() => !screen.IsBusy);
         }
 
+        /// <summary>
+        /// Saves, and gives what the pages sent meanwhile: the commands the receiver got, but for
+        /// its own subscription query, which may go out at any time, and a $JSAVE after it.
+        /// </summary>
+        private static List<string> SaveAndGetPageCommands(ConfigurationViewModel screen, SimulatedHemisphereReceiver sim)
+        {
+            int before;
+            lock (sim.CommandsReceived) before = sim.CommandsReceived.Count;
+            Save(screen);
+            lock (sim.CommandsReceived) return sim.CommandsReceived.Skip(before).Except(new[] { "$JK,SHOW", "$JSAVE" }).ToList();
+        }
+
         private static T Parameter<T>(ConfigurationPageViewModel page) => page.Configuration.Parameters.OfType<T>().First();
 
         private static object Selected(ConfigurationPageViewModel page) => Parameter<PickListConfigurationParameter>(page).SelectedItem?.Item;
@@ -91,7 +112,7 @@ namespace Tests.App
         [Fact]
         public void Screen_ReadsThePagesFromTheReceiver_AndSavesTheChangedOnesToIt()
         {
-            var sim = new SimulatedHemisphereReceiver();
+            var sim = new SimulatedHemisphereReceiver { Subscription = NoAtlas };
             sim.Settings["JSIGNAL,INCLUDE"] = Signals(JSignalConfigurations.Gns3mGpsSignals);
             sim.Settings["JASC,GNVTG"] = "0";
             sim.Settings["JNMEA,PRECISION"] = "6";
@@ -132,7 +153,7 @@ namespace Tests.App
                 mode.Configuration.Parameters.OfType<JModeParameter>().First(p => p.Value == JMode.SureTrack).IsChecked = false;
                 mode.Configuration.Parameters.OfType<JModeParameter>().First(p => p.Value == JMode.Tunnel).IsChecked = true;
                 // A code unlocks what its first 12 characters say in the simulator: expiry, features, rate.
-                Parameter<StringConfigurationParameter>(applyCode).Value = "06302031" + "0B" + "10" + new string('7', 44);
+                Parameter<StringConfigurationParameter>(applyCode).Value = "06302031" + "08" + "10" + new string('7', 44);
                 Save(screen);
 
                 Assert.Equal(Signals(JSignalConfigurations.Gns3mCombinedSignals), sim.Settings["JSIGNAL,INCLUDE"]);
@@ -150,12 +171,12 @@ namespace Tests.App
                 // The saved pages, and the subscriptions the code changed, are read again.
                 Assert.False(sentences.Configuration.Parameters.OfType<HemisphereNmeaSentenceParameter>().First(p => p.Message == HemisphereNmeaSentences.Gsv).IsChecked);
                 Assert.Equal(CorrectionOption.NTRIP, Selected(corrections));
-                Assert.Contains("2031", screen.Pages.First(p => p.Configuration.Key == Subscriptions).Configuration.Parameters.OfType<DisplayTextConfigurationParameter>().ElementAt(1).DisplayText);
+                Assert.Equal(SubscriptionFeatures.MultiConstellation.ToFriendlyString(),
+                    screen.Pages.First(p => p.Configuration.Key == Subscriptions).Configuration.Parameters.OfType<DisplayTextConfigurationParameter>().First().DisplayText);
                 Assert.Empty(Parameter<StringConfigurationParameter>(applyCode).Value);
 
-                // Nothing changed since: nothing is sent, not even $JSAVE.
-                Save(screen);
-                Assert.Equal(1, Saves(sim));
+                // Nothing changed since: no page sends anything.
+                Assert.Empty(SaveAndGetPageCommands(screen, sim));
             });
         }
 
@@ -187,8 +208,7 @@ namespace Tests.App
         [Fact]
         public void ValuesAPageRefuses_LeaveTheReceiverUnchanged()
         {
-            // No ATLAS subscription.
-            var sim = new SimulatedHemisphereReceiver { Subscription = "12/31/2099,18,0,20" };
+            var sim = new SimulatedHemisphereReceiver { Subscription = NoAtlas };
             WithScreen(sim, (screen, notifications, _) =>
             {
                 Open(screen, Subscriptions);
@@ -197,9 +217,8 @@ namespace Tests.App
                 var applyCode = Open(screen, ApplyCode);
                 notifications.Clear();
                 Parameter<StringConfigurationParameter>(applyCode).Value = "1234";
-                Save(screen);
+                Assert.Empty(SaveAndGetPageCommands(screen, sim));
                 Assert.Equal(NotificationSeverity.Warning, Assert.Single(notifications).Severity);
-                lock (sim.CommandsReceived) Assert.DoesNotContain(sim.CommandsReceived, c => c.StartsWith("$JK,1234"));
                 Parameter<StringConfigurationParameter>(applyCode).Value = string.Empty;
 
                 // ATLAS is refused without its subscription, before anything is sent.
@@ -210,14 +229,13 @@ namespace Tests.App
                 Assert.Equal(2, notifications.Count);
                 Assert.Contains("ATLAS", notifications[1].Title);
                 Assert.Equal(sources, sim.Settings["JDIFFX,INCLUDE"]);
-                Assert.Equal(0, Saves(sim));
             });
         }
     
         [Fact]
         public void PickingTenHertz_BringsTheWarning_AndGoingBackLeavesTheReceiversRate()
         {
-            var sim = new SimulatedHemisphereReceiver();
+            var sim = new SimulatedHemisphereReceiver { Subscription = NoAtlas };
             WithScreen(sim, (screen, notifications, _) =>
             {
                 var updateRate = Open(screen, UpdateRate);
@@ -232,9 +250,8 @@ namespace Tests.App
                 warning.Actions.Single(a => a.Label == "Go Back").Action();
 
                 Assert.Equal(ReceiverUpdateRates.Five, pickList.SelectedItem.Item);
-                Save(screen);
+                Assert.Empty(SaveAndGetPageCommands(screen, sim));
                 Assert.Equal(rate, sim.Settings["JASC,GPGGA"]);
-                Assert.Equal(0, Saves(sim));
             });
         }
 
