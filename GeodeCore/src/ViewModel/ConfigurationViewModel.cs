@@ -49,7 +49,7 @@ namespace Geode.Core.ViewModel
         public string GroupName { get; }
 
         /// <summary>
-        /// A new list each time the page is shown again, so the view reads every value anew.
+        /// A new list each time the page is read again, so the view reads every value anew.
         /// </summary>
         public IList<object> Parameters
         {
@@ -68,11 +68,6 @@ namespace Geode.Core.ViewModel
         public void Read()
         {
             _read = Values();
-            Show();
-        }
-
-        public void Show()
-        {
             Parameters = _editors.ToList();
         }
 
