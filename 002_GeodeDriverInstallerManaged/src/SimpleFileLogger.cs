@@ -45,7 +45,7 @@ namespace GeodeDriverInstallerManaged
 		public void DebugFormatted(IFormatProvider formatProvider, string messageFormat, params object[] messageParameters) {
 			// A literal brace in messageFormat throws FormatException, since the prefix and format
 			// are joined before WriteLine parses placeholders.
-			_writer.WriteLine("Debug: " + messageFormat, messageParameters);
+			_writer.WriteLine(string.Format(formatProvider, "Debug: " + messageFormat, messageParameters));
 		}
 
 		public void DebugFormatted(string messageFormat, params object[] messageParameters) {
@@ -62,7 +62,7 @@ namespace GeodeDriverInstallerManaged
 		}
 
 		public void ErrorFormatted(IFormatProvider formatProvider, string messageFormat, params object[] messageParameters) {
-			_writer.WriteLine("ERROR: " + messageFormat, messageParameters);
+			_writer.WriteLine(string.Format(formatProvider, "ERROR: " + messageFormat, messageParameters));
 		}
 
 		public void ErrorFormatted(string messageFormat, params object[] messageParameters) {
@@ -79,7 +79,7 @@ namespace GeodeDriverInstallerManaged
 		}
 
 		public void FatalFormatted(IFormatProvider formatProvider, string messageFormat, params object[] messageParameters) {
-			_writer.WriteLine("Fatal: " + messageFormat, messageParameters);
+			_writer.WriteLine(string.Format(formatProvider, "Fatal: " + messageFormat, messageParameters));
 		}
 
 		public void FatalFormatted(string messageFormat, params object[] messageParameters) {
@@ -96,7 +96,7 @@ namespace GeodeDriverInstallerManaged
 		}
 
 		public void InfoFormatted(IFormatProvider formatProvider, string messageFormat, params object[] messageParameters) {
-			_writer.WriteLine("Info: " + messageFormat, messageParameters);
+			_writer.WriteLine(string.Format(formatProvider, "Info: " + messageFormat, messageParameters));
 		}
 
 		public void InfoFormatted(string messageFormat, params object[] messageParameters) {
@@ -113,7 +113,7 @@ namespace GeodeDriverInstallerManaged
 		}
 
 		public void WarnFormatted(IFormatProvider formatProvider, string messageFormat, params object[] messageParameters) {
-			_writer.WriteLine("Warn: " + messageFormat, messageParameters);
+			_writer.WriteLine(string.Format(formatProvider, "Warn: " + messageFormat, messageParameters));
 		}
 
 		public void WarnFormatted(string messageFormat, params object[] messageParameters) {

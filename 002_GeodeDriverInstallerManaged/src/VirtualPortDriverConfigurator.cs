@@ -276,9 +276,6 @@ namespace GeodeDriverInstallerManaged
             // characters including terminators.
             const int bufferSize = 1024;
 
-            var buffer = Marshal.AllocHGlobal(bufferSize);
-            var guid = Marshal.AllocHGlobal(Marshal.SizeOf<Guid>());
-            
             var ports = PortsDeviceClass;
             var dx = SetupDiGetClassDevs(ref ports, null, IntPtr.Zero, 0);
             // SetupDiGetClassDevs reports failure with INVALID_HANDLE_VALUE rather than a null
@@ -287,6 +284,9 @@ namespace GeodeDriverInstallerManaged
             {
                 throw new Win32Exception(Marshal.GetLastWin32Error(), "SetupDiGetClassDevs failed.");
             }
+
+            var buffer = Marshal.AllocHGlobal(bufferSize);
+            var guid = Marshal.AllocHGlobal(Marshal.SizeOf<Guid>());
             
             DEVPROPKEY propKey = new DEVPROPKEY
             {

@@ -17,6 +17,19 @@ namespace Tests.LorroMex
             Assert.Equal("kg", Unit.Kilograms.ToShortString());
             Assert.Equal("kilograms", Unit.Kilograms.ToLongString());
             Assert.Equal("°C", Unit.Celcius.ToShortString());
+            Assert.Equal("µs", Unit.Microseconds.ToShortString());
+            Assert.Equal("µV", Unit.Microvolts.ToShortString());
+        }
+
+        [Fact]
+        public void ReverseConversionBetweenUnitsOfOneScaleKeepsTheValue()
+        {
+            // Liters holds a converter from cubic decimeters that yields exactly 1 for one unit.
+            var liters = Unit.Register("L", "liters", new[] { UnitConverter.New("CubicDecimeters", value => value, "Liters") }, "Liters");
+            var cubicDecimeters = Unit.Register("dm³", "cubic decimeters", null, "CubicDecimeters");
+
+            Assert.Equal(5.0, cubicDecimeters.Convert(5.0, liters), 6);
+            Assert.Equal(5m, cubicDecimeters.Convert(5m, liters));
         }
 
         [Fact]

@@ -86,6 +86,19 @@ namespace Tests.Mvvm
         }
 
         [Fact]
+        public void AnyContextStoresTheNewViewModelUnderTheContextItsCreateActionGives()
+        {
+            using (var locator = new Locator(new Host()))
+            {
+                var creates = 0;
+                var vm = locator.GetFromKernel<PageViewModel>(ViewContext.Any, false, created => { creates++; return ViewContext.CleanOnMain; });
+
+                Assert.Equal(1, creates);
+                Assert.Same(vm, locator.GetFromKernel<PageViewModel>(ViewContext.CleanOnMain, false));
+            }
+        }
+
+        [Fact]
         public void HideAndContextCleaningCleanUpViewModels()
         {
             var host = new Host();

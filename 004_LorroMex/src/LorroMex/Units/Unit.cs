@@ -258,7 +258,7 @@ namespace LorroMex.Units
         public static Unit Microseconds =>
             LorroMex.Units.Unit._microseconds ??
             (LorroMex.Units.Unit._microseconds = Unit.Register(
-                 Resource.ExtensionMethods_ToShortString_uV,
+                 Resource.ExtensionMethods_ToShortString_µs,
                  Resource.ExtensionMethods_ToLongString_microseconds,
                  Unit.Params(UnitConverter.New("Milliseconds", new Func<object, object>(Unit.ConvertFromMillisecondsToMicroseconds), "Microseconds")),
                  "Microseconds"));
@@ -284,7 +284,7 @@ namespace LorroMex.Units
         public static Unit Microvolts =>
             LorroMex.Units.Unit._microvolts ??
             (LorroMex.Units.Unit._microvolts = Unit.Register(
-                 Resource.ExtensionMethods_ToShortString_mV,
+                 Resource.ExtensionMethods_ToShortString_uV,
                  Resource.ExtensionMethods_ToLongString_microvolts,
                  Unit.Params(
                      UnitConverter.New("Volts", new Func<object, object>(Unit.ConvertFromVoltsToMicrovolts), "Microvolts"),
@@ -1343,7 +1343,7 @@ namespace LorroMex.Units
                         var unit = System.Convert.ToDouble(fromUnit.Convert(this.Single, this));
                         var result = d / unit;
 
-                        if(unit.Equals(1.0)) { result = 1 / d; }
+                        if(unit.Equals(1.0)) { result = d; }
 
                         return System.Convert.ToDouble(result);
                     }
@@ -1352,7 +1352,7 @@ namespace LorroMex.Units
                     var unitDec = System.Convert.ToDecimal(fromUnit.Convert(this.Single, this));
                     var resultDec = dec / unitDec;
 
-                    if(unitDec.Equals(Decimal.One)) { resultDec = Decimal.One / dec; }
+                    if(unitDec.Equals(Decimal.One)) { resultDec = dec; }
 
                     return System.Convert.ToDecimal(resultDec);
                 }

@@ -54,17 +54,16 @@ namespace System.Diagnostics
                         // Remove event subscription from the process
                         exitedProcess.Exited -= exitedHandler;
 
+                        // Mark task as completed first, since cancelling runs the timeout
+                        // registration at once and it would mark the task cancelled
+                        waitingCompletionSource.TrySetResult(true);
+
                         try
                         {
                             // Cancel the timeout
                             cancellationSource.Cancel();
                         }
                         catch {}
-                        finally
-                        {
-                            // Mark task as completed
-                            waitingCompletionSource.TrySetResult(true);
-                        }
                     };
 
                     // Subscribe to the Exited event
@@ -72,7 +71,8 @@ namespace System.Diagnostics
                 }
                 catch
                 {
-                    // Polling if enable raising events is false or event subscribe fail
+                    // Polling if enable raising events is false or event subscribe fail; an
+                    // exit it sees marks the task as completed
                     pollTask = AsyncSpinWait.SpinUntil(
                         () =>
                         {
@@ -95,7 +95,7 @@ namespace System.Diagnostics
                             }
                         },
                         timeout ?? InfiniteTimeSpan
-                    );
+                    ).ContinueWith(polled => polled.Result && waitingCompletionSource.TrySetResult(true));
                 }
 
                 // The finally awaits pollTask even when the wait throws, so the method never

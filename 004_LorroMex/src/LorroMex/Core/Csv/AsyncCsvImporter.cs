@@ -65,6 +65,9 @@ namespace LorroMex.Core.Csv
 
             var line = await reader.ReadLineAsync();
 
+            if (line == null) // end of stream: no columns
+                return parts;
+
             for (var index = 0; index < line.Length;)
             {
                 index = SkipWhitespace(line, index);
@@ -86,6 +89,9 @@ namespace LorroMex.Core.Csv
 
                 index += delimiter.Length;
             }
+
+            if (line.EndsWith(delimiter, System.StringComparison.CurrentCulture)) // the delimiter ends the line before an empty last field
+                parts.Add(string.Empty);
 
             return parts;
         }
