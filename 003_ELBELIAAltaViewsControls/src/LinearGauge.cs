@@ -144,9 +144,9 @@ namespace ELBELIA.Alta.Views.Controls
 
             LabelTextBlock.Text = displayConverter.Convert(this, Value);
 
-            // Positions change only when Maximum exceeds Minimum and Maximum is not zero.
-            // Otherwise the label keeps its last margins while the texts still update.
-            if (Maximum - Minimum > 0 && Math.Abs(Maximum - 0) > double.Epsilon)
+            // Positions change only when Maximum exceeds Minimum. Otherwise the label keeps its
+            // last margins while the texts still update.
+            if (Maximum - Minimum > 0)
             {
                 // For example, Minimum 0, Maximum 100 and Value 40 give 0.4. Only the low end is
                 // clamped, so values above Maximum give a ratio above 1.

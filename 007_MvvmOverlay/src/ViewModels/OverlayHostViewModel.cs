@@ -109,7 +109,14 @@ namespace Mvvm.Overlay.ViewModels
                 // A hide addressed to another host is ignored; one with no host is accepted.
                 if (e.OverlayMessage.Host == null || e.OverlayMessage.Host.Equals(this))
                 {
-                    this.HideOverlay(e.OverlayMessage);
+                    // On the UI thread and under the lock, as a show is.
+                    Application.Current.InvokeOnUI(() =>
+                        {
+                            lock (this._gate)
+                            {
+                                this.HideOverlay(e.OverlayMessage);
+                            }
+                        });
                 }
             }
         }
