@@ -205,11 +205,13 @@ namespace Geode.WPF
 			// in the log.
 			GetMoreInfoFromException(sender, e.Exception);
 
+			// Marked handled, so the exception does not also reach the domain handler, which would
+			// log and report it a second time and end the process hard.
+			e.Handled = true;
             DisplayErrorAndExit();
         }
         /// <summary>
-        /// The message is shown before Shutdown so the user sees it; the exception is never marked
-        /// handled.
+        /// The message is shown before Shutdown so the user sees it.
         /// </summary>
         private void DisplayErrorAndExit()
         {

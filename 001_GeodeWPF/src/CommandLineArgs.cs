@@ -34,7 +34,7 @@ namespace Geode.WPF
                 if (arg[0] == '-')
                 {
                     // Record the current flag
-                    currentFlag = arg.ToLower();
+                    currentFlag = arg.ToLowerInvariant();
 
                     if (!_flagsToArgs.ContainsKey(currentFlag))
                         _flagsToArgs.Add(currentFlag, new List<string>());

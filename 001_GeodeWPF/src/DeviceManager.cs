@@ -315,9 +315,8 @@ namespace Geode.WPF
                 else if (device.LastPortName.ToUpperInvariant().Contains("COM"))
                 {
                     TryFindExistingPortName(device, _driverConfigurator, _settings, _logger);
-                    // This locks the dictionary itself, not CacheLock, so it does not exclude
-                    // writers that hold CacheLock.
-                    lock (_cachedSerialDevices)
+                    // Under CacheLock, which every writer of the cache holds.
+                    lock (CacheLock)
                     {
                         foreach (var kvp in _cachedSerialDevices)
                         {
@@ -373,8 +372,10 @@ namespace Geode.WPF
             lock (CacheLock)
             {
                 // Only ports that are not Bluetooth are probed here. Bluetooth serial ports are
-                // handled by the Bluetooth discovery path.
+                // handled by the Bluetooth discovery path. A port cached under both its bare ID
+                // and its "ID@port" key is probed once.
                 discoveredSerialDevices.AddRange(_cachedSerialDevices.Where(item => !item.Value.IsBluetoothSerial)
+                    .GroupBy(item => item.Value.PortName).Select(group => group.First())
                     .Select(item =>
                     {
                         _logger.DebugFormatted("Found serial port {0}", new object[] { item.Value.PortName });
@@ -559,7 +560,6 @@ namespace Geode.WPF
                         if (timer.ElapsedMilliseconds > 15000)
                         {
                             _logger.Error("Failed to dispose bluetooth authenticator. Timeout");
-                            disposeTask.Dispose();
                             break;
                         }
 

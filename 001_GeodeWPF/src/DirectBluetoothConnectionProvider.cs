@@ -10,7 +10,8 @@ namespace Geode.WPF
 {
     /// <summary>
     /// Delivers the receiver's byte stream from a Bluetooth serial-port connection as events. Reads
-    /// run in a self-rearming loop that stops once IsEnabled turns false.
+    /// run in a self-rearming loop that stops once IsEnabled turns false or the remote device
+    /// closes the connection.
     /// </summary>
     public class DirectBluetoothConnectionProvider : IGnssDataProvider, IDisposable
     {
@@ -30,13 +31,17 @@ namespace Geode.WPF
 
         public void Disable()
         {
-            // The stream is disposed before the client it came from. Clearing the fields makes
-            // IsEnabled false, so a pending read callback returns instead of rearming.
-            var clientCopy = _client;
-            BaseStream?.Dispose();
-            BaseStream = null;
-            clientCopy?.Dispose();
-            _client = null;
+            // The stream is disposed before the client it came from. Clearing the fields under
+            // the port lock makes IsEnabled false, so a pending read callback returns instead of
+            // reading the disposed stream or rearming.
+            lock (_portLock)
+            {
+                var clientCopy = _client;
+                BaseStream?.Dispose();
+                BaseStream = null;
+                clientCopy?.Dispose();
+                _client = null;
+            }
 
             RaiseIsEnabledChanged(IsEnabled);
         }
@@ -86,6 +91,13 @@ namespace Geode.WPF
                                     if(!IsEnabled)
                                         return;
                                     int bytesRead = BaseStream.EndRead(ar);
+                                    // Zero bytes is the end of the stream: the remote device
+                                    // closed the connection, so the provider disables itself.
+                                    if (bytesRead == 0)
+                                    {
+                                        Disable();
+                                        return;
+                                    }
                                     data = new byte[bytesRead];
                                     // The data is copied out because _buffer is reused by the next
                                     // read before subscribers finish with it.

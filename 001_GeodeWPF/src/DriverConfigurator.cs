@@ -292,6 +292,6 @@ namespace Geode.WPF
         private static extern uint WaitForSingleObject(SafeFileHandle handle, int milliseconds);
 
         [DllImport("kernel32.dll", SetLastError = true)]
-        private static extern bool CancelIoEx(SafeFileHandle file, ref OVERLAPPED overlapped);
+        protected static extern bool CancelIoEx(SafeFileHandle file, ref OVERLAPPED overlapped);
     }
 }

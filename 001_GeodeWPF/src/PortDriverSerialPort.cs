@@ -83,9 +83,9 @@ namespace Geode.WPF
 
                 // Signal the worker thread to quit.
                 SetEvent(_disableEvent);
-                // Waits at most 100 ms; the handle is released afterwards even if the thread has
-                // not yet exited.
-                _workerThread.Join(100);
+                // Waits for the thread to exit, so the handle is released only once the worker no
+                // longer uses it.
+                _workerThread.Join();
 
                 PortChanged?.Invoke(this, new SerialPortChangedEventArgs(this, SerialPortChangedEventType.PortOpenChanged, false));
 
@@ -199,8 +199,10 @@ namespace Geode.WPF
         {
             // Put the data in a pinned byte array, so we can pass a pointer tot he driver.
             var gch = GCHandle.Alloc(data, GCHandleType.Pinned);
-            // No event handle is set; completion is collected by waiting on GetOverlappedResult.
-            OVERLAPPED overlapped = default;
+            // The write has its own event, so GetOverlappedResult waits for the write and not for
+            // the handle, which the worker's read completing would also signal.
+            var writeEvent = CreateEvent(IntPtr.Zero, true, false, null);
+            OVERLAPPED overlapped = new OVERLAPPED { hEvent = writeEvent.DangerousGetHandle() };
 
             try
             {
@@ -231,6 +233,7 @@ namespace Geode.WPF
             finally
             {
                 gch.Free();
+                writeEvent.Dispose();
             }
         }
 
@@ -349,7 +352,12 @@ namespace Geode.WPF
                     // Handle Dispose or error.
                     if (waitResult == 2)
                     {
-                        // Close requested.
+                        // Close requested. The pending comm-event wait and read are cancelled and
+                        // waited for before their buffers, events and OVERLAPPEDs are freed.
+                        CancelIoEx(_handle, ref overlapped);
+                        CancelIoEx(_handle, ref dataOverlapped);
+                        GetOverlappedResult(_handle, ref overlapped, out _, true);
+                        GetOverlappedResult(_handle, ref dataOverlapped, out _, true);
                         break;
                     }
 

@@ -151,7 +151,7 @@ namespace Geode.WPF
             }
             catch (Exception ex)
             {
-                _logger.ErrorFormatted("ERROR when detecting GNSS data on port {0}.\\n{1}", _portName, ex);
+                _logger.ErrorFormatted("ERROR when detecting GNSS data on port {0}.\n{1}", _portName, ex);
                 return false;
             }
         }

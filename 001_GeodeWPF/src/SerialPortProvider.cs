@@ -311,8 +311,12 @@ namespace Geode.WPF
                         }
                         catch (IOException exc)
                         {
+                            // Below the error limit the read is tried again, as after a failed
+                            // completion; at the limit DataReceived takes over.
                             if (HandleReadError(callback, exc))
                                 App.Logger.Error("Failed to begin read on serial port base stream");
+                            else
+                                kickoffRead();
                         }
                     }
                 };

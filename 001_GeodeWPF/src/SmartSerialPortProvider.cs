@@ -38,15 +38,16 @@ namespace Geode.WPF
         /// </summary>
         public ISerialPort GetPort(string portName, bool allowVirtualization = true)
         {
-            // Queries every Plug and Play device on each call. Any device whose caption contains
-            // both the port name and "blox" counts as a match.
+            // Queries every Plug and Play device on each call. Any device whose caption names the
+            // port in parentheses, as "u-blox ... (COM7)" does, and contains "blox" counts as a
+            // match; so COM1 does not match a device on COM10.
             var isUbloxVcp = new ManagementObjectSearcher("Select * from Win32_PnPEntity").Get()
                 .OfType<ManagementObject>().Any(o =>
                 {
                     var caption = o.Properties.OfType<PropertyData>()
                         .FirstOrDefault(p => p.Name == "Caption")?.Value?.ToString();
 
-                    return caption != null && caption.Contains(portName) && caption.Contains("blox");
+                    return caption != null && caption.Contains("(" + portName + ")") && caption.Contains("blox");
                 });
             if (isUbloxVcp)
             {

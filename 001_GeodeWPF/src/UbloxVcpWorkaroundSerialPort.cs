@@ -40,7 +40,10 @@ namespace Geode.WPF
         private static extern bool CloseHandle(IntPtr hObject);
 
         [DllImport("Kernel32.dll", SetLastError = true)]
-        private static extern IntPtr OpenFile(string lpFileName, out OFSTRUCT lpReOpenBuff, uint uStyle);
+        private static extern int OpenFile(string lpFileName, out OFSTRUCT lpReOpenBuff, uint uStyle);
+
+        [DllImport("Kernel32.dll", SetLastError = true)]
+        private static extern bool CancelIoEx(IntPtr hFile, IntPtr lpOverlapped);
 
         [DllImport("Kernel32.dll", SetLastError = true)]
         private static extern bool ReadFile(IntPtr hFile, IntPtr lpBuffer, int nNumberOfBytesToRead,
@@ -92,8 +95,8 @@ namespace Geode.WPF
         /// <summary>
         /// Throws if the port is not open. The read thread is stopped and joined before the handle
         /// is closed, so no read runs on a closed handle. Abort takes effect only once ReadFile
-        /// returns to managed code, so Join can wait for the pending read. No PortChanged event is
-        /// raised here.
+        /// returns to managed code, so the pending read is cancelled until the thread has ended.
+        /// No PortChanged event is raised here.
         /// </summary>
         public void Disable()
         {
@@ -103,7 +106,8 @@ namespace Geode.WPF
                     throw new InvalidOperationException("Port is already closed.");
 
                 _thread.Abort();
-                _thread.Join();
+                while (!_thread.Join(100))
+                    CancelIoEx(_handle, IntPtr.Zero);
                 IsOpen = false;
                 try
                 {
@@ -129,8 +133,9 @@ namespace Geode.WPF
 
                 _callback = callback;
 
-                _handle = OpenFile(PortName, out var _, OF_READWRITE);
-                if (_handle == IntPtr.Zero)
+                // OpenFile returns a 32-bit HFILE, HFILE_ERROR (-1) on failure.
+                _handle = new IntPtr(OpenFile(PortName, out var _, OF_READWRITE));
+                if (_handle == new IntPtr(-1))
                     throw new IOException("Failed to open port.");
 
                 _thread = new Thread(ReadThread);

@@ -60,7 +60,11 @@ namespace Geode.WPF
             IntPtr intPtr = Marshal.AllocHGlobal(num2);
             try
             {
-                PerformDeviceIo((SafeFileHandle h) => SendIoctl(h, IOCTL_HOST_GET_ALL_PORT_GROUPS, IntPtr.Zero, 0, intPtr, num2));
+                // As with the port list, a zero return leaves the buffer unfilled and is raised.
+                if (PerformDeviceIo((SafeFileHandle h) => SendIoctl(h, IOCTL_HOST_GET_ALL_PORT_GROUPS, IntPtr.Zero, 0, intPtr, num2)) == 0)
+                {
+                    throw new IOException("Failed to retrieve port group status.");
+                }
                 get_all_port_group_status_t get_all_port_group_status_t = (get_all_port_group_status_t)Marshal.PtrToStructure(intPtr, typeof(get_all_port_group_status_t));
                 // Entries start right after the 4-byte count header and are read only up to the
                 // count the driver wrote, not the count used to size the buffer.
@@ -244,7 +248,8 @@ namespace Geode.WPF
                 return new PortGroupConfig
                 {
                     BaudRate = source_params.baud_rate,
-                    ComIndex = source_params.com_index,
+                    // -1 is what FromManaged sends for no port.
+                    ComIndex = source_params.com_index == -1 ? (int?)null : source_params.com_index,
                     Name = this.name
                 };
             }

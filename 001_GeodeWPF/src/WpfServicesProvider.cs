@@ -198,8 +198,15 @@ namespace Geode.WPF
             finally
             {
                 // Runs on every path, including the early returns, so the downloaded bootstrapper
-                // is removed after each attempt.
-                Directory.Delete(tempFolder, true);
+                // is removed after each attempt. One that a running installer still holds stays,
+                // and the result above stands.
+                try
+                {
+                    Directory.Delete(tempFolder, true);
+                }
+                catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
+                {
+                }
             }
         }
 

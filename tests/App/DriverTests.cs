@@ -175,5 +175,28 @@ namespace Tests.App
                 Directory.SetCurrentDirectory(previous);
             }
         }
+
+        [Fact]
+        public void TheGeodeGroupsComPortIsSetAndReadBack_AndAGroupWithoutOneReadsBackWithNone()
+        {
+            var dir = Directory.CreateTempSubdirectory("geode-ports-").FullName;
+            var group = VirtualPortDriverConfigurator.GeodeConnectPortGroupGuid;
+            var previous = StateIn(dir, "device 4 {4d36e97d-e325-11ce-bfc1-08002be10318} Root\\VirtualPortHost - - VirtualPortHost.inf\n");
+            try
+            {
+                var configurator = new VirtualPortDriverConfigurator(new DebugLogger());
+                configurator.SetGroupConfig(group, new PortGroupConfig { BaudRate = 115200, ComIndex = 7, Name = "Geode" });
+                var config = configurator.GetGroupConfig(group);
+                Assert.Equal((115200, (int?)7, "Geode"), (config.BaudRate, config.ComIndex, config.Name));
+
+                config.ComIndex = null;
+                configurator.SetGroupConfig(group, config);
+                Assert.Null(configurator.GetGroupConfig(group).ComIndex);
+            }
+            finally
+            {
+                Directory.SetCurrentDirectory(previous);
+            }
+        }
     }
 }

@@ -21,8 +21,9 @@ namespace Geode.WPF.Services
 		public async Task ExportFile(string suggestedFileName, byte[] fileContents, params FilePickerFilter[] filters)
 		{
 			// The picker must be created and shown on the UI thread; the progress indicator is
-			// hidden in finally even on error.
-			await _application.InvokeOnUIAsync(async () =>
+			// hidden in finally even on error. Double await: the outer one gets the task of the
+			// async lambda, the inner one waits until the file is picked and written.
+			await await _application.InvokeOnUIAsync(async () =>
 			{
 				var progress = ProgressMessage.Show();
 				try

@@ -255,7 +255,8 @@ public class VirtualPortSettingsViewModel : ScreenViewModel<VirtualPortSettingsM
             Application.Current.BeginInvokeOnUI(() =>
             {
                 // Unsubscribe from old ports
-                foreach (var oldPort in Ports.ToArray())
+                var oldPorts = Ports.ToArray();
+                foreach (var oldPort in oldPorts)
                 {
                     // Handlers are detached before removal so discarded rows no longer recompute
                     // CanSave.
@@ -269,10 +270,15 @@ public class VirtualPortSettingsViewModel : ScreenViewModel<VirtualPortSettingsM
 
                 foreach (var newPort in newPorts)
                 {
+                    // A row the user edited and has not saved keeps the edit.
+                    var edited = oldPorts.FirstOrDefault(p => p.Guid == newPort.Guid && p.HasChanges);
+                    if (edited != null)
+                        newPort.Writable = edited.Writable;
                     newPort.PropertyChanged += OnPortPropertyChanged;
                 }
 
                 Ports.AddRange(newPorts);
+                InvalidateCanSave();
             });
         }
         catch (Exception e)

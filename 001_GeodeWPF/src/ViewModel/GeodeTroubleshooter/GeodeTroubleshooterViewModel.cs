@@ -227,16 +227,19 @@ namespace Geode.WPF.ViewModel.GeodeTroubleshooter
         private async Task<string> WaitForComPortAsync()
         {
             string comPortCaption = null;
-            var searcher = new ManagementObjectSearcher("root\\CIMV2",
+            using var searcher = new ManagementObjectSearcher("root\\CIMV2",
                 "SELECT * FROM WIN32_PnPEntity WHERE ClassGuid=\"{" + ComPortClassGuid + "}\"");
             List<string> captionList = null;
             var unitIsOn = false;
 
             while (!unitIsOn)
             {
-                var currentCaptionList = searcher.Get().OfType<ManagementObject>()
-                    .Select(obj => obj.GetPropertyValue("Caption").ToString())
-                    .ToList();
+                List<string> currentCaptionList;
+                // Each poll's results are released before the next.
+                using (var found = searcher.Get())
+                    currentCaptionList = found.OfType<ManagementObject>()
+                        .Select(obj => { using (obj) return obj.GetPropertyValue("Caption").ToString(); })
+                        .ToList();
 
                 if (captionList != null)
                 {
