@@ -1,9 +1,13 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography.X509Certificates;
+using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using Geode.Core.IoC;
 using GARRINIX.Devices;
@@ -12,6 +16,9 @@ using GARRINIX.Devices.Hemisphere;
 using GARRINIX.Ntrip;
 using GARRINIX.Properties;
 using HemisphereSimulator;
+using LorroMex;
+using LorroMex.Core.IO;
+using LorroMex.Logging;
 using Mvvm.Core.Notification;
 using NtripCaster;
 using Tests.App;
@@ -25,6 +32,8 @@ namespace Tests.Garrinix
     /// </summary>
     public class NtripTests
     {
+        private static readonly ILogger Logger = new DebugLogger();
+
         private sealed class Pages : IDisposable
         {
             private readonly MainModule _module = MainModule.Initialize(new AppTests.Platform(Directory.CreateTempSubdirectory("geode-ntrip-").FullName));
@@ -238,5 +247,197 @@ namespace Tests.Garrinix
             Assert.Equal(2, proxy.Requests.Count(r => r == $"CONNECT 127.0.0.1:{caster.Port} HTTP/1.1"));
             Assert.True(proxy.Relayed > pages.Corrections);
         }
+
+        /// <summary>
+        /// A caster as the stream's sockets see it: each connection's reads give the replies in turn,
+        /// each after a short pause (so what came before is handled first), then wait until the
+        /// socket is shut.
+        /// </summary>
+        private sealed class ScriptedCaster : ISocketProvider
+        {
+            private readonly string[] _replies;
+
+            public ScriptedCaster(params string[] replies) => _replies = replies;
+
+            public List<Socket> Sockets { get; } = new List<Socket>();
+
+            public IStreamSocket CreateStream()
+            {
+                var socket = new Socket(_replies);
+                lock (Sockets) Sockets.Add(socket);
+                return socket;
+            }
+
+            public IStreamSocket CreateSecureStream() => CreateStream();
+
+            public byte[] GetHostAddress(string casterAddress) => null;
+
+            public sealed class Socket : IStreamSocket
+            {
+                private readonly Queue<string> _replies;
+                private readonly TaskCompletionSource<int> _shut = new TaskCompletionSource<int>(TaskCreationOptions.RunContinuationsAsynchronously);
+
+                public Socket(string[] replies) => _replies = new Queue<string>(replies);
+
+                public bool Connected { get; private set; }
+
+                public int ReceiveTimeout { get; set; }
+
+                public Task ConnectAsync(string hostName, int port)
+                {
+                    Connected = true;
+                    return Task.CompletedTask;
+                }
+
+                public async Task<int> ReceiveAsync(byte[] buffer)
+                {
+                    if (_replies.Count == 0)
+                        return await _shut.Task;
+                    await Task.Delay(200);
+                    return Connected ? Encoding.Latin1.GetBytes(_replies.Dequeue(), buffer) : 0;
+                }
+
+                public Task<int> SendAsync(byte[] buffer) => Task.FromResult(buffer.Length);
+
+                public void Shutdown()
+                {
+                    Connected = false;
+                    _shut.TrySetResult(0);
+                }
+            }
+        }
+
+        private static NtripStream Stream(ScriptedCaster caster, INmeaGnssDevice ggaProvider, StringBuilder received)
+        {
+            var stream = new NtripStream("caster.example", 2101, "GEODE1", caster, NTripAuthenticationType.None, null,
+                false, ggaProvider, false, null, Logger);
+            stream.RtcmDataAvailable += (_, e) => { lock (received) received.Append(Encoding.Latin1.GetString(e.Data)); };
+            return stream;
+        }
+
+        private static string Text(StringBuilder received)
+        {
+            lock (received) return received.ToString();
+        }
+
+        [Fact]
+        public async Task AStreamWithoutGgaOrAGgaProvider_ReadsOn()
+        {
+            var received = new StringBuilder();
+            var stream = Stream(new ScriptedCaster("HTTP/1.1 200 OK\r\n\r\n", "a", "b", "c"), null, received);
+
+            await stream.ConnectAsync();
+
+            WaitUntil(() => Text(received) == "abc");
+            stream.Dispose();
+        }
+
+        [Fact]
+        public async Task AChunkSizeLine_SplitAfterItsCarriageReturn_IsStillRead()
+        {
+            var received = new StringBuilder();
+            var stream = Stream(new ScriptedCaster("HTTP/1.1 200 OK\r\nTransfer-Encoding: chunked\r\n\r\n", "3\r", "\nabc\r\n"), null, received);
+
+            await stream.ConnectAsync();
+
+            WaitUntil(() => Text(received) == "abc");
+            stream.Dispose();
+        }
+
+        [Fact]
+        public void Dispose_OfAStreamThatNeverConnected_DoesNotThrow()
+        {
+            Stream(new ScriptedCaster(), null, new StringBuilder()).Dispose();
+        }
+
+        [Fact]
+        public async Task Dispose_ReturnsOnceTheReadLoopHasReportedItsEnd()
+        {
+            using var pages = new Pages();
+            var received = new StringBuilder();
+            var stream = Stream(new ScriptedCaster("HTTP/1.1 200 OK\r\n\r\n", "a"), pages.Receiver, received);
+            NtripStreamDisconnectedEventArgs ended = null;
+            stream.Disconnected += (_, e) =>
+            {
+                Thread.Sleep(200);
+                ended = e;
+            };
+            await stream.ConnectAsync();
+            WaitUntil(() => Text(received) == "a");
+
+            stream.Dispose();
+
+            Assert.False(ended?.Unexpected ?? true);
+        }
+
+        [Fact]
+        public async Task TryReconnect_WhileTheStreamRuns_ReportsAnExpectedDisconnectOnly()
+        {
+            using var pages = new Pages();
+            var received = new StringBuilder();
+            var stream = Stream(new ScriptedCaster("HTTP/1.1 200 OK\r\n\r\n", "a"), pages.Receiver, received);
+            var ended = new ConcurrentQueue<NtripStreamDisconnectedEventArgs>();
+            stream.Disconnected += (_, e) => ended.Enqueue(e);
+            await stream.ConnectAsync();
+            WaitUntil(() => Text(received) == "a");
+
+            Assert.True(await stream.TryReconnect());
+
+            WaitUntil(() => Text(received) == "aa");
+            Assert.Equal(new[] { false }, ended.Select(e => e.Unexpected));
+            stream.Dispose();
+        }
+
+        [Fact]
+        public async Task AFailedConnect_LeavesNoSocketOpen()
+        {
+            using var pages = new Pages();
+            var caster = new ScriptedCaster("HTTP/1.1 401 Unauthorized\r\n\r\n");
+            var controller = new NtripController(pages.Receiver, pages.Sim, caster, Logger);
+
+            await Assert.ThrowsAnyAsync<Exception>(() => controller.Connect("failing.example", 2101, "GEODE1",
+                NTripAuthenticationType.None, null, false, false, null, false));
+
+            // The source table's, then NTRIP 2's and NTRIP 1's.
+            Assert.Equal(3, caster.Sockets.Count);
+            Assert.All(caster.Sockets, s => Assert.False(s.Connected));
+        }
+
+        /// <summary>
+        /// Runs the action under a culture whose decimal separator is a comma.
+        /// </summary>
+        private static void InFrench(Action action)
+        {
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("fr-FR");
+            try
+            {
+                action();
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
+        }
+
+        [Fact]
+        public void ACasterLine_IsReadTheSame_UnderACommaDecimalCulture() => InFrench(() =>
+        {
+            var caster = NtripCasterDescriptor.FromString("CAS;caster.example;2101;EX;Operator;0;CAN;45.50;-73.25");
+
+            Assert.Equal(45.5, caster.Latitude);
+            Assert.Equal(-73.25, caster.Longitude);
+        });
+
+        [Fact]
+        public void AStreamLine_IsReadTheSame_UnderACommaDecimalCulture() => InFrench(() =>
+        {
+            var stream = NtripStreamDescriptor.FromString("STR;GEODE1;GEODE1;RTCM 3.2;1004(1);2;GPS;SIM;GBR;51.48;-0.12;1;0;stand-in;none;N;N;9600;");
+
+            Assert.Equal("51.48", stream.Latitude);
+            Assert.Equal("-0.12", stream.Longitude);
+            Assert.True(stream.NmeaRequired);
+            Assert.Equal("9600", stream.Bitrate);
+        });
     }
 }

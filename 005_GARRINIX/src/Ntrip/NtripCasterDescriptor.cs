@@ -1,6 +1,7 @@
 namespace GARRINIX.Ntrip
 {
     using System;
+    using System.Globalization;
 
     public class NtripCasterDescriptor
     {
@@ -34,8 +35,8 @@ namespace GARRINIX.Ntrip
             desc1.Operator = parts[4];
             desc1.NmeaSupport = NtripUtil.GetNmeaSupportFromString(parts[5]);
             desc1.Country = parts[6];
-            desc1.Latitude = double.Parse(parts[7]);
-            desc1.Longitude = double.Parse(parts[8]);
+            desc1.Latitude = double.Parse(parts[7], CultureInfo.InvariantCulture);
+            desc1.Longitude = double.Parse(parts[8], CultureInfo.InvariantCulture);
             desc1.FallbackHost = HasStringContent(parts, 9) ? parts[9] : null;
             desc1.FallbackPort = HasStringContent(parts, 10) ? int.Parse(parts[10]) : 0;
             // Misc takes the last field, not field 11, so a Misc text that itself holds semicolons

@@ -283,17 +283,15 @@ namespace GARRINIX.Ntrip
                 ntripStream.RtcmDataAvailable -= OnRtcmDataReceived;
                 _device.GgaReceived -= OnGgaReceived;
 
-                if (Connected)
+                // Also after a failed or timed-out connect, so its socket does not stay open.
+                try
                 {
-                    try
-                    {
-                        ntripStream.Disconnect();
-                    }
-                    catch (Exception ex)
-                    {
-                        Logger.Error(ex.Message, ex);
-                        Log(LogLevel.Error, ex.Message);
-                    }
+                    ntripStream.Disconnect();
+                }
+                catch (Exception ex)
+                {
+                    Logger.Error(ex.Message, ex);
+                    Log(LogLevel.Error, ex.Message);
                 }
 
                 ConnectionState = NtripConnectionState.Disconnected;
@@ -611,6 +609,7 @@ namespace GARRINIX.Ntrip
         /// </summary>
         private async Task StartSendGgaLoop()
         {
+            var cancellationTokenSource = _cancellationTokenSource;
             while (true)
             {
                 await _ntripStream.SendGgaData();
@@ -623,7 +622,7 @@ namespace GARRINIX.Ntrip
                 catch (OperationCanceledException)
                 {
                     Console.WriteLine("canceled gga");
-                    _cancellationTokenSource.Dispose();
+                    cancellationTokenSource.Dispose();
                     break;
                 }
             }

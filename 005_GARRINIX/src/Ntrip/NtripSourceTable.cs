@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Text;
 using System.Threading.Tasks;
@@ -14,11 +15,10 @@ namespace GARRINIX.Ntrip
     public class NtripSourceTable
     {
         /// <summary>
-        /// A plain Dictionary with no locking, so concurrent fetches can read and write it at the
-        /// same time.
+        /// Concurrent, as fetches can run at the same time.
         /// </summary>
-        private static readonly Dictionary<string, NtripSourceTable> SourceTableCache =
-            new Dictionary<string, NtripSourceTable>();
+        private static readonly ConcurrentDictionary<string, NtripSourceTable> SourceTableCache =
+            new ConcurrentDictionary<string, NtripSourceTable>();
 
         private const int RecieveBufferSize = 16384;
         private const string SourceTableReplyHeader = "200 OK";
@@ -127,10 +127,7 @@ namespace GARRINIX.Ntrip
             // a skipCache fetch.
             var output = FromString(builder.ToString(), logger);
 
-            if (SourceTableCache.ContainsKey(key))
-                SourceTableCache[key] = output;
-            else
-                SourceTableCache.Add(key, output);
+            SourceTableCache[key] = output;
 
             socket.Shutdown();
             return output;

@@ -209,7 +209,7 @@ namespace GARRINIX.Ntrip
             if (GgaProvider != null)
                 GgaProvider.GgaReceived -= OnGgaStringReceived;
 
-            if (_socket.Connected)
+            if (_socket?.Connected == true)
                 _socket.Shutdown();
 
             _streamParser?.Dispose();
@@ -222,13 +222,12 @@ namespace GARRINIX.Ntrip
         {
             _shutdownFlag = true;
 
-            if (_socket.Connected)
+            if (_socket?.Connected == true)
                 _socket.Shutdown();
 
             _streamParser?.Dispose();
 
-            // Blocks until the read task finishes. ReadProc is async void, so Task.Run completes
-            // at its first await and the wait does not cover the whole loop.
+            // Blocks until the read loop has ended and reported the disconnect.
             _readTask?.Wait();
         }
 
@@ -380,7 +379,7 @@ namespace GARRINIX.Ntrip
         /// <summary>
         /// Reads the proc.
         /// </summary>
-        private async void ReadProc()
+        private async Task ReadProc()
         {
             _logger.Debug("Starting NTRIP socket read thread");
 
@@ -412,9 +411,9 @@ namespace GARRINIX.Ntrip
                         byteCounter = 0;
                     }
 
-                    // GgaProvider is dereferenced even when GGA sending is off, so a null provider
-                    // ends the loop with an exception.
-                    if (!GgaProvider.IsEnabled)
+                    // Ends when the GGA provider (the receiver) is disabled; without a provider, GGA
+                    // sending is off and the loop runs on.
+                    if (GgaProvider?.IsEnabled == false)
                         break;
                 }
             }
@@ -459,6 +458,10 @@ namespace GARRINIX.Ntrip
             {
                 if (_socket.Connected)
                     Disconnect();
+                // The old read loop ends, reporting the disconnect as expected, before the new
+                // connection clears the shutdown flag.
+                if (_readTask != null)
+                    await _readTask;
                 if (SendGga)
                     HookGga();
 

@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Globalization;
 
 namespace GARRINIX.Ntrip
 {
@@ -65,7 +66,7 @@ namespace GARRINIX.Ntrip
 
                 //When part 9 is not parseable as a decimal we know it will not be the latitude
                 //In rare cases there can be no latitude and longitude.
-                skipLatLon = decimal.TryParse(TryGetPart(parts, 9), out var dummy) ? 0 : 1;
+                skipLatLon = decimal.TryParse(TryGetPart(parts, 9), NumberStyles.Number, CultureInfo.InvariantCulture, out var dummy) ? 0 : 1;
 
                 descriptorObj.Latitude = TryGetPart(parts, 9 + skipLatLon);
                 descriptorObj.Longitude = TryGetPart(parts, 10 + skipLatLon);
@@ -77,9 +78,8 @@ namespace GARRINIX.Ntrip
                 descriptorObj.Authentication = TryGetPart(parts, 15 + skipLatLon);
                 descriptorObj.Fee = TryGetPart(parts, 16 + skipLatLon);
                 descriptorObj.Bitrate = TryGetPart(parts, 17 + skipLatLon);
-                // Misc always takes the last field, so extra semicolons inside it keep only the
-                // text after the final one.
-                descriptorObj.Misc = parts.Length > (18 + skipLatLon) ? TryGetPart(parts, parts.Length - 1) : null;
+                // Misc takes the rest of the line, semicolons inside it included.
+                descriptorObj.Misc = parts.Length > (18 + skipLatLon) ? string.Join(";", parts, 18 + skipLatLon, parts.Length - 18 - skipLatLon) : null;
 
                 return descriptorObj;
             }

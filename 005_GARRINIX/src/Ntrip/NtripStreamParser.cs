@@ -84,6 +84,7 @@ namespace GARRINIX.Ntrip
       // Continue parsing until we cannot parse more
       while (!readSequence.End && !cancellationToken.IsCancellationRequested)
       {
+        var passStart = readSequence.Consumed;
         // Not currently at beginning of a chunk. Try to see if at the end of the chunk header by looking for the CRLF (\r\n)
         if (!_nextBlockSize.HasValue && readSequence.TryReadTo(out ReadOnlySpan<byte> match, (byte)'\r') && readSequence.TryRead(out var nextByte))
         {
@@ -144,7 +145,9 @@ namespace GARRINIX.Ntrip
         {
           // Prevent an infinite loop when we have an invalid message
           _logger.Debug($"Did not fall into any if statement. _nextBlockSize={_nextBlockSize}. Sequence.Remaining={readSequence.Remaining}");
-          // Not enough data yet; the unread bytes stay unconsumed until the pipe delivers more.
+          // Not enough data yet; the unread bytes, with a chunk-size header whose line feed has not
+          // come, stay unconsumed until the pipe delivers more.
+          readSequence.Rewind(readSequence.Consumed - passStart);
           break;
         }
       }
