@@ -150,9 +150,8 @@ namespace GARRINIX.Ntrip
             // endings alike.
             var parts = data.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
 
-            // Throws IndexOutOfRangeException for empty or line-break-only input, because parts is
-            // then empty.
-            if (!parts[0].EndsWith(SourceTableReplyHeader))
+            // Empty or line-break-only input has no header and gives an empty table.
+            if (parts.Length == 0 || !parts[0].EndsWith(SourceTableReplyHeader))
             {
                 logger.Info("The Source Table was missing the header");
                 // Without a header, the first line may already be a record, so the scan must not
