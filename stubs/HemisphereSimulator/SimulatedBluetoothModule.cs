@@ -59,6 +59,9 @@ namespace HemisphereSimulator
         /// </summary>
         public ConcurrentDictionary<string, string> Config { get; } = new ConcurrentDictionary<string, string>();
 
+        /// <summary>False for a module that loses what a $PJSI,CFG write sets.</summary>
+        public bool KeepsCfgWrites { get; set; } = true;
+
         /// <summary>The application image the bootloader received last; null until one is.</summary>
         public byte[] Image { get; private set; }
 
@@ -108,7 +111,10 @@ namespace HemisphereSimulator
                         var value = Config.GetOrAdd(fields[1], key => key == "MODEL" ? _unit.Model : key == "SERIAL" ? _unit.SerialNumber : "10");
                         return SimulatedHemisphereReceiver.Sentence("PJSI,CFG," + fields[1] + "," + value);
                     case "CFG":
-                        Config[fields[1]] = fields[2];
+                        if (KeepsCfgWrites)
+                        {
+                            Config[fields[1]] = fields[2];
+                        }
                         return null;
                     case "BOOT":
                         _state = State.Bootloader;

@@ -219,6 +219,10 @@ namespace Tests.App
                 Parameter<StringConfigurationParameter>(applyCode).Value = "1234";
                 Assert.Empty(SaveAndGetPageCommands(screen, sim));
                 Assert.Equal(NotificationSeverity.Warning, Assert.Single(notifications).Severity);
+                // Blanks, which the page takes as no code, have nothing to apply: nothing is sent.
+                Parameter<StringConfigurationParameter>(applyCode).Value = "   ";
+                Assert.Empty(SaveAndGetPageCommands(screen, sim));
+                Assert.Single(notifications);
                 Parameter<StringConfigurationParameter>(applyCode).Value = string.Empty;
 
                 // ATLAS is refused without its subscription, before anything is sent.
@@ -232,6 +236,49 @@ namespace Tests.App
             });
         }
     
+        [Fact]
+        public void SubscriptionsPage_ReadWhileTheReceiverIsSilent_IsEnabledAgainOnceItAnswers()
+        {
+            var sim = new SimulatedHemisphereReceiver { Subscription = NoAtlas };
+            WithScreen(sim, (screen, _, module) =>
+            {
+                var receiver = (HemisphereReceiver)module.Get<IGnssReceiverHost>().Current;
+                var page = screen.Pages.First(p => p.Configuration.Key == Subscriptions).Configuration;
+
+                sim.Silent = true;
+                receiver.ExpireActiveConfiguration();
+                page.Refresh(receiver);
+                Assert.False(page.IsEnabled);
+
+                sim.Silent = false;
+                page.Refresh(receiver);
+                Assert.True(page.IsEnabled);
+            });
+        }
+
+        [Fact]
+        public void AConfigurationRegisteredAgainUnderAnotherGroup_MovesToIt()
+        {
+            var container = new ConfigurationContainer(new DebugLogger());
+            container.RegisterConfigurationGroup(2, "Advanced");
+            container.RegisterConfigurationGroup(3, "Subscriptions");
+            var environment = new EnvironmentConfiguration();
+
+            container.Register(environment, 2);
+            container.Register(environment, 3);
+
+            Assert.Empty(container.GetConfigurationGroup(2).Configurations);
+            Assert.Same(environment, Assert.Single(container.GetConfigurationGroup(3).Configurations));
+        }
+
+        [Fact]
+        public void APickList_TakesANameItKnows_AndGivesNoValueForOneItDoesNot()
+        {
+            var pickList = (EnvironmentPickList)new EnvironmentConfiguration().Parameters.Single();
+            Assert.Equal((int)ReceiverEnvironment.Forest, pickList.GetValueAsInt("forest"));
+            Assert.Null(pickList.GetValueAsInt("Swamp"));
+        }
+
         [Fact]
         public void PickingTenHertz_BringsTheWarning_AndGoingBackLeavesTheReceiversRate()
         {

@@ -2,12 +2,15 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text;
+using System.Threading.Tasks;
 using Geode.Core.IoC;
 using Geode.Core.Model;
 using Geode.Core.ViewModel;
 using Geode.WPF;
 using GARRINIX.Devices;
 using GARRINIX.Devices.Configurations;
+using GARRINIX.Devices.Geode.BluetoothFirmware;
 using GARRINIX.Devices.Geode.BluetoothFirmware.InstalledFirmware;
 using GARRINIX.Devices.Geode.BluetoothFirmware.Installer;
 using GARRINIX.Devices.Hemisphere;
@@ -101,6 +104,42 @@ namespace Tests.App
             }
         }
 
+        /// <summary>
+        /// A link to the Bluetooth module whose answer to any command is one setting line that
+        /// comes in two reads: its key first, the rest of the line half a second later.
+        /// </summary>
+        private sealed class ModuleAnsweringInPieces : IGnssDataProvider
+        {
+            public event EventHandler<GnssDataReceivedEventArgs> DataReceived;
+            public event EventHandler<GnssDeviceErrorEventArgs> Error;
+            public event EventHandler<bool> IsEnabledChanged;
+            public event EventHandler PulseReceived;
+
+            public bool IsEnabled => true;
+
+            public void Enable()
+            {
+            }
+
+            public void Disable()
+            {
+            }
+
+            public void SendCommand(string text) => SendCommand(Encoding.ASCII.GetBytes(text));
+
+            public void SendCommand(byte[] data)
+            {
+                Task.Run(async () =>
+                {
+                    Answer("AccModelNumber = GN");
+                    await Task.Delay(500);
+                    Answer("S3S\r\n");
+                });
+            }
+
+            private void Answer(string text) => DataReceived?.Invoke(this, new GnssDataReceivedEventArgs(Encoding.ASCII.GetBytes(text), TimeSpan.Zero));
+        }
+
         private static string MakeFirmwareFile(string name, byte[] contents)
         {
             var path = Path.Combine(Directory.CreateTempSubdirectory("geode-firmware-file-").FullName, name);
@@ -181,6 +220,36 @@ namespace Tests.App
                 Assert.Null(error);
                 Assert.Equal("2.3.0", usb.Version);
             }
+        }
+
+        [Fact]
+        public void UpdateFromFile_OnAModuleThatLosesItsNewConfiguration_IsReportedAsFailed()
+        {
+            var path = MakeFirmwareFile("Geode-BT53H-2.2.0.bin", new byte[3000]);
+            using (var service = new HardwareInfoServer(0, new[] { Unit }))
+            using (var usb = new Connection(new SimulatedHemisphereReceiver { ThisPort = "PORTU" }, service))
+            {
+                var module = usb.Sim.BluetoothModule;
+                module.Config["MODEL"] = InstalledFirmwareBase.DefaultModelNumber;
+                module.Config["SERIAL"] = InstalledFirmwareBase.DefaultSerialNumber;
+                module.KeepsCfgWrites = false;
+                var screen = usb.OpenScreen();
+                Exception error = null;
+                usb.Progress.ProgressError += (_, e) => error = e.Exception;
+
+                usb.PickAndUpdate(screen, path);
+
+                Assert.Equal(new Version(2, 2, 0), module.Version);
+                Assert.NotNull(error);
+                Assert.Equal("Failed to upgrade firmware", usb.Progress.Status);
+            }
+        }
+
+        [Fact]
+        public void AModuleSettingLineArrivingInPieces_IsTakenWhole()
+        {
+            var reply = new ModuleAnsweringInPieces().SendCommandToBluetoothModuleAsync(new DebugLogger(), "at+ab config\r\n", null, "AccModelNumber ").GetAwaiter().GetResult();
+            Assert.Equal("AccModelNumber = GNS3S", reply["AccModelNumber "]);
         }
 
         [Fact]

@@ -4,6 +4,7 @@ using System.Text;
 using GARRINIX.Devices;
 using GARRINIX.Nmea;
 using GARRINIX.Positioning;
+using HemisphereSimulator;
 using LorroMex;
 using Xunit;
 using static Tests.Garrinix.ReceiverTests;
@@ -78,6 +79,31 @@ namespace Tests.Garrinix
             Assert.Equal(today.AddHours(12).AddSeconds(1), positions[1].Position.TimeStamp);
             Assert.Equal(FixQuality.RTKFloat, positions[1].Position.FixQuality);
             device.Dispose();
+        }
+
+        [Fact]
+        public void ADeviceEnabledAgainOnTheSameProvider_ReadsItAgain()
+        {
+            var sim = new SimulatedHemisphereReceiver();
+            var device = new NmeaGnssDevice(sim, new DebugLogger());
+            var received = Collect<NmeaEventArgs>(h => device.NmeaReceived += h);
+            try
+            {
+                device.Enable();
+                WaitUntil(() => received.Count > 0);
+                device.Disable();
+                Assert.False(sim.IsEnabled);
+
+                lock (received) received.Clear();
+                device.Enable();
+                Assert.True(sim.IsEnabled);
+                WaitUntil(() => received.Count > 0);
+            }
+            finally
+            {
+                device.Dispose();
+                sim.Dispose();
+            }
         }
     }
 }

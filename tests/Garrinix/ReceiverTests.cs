@@ -1,10 +1,14 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text;
 using System.Threading;
 using GARRINIX.Devices;
 using GARRINIX.Devices.Commands;
+using GARRINIX.Devices.Geode;
 using GARRINIX.Devices.Hemisphere;
+using GARRINIX.Devices.Hemisphere.JSI;
+using GARRINIX.Devices.Ublox;
 using GARRINIX.Positioning;
 using HemisphereSimulator;
 using LorroMex;
@@ -24,6 +28,48 @@ namespace Tests.Garrinix
         private class Services : IAppServiceProvider
         {
             public object Get(Type type) => Activator.CreateInstance(type, Logger, (ISocketProvider)null);
+        }
+
+        /// <summary>
+        /// Creates each receiver type the host asks for, with the short wait for data of a quick
+        /// probe, and keeps the order they were asked for in.
+        /// </summary>
+        private class RecordingServices : IAppServiceProvider
+        {
+            public List<Type> Asked { get; } = new List<Type>();
+
+            public object Get(Type type)
+            {
+                Asked.Add(type);
+                var receiver = (GnssReceiver)(type == typeof(HemisphereReceiver) ? new Services().Get(type) : Activator.CreateInstance(type, Logger));
+                receiver.DetectionTimeout = 100;
+                return receiver;
+            }
+        }
+
+        /// <summary>
+        /// A receiver that takes whatever answers as detected, even after its wait for data ran out.
+        /// </summary>
+        private class AnyReceiver : NmeaGnssReceiver
+        {
+            public AnyReceiver() : base(ReceiverTests.Logger)
+            {
+                DetectionTimeout = 100;
+            }
+
+            protected override bool OnDetectionCompleted() => true;
+
+            protected override bool OnPreviewDataReceived(GnssDataReceivedEventArgs e) => false;
+        }
+
+        /// <summary>
+        /// The module's build query, made through the constructor that takes the sentence as bytes.
+        /// </summary>
+        private class BuildQueryFromBytes : JsiAsciiCommand
+        {
+            public BuildQueryFromBytes() : base("BUILD", Encoding.ASCII.GetBytes("$BUILD"))
+            {
+            }
         }
 
         private static SimulatedHemisphereReceiver Simulator() => new SimulatedHemisphereReceiver
@@ -144,6 +190,146 @@ namespace Tests.Garrinix
             {
                 host.Dispose();
                 sim.Dispose();
+            }
+        }
+
+        [Fact]
+        public void AHint_PutsTheTypesItNames_FirstAndInTheirOrder()
+        {
+            var sim = Simulator();
+            var services = new RecordingServices();
+            var host = new GnssReceiverHost(services, Logger);
+            // Each registration goes in front: Slim, u-blox, then the Hemisphere receiver.
+            host.RegisterReceiver<UbloxReceiver>();
+            host.RegisterReceiver<HemisphereReceiverSlim>();
+            try
+            {
+                using (var receiver = (GnssReceiver)host.DetectReceiverType(sim, false, "Hemisphere"))
+                {
+                    Assert.IsType<HemisphereReceiverSlim>(receiver);
+                    Assert.Equal(new[] { typeof(HemisphereReceiverSlim) }, services.Asked);
+                }
+            }
+            finally
+            {
+                sim.Dispose();
+            }
+        }
+
+        [Fact]
+        public void AReceiverTakenAsDetectedAfterItsWaitRanOut_StillFollowsTheData()
+        {
+            var sim = Simulator();
+            sim.Silent = true;
+            var receiver = new AnyReceiver();
+            try
+            {
+                Assert.Equal(DetectionResult.Success, receiver.Detect(sim));
+                sim.Silent = false;
+                WaitUntil(() => receiver.Position != null);
+                Assert.Equal(45.5, receiver.Position.Latitude, 6);
+            }
+            finally
+            {
+                receiver.Dispose();
+                sim.Dispose();
+            }
+        }
+
+        [Fact]
+        public void AReceiverDetectedAgainAfterADisable_PollsItsCorrectionSourceAgain()
+        {
+            var sim = Simulator();
+            var host = new GnssReceiverHost(new Services(), Logger);
+            host.UpdateDataProvider(sim);
+            int Polls()
+            {
+                lock (sim.CommandsReceived) return sim.CommandsReceived.Count(c => c == "$JDIFF");
+            }
+            try
+            {
+                Assert.True(host.DetectReceiverType());
+                var receiver = (HemisphereReceiver)host.Current;
+
+                // As a new baud rate does: the receiver is disabled, then detected again.
+                receiver.Disable();
+                Assert.Equal(DetectionResult.Success, receiver.Detect(sim));
+                var polls = Polls();
+                WaitUntil(() => Polls() >= polls + 2);
+            }
+            finally
+            {
+                host.Dispose();
+                sim.Dispose();
+            }
+        }
+
+        [Fact]
+        public void TheAtlasActivation_WhileTheSubscriptionQueryGoesUnanswered_TurnsTheDiagnosticsOff()
+        {
+            var sim = Simulator();
+            var host = new GnssReceiverHost(new Services(), Logger);
+            host.UpdateDataProvider(sim);
+            try
+            {
+                Assert.True(host.DetectReceiverType());
+                var receiver = (HemisphereReceiver)host.Current;
+                receiver.PollCorrectionSource = false;
+                sim.Silent = true;
+                receiver.ForceActiveSubscriptionRefresh = true;
+                receiver.RetrieveJkShowSubscriptionInfo();
+
+                receiver.SendJascD1CommandActivationEvent();
+
+                WaitUntil(() => { lock (sim.CommandsReceived) return sim.CommandsReceived.Contains("$JASC,D1,0"); });
+            }
+            finally
+            {
+                host.Dispose();
+                sim.Dispose();
+            }
+        }
+
+        [Fact]
+        public void AModuleQueryMadeFromBytes_GoesOutAsALine_AndIsAnswered()
+        {
+            var sim = Simulator();
+            var host = new GnssReceiverHost(new Services(), Logger);
+            host.UpdateDataProvider(sim);
+            try
+            {
+                Assert.True(host.DetectReceiverType());
+                var receiver = (GnssReceiver)host.Current;
+
+                Assert.True(receiver.SendCommand(new BuildQueryFromBytes(), true).CompletedSuccessfully);
+                lock (sim.CommandsReceived) Assert.Contains("$JRELAY,A,$PJSI,BUILD", sim.CommandsReceived);
+            }
+            finally
+            {
+                host.Dispose();
+                sim.Dispose();
+            }
+        }
+
+        [Fact]
+        public void TheProductionDate_IsTheDayTheReceiverTells_InATimeZoneBehindUtc()
+        {
+            // The process time zone comes from TZ, read again once the cache is cleared.
+            var zone = Environment.GetEnvironmentVariable("TZ");
+            Environment.SetEnvironmentVariable("TZ", "America/New_York");
+            TimeZoneInfo.ClearCachedData();
+            try
+            {
+                Assert.True(TimeZoneInfo.Local.BaseUtcOffset < TimeSpan.Zero);
+                var info = HemisphereCommands.ReceiverInfo;
+                var reply = "$>JI,1234-5678,1,7,05032019,01/01/2020,12/31/2099,6.4Aa02,1.0\r\n";
+                info.TryParse(new ReceiverReplyArgs(Encoding.ASCII.GetBytes(reply), TimeSpan.Zero, Logger));
+                Assert.Equal(new DateTime(2019, 3, 5), info.ProductionDateCode);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("TZ", zone);
+                TimeZoneInfo.ClearCachedData();
             }
         }
     }

@@ -355,7 +355,14 @@ namespace GARRINIX.Devices
                 {
                     DetectionSuccessful = true;
                     // Reassigned because UnsubscribeDataProvider or the error handler may have
-                    // cleared DataProvider during detection.
+                    // cleared DataProvider during detection; they detached its handlers too, so
+                    // those are attached again.
+                    if (_dataProvider != dataProvider)
+                    {
+                        dataProvider.DataReceived += WhenDataReceived;
+                        dataProvider.Error += WhenErrorReceived;
+                        dataProvider.IsEnabledChanged += WhenDataProviderEnabledChanges;
+                    }
                     DataProvider = dataProvider;
                     result = OnDetectionSuccessful();
                 }

@@ -141,10 +141,11 @@ namespace GARRINIX.Devices
                 // becomes "ultraprox" before the comparison.
                 registeredReceivers.Sort((type, type2) =>
                 {
-                    if (type2.Name.ToLowerInvariant().Contains(receiverTypeHint)) return 1;
+                    var matches = type.Name.ToLowerInvariant().Contains(receiverTypeHint);
+                    if (matches != type2.Name.ToLowerInvariant().Contains(receiverTypeHint)) return matches ? -1 : 1;
 
-                    var i = registeredReceivers.IndexOf(type);
-                    var i2 = registeredReceivers.IndexOf(type2);
+                    var i = _registeredReceivers.IndexOf(type);
+                    var i2 = _registeredReceivers.IndexOf(type2);
 
                     if (i < i2) return -1;
 

@@ -561,6 +561,14 @@ namespace GARRINIX.Devices
                 {
                     _logger.Info("DataProvider was not set when NMEA processing was enabled.");
                 }
+                else
+                {
+                    // A disable unhooked the provider; it is hooked again, and only once.
+                    UnsubscribeDataProvider(DataProvider);
+                    DataProvider.DataReceived += WhenDataIsReceived;
+                    DataProvider.Error += WhenErrorIsReceived;
+                    DataProvider.PulseReceived += WhenPulseReceieved;
+                }
                 if ( DataProvider != null && !DataProvider.IsEnabled)
                 {
                     DataProvider.Enable();

@@ -104,7 +104,7 @@ namespace GARRINIX.Devices.Configurations
 
 				_logger.WarnFormatted("Configuration {0} already existed in the container previously.  Removing previous {1} and re-adding {0}.", configuration, previous);
 
-				RemoveConfiguration(configuration, groupKey);
+				RemoveConfiguration(configuration);
 			}
 				
 			var group = _groups[groupKey];

@@ -155,8 +155,8 @@ namespace GARRINIX.Devices.Configurations
 
 		/// <summary>
 		/// Accepts an int, numeric text, a display text or enum name, or anything Convert.ToInt32
-		/// handles. An empty string, or a non-string value that Convert.ToInt32 rejects, gives
-		/// null.
+		/// handles. An empty string, a string that is none of those, or a non-string value that
+		/// Convert.ToInt32 rejects, gives null.
 		/// </summary>
 		public int? GetValueAsInt(object value)
 	    {
@@ -181,8 +181,8 @@ namespace GARRINIX.Devices.Configurations
 				    return valueAsInt;
 			    }
 
-			    var type = (T) GetValueFromString(enumKey);
-			    return Convert.ToInt32(type);
+			    var type = GetValueFromString(enumKey);
+			    return type == null ? (int?) null : Convert.ToInt32(type);
 		    }
 
 		    try

@@ -7,6 +7,7 @@ using System.Text;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Threading;
 using System.Threading.Tasks;
 
 namespace GARRINIX.Devices.Hemisphere
@@ -25,6 +26,10 @@ namespace GARRINIX.Devices.Hemisphere
         #endregion
         private readonly ConcurrentQueue<byte[]> _binaryQueue = new ConcurrentQueue<byte[]>();
         private readonly ConcurrentQueue<string> _nmeaQueue = new ConcurrentQueue<string>();
+        /// <summary>
+        /// Held while the NMEA handler writes, so disabling waits for a write in progress.
+        /// </summary>
+        private readonly SemaphoreSlim _writerGate = new SemaphoreSlim(1, 1);
 
         public List<HemisphereBinaryMessages> BinaryCaptureMessages = new List<HemisphereBinaryMessages>
         {
@@ -72,6 +77,10 @@ namespace GARRINIX.Devices.Hemisphere
             WriteDataFromInput -= WriteBinaryDataToLoggingStream;
 
             IsAttemptingToLogData = false;
+            // A write already under way ends before the writer is flushed and closed; the handler
+            // writes nothing more once the flag above is off.
+            await _writerGate.WaitAsync();
+            _writerGate.Release();
 
             if (_nmeaWriter != null)
             {
@@ -252,6 +261,7 @@ namespace GARRINIX.Devices.Hemisphere
             }
 
             _loggerBusy = true;
+            await _writerGate.WaitAsync();
             // Awaiting inside the loop lets new events enqueue meanwhile; the busy flag stops them
             // draining the same queue in parallel.
             while (!_nmeaQueue.IsEmpty)
@@ -267,12 +277,13 @@ namespace GARRINIX.Devices.Hemisphere
                 }
             }
 
-            if (CaptureDurationStopwatch.ElapsedMilliseconds / 20000 >= _writerCounter)
+            if (IsAttemptingToLogData && CaptureDurationStopwatch.ElapsedMilliseconds / 20000 >= _writerCounter)
             {
                 _writerCounter++;
                 await _nmeaWriter.FlushAsync();
             }
 
+            _writerGate.Release();
             _loggerBusy = false;
         }
         private byte[] StringToByteArray(string s)

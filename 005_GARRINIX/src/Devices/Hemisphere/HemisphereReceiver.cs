@@ -24,8 +24,7 @@ namespace GARRINIX.Devices.Hemisphere
         /// DisconnectOnJDIFFTimeout is set.
         /// </summary>
         private const int JDIFFTimeoutCountForDisconnect = 5;
-        private readonly CancellationToken _cancellationToken;
-        private readonly CancellationTokenSource _cancellationTokenSource;
+        private CancellationTokenSource _cancellationTokenSource;
         private readonly object _activeConfigurationLock = new object();
         private JshowCommand _activeConfiguration;
         private CorrectionSourceType _activeCorrectionSource;
@@ -59,7 +58,6 @@ namespace GARRINIX.Devices.Hemisphere
             DetectionTimeout = 1000;
             NmeaProcessor.DataProviderChanged += OnNmeaProcessorOnDataProviderChanged;
             _cancellationTokenSource = new CancellationTokenSource();
-            _cancellationToken = _cancellationTokenSource.Token;
             JascD1CommandActivationEvent += OnJascD1CommandActivationEvent;
             CorrectionSourceChange += OnCorrectionSourceChange;
 
@@ -291,8 +289,8 @@ namespace GARRINIX.Devices.Hemisphere
             {
                 NtripController.Disconnect();
             }
-            // Stops the correction source poll. The source is never recreated, so polling does not
-            // restart after a later detection on this instance.
+            // Stops the correction source poll; a later detection on this instance starts it again
+            // with a new source.
             _cancellationTokenSource?.Cancel();
             base.Disable();
         }
@@ -654,6 +652,10 @@ namespace GARRINIX.Devices.Hemisphere
             {
                 RegisterConfigurations();
                 Logger.Debug("Hemisphere receiver detected.");
+                if (_cancellationTokenSource.IsCancellationRequested)
+                {
+                    _cancellationTokenSource = new CancellationTokenSource();
+                }
                 StartCorrectionSourceLoop().DoNotAwait();
                 InitiateJkShowSubscriptionInfoRetrievalAfterDelay().DoNotAwait();
                 Thread.Sleep(150);
@@ -1117,11 +1119,11 @@ namespace GARRINIX.Devices.Hemisphere
         /// Atlas setup order is include the Atlas sources, then auto frequency, then select LBAND,
         /// then turn on D1 diagnostics, with 100 ms between commands. Without an active
         /// subscription, D1 output is turned off instead. Reading ActiveSubscription may query the
-        /// receiver and return null if that query fails.
+        /// receiver and return null if that query fails, which counts as no subscription.
         /// </summary>
         public async Task SendEnableAtlasCommands()
         {
-            if (ActiveSubscription.IsAtlasSubscriptionActive)
+            if (ActiveSubscription?.IsAtlasSubscriptionActive == true)
             {
                 var includeCommand = new JDiffXCommand(JDiffXCommandTypes.INCLUDE, JDiffXCommand.AtlasSources);
                 SendCommand(includeCommand, true);
@@ -1161,6 +1163,9 @@ namespace GARRINIX.Devices.Hemisphere
         private async Task StartCorrectionSourceLoop()
         {
             Logger.Debug("Starting JDIFF correction source polling");
+            // Taken once, so a loop that Disable stopped neither runs on nor cancels the loop of a
+            // later detection.
+            var cancellationTokenSource = _cancellationTokenSource;
             var timer = Stopwatch.StartNew();
             var consecutiveTimeouts = 0;
             while (true)
@@ -1186,7 +1191,7 @@ namespace GARRINIX.Devices.Hemisphere
                     {
                         // Re-checks after 250 ms instead of the full 2 second interval.
                         // Cancellation here throws out of the loop rather than being caught below.
-                        await Task.Delay(250, _cancellationToken);
+                        await Task.Delay(250, cancellationTokenSource.Token);
                         continue;
                     }
                     var result = SendCommand(command, true);
@@ -1255,13 +1260,13 @@ namespace GARRINIX.Devices.Hemisphere
                 }
                 try
                 {
-                    await Task.Delay(2000, _cancellationToken);
+                    await Task.Delay(2000, cancellationTokenSource.Token);
                 }
                 catch (OperationCanceledException)
                 {
                     // Cancelling again is harmless, and it ensures anything else holding the token
                     // sees the cancelled state.
-                    _cancellationTokenSource.Cancel();
+                    cancellationTokenSource.Cancel();
                     break;
                 }
             }

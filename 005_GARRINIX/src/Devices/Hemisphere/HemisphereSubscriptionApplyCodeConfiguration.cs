@@ -29,6 +29,12 @@ namespace GARRINIX.Devices.Hemisphere
 
         public override void Save(IGnssReceiver receiver)
         {
+            // No code entered, which the validator allows: there is nothing to apply.
+            if (string.IsNullOrWhiteSpace(_upgradeSubscriptionKeyParameter.Value))
+            {
+                return;
+            }
+
             // Splitting on ':' lets one entry hold up to two codes; the validator allows at most
             // two pieces of 56 characters each.
             var listOfUpgradeSubscriptionKeys = _upgradeSubscriptionKeyParameter.Value.Trim().Split(':');

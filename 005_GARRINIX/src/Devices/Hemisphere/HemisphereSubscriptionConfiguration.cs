@@ -37,12 +37,13 @@ namespace GARRINIX.Devices.Hemisphere
             var hemisphereReceiver = (HemisphereReceiver)receiver;
             var validActiveConfiguration = hemisphereReceiver.GetValidActiveConfiguration(true);
             // With no valid active configuration the page is disabled and the displayed values are
-            // left as they were.
+            // left as they were; a later refresh with one enables it again.
             if (validActiveConfiguration == null)
             {
                 IsEnabled = false;
                 return;
             }
+            IsEnabled = true;
 
             if (_forceRefresh)
             {

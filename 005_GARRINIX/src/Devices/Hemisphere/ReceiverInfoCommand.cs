@@ -79,8 +79,8 @@ namespace GARRINIX.Devices.Hemisphere
                 case 3:
                     DateTime productionDate;
                     // The production date must be exactly eight digits as day, month, year, for
-                    // example "05032019".
-                    if (DateTime.TryParseExact(fieldData, "ddMMyyyy", CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out productionDate))
+                    // example "05032019"; it is kept as that date, not moved to local time.
+                    if (DateTime.TryParseExact(fieldData, "ddMMyyyy", CultureInfo.InvariantCulture, DateTimeStyles.None, out productionDate))
                     {
                         ProductionDateCode = productionDate;
                         return true;

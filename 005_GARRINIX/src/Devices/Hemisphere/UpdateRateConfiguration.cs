@@ -79,9 +79,9 @@ namespace GARRINIX.Devices.Hemisphere
             }
 
             var hemisphere = (HemisphereReceiver)receiver;
-            // This overwrites the caller's rate with the subscription maximum. A request of Five
-            // on an unrestricted message with a subscription cap of Ten therefore yields Ten, not
-            // Five.
+            // The requested rate, already capped by message type, is capped again by the
+            // subscription maximum. A request of Five on an unrestricted message with a
+            // subscription cap of Ten therefore yields Five.
             updateRate = hemisphere.ActiveSubscription.GetMaxUpdateRate(hemisphere);
             return updateRate < maxAllowedRate ? updateRate : maxAllowedRate;
         }

@@ -159,9 +159,10 @@ namespace GARRINIX.Devices.Geode.BluetoothFirmware
                                 string loweredExpectedResponse = expectedResponse.ToLowerInvariant();
                                 var resp = responseLines.FirstOrDefault(x => x.ToLower().Contains(loweredExpectedResponse));
 
-                                // A reply that is not yet terminated by a newline can still match
-                                // through the unconsumed remainder. It is re-checked on each pass.
-                                if (string.IsNullOrEmpty(resp) && !string.IsNullOrEmpty(remainderData) && remainderData.ToLower().Contains(loweredExpectedResponse))
+                                // A prompt that no newline follows, such as "Enter:", can still
+                                // match when it ends the unconsumed remainder; a line still
+                                // arriving matches once it is complete. It is re-checked on each pass.
+                                if (string.IsNullOrEmpty(resp) && !string.IsNullOrEmpty(remainderData) && remainderData.TrimEnd().ToLower().EndsWith(loweredExpectedResponse))
                                 {
                                     resp = remainderData;
                                 }

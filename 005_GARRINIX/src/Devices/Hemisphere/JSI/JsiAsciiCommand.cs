@@ -31,8 +31,8 @@ namespace GARRINIX.Devices.Hemisphere.JSI
         }
 
         protected internal JsiAsciiCommand(string commandId, byte[] command) : base(
-            $"{ResponsePrefix}{commandId.TrimStart('$')}\r\n",
-            Encoding.UTF8.GetBytes(Prefix).Concat(command.SkipWhile(b => b == 0x24)).ToArray())
+            $"{ResponsePrefix}{commandId.TrimStart('$')}",
+            Encoding.UTF8.GetBytes(Prefix).Concat(command.SkipWhile(b => b == 0x24)).Concat(Encoding.UTF8.GetBytes("\r\n")).ToArray())
         {
             Timeout = System.TimeSpan.FromSeconds(2);
         }

@@ -153,7 +153,10 @@ namespace GARRINIX.Devices.Geode.BluetoothFirmware.Installer
                 throw new Exception("Not enough info to configure new firmware.");
             }
 
-            await installedFirmw.ReconfigureAsync();
+            if (!await installedFirmw.ReconfigureAsync())
+            {
+                throw new Exception("Failed to configure new firmware.");
+            }
 
             Logger.Info("Firmware update completed.");
         }
