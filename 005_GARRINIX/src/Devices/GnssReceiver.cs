@@ -451,6 +451,7 @@ namespace GARRINIX.Devices
                     }
                     DataProvider.DataReceived -= WhenDataReceived;
                     DataProvider.Error -= WhenErrorReceived;
+                    DataProvider.IsEnabledChanged -= WhenDataProviderEnabledChanges;
                     DataProvider = null;
                 }
             }

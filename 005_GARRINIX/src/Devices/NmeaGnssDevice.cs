@@ -343,9 +343,9 @@ namespace GARRINIX.Devices
             {
                 if (Status != GnssPositionStatus.Disabled)
                 {
-                    // Only the status check is under the lock. InternalDisable runs later on a
-                    // pool thread without it.
-                    return Task.Factory.StartNew(InternalDisable);
+                    // The teardown runs later on a pool thread through Disable, which takes the
+                    // lock and checks the status again, so two queued teardowns never overlap.
+                    return Task.Factory.StartNew(Disable);
                 }
             }
 

@@ -288,9 +288,8 @@ namespace GARRINIX.Devices.Hemisphere
         }
         private byte[] StringToByteArray(string s)
         {
-            // BitConverter gives two bytes per char, so "$BIN" becomes eight bytes, not four ASCII
-            // bytes.
-            return s.ToCharArray().SelectMany(x => BitConverter.GetBytes(x)).ToArray();
+            // One byte per char, so "$BIN" becomes its four ASCII bytes.
+            return Encoding.ASCII.GetBytes(s);
         }
         private CaptureType _captureType;
 

@@ -328,11 +328,12 @@ namespace GARRINIX.Devices.Hemisphere
         /// Aligns the receiver's stored Atlas horizontal limit with the subscription tier.
         /// Unexpired H10 gives 0.150, unexpired H30 gives 0.400, and basic gives 0.500. H10 is
         /// checked before H30, so the tighter limit wins when both flags are set. The 100 ms delays
-        /// space the commands apart. Any other subscription state leaves the limit untouched.
+        /// space the commands apart. Any other subscription state, or none (a failed query), leaves
+        /// the limit untouched.
         /// </summary>
         public async Task EnsureProperAtlasLimitConfigured(JkShowCommand activeSubscription)
         {
-            if (activeSubscription.IsAtlasSubscriptionActive)
+            if (activeSubscription?.IsAtlasSubscriptionActive == true)
             {
                 await Task.Delay(100);
                 var getCmd = HemisphereCommands.JAtlasLimit("");

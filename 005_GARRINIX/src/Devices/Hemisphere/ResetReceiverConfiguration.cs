@@ -179,9 +179,9 @@ namespace GARRINIX.Devices.Hemisphere
 
             // Save for when power is cycled
             receiver.ExpireActiveConfiguration();
-            // The mask is read again after the changes above, but the later mode and mask step
-            // still gets the snapshot from before them.
-            receiver.GetValidActiveConfiguration(false); // We need this to get a new Mask value
+            // The mask is read again after the changes above, and the later mode and mask step
+            // gets that fresh snapshot.
+            jshowCommand = receiver.GetValidActiveConfiguration(false); // We need this to get a new Mask value
 
             // Battery Charge should always be sent
             var battRate = new JSI.ConfigCommand("BAT", BatteryReportRate.TenSecond.AsHzString());

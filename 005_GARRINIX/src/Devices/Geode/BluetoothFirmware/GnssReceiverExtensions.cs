@@ -36,7 +36,7 @@ namespace GARRINIX.Devices.Geode.BluetoothFirmware
                 if (returnValue.TryGetValue(configKey, out var value) && value?.Contains("=") == true)
                 {
                     // Remove leading '=' from return value
-                    returnValue[configKey] = value.Split('=')[1].Trim();
+                    returnValue[configKey] = value.Substring(value.IndexOf('=') + 1).Trim();
                 }
             }
 
