@@ -343,9 +343,9 @@ namespace GARRINIX.Devices
             {
                 if (Status != GnssPositionStatus.Disabled)
                 {
-                    // Only the status check is under the lock. InternalDisable runs later on a
-                    // pool thread without it.
-                    return Task.Factory.StartNew(InternalDisable);
+                    // The teardown runs later on a pool thread through Disable, which takes the
+                    // lock and checks the status again, so two queued teardowns never overlap.
+                    return Task.Factory.StartNew(Disable);
                 }
             }
 
@@ -560,6 +560,14 @@ namespace GARRINIX.Devices
                 if (DataProvider == null)
                 {
                     _logger.Info("DataProvider was not set when NMEA processing was enabled.");
+                }
+                else
+                {
+                    // A disable unhooked the provider; it is hooked again, and only once.
+                    UnsubscribeDataProvider(DataProvider);
+                    DataProvider.DataReceived += WhenDataIsReceived;
+                    DataProvider.Error += WhenErrorIsReceived;
+                    DataProvider.PulseReceived += WhenPulseReceieved;
                 }
                 if ( DataProvider != null && !DataProvider.IsEnabled)
                 {
