@@ -306,9 +306,7 @@ namespace GARRINIX.Devices
 
             try
             {
-                dataProvider.DataReceived += WhenDataReceived;
-                dataProvider.Error += WhenErrorReceived;
-                dataProvider.IsEnabledChanged += WhenDataProviderEnabledChanges;
+                SubscribeDataProvider(dataProvider);
 
                 if (!dataProvider.IsEnabled)
                 {
@@ -359,9 +357,7 @@ namespace GARRINIX.Devices
                     // those are attached again.
                     if (_dataProvider != dataProvider)
                     {
-                        dataProvider.DataReceived += WhenDataReceived;
-                        dataProvider.Error += WhenErrorReceived;
-                        dataProvider.IsEnabledChanged += WhenDataProviderEnabledChanges;
+                        SubscribeDataProvider(dataProvider);
                     }
                     DataProvider = dataProvider;
                     result = OnDetectionSuccessful();
@@ -1051,6 +1047,13 @@ namespace GARRINIX.Devices
             {
                 Logger.Error(odex.Message, odex);
             }
+        }
+
+        private void SubscribeDataProvider(IGnssDataProvider dataProvider)
+        {
+            dataProvider.DataReceived += WhenDataReceived;
+            dataProvider.Error += WhenErrorReceived;
+            dataProvider.IsEnabledChanged += WhenDataProviderEnabledChanges;
         }
 
         /// <summary>

@@ -193,9 +193,7 @@ namespace GARRINIX.Devices
                     _dataProvider = value;
                     if (value != null)
                     {
-                        value.DataReceived += WhenDataIsReceived;
-                        value.Error += WhenErrorIsReceived;
-                        value.PulseReceived += WhenPulseReceieved;
+                        SubscribeDataProvider(value);
                     }
                     RaiseDataProviderChanged();
                 }
@@ -565,9 +563,7 @@ namespace GARRINIX.Devices
                 {
                     // A disable unhooked the provider; it is hooked again, and only once.
                     UnsubscribeDataProvider(DataProvider);
-                    DataProvider.DataReceived += WhenDataIsReceived;
-                    DataProvider.Error += WhenErrorIsReceived;
-                    DataProvider.PulseReceived += WhenPulseReceieved;
+                    SubscribeDataProvider(DataProvider);
                 }
                 if ( DataProvider != null && !DataProvider.IsEnabled)
                 {
@@ -1721,6 +1717,13 @@ namespace GARRINIX.Devices
             // Leaves the event signalled, so waits pass until the next Pause resets it.
             _pauseEvent?.Set();
             IsPaused = false;
+        }
+
+        private void SubscribeDataProvider(IGnssDataProvider dataProvider)
+        {
+            dataProvider.DataReceived += WhenDataIsReceived;
+            dataProvider.Error += WhenErrorIsReceived;
+            dataProvider.PulseReceived += WhenPulseReceieved;
         }
 
         private void UnsubscribeDataProvider(IGnssDataProvider dataProvider)
