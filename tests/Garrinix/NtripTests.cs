@@ -16,9 +16,7 @@ using GARRINIX.Devices.Hemisphere;
 using GARRINIX.Ntrip;
 using GARRINIX.Properties;
 using HemisphereSimulator;
-using LorroMex;
 using LorroMex.Core.IO;
-using LorroMex.Logging;
 using Mvvm.Core.Notification;
 using NtripCaster;
 using Tests.App;
@@ -32,8 +30,6 @@ namespace Tests.Garrinix
     /// </summary>
     public class NtripTests
     {
-        private static readonly ILogger Logger = new DebugLogger();
-
         private sealed class Pages : IDisposable
         {
             private readonly MainModule _module = MainModule.Initialize(new AppTests.Platform(Directory.CreateTempSubdirectory("geode-ntrip-").FullName));

@@ -20,7 +20,7 @@ namespace Tests.Garrinix
 {
     public class ReceiverTests
     {
-        private static readonly ILogger Logger = new DebugLogger();
+        internal static readonly ILogger Logger = new DebugLogger();
 
         /// <summary>
         /// Creates receivers as the application's container does.
@@ -97,6 +97,27 @@ namespace Tests.Garrinix
             }
         }
 
+        /// <summary>
+        /// Runs the test on the receiver that the host detects on a new simulator, then disposes
+        /// both.
+        /// </summary>
+        private static void WithDetectedReceiver(Action<SimulatedHemisphereReceiver, GnssReceiver> test)
+        {
+            var sim = Simulator();
+            var host = new GnssReceiverHost(new Services(), Logger);
+            host.UpdateDataProvider(sim);
+            try
+            {
+                Assert.True(host.DetectReceiverType());
+                test(sim, (GnssReceiver)host.Current);
+            }
+            finally
+            {
+                host.Dispose();
+                sim.Dispose();
+            }
+        }
+
         [Fact]
         public void HostDetectsTheSimulatedReceiverAndFollowsItsPositionFixAndSatellites()
         {
@@ -166,32 +187,19 @@ namespace Tests.Garrinix
         }
 
         [Fact]
-        public void ACommandWithoutReplyTimesOut()
+        public void ACommandWithoutReplyTimesOut() => WithDetectedReceiver((sim, receiver) =>
         {
-            var sim = Simulator();
-            var host = new GnssReceiverHost(new Services(), Logger);
-            host.UpdateDataProvider(sim);
-            try
-            {
-                Assert.True(host.DetectReceiverType());
-                var receiver = (GnssReceiver)host.Current;
-                ReceiverCommand timedOut = null;
-                receiver.CommandTimeout += (s, c) => timedOut = c;
-                var command = new ReceiverCommand("JUNKNOWN", "$JUNKNOWN\r\n") { Timeout = TimeSpan.FromMilliseconds(300) };
+            ReceiverCommand timedOut = null;
+            receiver.CommandTimeout += (s, c) => timedOut = c;
+            var command = new ReceiverCommand("JUNKNOWN", "$JUNKNOWN\r\n") { Timeout = TimeSpan.FromMilliseconds(300) };
 
-                var result = receiver.SendCommand(command);
+            var result = receiver.SendCommand(command);
 
-                Assert.True(result.CommandWaitHandle.WaitOne(TimeSpan.FromSeconds(10)));
-                Assert.False(result.CompletedSuccessfully);
-                Assert.IsType<TimeoutException>(result.Exception);
-                WaitUntil(() => timedOut == command);
-            }
-            finally
-            {
-                host.Dispose();
-                sim.Dispose();
-            }
-        }
+            Assert.True(result.CommandWaitHandle.WaitOne(TimeSpan.FromSeconds(10)));
+            Assert.False(result.CompletedSuccessfully);
+            Assert.IsType<TimeoutException>(result.Exception);
+            WaitUntil(() => timedOut == command);
+        });
 
         [Fact]
         public void AHint_PutsTheTypesItNames_FirstAndInTheirOrder()
@@ -237,79 +245,40 @@ namespace Tests.Garrinix
         }
 
         [Fact]
-        public void AReceiverDetectedAgainAfterADisable_PollsItsCorrectionSourceAgain()
+        public void AReceiverDetectedAgainAfterADisable_PollsItsCorrectionSourceAgain() => WithDetectedReceiver((sim, receiver) =>
         {
-            var sim = Simulator();
-            var host = new GnssReceiverHost(new Services(), Logger);
-            host.UpdateDataProvider(sim);
             int Polls()
             {
                 lock (sim.CommandsReceived) return sim.CommandsReceived.Count(c => c == "$JDIFF");
             }
-            try
-            {
-                Assert.True(host.DetectReceiverType());
-                var receiver = (HemisphereReceiver)host.Current;
 
-                // As a new baud rate does: the receiver is disabled, then detected again.
-                receiver.Disable();
-                Assert.Equal(DetectionResult.Success, receiver.Detect(sim));
-                var polls = Polls();
-                WaitUntil(() => Polls() >= polls + 2);
-            }
-            finally
-            {
-                host.Dispose();
-                sim.Dispose();
-            }
-        }
+            // As a new baud rate does: the receiver is disabled, then detected again.
+            receiver.Disable();
+            Assert.Equal(DetectionResult.Success, receiver.Detect(sim));
+            var polls = Polls();
+            WaitUntil(() => Polls() >= polls + 2);
+        });
 
         [Fact]
-        public void TheAtlasActivation_WhileTheSubscriptionQueryGoesUnanswered_TurnsTheDiagnosticsOff()
+        public void TheAtlasActivation_WhileTheSubscriptionQueryGoesUnanswered_TurnsTheDiagnosticsOff() => WithDetectedReceiver((sim, detected) =>
         {
-            var sim = Simulator();
-            var host = new GnssReceiverHost(new Services(), Logger);
-            host.UpdateDataProvider(sim);
-            try
-            {
-                Assert.True(host.DetectReceiverType());
-                var receiver = (HemisphereReceiver)host.Current;
-                receiver.PollCorrectionSource = false;
-                sim.Silent = true;
-                receiver.ForceActiveSubscriptionRefresh = true;
-                receiver.RetrieveJkShowSubscriptionInfo();
+            var receiver = (HemisphereReceiver)detected;
+            receiver.PollCorrectionSource = false;
+            sim.Silent = true;
+            receiver.ForceActiveSubscriptionRefresh = true;
+            receiver.RetrieveJkShowSubscriptionInfo();
 
-                receiver.SendJascD1CommandActivationEvent();
+            receiver.SendJascD1CommandActivationEvent();
 
-                WaitUntil(() => { lock (sim.CommandsReceived) return sim.CommandsReceived.Contains("$JASC,D1,0"); });
-            }
-            finally
-            {
-                host.Dispose();
-                sim.Dispose();
-            }
-        }
+            WaitUntil(() => { lock (sim.CommandsReceived) return sim.CommandsReceived.Contains("$JASC,D1,0"); });
+        });
 
         [Fact]
-        public void AModuleQueryMadeFromBytes_GoesOutAsALine_AndIsAnswered()
+        public void AModuleQueryMadeFromBytes_GoesOutAsALine_AndIsAnswered() => WithDetectedReceiver((sim, receiver) =>
         {
-            var sim = Simulator();
-            var host = new GnssReceiverHost(new Services(), Logger);
-            host.UpdateDataProvider(sim);
-            try
-            {
-                Assert.True(host.DetectReceiverType());
-                var receiver = (GnssReceiver)host.Current;
-
-                Assert.True(receiver.SendCommand(new BuildQueryFromBytes(), true).CompletedSuccessfully);
-                lock (sim.CommandsReceived) Assert.Contains("$JRELAY,A,$PJSI,BUILD", sim.CommandsReceived);
-            }
-            finally
-            {
-                host.Dispose();
-                sim.Dispose();
-            }
-        }
+            Assert.True(receiver.SendCommand(new BuildQueryFromBytes(), true).CompletedSuccessfully);
+            lock (sim.CommandsReceived) Assert.Contains("$JRELAY,A,$PJSI,BUILD", sim.CommandsReceived);
+        });
 
         [Fact]
         public void TheProductionDate_IsTheDayTheReceiverTells_InATimeZoneBehindUtc()
