@@ -44,9 +44,9 @@ namespace System
         /// </summary>
         public static byte GetBits(this byte value, int index, int length)
         {
-            var num1 = 8 - (index + length);
-            var num2 = num1 + index;
-            return (byte)((byte)(value << num1) >> num2);
+            var leftShift = 8 - (index + length);
+            var rightShift = leftShift + index;
+            return (byte)((byte)(value << leftShift) >> rightShift);
         }
 
         /// <summary>
