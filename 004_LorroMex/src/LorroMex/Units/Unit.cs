@@ -1340,19 +1340,19 @@ namespace LorroMex.Units
                         // Single is the probe value "one of this unit". It is virtual so a
                         // subclass can supply it in another type. The forward converter usually
                         // returns a decimal, which is converted back to double here.
-                        var unit = System.Convert.ToDouble(fromUnit.Convert(this.Single, this));
-                        var result = d / unit;
+                        var factor = System.Convert.ToDouble(fromUnit.Convert(this.Single, this));
+                        var result = d / factor;
 
-                        if(unit.Equals(1.0)) { result = d; }
+                        if(factor.Equals(1.0)) { result = d; }
 
                         return System.Convert.ToDouble(result);
                     }
 
                     var dec = System.Convert.ToDecimal(value);
-                    var unitDec = System.Convert.ToDecimal(fromUnit.Convert(this.Single, this));
-                    var resultDec = dec / unitDec;
+                    var factorDec = System.Convert.ToDecimal(fromUnit.Convert(this.Single, this));
+                    var resultDec = dec / factorDec;
 
-                    if(unitDec.Equals(Decimal.One)) { resultDec = dec; }
+                    if(factorDec.Equals(Decimal.One)) { resultDec = dec; }
 
                     return System.Convert.ToDecimal(resultDec);
                 }
@@ -1369,7 +1369,7 @@ namespace LorroMex.Units
         /// Throws KeyNotFoundException for a name that is not registered, so check IsRegistered
         /// first.
         /// </summary>
-        public static Unit GetRegistered(string fromUnit) { return Unit.RegisteredUnits[fromUnit]; }
+        public static Unit GetRegistered(string unitName) { return Unit.RegisteredUnits[unitName]; }
 
         public static event EventHandler<FindUnitEventArgs> FindAndRegisterUnit;
 
