@@ -610,7 +610,7 @@ namespace LorroMex.Units
         /// The reciprocal of 0.9144 is rounded to decimal precision, so the last digits can differ
         /// from a direct division.
         /// </summary>
-        private static decimal ConvertMeterToYard(decimal meter) { return System.Convert.ToDecimal(meter) * (decimal.One / new decimal(0.9144)); }
+        private static decimal ConvertMeterToYard(decimal meter) { return meter * (decimal.One / new decimal(0.9144)); }
 
         private static object ConvertCentimeterToYard(object arg) { return Unit.ConvertMeterToYard(System.Convert.ToDecimal(Unit.ConvertCentimeterToMeter(arg))); }
 
@@ -1345,7 +1345,7 @@ namespace LorroMex.Units
 
                         if(factor.Equals(1.0)) { result = d; }
 
-                        return System.Convert.ToDouble(result);
+                        return result;
                     }
 
                     var dec = System.Convert.ToDecimal(value);
@@ -1354,7 +1354,7 @@ namespace LorroMex.Units
 
                     if(factorDec.Equals(Decimal.One)) { resultDec = dec; }
 
-                    return System.Convert.ToDecimal(resultDec);
+                    return resultDec;
                 }
                 catch
                 {
