@@ -53,61 +53,61 @@ namespace Geode.WPF
 
         public PortGroupStatus[] GetAllGroupStatus()
         {
-            int num = PerformDeviceIo((SafeFileHandle h) => SendOutputIoctl<int>(h, IOCTL_HOST_GET_PORT_GROUP_COUNT));
+            int groupCount = PerformDeviceIo((SafeFileHandle h) => SendOutputIoctl<int>(h, IOCTL_HOST_GET_PORT_GROUP_COUNT));
             // Buffer is a 4-byte count header followed by the status array, sized for one entry
             // more than the count just read; e.g. count 2 gives 4 + size * 3 bytes.
-            int num2 = 4 + Marshal.SizeOf(typeof(port_group_status_t)) * (num + 1);
-            IntPtr intPtr = Marshal.AllocHGlobal(num2);
+            int bufferSize = 4 + Marshal.SizeOf(typeof(port_group_status_t)) * (groupCount + 1);
+            IntPtr buffer = Marshal.AllocHGlobal(bufferSize);
             try
             {
                 // As with the port list, a zero return leaves the buffer unfilled and is raised.
-                if (PerformDeviceIo((SafeFileHandle h) => SendIoctl(h, IOCTL_HOST_GET_ALL_PORT_GROUPS, IntPtr.Zero, 0, intPtr, num2)) == 0)
+                if (PerformDeviceIo((SafeFileHandle h) => SendIoctl(h, IOCTL_HOST_GET_ALL_PORT_GROUPS, IntPtr.Zero, 0, buffer, bufferSize)) == 0)
                 {
                     throw new IOException("Failed to retrieve port group status.");
                 }
-                get_all_port_group_status_t get_all_port_group_status_t = (get_all_port_group_status_t)Marshal.PtrToStructure(intPtr, typeof(get_all_port_group_status_t));
+                get_all_port_group_status_t header = (get_all_port_group_status_t)Marshal.PtrToStructure(buffer, typeof(get_all_port_group_status_t));
                 // Entries start right after the 4-byte count header and are read only up to the
                 // count the driver wrote, not the count used to size the buffer.
-                IEnumerable<port_group_status_t> enumerable = from i in Enumerable.Range(0, (int)get_all_port_group_status_t.group_count)
-                                                              select Marshal.PtrToStructure(intPtr + 4 + i * Marshal.SizeOf(typeof(port_group_status_t)), typeof(port_group_status_t)) into s
-                                                              select (port_group_status_t)s;
-                return enumerable.Select((port_group_status_t s) => s.ToManaged()).ToArray();
+                IEnumerable<port_group_status_t> statuses = from i in Enumerable.Range(0, (int)header.group_count)
+                                                            select Marshal.PtrToStructure(buffer + 4 + i * Marshal.SizeOf(typeof(port_group_status_t)), typeof(port_group_status_t)) into s
+                                                            select (port_group_status_t)s;
+                return statuses.Select((port_group_status_t s) => s.ToManaged()).ToArray();
             }
             finally
             {
                 // Freed in finally so the unmanaged buffer is released even when the IOCTL or
                 // marshalling throws.
-                Marshal.FreeHGlobal(intPtr);
+                Marshal.FreeHGlobal(buffer);
             }
         }
         public PortInfo[] GetAllPorts()
         {
-            int num = PerformDeviceIo((SafeFileHandle h) => SendOutputIoctl<int>(h, IOCTL_HOST_GET_PORT_COUNT));
+            int portCount = PerformDeviceIo((SafeFileHandle h) => SendOutputIoctl<int>(h, IOCTL_HOST_GET_PORT_COUNT));
             // Same layout as the group list: 4-byte count, then one slot per port plus one spare,
             // e.g. count 3 gives 4 + size * 4 bytes.
-            int num2 = 4 + Marshal.SizeOf(typeof(port_info_t)) * (num + 1);
-            IntPtr intPtr = Marshal.AllocHGlobal(num2);
+            int bufferSize = 4 + Marshal.SizeOf(typeof(port_info_t)) * (portCount + 1);
+            IntPtr buffer = Marshal.AllocHGlobal(bufferSize);
             try
             {
                 // A zero return from the list IOCTL is treated as failure and raised, rather than
                 // reading an unfilled buffer.
-                if (PerformDeviceIo((SafeFileHandle h) => SendIoctl(h, IOCTL_HOST_GET_ALL_PORTS, IntPtr.Zero, 0, intPtr, num2)) == 0)
+                if (PerformDeviceIo((SafeFileHandle h) => SendIoctl(h, IOCTL_HOST_GET_ALL_PORTS, IntPtr.Zero, 0, buffer, bufferSize)) == 0)
                 {
                     throw new IOException("Failed to retrieve port configuration.");
                 }
-                get_all_ports_result_t get_all_ports_result_t = (get_all_ports_result_t)Marshal.PtrToStructure(intPtr, typeof(get_all_ports_result_t));
-                IEnumerable<port_info_t> enumerable = from i in Enumerable.Range(0, (int)get_all_ports_result_t.port_count)
-                                                      select Marshal.PtrToStructure(intPtr + 4 + i * Marshal.SizeOf(typeof(port_info_t)), typeof(port_info_t)) into s
-                                                      select (port_info_t)s;
+                get_all_ports_result_t header = (get_all_ports_result_t)Marshal.PtrToStructure(buffer, typeof(get_all_ports_result_t));
+                IEnumerable<port_info_t> ports = from i in Enumerable.Range(0, (int)header.port_count)
+                                                 select Marshal.PtrToStructure(buffer + 4 + i * Marshal.SizeOf(typeof(port_info_t)), typeof(port_info_t)) into s
+                                                 select (port_info_t)s;
                 // Only ports flagged present are returned, so a port in the driver's list but not
                 // present never appears here or in GetPortsInGroup.
-                return (from p in enumerable
+                return (from p in ports
                         where p.status.present
                         select p.ToManaged()).ToArray();
             }
             finally
             {
-                Marshal.FreeHGlobal(intPtr);
+                Marshal.FreeHGlobal(buffer);
             }
         }
 
