@@ -176,25 +176,25 @@ namespace Geode.WPF
         /// function numbers 2048 to 2057 must match the driver, and setters need write access while
         /// getters need only read.
         /// </summary>
-        private static readonly uint IOCTL_HOST_GET_PORT_STATUS = MakeControlCode(35922, 2048, ControlCodeMethod.Buffered, ControlCodeAccess.Read);
+        private static readonly uint IOCTL_HOST_GET_PORT_STATUS = MakeControlCode(FILE_DEVICE_PORT_HOST, 2048, ControlCodeMethod.Buffered, ControlCodeAccess.Read);
 
-        private static readonly uint IOCTL_HOST_GET_GROUP_STATUS = MakeControlCode(35922, 2049, ControlCodeMethod.Buffered, ControlCodeAccess.Read);
+        private static readonly uint IOCTL_HOST_GET_GROUP_STATUS = MakeControlCode(FILE_DEVICE_PORT_HOST, 2049, ControlCodeMethod.Buffered, ControlCodeAccess.Read);
 
-        private static readonly uint IOCTL_HOST_GET_PORT_CONFIG = MakeControlCode(35922, 2050, ControlCodeMethod.Buffered, ControlCodeAccess.Read);
+        private static readonly uint IOCTL_HOST_GET_PORT_CONFIG = MakeControlCode(FILE_DEVICE_PORT_HOST, 2050, ControlCodeMethod.Buffered, ControlCodeAccess.Read);
 
-        private static readonly uint IOCTL_HOST_GET_GROUP_CONFIG = MakeControlCode(35922, 2051, ControlCodeMethod.Buffered, ControlCodeAccess.Read);
+        private static readonly uint IOCTL_HOST_GET_GROUP_CONFIG = MakeControlCode(FILE_DEVICE_PORT_HOST, 2051, ControlCodeMethod.Buffered, ControlCodeAccess.Read);
 
-        private static readonly uint IOCTL_HOST_SET_PORT_CONFIG = MakeControlCode(35922, 2052, ControlCodeMethod.Buffered, ControlCodeAccess.Write);
+        private static readonly uint IOCTL_HOST_SET_PORT_CONFIG = MakeControlCode(FILE_DEVICE_PORT_HOST, 2052, ControlCodeMethod.Buffered, ControlCodeAccess.Write);
 
-        private static readonly uint IOCTL_HOST_SET_GROUP_CONFIG = MakeControlCode(35922, 2053, ControlCodeMethod.Buffered, ControlCodeAccess.Write);
+        private static readonly uint IOCTL_HOST_SET_GROUP_CONFIG = MakeControlCode(FILE_DEVICE_PORT_HOST, 2053, ControlCodeMethod.Buffered, ControlCodeAccess.Write);
 
-        private static readonly uint IOCTL_HOST_GET_PORT_GROUP_COUNT = MakeControlCode(35922, 2054, ControlCodeMethod.Buffered, ControlCodeAccess.Read);
+        private static readonly uint IOCTL_HOST_GET_PORT_GROUP_COUNT = MakeControlCode(FILE_DEVICE_PORT_HOST, 2054, ControlCodeMethod.Buffered, ControlCodeAccess.Read);
 
-        private static readonly uint IOCTL_HOST_GET_ALL_PORT_GROUPS = MakeControlCode(35922, 2055, ControlCodeMethod.Buffered, ControlCodeAccess.Read);
+        private static readonly uint IOCTL_HOST_GET_ALL_PORT_GROUPS = MakeControlCode(FILE_DEVICE_PORT_HOST, 2055, ControlCodeMethod.Buffered, ControlCodeAccess.Read);
 
-        private static readonly uint IOCTL_HOST_GET_PORT_COUNT = MakeControlCode(35922, 2056, ControlCodeMethod.Buffered, ControlCodeAccess.Read);
+        private static readonly uint IOCTL_HOST_GET_PORT_COUNT = MakeControlCode(FILE_DEVICE_PORT_HOST, 2056, ControlCodeMethod.Buffered, ControlCodeAccess.Read);
 
-        private static readonly uint IOCTL_HOST_GET_ALL_PORTS = MakeControlCode(35922, 2057, ControlCodeMethod.Buffered, ControlCodeAccess.Read);
+        private static readonly uint IOCTL_HOST_GET_ALL_PORTS = MakeControlCode(FILE_DEVICE_PORT_HOST, 2057, ControlCodeMethod.Buffered, ControlCodeAccess.Read);
 
         public class PortInfo
         {
