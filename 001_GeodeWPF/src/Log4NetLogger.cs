@@ -17,7 +17,7 @@ namespace Geode.WPF
         /// <summary>
         /// The parameterless constructor uses the Device logger.
         /// </summary>
-        public Log4NetLogger() : this("Device") { }
+        public Log4NetLogger() : this(DefaultDeviceLoggerName) { }
 
         public Log4NetLogger(ILog logger)
         {
