@@ -56,8 +56,8 @@ namespace Geode.WPF
             }
 
             Log4NetConfigure.ConfigureLog4Net();
-	        var pros = new WpfServicesProvider(this);
-	        _mainModule = MainModule.Initialize(pros);
+	        var services = new WpfServicesProvider(this);
+	        _mainModule = MainModule.Initialize(services);
 	        // Each factory reads _mainModule only when the lambda runs, so registering
 	        // LocationDriverConfigurator before its VirtualPortDriverConfigurator dependency is
 	        // harmless as long as nothing calls Get in between.
@@ -70,14 +70,14 @@ namespace Geode.WPF
 			// dispatcher exception handler, so neither is attached to the install window.
 			if (IsInstall)
 	        {
-		        ShowInstall(pros);
+		        ShowInstall(services);
 		        return;
 			}
 
 			_mainModule.Get<LocationDriverConfigurator>().ErrorOccurred += OnLocationDriverError;
 			// _installedVersion is only set when IsUpgradeable reached its version comparison;
 			// with -i it is never called, because the || stops early, so this logs an empty value.
-			Logger.InfoFormatted("Starting application. Is Admin: {0}. Running Version {1} Installed Version: {2}", pros.IsAdmin, Version, _installedVersion);
+			Logger.InfoFormatted("Starting application. Is Admin: {0}. Running Version {1} Installed Version: {2}", services.IsAdmin, Version, _installedVersion);
             // The culture details are logged only when the formatting culture differs from the UI
             // or installed culture.
             if (!object.Equals(CultureInfo.CurrentCulture, CultureInfo.CurrentUICulture) || !object.Equals(CultureInfo.CurrentCulture, CultureInfo.InstalledUICulture))
@@ -126,9 +126,9 @@ namespace Geode.WPF
 
         private Mvvm.Core.ScreenChangeMessage ShowVirtualPortSettings(Geode.Core.ViewModel.IMenuItem arg)
         {
-            var vplocsHML = new Geode.WPF.ViewModel.VirtualPortSettingsMessage();
-            vplocsHML.Show();
-            return vplocsHML;
+            var virtualPortSettings = new Geode.WPF.ViewModel.VirtualPortSettingsMessage();
+            virtualPortSettings.Show();
+            return virtualPortSettings;
         }
 
 		/// <summary>

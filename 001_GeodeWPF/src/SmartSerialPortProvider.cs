@@ -88,9 +88,9 @@ namespace Geode.WPF
                 return _portDriverProvider.GetPort(guid);
             }
 
-            var port1 = _provider.GetPort(true);
-            port1.PortName = portName;
-            return port1;
+            var serialPort = _provider.GetPort(true);
+            serialPort.PortName = portName;
+            return serialPort;
         }
     }
 }

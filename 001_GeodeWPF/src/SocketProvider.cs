@@ -29,11 +29,11 @@ namespace Geode.WPF
             if (_hostNameCache.ContainsKey(casterAddress))
                 return _hostNameCache[casterAddress];
 
-            var firstOrDefault = Dns.GetHostAddresses(casterAddress).FirstOrDefault();
-            if (firstOrDefault == null)
+            var address = Dns.GetHostAddresses(casterAddress).FirstOrDefault();
+            if (address == null)
                 return null;
 
-            var addressBytes = firstOrDefault.GetAddressBytes();
+            var addressBytes = address.GetAddressBytes();
             if (!_hostNameCache.ContainsKey(casterAddress))
                 _hostNameCache.Add(casterAddress, addressBytes);
 

@@ -77,8 +77,8 @@ namespace Geode.WPF.Views
 				}
 			};
 
-			var viewModel = new ExportWaypointsMessage(Geode.Core.Properties.Resources.ExportWaypointsTitle, exportWaypointsModel, null);
-			viewModel.Show();
+			var exportMessage = new ExportWaypointsMessage(Geode.Core.Properties.Resources.ExportWaypointsTitle, exportWaypointsModel, null);
+			exportMessage.Show();
 		}
 
 		// Add current location as a waypoint
