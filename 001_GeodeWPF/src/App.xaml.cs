@@ -267,7 +267,7 @@ namespace Geode.WPF
 		    // without a log entry.
 		    if (ex != null)
 		    {
-                WriteExceptionToLog(e.ExceptionObject as System.Exception);
+                WriteExceptionToLog(ex);
                 GetMoreInfoFromException(sender, ex);
             }
 

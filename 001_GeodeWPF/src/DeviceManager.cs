@@ -168,7 +168,7 @@ namespace Geode.WPF
             // Sanity checks for casting to ConnectedDeviceViewModel.
             if (device is ConnectedDeviceViewModel connectedDeviceViewModel)
             {
-                device = ((ConnectedDeviceViewModel)device).Device;
+                device = connectedDeviceViewModel.Device;
             }
             if (string.IsNullOrEmpty(device.Address))
             {
