@@ -15,8 +15,7 @@ namespace Geode.WPF
         {
             var tAttrType = typeof(T);
             var attrs = provider.GetCustomAttributes(tAttrType, inherit);
-            var paramList = attrs.OfType<T>();
-            return paramList;
+            return attrs.OfType<T>();
         }
     }
 }

@@ -145,9 +145,7 @@ namespace Geode.WPF
             _logger.InfoFormatted("Detecting GNSS data on port {0}", _portName);
             try
             {
-                var receivers = await Task.Run(() => Detect(cancellationToken), cancellationToken);
-
-                return receivers;
+                return await Task.Run(() => Detect(cancellationToken), cancellationToken);
             }
             catch (Exception ex)
             {
