@@ -60,9 +60,9 @@ namespace Geode.WPF
             RaiseIsEnabledChanged(IsEnabled);
         }
 
-        private void OnDataReceived(byte[] obj)
+        private void OnDataReceived(byte[] data)
         {
-            RaiseDataReceived(new GnssDataReceivedEventArgs(obj, default(TimeSpan?)));
+            RaiseDataReceived(new GnssDataReceivedEventArgs(data, default(TimeSpan?)));
         }
 
         private void SetupReadCallback(Action<byte[]> callback)
