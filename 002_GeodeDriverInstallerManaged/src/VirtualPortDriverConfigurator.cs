@@ -277,10 +277,10 @@ namespace GeodeDriverInstallerManaged
             const int bufferSize = 1024;
 
             var ports = PortsDeviceClass;
-            var dx = SetupDiGetClassDevs(ref ports, null, IntPtr.Zero, 0);
+            var set = SetupDiGetClassDevs(ref ports, null, IntPtr.Zero, 0);
             // SetupDiGetClassDevs reports failure with INVALID_HANDLE_VALUE rather than a null
             // handle.
-            if (dx == INVALID_HANDLE_VALUE)
+            if (set == INVALID_HANDLE_VALUE)
             {
                 throw new Win32Exception(Marshal.GetLastWin32Error(), "SetupDiGetClassDevs failed.");
             }
@@ -305,9 +305,9 @@ namespace GeodeDriverInstallerManaged
 
                 // SetupDiEnumDeviceInfo returns false once the index passes the last device, which
                 // ends the loop.
-                for (uint i = 0; SetupDiEnumDeviceInfo(dx, i, ref devInfo); ++i)
+                for (uint i = 0; SetupDiEnumDeviceInfo(set, i, ref devInfo); ++i)
                 {
-                    if (!SetupDiGetDeviceRegistryProperty(dx, ref devInfo, SPDRP_HARDWAREID,
+                    if (!SetupDiGetDeviceRegistryProperty(set, ref devInfo, SPDRP_HARDWAREID,
                         out _, buffer, bufferSize, out _))
                     {
                         throw new Win32Exception($"SetupDiGetDeviceRegistryProperty failed with error {Marshal.GetLastWin32Error()}.");
@@ -335,7 +335,7 @@ namespace GeodeDriverInstallerManaged
                     {
                         // Reads the port GUID from the device's custom property key; the output
                         // buffer holds exactly one GUID.
-                        if (!SetupDiGetDeviceProperty(dx, ref devInfo, ref propKey, out _, guid, Marshal.SizeOf<Guid>(), out _, 0U))
+                        if (!SetupDiGetDeviceProperty(set, ref devInfo, ref propKey, out _, guid, Marshal.SizeOf<Guid>(), out _, 0U))
                         {
                             throw new Win32Exception($"SetupDiGetDeviceProperty failed with error {Marshal.GetLastWin32Error()}.");
                         }
@@ -351,7 +351,7 @@ namespace GeodeDriverInstallerManaged
             {
                 // Runs even when a SetupAPI call throws, so the device list handle and both
                 // buffers are always released.
-                SetupDiDestroyDeviceInfoList(dx);
+                SetupDiDestroyDeviceInfoList(set);
                 if (buffer != IntPtr.Zero) Marshal.FreeHGlobal(buffer);
                 if (guid != IntPtr.Zero) Marshal.FreeHGlobal(guid);
             }
