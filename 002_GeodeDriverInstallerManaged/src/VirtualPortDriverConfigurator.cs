@@ -340,8 +340,7 @@ namespace GeodeDriverInstallerManaged
                             throw new Win32Exception($"SetupDiGetDeviceProperty failed with error {Marshal.GetLastWin32Error()}.");
                         }
 
-                        var group = Marshal.PtrToStructure<Guid>(guid);
-                        result.Add(group);
+                        result.Add(Marshal.PtrToStructure<Guid>(guid));
                     }
                 }
 
