@@ -51,7 +51,7 @@ namespace ELBELIA.Alta.Views.Controls
             })));
         }
 
-        public static readonly DependencyProperty IconsProperty = DependencyProperty.Register("Icon",
+        public static readonly DependencyProperty IconProperty = DependencyProperty.Register("Icon",
             typeof(ButtonIcons?), typeof(AltaToggleButton), new PropertyMetadata(null));
 
         /// <summary>
@@ -59,8 +59,8 @@ namespace ELBELIA.Alta.Views.Controls
         /// </summary>
         public ButtonIcons? Icon
         {
-            get => (ButtonIcons?)GetValue(IconsProperty);
-            set => SetValue(IconsProperty, value);
+            get => (ButtonIcons?)GetValue(IconProperty);
+            set => SetValue(IconProperty, value);
         }
 
         public static readonly DependencyProperty IconSizeProperty = DependencyProperty.Register("IconSize",
