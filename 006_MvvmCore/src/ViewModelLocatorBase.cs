@@ -18,14 +18,14 @@ namespace Mvvm.Core
 
 		public IViewHost ViewHost
 		{
-			get { return _viewFactory ?? (_viewFactory = Kernel.Get<IViewHost>()); }
+			get { return _viewHost ?? (_viewHost = Kernel.Get<IViewHost>()); }
 		}
 
 		private readonly Dictionary<Type, Type> _mappings = new Dictionary<Type, Type>();
 
 		private readonly Dictionary<ViewModelKey, ICleanup> _viewModels = new Dictionary<ViewModelKey, ICleanup>();
 
-		private IViewHost _viewFactory;
+		private IViewHost _viewHost;
 
 		// The screens shown, the top one last, with their view models.
 		private readonly List<KeyValuePair<ScreenChangeMessage, ViewModelBase>> _shownScreens = new List<KeyValuePair<ScreenChangeMessage, ViewModelBase>>();
@@ -48,7 +48,7 @@ namespace Mvvm.Core
 			ScreenChangerHub.ShowScreenRequested -= WhenShowScreenRequested;
 			ScreenChangerHub.HideScreenRequested -= WhenHideScreenRequested;
 			NotificationHub.NotificationSent -= WhenNotificationSent;
-			_viewFactory = null;
+			_viewHost = null;
 			Cleanup();
 		}
 
@@ -65,17 +65,17 @@ namespace Mvvm.Core
 
 		public T GetFromKernel<T>(ViewContext context, bool newInstance = true, Func<T, ViewContext> onCreateAction = null) where T : ICleanup
 		{
-			Func<ICleanup, ViewContext> ap = null;
+			Func<ICleanup, ViewContext> untypedOnCreateAction = null;
 
 			if(onCreateAction != null)
 			{
-				ap = vm =>
+				untypedOnCreateAction = vm =>
 				{
 					return onCreateAction((T)vm);
 				};
 			}
 
-			return (T)GetFromKernel(typeof(T), context, newInstance, ap);
+			return (T)GetFromKernel(typeof(T), context, newInstance, untypedOnCreateAction);
 		}
 
 		public ICleanup GetFromKernel(Type viewModelType, ViewContext context, bool newInstance = true, Func<ICleanup, ViewContext> onCreateAction = null)
@@ -143,10 +143,10 @@ namespace Mvvm.Core
 
 		private void WhenShowScreenRequested(object sender, ScreenRequest e)
 		{
-			OnShowScreenReequested(sender, e);
+			OnShowScreenRequested(sender, e);
 		}
 
-		protected virtual void OnShowScreenReequested(object sender, ScreenRequest screenRequest)
+		protected virtual void OnShowScreenRequested(object sender, ScreenRequest screenRequest)
 		{
 			// Screens requested without a context are cached in the application context.
 			var vm = (ViewModelBase)GetFromKernel(screenRequest.Message.GetViewModelType(), screenRequest.Message.ViewContext ?? ViewContext.Application, screenRequest.Message.NewInstance);
