@@ -16,8 +16,7 @@ namespace Mvvm.Overlay
 
         IView IViewFactory.GetView<TOut>()
         {
-            var t = typeof (TOut);
-            return GetView((t));
+            return GetView(typeof (TOut));
         }
 
         IView IViewFactory.GetView(Type viewType)
