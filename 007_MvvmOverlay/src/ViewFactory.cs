@@ -34,13 +34,13 @@ namespace Mvvm.Overlay
             // Activator.CreateInstance needs a public parameterless constructor and throws
             // otherwise. An IWinView is returned as is, another FrameworkElement is wrapped, and
             // anything else is traced and yields null.
-            var o = Activator.CreateInstance(viewType);
-            var v = o as IWinView;
-            if (v != null)
-                return v;
-            var fe = o as System.Windows.FrameworkElement;
-            if (fe != null)
-                return new WinViewWrapper(fe);
+            var instance = Activator.CreateInstance(viewType);
+            var view = instance as IWinView;
+            if (view != null)
+                return view;
+            var element = instance as System.Windows.FrameworkElement;
+            if (element != null)
+                return new WinViewWrapper(element);
             Trace.WriteLine(string.Format("Failed to create IView from {0}", viewType));
             return null;
         }

@@ -50,22 +50,22 @@ namespace Mvvm.Overlay.Views
             {
                 // The data template binds Tag to the StringFormItem itself. Text boxes without one
                 // are ignored.
-                var s = tb.Tag as StringFormItem;
-                if (s != null)
+                var item = tb.Tag as StringFormItem;
+                if (item != null)
                 {
                     // Focus moves once the text reaches MaxLength. For example, with MaxLength 5,
                     // typing the fifth character or pasting longer text moves on. A MaxLength of 0
                     // makes every change move focus, including clearing the field.
-                    if (tb.Text != null && tb.Text.Length >= s.MaxLength)
+                    if (tb.Text != null && tb.Text.Length >= item.MaxLength)
                     {
-                        var t = new TraversalRequest(FocusNavigationDirection.Next);
+                        var request = new TraversalRequest(FocusNavigationDirection.Next);
 
                         // Focus moves from whatever element has keyboard focus, not necessarily
                         // the sender. If text changes in code while another element is focused,
                         // that element's focus moves instead.
                         var focusedElement = Keyboard.FocusedElement as UIElement;
                         if (focusedElement != null)
-                            focusedElement.MoveFocus(t);
+                            focusedElement.MoveFocus(request);
 
                     }
                 }
