@@ -132,7 +132,7 @@ namespace Mvvm.Overlay
                     string.Format("This message is already being hosted by {0}", GetHostDescriptor(Host)));
             }
             if (token == null)
-                token = "__defaultHost";
+                token = OverlayHostViewModel.DefaultToken;
             // Resetting IsHidden on resend makes WhenHidden wait for the next hide instead of
             // running the action immediately.
             if (IsHidden)
