@@ -165,8 +165,7 @@ namespace GARRINIX.Devices.Hemisphere
 
             // OpenWrite does not truncate, so a file of the same name is overwritten from the
             // start and keeps any longer tail.
-            var outputFile = File.OpenWrite(Path.Combine(CaptureInputDataFolder, CapturingFileName));
-            return outputFile;
+            return File.OpenWrite(Path.Combine(CaptureInputDataFolder, CapturingFileName));
         }
 
         public event EventHandler<GnssProcessedDataEventArgs>? WriteDataFromInput;

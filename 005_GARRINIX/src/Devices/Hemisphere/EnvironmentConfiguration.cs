@@ -162,8 +162,7 @@ namespace GARRINIX.Devices.Hemisphere
             }
 
             // Filters into a new list, which leaves the shared static collections unchanged.
-            var gns3CompatibleModes = environmentModes.Where(x => x != JMode.GloFix).ToList();
-            return gns3CompatibleModes;
+            return environmentModes.Where(x => x != JMode.GloFix).ToList();
         }
 
         /// <summary>

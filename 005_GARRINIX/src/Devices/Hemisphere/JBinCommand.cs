@@ -180,7 +180,7 @@ namespace GARRINIX.Devices.Hemisphere
                         // not affect the background decode.
                         Data.Clear();
 
-                        var task = Task.Run(() =>
+                        Task.Run(() =>
                         {
                             HandleBinaryData(package, args.Logger);
                         });

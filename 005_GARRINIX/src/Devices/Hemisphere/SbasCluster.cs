@@ -47,7 +47,7 @@ namespace GARRINIX.Devices.Hemisphere
 
         private static List<SbasCluster> GetSbasClusters()
         {
-            var clusters = new List<SbasCluster>
+            return new List<SbasCluster>
             {
                 Egnos,
                 Gagan,
@@ -56,8 +56,6 @@ namespace GARRINIX.Devices.Hemisphere
                 Span,
                 Waas
             };
-
-            return clusters;
         }
 
         public static bool IsSbas(int prnNumber)

@@ -312,8 +312,7 @@ namespace GARRINIX.Devices.Hemisphere
         private static void SendCommand(
             string commandId, HemisphereReceiver hemisphere, ReceiverUpdateRates updateRate, double existingUpdateRate, JshowType type)
         {
-            var items = updateRate;
-            if (items != existingUpdateRate.ToUpdateRate())
+            if (updateRate != existingUpdateRate.ToUpdateRate())
             {
                 updateRate = GetMaxAllowedRate(commandId, hemisphere, updateRate);
 
