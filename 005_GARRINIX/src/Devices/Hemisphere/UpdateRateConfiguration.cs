@@ -30,7 +30,7 @@ namespace GARRINIX.Devices.Hemisphere
         
         /// <summary>
         /// Only ASCII and binary JSHOW entries for the port being configured are changed; any other
-        /// entry leaves isJshowType false and returns early.
+        /// entry leaves isSelectedPort false and returns early.
         /// </summary>
         private static void ChangeConfigurationUpdateRate(
             HemisphereReceiver hemisphere, JshowCommand.JshowType type, JshowResponse response, string selectedPort, ReceiverUpdateRates updateRate)
@@ -38,16 +38,16 @@ namespace GARRINIX.Devices.Hemisphere
             try
             {
                 var commandId = string.Empty;
-                var isJshowType = false;
+                var isSelectedPort = false;
                 
                 if (type == JshowType.Asc || type == JshowType.Bin)
                 {
                     commandId = response.Data[0];
-                    isJshowType = PortEnumExtensions.IsJshowDataFromSelectedPort(hemisphere, response, selectedPort);
+                    isSelectedPort = PortEnumExtensions.IsJshowDataFromSelectedPort(hemisphere, response, selectedPort);
                 }
 
                 // skip commands on foreign ports
-                if (!isJshowType)
+                if (!isSelectedPort)
                 {
                     return;
                 }
@@ -375,9 +375,9 @@ namespace GARRINIX.Devices.Hemisphere
             {
                 // Warns only on a real user change to Ten or Twenty. Undo and reselecting the same
                 // value raise no warning.
-                var multiCastCommand = e.Selection != e.Original && !e.IsUndo;
+                var isUserChange = e.Selection != e.Original && !e.IsUndo;
 
-                if (multiCastCommand && e.Selection is ReceiverUpdateRates &&
+                if (isUserChange && e.Selection is ReceiverUpdateRates &&
                     ((ReceiverUpdateRates) e.Selection == ReceiverUpdateRates.Ten ||
                      (ReceiverUpdateRates) e.Selection == ReceiverUpdateRates.Twenty))
                 {
