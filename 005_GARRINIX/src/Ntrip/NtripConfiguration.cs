@@ -37,7 +37,7 @@ namespace GARRINIX.Ntrip
 
         private ISettingStore _lastUsedSettingStore;
 
-        public NtripConfiguration(NtripUseTlsConfiguration tlsConfiguration, NtripProxyServerConfiguration proxyConfiguration, ISocketProvider socketProvider) : base(-2147483647)
+        public NtripConfiguration(NtripUseTlsConfiguration tlsConfiguration, NtripProxyServerConfiguration proxyConfiguration, ISocketProvider socketProvider) : base(int.MinValue + 1)
         {
             this._tlsConfiguration = tlsConfiguration;
             this._proxyConfiguration = proxyConfiguration;

@@ -26,8 +26,8 @@ namespace GARRINIX.Ntrip
         /// These two group ids must stay distinct. The advanced group is registered as a child of
         /// NtripConfigurationGroup.
         /// </summary>
-        public const int NtripAdvancedConfigurationGroup = 2147483646;
-        public const int NtripConfigurationGroup = 2147483647;
+        public const int NtripAdvancedConfigurationGroup = int.MaxValue - 1;
+        public const int NtripConfigurationGroup = int.MaxValue;
         private const int sendGgaDelay = 10000;
         private readonly Stopwatch _lastByteCountLog = new Stopwatch();
         private readonly Stopwatch _lastUnexpectedDisconnect = new Stopwatch();

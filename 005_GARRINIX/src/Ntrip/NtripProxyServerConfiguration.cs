@@ -16,7 +16,7 @@ namespace GARRINIX.Ntrip
         public const string ProxyHostNameSetting = "ntrip_proxyhostname";
         public const string ProxyPortSetting = "ntrip_proxyport";
 
-        public NtripProxyServerConfiguration() : base(-2147483644)
+        public NtripProxyServerConfiguration() : base(int.MinValue + 4)
         {
             DisplayName = Resources.Configuration_NtripProxyServerCategoryName;
 
