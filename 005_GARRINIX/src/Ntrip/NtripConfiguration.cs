@@ -19,10 +19,6 @@ namespace GARRINIX.Ntrip
     public class NtripConfiguration : ReceiverConfiguration, IPersistableConfiguration, INtripConfiguration
     {
         public const string CasterIpSetting = "ntrip_caster";
-        /// <summary>
-        /// The download loop below compares against a literal 20000 rather than this constant, so
-        /// both must change together.
-        /// </summary>
         private const int MountPointDownloadTimeoutMs = 20000;
         public const string MountPointSetting = "ntrip_mountpoint";
         private readonly NtripProxyServerConfiguration _proxyConfiguration;
@@ -119,7 +115,7 @@ namespace GARRINIX.Ntrip
                 // 20 s; the fetch task itself is not cancelled and keeps running.
                 while (!fetchTask.IsCompleted)
                 {
-                    if (timer.ElapsedMilliseconds > 20000L)
+                    if (timer.ElapsedMilliseconds > MountPointDownloadTimeoutMs)
                     {
                         receiver.Logger.Error("Fetch mount points is taking longer than expected");
                         throw new TimeoutException("Timeout downloading mount points");
@@ -146,7 +142,7 @@ namespace GARRINIX.Ntrip
                         if (table.Streams.All<NtripStreamDescriptor>(stream => stream.MountPoint != this.SelectedMountPoint))
                         {
                             this.MountPointParameter.Value = string.Empty;
-                            this._lastUsedSettingStore?.Save("ntrip_mountpoint", this.MountPointParameter.Value);
+                            this._lastUsedSettingStore?.Save(MountPointSetting, this.MountPointParameter.Value);
                         }
                     }
                 }
@@ -157,26 +153,26 @@ namespace GARRINIX.Ntrip
         {
             // Remembers the store so a later download can save a cleared mount point.
             this._lastUsedSettingStore = settingStorage;
-            settingStorage.Save("ntrip_caster", this.CasterParameter.Value);
-            settingStorage.Save("ntrip_port", this.PortParameter.Value);
-            settingStorage.Save("ntrip_username", this.UsernameParameter.Value);
-            settingStorage.Save("ntrip_password", this.PasswordParameter.Value);
-            settingStorage.Save("ntrip_gga", this.SendGgaParameter.IsChecked);
-            settingStorage.Save("ntrip_mountpoint", this.SelectedMountPoint);
+            settingStorage.Save(CasterIpSetting, this.CasterParameter.Value);
+            settingStorage.Save(PortSetting, this.PortParameter.Value);
+            settingStorage.Save(UsernameSetting, this.UsernameParameter.Value);
+            settingStorage.Save(PasswordSetting, this.PasswordParameter.Value);
+            settingStorage.Save(SendGgaSetting, this.SendGgaParameter.IsChecked);
+            settingStorage.Save(MountPointSetting, this.SelectedMountPoint);
         }
 
         public void OnRefresh(ISettingStore settingStore)
         {
             this._lastUsedSettingStore = settingStore;
-            this.CasterParameter.Value = settingStore.Get("ntrip_caster");
-            this.PortParameter.Value = settingStore.Get("ntrip_port");
-            this.UsernameParameter.Value = settingStore.Get("ntrip_username") ?? string.Empty;
-            this.PasswordParameter.Value = settingStore.Get("ntrip_password") ?? string.Empty;
-            string value = settingStore.Get("ntrip_gga");
+            this.CasterParameter.Value = settingStore.Get(CasterIpSetting);
+            this.PortParameter.Value = settingStore.Get(PortSetting);
+            this.UsernameParameter.Value = settingStore.Get(UsernameSetting) ?? string.Empty;
+            this.PasswordParameter.Value = settingStore.Get(PasswordSetting) ?? string.Empty;
+            string value = settingStore.Get(SendGgaSetting);
             // Only the exact text "true" turns GGA on; a missing value turns it on and anything
             // else turns it off.
             this.SendGgaParameter.IsChecked = value?.Equals("true") ?? true;
-            this.MountPointParameter.Value = settingStore.Get("ntrip_mountpoint");
+            this.MountPointParameter.Value = settingStore.Get(MountPointSetting);
         }
 
         public override void Refresh(IGnssReceiver receiver)
