@@ -47,9 +47,9 @@ namespace GARRINIX.Ntrip
             this.PasswordParameter = new StringConfigurationParameter(this, Resources.PasswordCap, null, true) { Value = string.Empty, InputScope = InputScope.Password };
             // GGA sending defaults to on; OnRefresh keeps that default when no value was stored.
             this.SendGgaParameter = new CheckboxConfigurationParameter(this, Resources.SendGGAToCaster, false, "ON", "OFF", null) { IsChecked = true };
-            ButtonConfigurationParameter configuration = new ButtonConfigurationParameter(this, Resources.DownloadMountPoints, ButtonConfigurationParameter.New(new Func<IGnssReceiver, Task>(this.OnDownloadClicked), Resources.Download), Array.Empty<ButtonConfigurationParameter.ButtonAction>());
+            ButtonConfigurationParameter configuration = new ButtonConfigurationParameter(this, Resources.DownloadMountPoints, ButtonConfigurationParameter.New(this.OnDownloadClicked, Resources.Download), Array.Empty<ButtonConfigurationParameter.ButtonAction>());
             // The mount point list starts empty and is filled by the download button.
-            this.MountPointParameter = new StringConfigurationParameter(this, Resources.MountPoint, new List<string>(), new Func<string, bool>(this.ValidateMountPoint), true);
+            this.MountPointParameter = new StringConfigurationParameter(this, Resources.MountPoint, new List<string>(), this.ValidateMountPoint, true);
             base.Parameters.Add(this.CasterParameter);
             base.Parameters.Add(this.PortParameter);
             base.Parameters.Add(this.UsernameParameter);
@@ -223,16 +223,15 @@ namespace GARRINIX.Ntrip
             {
                 throw new InvalidOperationException("Caster Address must be set to determine IP");
             }
-            string str2 = casterAddress;
-            for (int i = 0; i < str2.Length; i++)
+            for (int i = 0; i < casterAddress.Length; i++)
             {
-                char c = str2[i];
+                char c = casterAddress[i];
                 if (!char.IsNumber(c) && (c != '.'))
                 {
                     return this._socketProvider.GetHostAddress(casterAddress);
                 }
             }
-            return casterAddress.Split(new char[] { '.' }).Select<string, byte>(new Func<string, byte>(byte.Parse)).ToArray<byte>();
+            return casterAddress.Split(new char[] { '.' }).Select(byte.Parse).ToArray();
         }
 
         public static bool ValidateCasterAddress(string arg)
@@ -284,7 +283,7 @@ namespace GARRINIX.Ntrip
             }
             foreach (string str in parts)
             {
-                if (!byte.TryParse(str, out byte num))
+                if (!byte.TryParse(str, out _))
                 {
                     return false;
                 }

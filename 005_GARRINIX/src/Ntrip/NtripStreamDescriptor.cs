@@ -66,7 +66,7 @@ namespace GARRINIX.Ntrip
 
                 //When part 9 is not parseable as a decimal we know it will not be the latitude
                 //In rare cases there can be no latitude and longitude.
-                skipLatLon = decimal.TryParse(TryGetPart(parts, 9), NumberStyles.Number, CultureInfo.InvariantCulture, out var dummy) ? 0 : 1;
+                skipLatLon = decimal.TryParse(TryGetPart(parts, 9), NumberStyles.Number, CultureInfo.InvariantCulture, out _) ? 0 : 1;
 
                 descriptorObj.Latitude = TryGetPart(parts, 9 + skipLatLon);
                 descriptorObj.Longitude = TryGetPart(parts, 10 + skipLatLon);
