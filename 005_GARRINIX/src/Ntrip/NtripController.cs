@@ -454,7 +454,7 @@ namespace GARRINIX.Ntrip
                 {
                     State = NtripState.CorrectionsApplied;
                 }
-                else if (e.GgaString.FixQuality == 0
+                else if (e.GgaString.FixQuality == FixQuality.Invalid
                          || e.GgaString.FixQuality == FixQuality.GPS)
                 {
                     State = NtripState.Connecting;
@@ -584,7 +584,7 @@ namespace GARRINIX.Ntrip
 
             configurationManager.RegisterGroup(NtripConfigurationGroup,
                 Resources.NtripConfigurationGroup,
-                -1, ExpandableBehavior.Collapsed);
+                ConfigurationContainer.RootGroup, ExpandableBehavior.Collapsed);
 
             configurationManager.Register(correctionsProtocol, NtripConfigurationGroup);
 
