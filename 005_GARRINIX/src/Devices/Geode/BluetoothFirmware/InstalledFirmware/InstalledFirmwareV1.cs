@@ -150,7 +150,7 @@ namespace GARRINIX.Devices.Geode.BluetoothFirmware.InstalledFirmware
             await base.PopulateInfoViaBluetoothBridgeAsync();
 
             // A Hardware value of 0 means the hardware type has not been read yet.
-            var hardwareIsInvalid = Hardware == 0;
+            var hardwareIsInvalid = Hardware == BluetoothHardwareVersion.Unknown;
             var modelNumberIsInvalid = !IsModelNumberValid();
             var serialNumberIsInvalid = !IsSerialNumberValid();
             if (!hardwareIsInvalid && !modelNumberIsInvalid && !serialNumberIsInvalid)

@@ -23,7 +23,7 @@ namespace GARRINIX.Devices.Geode.BluetoothFirmware.Installer
 
         /// <summary>
         /// Ready the installer if the <see cref="InstalledFirmware"/>
-        /// is != <see cref="HardwareType.Unknown"/>, and has valid
+        /// is != <see cref="BluetoothHardwareVersion.Unknown"/>, and has valid
         /// Model, and Serial numbers.
         /// </summary>
         /// <returns>True if ready to install, false otherwise.</returns>
