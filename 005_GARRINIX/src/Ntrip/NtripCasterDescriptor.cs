@@ -28,21 +28,21 @@ namespace GARRINIX.Ntrip
             {
                 throw new ArgumentException("Input string is not a valid NTRIP caster descriptor.");
             }
-            NtripCasterDescriptor desc1 = new NtripCasterDescriptor();
-            desc1.Host = parts[1];
-            desc1.Port = int.Parse(parts[2]);
-            desc1.Identifier = parts[3];
-            desc1.Operator = parts[4];
-            desc1.NmeaSupport = NtripUtil.GetNmeaSupportFromString(parts[5]);
-            desc1.Country = parts[6];
-            desc1.Latitude = double.Parse(parts[7], CultureInfo.InvariantCulture);
-            desc1.Longitude = double.Parse(parts[8], CultureInfo.InvariantCulture);
-            desc1.FallbackHost = HasStringContent(parts, 9) ? parts[9] : null;
-            desc1.FallbackPort = HasStringContent(parts, 10) ? int.Parse(parts[10]) : 0;
+            NtripCasterDescriptor caster = new NtripCasterDescriptor();
+            caster.Host = parts[1];
+            caster.Port = int.Parse(parts[2]);
+            caster.Identifier = parts[3];
+            caster.Operator = parts[4];
+            caster.NmeaSupport = NtripUtil.GetNmeaSupportFromString(parts[5]);
+            caster.Country = parts[6];
+            caster.Latitude = double.Parse(parts[7], CultureInfo.InvariantCulture);
+            caster.Longitude = double.Parse(parts[8], CultureInfo.InvariantCulture);
+            caster.FallbackHost = HasStringContent(parts, 9) ? parts[9] : null;
+            caster.FallbackPort = HasStringContent(parts, 10) ? int.Parse(parts[10]) : 0;
             // Misc takes the last field, not field 11, so a Misc text that itself holds semicolons
             // keeps only its final piece.
-            desc1.Misc = HasStringContent(parts, 11) ? parts[parts.Length - 1] : null;
-            return desc1;
+            caster.Misc = HasStringContent(parts, 11) ? parts[parts.Length - 1] : null;
+            return caster;
         }
 
         /// <summary>

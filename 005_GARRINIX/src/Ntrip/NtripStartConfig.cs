@@ -138,14 +138,14 @@ namespace GARRINIX.Ntrip
         /// <summary>
         /// Indicates when the start/stop is clicked.
         /// </summary>
-        /// <param name="obj">The object.</param>
+        /// <param name="receiver">The receiver.</param>
         /// <returns></returns>
         /// <exception cref="System.InvalidOperationException">
         /// Configuration_NtripInvalidMessage
         /// or
         /// Configuration_DirectIpInvalidMessage
         /// </exception>
-        private async Task OnStartClicked(IGnssReceiver obj)
+        private async Task OnStartClicked(IGnssReceiver receiver)
         {
             var args = new HandledAsyncEventArgs();
             // An unhandled throw from a subscriber propagates before any validation or connection
