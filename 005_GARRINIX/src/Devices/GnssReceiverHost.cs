@@ -139,17 +139,17 @@ namespace GARRINIX.Devices
                 // Types whose lower-cased name contains the hint are moved ahead of the others.
                 // Otherwise the registration order is kept. For example, the hint "Ultra-Pro X"
                 // becomes "ultraprox" before the comparison.
-                registeredReceivers.Sort((type, type2) =>
+                registeredReceivers.Sort((first, second) =>
                 {
-                    var matches = type.Name.ToLowerInvariant().Contains(receiverTypeHint);
-                    if (matches != type2.Name.ToLowerInvariant().Contains(receiverTypeHint)) return matches ? -1 : 1;
+                    var matches = first.Name.ToLowerInvariant().Contains(receiverTypeHint);
+                    if (matches != second.Name.ToLowerInvariant().Contains(receiverTypeHint)) return matches ? -1 : 1;
 
-                    var i = _registeredReceivers.IndexOf(type);
-                    var i2 = _registeredReceivers.IndexOf(type2);
+                    var firstIndex = _registeredReceivers.IndexOf(first);
+                    var secondIndex = _registeredReceivers.IndexOf(second);
 
-                    if (i < i2) return -1;
+                    if (firstIndex < secondIndex) return -1;
 
-                    return i == i2 ? 0 : 1;
+                    return firstIndex == secondIndex ? 0 : 1;
                 });
             }
             else

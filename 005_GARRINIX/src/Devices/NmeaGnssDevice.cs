@@ -1238,7 +1238,7 @@ namespace GARRINIX.Devices
                 // Runs on the long-running task started in InternalEnable. CompleteAdding ends the
                 // loop normally once the queue is drained, while cancelling the token ends it with
                 // OperationCanceledException.
-                foreach (GnssDataReceivedEventArgs index in _rawStrings.GetConsumingEnumerable(_cancellationTokenSource.Token))
+                foreach (GnssDataReceivedEventArgs data in _rawStrings.GetConsumingEnumerable(_cancellationTokenSource.Token))
                 {
                     try
                     {
@@ -1246,7 +1246,7 @@ namespace GARRINIX.Devices
                         // to the next chunk; the rest of the failed chunk's bytes are not parsed.
                         // This includes exceptions thrown by event subscribers, except those of
                         // GnssPositionReceived.
-                        ProcessRawString(index);
+                        ProcessRawString(data);
                     }
                     catch (Exception ex)
                     {

@@ -143,17 +143,17 @@ namespace GARRINIX.Devices.Geode.BluetoothFirmware.Installer
 
             // The new object is built from the version reported after flashing. Model and serial
             // are copied from the old object because the new one has not gathered them.
-            var installedFirmw = InstalledFirmwareInfoFactory.Create(command.Version, Receiver, _geodeInfoRetriever, Logger);
-            installedFirmw.ModelNumber = InstalledFirmware.ModelNumber;
-            installedFirmw.SerialNumber = InstalledFirmware.SerialNumber;
+            var updatedFirmware = InstalledFirmwareInfoFactory.Create(command.Version, Receiver, _geodeInfoRetriever, Logger);
+            updatedFirmware.ModelNumber = InstalledFirmware.ModelNumber;
+            updatedFirmware.SerialNumber = InstalledFirmware.SerialNumber;
 
             Logger.Info("Configuring new firmware...");
-            if (!installedFirmw.IsReadyToReconfigure())
+            if (!updatedFirmware.IsReadyToReconfigure())
             {
                 throw new Exception("Not enough info to configure new firmware.");
             }
 
-            if (!await installedFirmw.ReconfigureAsync())
+            if (!await updatedFirmware.ReconfigureAsync())
             {
                 throw new Exception("Failed to configure new firmware.");
             }
