@@ -1438,7 +1438,7 @@ namespace GARRINIX.Devices
 
             if (timeStamp != null)
             {
-                stringSet.TimeStamp = (DateTime) timeStamp;
+                stringSet.TimeStamp = timeStamp;
             }
 
             // Seeds _lastTimeStamp only when no sentence time was read yet. The value assigned may

@@ -87,8 +87,7 @@ namespace GARRINIX.Devices.Configurations
 					return this._displayValues;
 			    }
 
-			    var displayValues = this.CreateDisplayValues();
-				this._displayValues = displayValues;
+				this._displayValues = this.CreateDisplayValues();
 
 				return this._displayValues;
 		    }
@@ -222,8 +221,7 @@ namespace GARRINIX.Devices.Configurations
 	    /// </summary>
 	    public object GetValueFromInt(int value)
 		{
-			T type = (T)(object) value;
-			return type;
+			return (T)(object) value;
 		}
 
 		/// <summary>

@@ -29,26 +29,24 @@ namespace GARRINIX.Devices.Geode.BluetoothFirmware
         public static async Task<Dictionary<string, string>> GetAtAbConfigAsync(this IGnssReceiver gnssReceiver, TimeSpan? timeoutOverride = null, params string[] configKeys)
         {
             Dictionary<string, string> configValues = await gnssReceiver.SendCommandToBluetoothModuleAsync("at+ab config\r\n", timeoutOverride, configKeys);
-            var returnValue = configValues;
 
             foreach (var configKey in configKeys)
             {
-                if (returnValue.TryGetValue(configKey, out var value) && value?.Contains("=") == true)
+                if (configValues.TryGetValue(configKey, out var value) && value?.Contains("=") == true)
                 {
                     // Remove leading '=' from return value
-                    returnValue[configKey] = value.Substring(value.IndexOf('=') + 1).Trim();
+                    configValues[configKey] = value.Substring(value.IndexOf('=') + 1).Trim();
                 }
             }
 
-            return returnValue;
+            return configValues;
         }
 
         public static async Task RemoveBluetoothModuleBridgeAsync(this IGnssReceiver receiver)
         {
-            // Explicit cast is required as it should not be using the 'GnssReceiver' version of SendCommand
             var jconnToDisable = new JConnCommand();
             // A JConnCommand built with no ports is sent to undo the bridge.
-            receiver.SendCommand((ReceiverCommand)jconnToDisable);
+            receiver.SendCommand(jconnToDisable);
             await Task.Delay(500); // Make sure command has time to execute before we continue to do other things
         }
 
@@ -244,7 +242,7 @@ namespace GARRINIX.Devices.Geode.BluetoothFirmware
             }
 
             JConnCommand bluetoothConnectionCommand = new JConnCommand(connectedPort, Port.PORTA);
-            receiver.SendCommand((ReceiverCommand)bluetoothConnectionCommand);
+            receiver.SendCommand(bluetoothConnectionCommand);
             await Task.Delay(500); // Make sure command has time to execute before we continue to do other things
         }
 
