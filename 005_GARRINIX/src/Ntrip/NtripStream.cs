@@ -20,10 +20,6 @@ namespace GARRINIX.Ntrip
     public class NtripStream : IDisposable
     {
         private const int BufferSize = 16384;
-        /// <summary>
-        /// Used both as the delay in milliseconds and as the cycle count in WaitGga, giving 50 x 50
-        /// ms = 2.5 s.
-        /// </summary>
         private const int GgaSleepCycleTime = 50;
         private const int GgaWaitTime = 2500;
         private const int Icy200WaitTime = 2000;
@@ -574,7 +570,7 @@ namespace GARRINIX.Ntrip
         private async Task WaitGga()
         {
             // Polls up to 50 times at 50 ms and stops early once a valid GGA arrives.
-            for (int elapsedWaitCycles = 0; _lastGga == null && elapsedWaitCycles < GgaSleepCycleTime; elapsedWaitCycles++)
+            for (int elapsedWaitCycles = 0; _lastGga == null && elapsedWaitCycles < GgaWaitTime / GgaSleepCycleTime; elapsedWaitCycles++)
             {
                 await Task.Delay(GgaSleepCycleTime);
             }
