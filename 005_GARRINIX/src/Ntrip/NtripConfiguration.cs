@@ -19,10 +19,6 @@ namespace GARRINIX.Ntrip
     public class NtripConfiguration : ReceiverConfiguration, IPersistableConfiguration, INtripConfiguration
     {
         public const string CasterIpSetting = "ntrip_caster";
-        /// <summary>
-        /// The download loop below compares against a literal 20000 rather than this constant, so
-        /// both must change together.
-        /// </summary>
         private const int MountPointDownloadTimeoutMs = 20000;
         public const string MountPointSetting = "ntrip_mountpoint";
         private readonly NtripProxyServerConfiguration _proxyConfiguration;
@@ -37,7 +33,7 @@ namespace GARRINIX.Ntrip
 
         private ISettingStore _lastUsedSettingStore;
 
-        public NtripConfiguration(NtripUseTlsConfiguration tlsConfiguration, NtripProxyServerConfiguration proxyConfiguration, ISocketProvider socketProvider) : base(-2147483647)
+        public NtripConfiguration(NtripUseTlsConfiguration tlsConfiguration, NtripProxyServerConfiguration proxyConfiguration, ISocketProvider socketProvider) : base(int.MinValue + 1)
         {
             this._tlsConfiguration = tlsConfiguration;
             this._proxyConfiguration = proxyConfiguration;
@@ -51,9 +47,9 @@ namespace GARRINIX.Ntrip
             this.PasswordParameter = new StringConfigurationParameter(this, Resources.PasswordCap, null, true) { Value = string.Empty, InputScope = InputScope.Password };
             // GGA sending defaults to on; OnRefresh keeps that default when no value was stored.
             this.SendGgaParameter = new CheckboxConfigurationParameter(this, Resources.SendGGAToCaster, false, "ON", "OFF", null) { IsChecked = true };
-            ButtonConfigurationParameter configuration = new ButtonConfigurationParameter(this, Resources.DownloadMountPoints, ButtonConfigurationParameter.New(new Func<IGnssReceiver, Task>(this.OnDownloadClicked), Resources.Download), Array.Empty<ButtonConfigurationParameter.ButtonAction>());
+            ButtonConfigurationParameter configuration = new ButtonConfigurationParameter(this, Resources.DownloadMountPoints, ButtonConfigurationParameter.New(this.OnDownloadClicked, Resources.Download), Array.Empty<ButtonConfigurationParameter.ButtonAction>());
             // The mount point list starts empty and is filled by the download button.
-            this.MountPointParameter = new StringConfigurationParameter(this, Resources.MountPoint, new List<string>(), new Func<string, bool>(this.ValidateMountPoint), true);
+            this.MountPointParameter = new StringConfigurationParameter(this, Resources.MountPoint, new List<string>(), this.ValidateMountPoint, true);
             base.Parameters.Add(this.CasterParameter);
             base.Parameters.Add(this.PortParameter);
             base.Parameters.Add(this.UsernameParameter);
@@ -119,7 +115,7 @@ namespace GARRINIX.Ntrip
                 // 20 s; the fetch task itself is not cancelled and keeps running.
                 while (!fetchTask.IsCompleted)
                 {
-                    if (timer.ElapsedMilliseconds > 20000L)
+                    if (timer.ElapsedMilliseconds > MountPointDownloadTimeoutMs)
                     {
                         receiver.Logger.Error("Fetch mount points is taking longer than expected");
                         throw new TimeoutException("Timeout downloading mount points");
@@ -146,7 +142,7 @@ namespace GARRINIX.Ntrip
                         if (table.Streams.All<NtripStreamDescriptor>(stream => stream.MountPoint != this.SelectedMountPoint))
                         {
                             this.MountPointParameter.Value = string.Empty;
-                            this._lastUsedSettingStore?.Save("ntrip_mountpoint", this.MountPointParameter.Value);
+                            this._lastUsedSettingStore?.Save(MountPointSetting, this.MountPointParameter.Value);
                         }
                     }
                 }
@@ -157,26 +153,26 @@ namespace GARRINIX.Ntrip
         {
             // Remembers the store so a later download can save a cleared mount point.
             this._lastUsedSettingStore = settingStorage;
-            settingStorage.Save("ntrip_caster", this.CasterParameter.Value);
-            settingStorage.Save("ntrip_port", this.PortParameter.Value);
-            settingStorage.Save("ntrip_username", this.UsernameParameter.Value);
-            settingStorage.Save("ntrip_password", this.PasswordParameter.Value);
-            settingStorage.Save("ntrip_gga", this.SendGgaParameter.IsChecked);
-            settingStorage.Save("ntrip_mountpoint", this.SelectedMountPoint);
+            settingStorage.Save(CasterIpSetting, this.CasterParameter.Value);
+            settingStorage.Save(PortSetting, this.PortParameter.Value);
+            settingStorage.Save(UsernameSetting, this.UsernameParameter.Value);
+            settingStorage.Save(PasswordSetting, this.PasswordParameter.Value);
+            settingStorage.Save(SendGgaSetting, this.SendGgaParameter.IsChecked);
+            settingStorage.Save(MountPointSetting, this.SelectedMountPoint);
         }
 
         public void OnRefresh(ISettingStore settingStore)
         {
             this._lastUsedSettingStore = settingStore;
-            this.CasterParameter.Value = settingStore.Get("ntrip_caster");
-            this.PortParameter.Value = settingStore.Get("ntrip_port");
-            this.UsernameParameter.Value = settingStore.Get("ntrip_username") ?? string.Empty;
-            this.PasswordParameter.Value = settingStore.Get("ntrip_password") ?? string.Empty;
-            string value = settingStore.Get("ntrip_gga");
+            this.CasterParameter.Value = settingStore.Get(CasterIpSetting);
+            this.PortParameter.Value = settingStore.Get(PortSetting);
+            this.UsernameParameter.Value = settingStore.Get(UsernameSetting) ?? string.Empty;
+            this.PasswordParameter.Value = settingStore.Get(PasswordSetting) ?? string.Empty;
+            string value = settingStore.Get(SendGgaSetting);
             // Only the exact text "true" turns GGA on; a missing value turns it on and anything
             // else turns it off.
             this.SendGgaParameter.IsChecked = value?.Equals("true") ?? true;
-            this.MountPointParameter.Value = settingStore.Get("ntrip_mountpoint");
+            this.MountPointParameter.Value = settingStore.Get(MountPointSetting);
         }
 
         public override void Refresh(IGnssReceiver receiver)
@@ -227,16 +223,15 @@ namespace GARRINIX.Ntrip
             {
                 throw new InvalidOperationException("Caster Address must be set to determine IP");
             }
-            string str2 = casterAddress;
-            for (int i = 0; i < str2.Length; i++)
+            for (int i = 0; i < casterAddress.Length; i++)
             {
-                char c = str2[i];
+                char c = casterAddress[i];
                 if (!char.IsNumber(c) && (c != '.'))
                 {
                     return this._socketProvider.GetHostAddress(casterAddress);
                 }
             }
-            return casterAddress.Split(new char[] { '.' }).Select<string, byte>(new Func<string, byte>(byte.Parse)).ToArray<byte>();
+            return casterAddress.Split(new char[] { '.' }).Select(byte.Parse).ToArray();
         }
 
         public static bool ValidateCasterAddress(string arg)
@@ -288,7 +283,7 @@ namespace GARRINIX.Ntrip
             }
             foreach (string str in parts)
             {
-                if (!byte.TryParse(str, out byte num))
+                if (!byte.TryParse(str, out _))
                 {
                     return false;
                 }
